@@ -1,0 +1,20 @@
+namespace Carbon.Network
+{
+    using Carbon.Core.IO.Streams;
+    using Carbon.Core;
+    using System.Collections.Concurrent;
+    using System.IO.Compression;
+    using System.Runtime.CompilerServices;
+
+    public abstract class SessionGameMessageBase : SessionMessageBase
+    {
+        public override DataChannel DeliveryChannel
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                return DataChannel.SessionGame;
+            }
+        }
+    }
+}

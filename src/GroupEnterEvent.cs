@@ -1,0 +1,23 @@
+#if CARBON
+
+namespace Carbon.Network
+{
+	public class GroupEnterEvent : NetworkEventBase
+	{
+		PlayerGroupSetupStatus mStatus;
+
+		public PlayerGroupSetupStatus Status
+		{
+			get
+			{
+				return mStatus;
+			}
+			private set
+			{
+				mStatus = value;
+			}
+		}
+	}
+}
+
+#endif

@@ -1,0 +1,23 @@
+#if CARBON
+
+namespace Carbon.Network
+{
+	public class GroupMigrateEvent : NetworkEventBase
+	{
+		ulong mNewGroupID;
+
+		public ulong NewGroupID
+		{
+			get
+			{
+				return mNewGroupID;
+			}
+			private set
+			{
+				mNewGroupID = value;
+			}
+		}
+	}
+}
+
+#endif

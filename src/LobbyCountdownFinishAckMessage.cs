@@ -1,0 +1,42 @@
+namespace Carbon.Network
+{
+	using System.Runtime.CompilerServices;
+	using Core.IO.Streams;
+
+	#region Usings
+
+	#endregion
+
+	/// <summary>
+	/// Acknowledges a countdown-finish message. Only the base group payload is serialised.
+	/// </summary>
+	public class LobbyCountdownFinishAckMessage : PlayerGroupMessageBase, ILobbyMessage
+	{
+		#region Fields
+
+		#endregion
+
+		#region Properties
+
+		public override MessageType UniqueType
+		{
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			get => LobbyMessageType.Lobby_CountdownFinishAck;
+		}
+
+		#endregion
+
+		#region Methods
+
+		/// <summary>
+		/// Returns an empty instance; the reader is left for the later Read call.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public new static Message ConstructMessage(BinaryStreamReader reader)
+		{
+			return new LobbyCountdownFinishAckMessage();
+		}          
+
+		#endregion
+	}
+}

@@ -1,0 +1,42 @@
+namespace Carbon.Network
+{
+	using System.Runtime.CompilerServices;
+	using Core.IO.Streams;
+
+	#region Usings
+
+	#endregion
+
+	/// <summary>
+	/// Announces that the lobby countdown finished. Only the base group payload is serialised.
+	/// </summary>
+	public class LobbyCountdownFinishMessage : PlayerGroupMessageBase, ILobbyMessage
+	{
+		#region Fields
+
+		#endregion
+
+		#region Properties
+
+		public override MessageType UniqueType
+		{
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			get => LobbyMessageType.Lobby_CountdownFinish;
+		}
+
+		#endregion
+
+		#region Methods
+
+		/// <summary>
+		/// Returns an empty instance; the reader is left for the later Read call.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public new static Message ConstructMessage(BinaryStreamReader reader)
+		{
+			return new LobbyCountdownFinishMessage();
+		}
+
+		#endregion
+	}
+}

@@ -1,0 +1,65 @@
+namespace Carbon.Network
+{
+	using System.Runtime.CompilerServices;
+	using Core.IO.Streams;
+
+	#region Usings
+
+	#endregion
+
+	/// <summary>
+	/// Kicks the player given by TargetPlayerID from the lobby.
+	/// </summary>
+	public class LobbyPlayerKickMessage : PlayerGroupMessageBase, ILobbyMessage
+	{
+		#region Fields
+
+		#endregion
+
+		#region Properties
+
+		public override MessageType UniqueType
+		{
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			get => LobbyMessageType.Lobby_KickPlayer;
+		}
+
+		public NetworkPlayerID TargetPlayerID
+		{
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			get;
+			[MethodImpl(MethodImplOptions.NoInlining)]
+			private set;
+		}
+
+		#endregion
+
+		#region Methods
+
+		/// <summary>
+		/// Returns an empty instance; Read fills TargetPlayerID.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public new static Message ConstructMessage(BinaryStreamReader reader)
+		{
+			return new LobbyPlayerKickMessage();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public override void Read(BinaryStreamReader reader)
+		{
+			// The base payload comes first, then the target ID, mirroring Write.
+			base.Read(reader);
+			this.TargetPlayerID = reader.ReadNetworkPlayerID();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public override void Write(BinaryStreamWriter writer)
+		{
+			base.Write(writer);
+			writer.Write(this.TargetPlayerID);
+		}
+		
+		#endregion
+	}
+}

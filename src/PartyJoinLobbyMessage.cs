@@ -1,0 +1,51 @@
+#if CARBON
+
+using Carbon.Core.IO.Streams;
+
+namespace Carbon.Network
+{
+	public partial class PartyJoinLobbyMessage : PlayerGroupMessageBase, IPartyMessage
+	{
+		public override MessageType UniqueType { get => MessageType.Party_JoinLobby; }
+
+		ulong mLobbyIDToJoin;
+
+		public ulong LobbyIDToJoin
+		{
+			get
+			{
+				return mLobbyIDToJoin;
+			}
+			private set
+			{
+				mLobbyIDToJoin = value;
+			}
+		}
+
+		public static Message ConstructMessage(BinaryStreamReader reader)
+		{
+			PartyJoinLobbyMessage partyJoinLobbyMessage;
+			partyJoinLobbyMessage = new PartyJoinLobbyMessage(0uL, 0uL);
+
+			partyJoinLobbyMessage.Read(reader);
+
+			return partyJoinLobbyMessage;
+		}
+
+		public override void Write(BinaryStreamWriter writer)
+		{
+			base.Write(writer);
+
+			writer.WriteUInt64(mLobbyIDToJoin);
+		}
+
+		public override void Read(BinaryStreamReader reader)
+		{
+			base.Read(reader);
+
+			mLobbyIDToJoin = reader.ReadUInt64();
+		}
+	}
+}
+
+#endif

@@ -1,0 +1,37 @@
+#if CARBON
+
+namespace Carbon.Network
+{
+	public class PlayerChatEvent : NetworkPlayerEventBase
+	{
+		PlayerChatType mChatType;
+
+		string mChatText;
+
+		public PlayerChatType ChatType
+		{
+			get
+			{
+				return mChatType;
+			}
+			private set
+			{
+				mChatType = value;
+			}
+		}
+
+		public string ChatText
+		{
+			get
+			{
+				return mChatText;
+			}
+			private set
+			{
+				mChatText = value;
+			}
+		}
+	}
+}
+
+#endif

@@ -1,0 +1,5 @@
+namespace Carbon.Network
+{
+	public delegate void PlayerGroupGlobalMetaDataUpdateHandler(bool initialUpdate);
+	public delegate void PlayerGroupPlayerMetaDataUpdateHandler(NetworkPlayerID playerID);
+}

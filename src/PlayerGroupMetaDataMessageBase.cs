@@ -1,0 +1,68 @@
+#if CARBON
+
+using System.Collections.Generic;
+using Carbon.Core.IO.Streams;
+
+namespace Carbon.Network
+{
+	public abstract partial class PlayerGroupMetaDataMessageBase : PlayerGroupMessageBase
+	{
+		PlayerGroupMetaDataType mMetaDataType;
+
+		public List<PlayerGroupMetaDataItem> DataPayload;
+
+		public PlayerGroupMetaDataType MetaDataType
+		{
+			get
+			{
+				return mMetaDataType;
+			}
+			private set
+			{
+				mMetaDataType = value;
+			}
+		}
+
+		public override void Write(BinaryStreamWriter writer)
+		{
+			base.Write(writer);
+
+			writer.WriteInt32((int)mMetaDataType);
+			writer.WriteInt32(DataPayload.Count);
+
+			List<PlayerGroupMetaDataItem>.Enumerator enumerator;
+			enumerator = DataPayload.GetEnumerator();
+
+			while (enumerator.MoveNext())
+			{
+				PlayerGroupMetaDataItem current;
+				current = enumerator.Current;
+
+				current.Write(writer);
+			}
+		}
+
+		public override void Read(BinaryStreamReader reader)
+		{
+			base.Read(reader);
+
+			mMetaDataType = (PlayerGroupMetaDataType)reader.ReadInt32();
+			DataPayload = new List<PlayerGroupMetaDataItem>();
+
+			int num;
+			num = reader.ReadInt32();
+
+			for (int i = 0; i < num; i++)
+			{
+				PlayerGroupMetaDataItem playerGroupMetaDataItem;
+				playerGroupMetaDataItem = new PlayerGroupMetaDataItem();
+
+				playerGroupMetaDataItem.Read(reader);
+
+				DataPayload.Add(playerGroupMetaDataItem);
+			}
+		}
+	}
+}
+
+#endif

@@ -1,0 +1,25 @@
+#if CARBON
+
+using Carbon.Core.IO.Streams;
+
+namespace Carbon.Network
+{
+	public class PlayerJoinEvent : NetworkPlayerEventBase
+	{
+		JoinType mJoinType;
+
+		public JoinType JoinType
+		{
+			get
+			{
+				return mJoinType;
+			}
+			private set
+			{
+				mJoinType = value;
+			}
+		}
+	}
+}
+
+#endif

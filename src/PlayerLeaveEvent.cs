@@ -1,0 +1,23 @@
+#if CARBON
+
+namespace Carbon.Network
+{
+	public class PlayerLeaveEvent : NetworkPlayerEventBase
+	{
+		PlayerGroupLeaveReason mReason;
+
+		public PlayerGroupLeaveReason Reason
+		{
+			get
+			{
+				return mReason;
+			}
+			private set
+			{
+				mReason = value;
+			}
+		}
+	}
+}
+
+#endif

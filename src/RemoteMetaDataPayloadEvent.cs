@@ -1,0 +1,39 @@
+#if CARBON
+
+using System.Collections.Generic;
+
+namespace Carbon.Network
+{
+	public class RemoteMetaDataPayloadEvent : NetworkPlayerEventBase
+	{
+		PlayerGroupMetaDataType mMetaDataType;
+
+		List<PlayerGroupMetaDataItem> mDataPayload;
+
+		public PlayerGroupMetaDataType MetaDataType
+		{
+			get
+			{
+				return mMetaDataType;
+			}
+			private set
+			{
+				mMetaDataType = value;
+			}
+		}
+
+		public List<PlayerGroupMetaDataItem> DataPayload
+		{
+			get
+			{
+				return mDataPayload;
+			}
+			private set
+			{
+				mDataPayload = value;
+			}
+		}
+	}
+}
+
+#endif

@@ -1,0 +1,5 @@
+using Carbon.Core;
+
+namespace Carbon.Network
+{
+}

@@ -1,0 +1,11 @@
+namespace Carbon.Network
+{
+	/// <summary>
+	/// Disabled stops connection timeouts, matching the TimeoutDisable message.
+	/// </summary>
+	public enum TimeoutStatus
+	{
+		Enabled,
+		Disabled
+	}
+}

@@ -1,0 +1,707 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Runtime.CompilerServices;
+using System.Text;
+using Carbon.Core.IO.Streams;
+using Carbon.Core;
+
+namespace Carbon.Network
+{
+   public sealed class UDPSTUNWireProtocol
+      : IWireProtocol
+   {
+      #region public enumerants
+
+      public enum Errno
+         : int
+      {
+         Invalid = 0,
+         TryAlternate = 300,
+         BadRequest = 400,
+         Unauthorized = 401,
+         UnknownAttribute = 420,
+         StaleNonce = 438,
+         ServerError = 500,
+      }
+
+      public class ErrorInformation
+      {
+         public Errno              Code;
+         public string             Phrase;
+      }
+
+      public enum AttributeType
+         : int
+      {
+         AlternateServer,
+         MappedAddress,
+         XorMappedAddress,
+         OtherAddress,
+         SourceAddress,
+         ChangeRequest,
+         ResponsePort,
+         UnknownAttributeList,
+         ErrorCode,
+         Software,
+         Unsupported,
+         Unknown,
+      }
+
+      #endregion
+      #region public types
+
+      public struct TransactionResponseReadToken
+      {
+         [MethodImpl(MethodImplOptions.NoInlining)]
+         internal TransactionResponseReadToken(byte[] response, byte[] transactionID)
+         {
+            this.Offset = 0;
+            this.Response = response;
+            this.TransactionID = transactionID;
+            this.Size = checked((int)response.Length);
+         }
+
+         internal byte[] Response;
+         internal byte[] TransactionID;
+         internal int Size;
+         internal int Offset;
+      }
+
+      public struct TransactionRequestWriteToken
+      {
+         internal byte[] Request;
+         internal byte[] TransactionID;
+         internal int Size;
+      }
+
+      public delegate void TransactionResponseReceivedDelegate(
+         object contextKey,
+         Guid transactionID);
+
+      public event TransactionResponseReceivedDelegate OnTransactionResponseReceived;
+
+      #endregion
+      #region private constants
+
+      private const uint   kSTUNHeaderMask                     = 0xC0000003;
+      private const uint   kMagicCookie                        = 0x2112A442;
+      private const ushort kBindingRequest                     = 0x0001;
+      private const ushort kBindingResponse                    = 0x0101;
+      private static readonly byte[] kMagicCookieHBO           = BitConverter.GetBytes(kMagicCookie);
+      private static readonly byte[] kMagicCookieNBO           = kMagicCookieHBO;
+
+      #endregion
+      #region private fields
+
+      static readonly TraceLogger sTrace                       = TraceLogger.Factory(TraceLogger.kAppRoot, TraceLogger.kNetwork, TraceLogger.kNetGeneral);
+      private static readonly TimeSpan[] kRetransmitGenerationIntervals;
+      private static readonly Random sRand;
+      private Dictionary<object, Context> mContexts;
+
+      #endregion
+      #region private types
+
+      private sealed class Context
+      {
+         public Dictionary<Guid, TransactionMemento> mActiveTransactions;
+      }
+
+      private sealed class TransactionMemento
+      {
+         [MethodImpl(MethodImplOptions.NoInlining)]
+         public TransactionMemento(byte[] payload, int payloadSize)
+         {
+            Payload = payload;
+            PayloadSize = payloadSize;
+         }
+
+         public readonly byte[]  Payload;
+         public readonly int     PayloadSize;
+         public byte[]           Response;
+         public int              Generation;
+         public long             LastTransmitTime;
+         public long             NextTransmitTime;
+      }
+
+      #endregion
+      #region IWireProtocol interface
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      static UDPSTUNWireProtocol()
+      {
+         kRetransmitGenerationIntervals = new TimeSpan[]
+         {
+            TimeSpan.FromMilliseconds(500.0),
+            TimeSpan.FromMilliseconds(1000.0),
+            TimeSpan.FromMilliseconds(2000.0),
+            TimeSpan.FromMilliseconds(4000.0),
+         };
+         sRand = new Random();
+      }
+
+      public byte ProtocolID
+      {
+         [MethodImpl(MethodImplOptions.NoInlining)]
+         get { return TransportProtocol.kUnreliableUDP; }
+      }
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      public void CreateSerializationContext(object contextKey)
+      {
+         mContexts.Add(contextKey, new Context() {
+            mActiveTransactions = new Dictionary<Guid, TransactionMemento>(),
+         });
+      }
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      public void DestroySerializationContext(object contextKey)
+      {
+         mContexts.Remove(contextKey);
+      }
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      public bool IsContextActive(object contextKey)
+      {
+         return mContexts.ContainsKey(contextKey);
+      }
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      public void QueueForSerialization(
+         object contextKey,
+         Datagram datagram)
+      {
+         throw new NotSupportedException();
+      }
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      public bool IsDataQueuedForSerialization(
+         object contextKey)
+      {
+         throw new NotSupportedException();
+      }
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      public void SerializePacket(
+         object contextKey,
+         BinaryStreamWriter packetWriter,
+         uint packetBudget)
+      {
+         throw new NotSupportedException();
+      }
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      public bool DeserializePacket(
+         object contextKey,
+         BinaryStreamReader packetReader)
+      {
+         throw new NotSupportedException();
+      }
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      public int EnumerateExtractableDatagrams(object contextKey)
+      {
+         throw new NotSupportedException();
+      }
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      public void ExtractDatagrams(
+         object contextKey,
+         DatagramFactory factory,
+         ICollection<Datagram> outPackets)
+      {
+         throw new NotSupportedException();
+      }
+
+      #endregion
+      #region public methods
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      public bool ReadResponseBegin(
+         object contextKey,
+         Guid transactionID,
+         out TransactionResponseReadToken token)
+      {
+         token = default(TransactionResponseReadToken);
+
+         Dictionary<Guid, TransactionMemento> activeTransactions = mContexts[contextKey].mActiveTransactions;
+         TransactionMemento m;
+         if (activeTransactions.TryGetValue(transactionID, out m) == false || m.Response == null)
+         {
+            return false;
+         }
+         token = new TransactionResponseReadToken(
+            response:      m.Response,
+            transactionID: transactionID.ToByteArray());
+
+         // discard leading
+         byte[] data = token.Response;
+         int offset = 0;
+
+         int packetSizeReduceMask = (int)((
+              (((uint)data[offset + 2] << 0x18) | 
+               ((uint)data[offset + 3] << 0x10) | 
+               ((uint)data[offset + 4] << 0x08) | 
+               ((uint)data[offset + 5])) + 19) & 0x00000003);
+         int dataAdvance = packetSizeReduceMask + 16;
+         token.Offset = dataAdvance;
+
+         // tokens do not survive packet deserilization, we must also ensure client api is aware of a pending transaction
+         return activeTransactions.Remove(transactionID);
+      }
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      public void ReadResponseEnd(
+         object contextKey,
+         Guid transactionID)
+      {
+         throw new NotSupportedException();
+      }
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      public static IEnumerable<AttributeType> EnumerateAttributes(TransactionResponseReadToken token)
+      {
+         byte[] data = token.Response;
+         int endOffset = checked((int)(token.Offset + token.Size - 20));
+         using (TraceLogger.GetScope())
+         {
+            while (token.Offset != endOffset)
+            {
+               yield return PeekNextAttributeType(data, ref token.Offset);
+            }
+         }
+      }
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      public static void CreateBindingRequest(out UDPSTUNWireProtocol.TransactionRequestWriteToken token)
+      {
+         token = new TransactionRequestWriteToken()
+         {
+            Request = new byte[20],
+            TransactionID = Guid.NewGuid().ToByteArray(),
+            Size = 0,
+         };
+         byte[] data = token.Request;
+         int offset = 0;
+         // header request
+         data[offset + 0] = (byte)((kBindingRequest >> 0x08) & 0xC0);
+         data[offset + 1] = (byte)((kBindingRequest >> 0x00) & 0xFF);
+         // magic cookie
+         data[offset +  4] = (byte)((kMagicCookie >> 0x18) & 0xFF);
+         data[offset +  5] = (byte)((kMagicCookie >> 0x10) & 0xFF);
+         data[offset +  6] = (byte)((kMagicCookie >> 0x08) & 0xFF);
+         data[offset +  7] = (byte)((kMagicCookie >> 0x00) & 0xFF);
+         // transaction id
+         data[offset +  8] = token.TransactionID[ 0];
+         data[offset +  9] = token.TransactionID[ 1];
+         data[offset + 10] = token.TransactionID[ 2];
+         data[offset + 11] = token.TransactionID[ 3];
+         data[offset + 12] = token.TransactionID[ 4];
+         data[offset + 13] = token.TransactionID[ 5];
+         data[offset + 14] = token.TransactionID[ 6];
+         data[offset + 15] = token.TransactionID[ 7];
+         data[offset + 16] = token.TransactionID[ 8];
+         data[offset + 17] = token.TransactionID[ 9];
+         data[offset + 18] = token.TransactionID[10];
+         data[offset + 19] = token.TransactionID[11];
+      }
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      public Guid SendRequest(object contextKey, TransactionRequestWriteToken token)
+      {
+         byte[] request = token.Request;
+
+         // update packet size in header
+         request[2] = (byte)((token.Size >> 0x08) & 0xFF);
+         request[3] = (byte)((token.Size >> 0x00) & 0xFF);
+
+         // mark as pending
+         Dictionary<Guid, TransactionMemento> activeTransactions = mContexts[contextKey].mActiveTransactions;
+         Guid transactionID = new Guid(token.TransactionID);
+         activeTransactions.Add(transactionID, new TransactionMemento(request, request.Length) {
+            Response = null,
+         });
+
+         // completion callback happens in receive cycle
+         return transactionID;
+      }
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      public void AbortRequest(object contextKey, Guid transactionID)
+      {
+         // remove, discard payload and response if any
+         Dictionary<Guid, TransactionMemento> activeTransactions = mContexts[contextKey].mActiveTransactions;
+         TransactionMemento m;
+         if (activeTransactions.TryGetValue(transactionID, out m))
+         {
+            if (m.LastTransmitTime == 0)
+            {
+               activeTransactions.Remove(transactionID);
+            }
+         }
+      }
+
+      #endregion
+      #region public accessors
+
+      #region request attribute writers
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      public static bool WriteChangeRequestAttribute(ref TransactionRequestWriteToken token,
+         bool changeIP, bool changePort)
+      {
+         byte[] data = token.Request;
+         int offset = checked((int)token.Size);
+         ulong changeRequest = 0;
+         if (changeIP == true)
+         {
+            changeRequest |= (ulong)(0x00000004);
+         }
+         if (changePort == true)
+         {
+            changeRequest |= (ulong)(0x00000002);
+         }
+         byte[] changeRequestBytes = new byte[] {
+            (byte)((changeRequest >> 0x18) & 0xFF),
+            (byte)((changeRequest >> 0x10) & 0xFF),
+            (byte)((changeRequest >> 0x08) & 0xFF),
+            (byte)((changeRequest >> 0x00) & 0xFF),
+         };
+         if (ProduceTLVField(data, ref offset, data.Length, AttributeType.ChangeRequest, changeRequestBytes,
+            changeRequestBytes.Length) == false)
+         {
+            // buffer overflow
+            return false;
+         }
+         token.Size = checked((int)(offset));
+         return true;
+      }
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      public static bool WriteResponsePortAttribute(ref TransactionRequestWriteToken token,
+         int responsePort)
+      {
+         byte[] data = token.Request;
+         int offset = checked((int)token.Size);
+         ulong portLeast16Bits = (ulong)responsePort & 0x00000000FFFF;
+         byte[] changeRequestBytes = new byte[] {
+            (byte)((portLeast16Bits >> 0x08) & 0xFF),
+            (byte)((portLeast16Bits >> 0x00) & 0xFF),
+            0xFF, 0xFF,
+         };
+         if (ProduceTLVField(data, ref offset, data.Length, AttributeType.ResponsePort, changeRequestBytes,
+            changeRequestBytes.Length) == false)
+         {
+            // buffer overflow
+            return false;
+         }
+         token.Size = checked((int)(offset));
+         return true;
+      }
+
+      #endregion
+      #region response attribute readers
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      public static bool ReadAddressTypeAttribute(ref TransactionResponseReadToken token,
+         out IPEndPoint endpoint,
+         AttributeType addressAttribute)
+      {
+         byte[] data = token.Response;
+         int endOffset = checked((int)(token.Offset + token.Size - 20));
+         using (TraceLogger.GetScope())
+         {
+            while (token.Offset != endOffset)
+            {
+               int offset = token.Offset;
+               AttributeType attrType;
+               unsafe
+               {
+                  fixed (byte* pData = data)
+                  {
+                     byte* pStart;
+                     byte* pEnd;
+                     if (ConsumeTLVField(pData, ref token.Offset, data.Length,
+                        out attrType, out pStart, out pEnd) == false)
+                     {
+                        // invalid or end of stream
+                        break;
+                     }
+                     if (attrType == addressAttribute)
+                     {
+                        // Family: 1 = IPv4 (Byte[3])
+                        // Port: add Byte[4] and Byte[5] or in network endianness
+                        // Address: overlaid into uint begining at Byte[7]
+                        int a = (int)data[offset + 4];
+                        int b = (int)data[offset + 5];
+                        ushort port = (ushort)(checked((ushort)a << 8) | checked((ushort)b));
+                        endpoint = new IPEndPoint(new IPAddress(new byte[] { data[offset + 7], data[offset + 8], data[offset + 9], data[offset + 10] }), port);
+                        return true;
+                     }
+                  }
+               }
+            }
+         }
+         endpoint = new IPEndPoint(0L, 0);
+         return false;
+      }
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      public static bool ReadErrorAttribute(ref TransactionResponseReadToken token,
+         out ErrorInformation errorInf)
+      {
+         byte[] data = token.Response;
+         int endOffset = checked((int)(token.Offset + token.Size - 20));
+         using (TraceLogger.GetScope())
+         {
+            while (token.Offset != endOffset)
+            {
+               int offset = token.Offset;
+               AttributeType attrType;
+               unsafe
+               {
+                  fixed (byte* pData = data)
+                  {
+                     byte* pStart;
+                     byte* pEnd;
+                     if (ConsumeTLVField(pData, ref token.Offset, data.Length,
+                        out attrType, out pStart, out pEnd) == false)
+                     {
+                        // invalid or end of stream
+                        break;
+                     }
+                     if (attrType == AttributeType.ErrorCode)
+                     {
+                        {
+                           // Class = Byte[3] & 0x07
+                           // Number = Byte[4]
+                           // Reason = Byte[5..]
+                           uint errClass = (uint)(data[offset + 7] & 0x07);
+                           uint errClass_ = ((errClass & 0x07) << 8);
+                           uint errNumber = (uint)data[offset + 8];
+                           if ((errClass_ | errNumber) == (uint)0)
+                           {
+                              // in some environments empty error codes are sent, skip the phrase bytes and continue looking for our response
+                              token.Offset += checked((int)pEnd - (int)pStart) - 4;
+                              continue;
+                           }
+                           errorInf = new ErrorInformation() {
+                              Code = (Errno)(errClass_ | errNumber),
+                              Phrase = Encoding.ASCII.GetString(data, offset + 9, (((int)pEnd - (int)pStart) - 4)),
+                           };
+                           return true;
+                        }
+                     }
+                  }
+               }
+            }
+         }
+         errorInf = new ErrorInformation() {
+            Code = Errno.Invalid,
+         };
+         return false;
+      }
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      public static bool ReadSoftwareAttribute(ref TransactionResponseReadToken token,
+         out string softwareInfo)
+      {
+         byte[] data = token.Response;
+         int endOffset = checked((int)(token.Offset + token.Size - 20));
+         using (TraceLogger.GetScope())
+         {
+            while (token.Offset != endOffset)
+            {
+               int offset = token.Offset;
+               AttributeType attrType;
+               unsafe
+               {
+                  fixed (byte* pData = data)
+                  {
+                     byte* pStart;
+                     byte* pEnd;
+                     if (ConsumeTLVField(pData, ref token.Offset, data.Length,
+                        out attrType, out pStart, out pEnd) == false)
+                     {
+                        // invalid or end of stream
+                        break;
+                     }
+                     if (attrType == AttributeType.Software)
+                     {
+                        softwareInfo = Encoding.ASCII.GetString(data, offset, checked((int)((int)pEnd - (int)pStart)) - 4);
+                        return true;
+                     }
+                  }
+               }
+            }
+         }
+         softwareInfo = null;
+         return false;
+      }
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      public static bool SkipAttribute(ref TransactionResponseReadToken token)
+      {
+         // skip it
+         byte[] data = token.Response;
+         unsafe
+         {
+            fixed (byte* pData = data)
+            {
+               byte* pStart;
+               byte* pEnd;
+               if (ConsumeTLVField(pData, ref token.Offset, data.Length,
+                  out _, out pStart, out pEnd) == false)
+               {
+                  // invalid or end of stream
+                  return false;
+               }
+            }
+         }
+         return true;
+      }
+
+      #endregion
+
+      #endregion
+      #region internal methods
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      private static AttributeType PeekNextAttributeType(byte[] data, ref int offset)
+      {
+         unsafe
+         {
+            fixed (byte* pData = data)
+            {
+               byte* pStart;
+               byte* pEnd;
+               if (ConsumeTLVField(pData, ref offset, data.Length,
+                  out AttributeType attrType, out pStart, out pEnd) == true)
+               {
+                  return attrType;
+               }
+               else
+               {
+                  // parsing failed
+                  offset = checked((int)data.Length);
+                  throw new EndOfStreamException();
+               }
+            }
+         }
+      }
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      private static unsafe bool ConsumeTLVField(byte* pBufferStart, ref int bufferOffset, int bufferLength,
+         out AttributeType attrType, out byte* pAttrValueStart, out byte* pAttrValueEnd)
+      {
+         // buffer length overflow
+         int newBufferOffset = checked((int)bufferOffset + 4);
+         if (newBufferOffset > bufferLength)
+         {
+            sTrace.Error("Malformed attr type or attr length");
+            attrType = AttributeType.Unknown;
+            pAttrValueStart = pAttrValueEnd = null;
+            return false;
+         }
+
+         // attribute decode
+         ushort encodedAttributeType = (ushort)(((uint)(pBufferStart != null ? pBufferStart[bufferOffset] : 0x00) << 0x08) | (uint)(pBufferStart != null ? pBufferStart[bufferOffset + 1] : 0x00));
+         attrType = DecodeType(encodedAttributeType);
+
+         // determine attribute length and verify we don't overflow
+         ushort attributeLength = (ushort)(((uint)(pBufferStart != null ? pBufferStart[bufferOffset + 2] : 0x00) << 0x08) | (uint)(pBufferStart != null ? pBufferStart[bufferOffset + 3] : 0x00));
+         newBufferOffset += attributeLength;
+         if (newBufferOffset > bufferLength)
+         {
+            sTrace.Error("Malformed attr type or attr length");
+            pAttrValueStart = pAttrValueEnd = null;
+            return false;
+         }
+
+         // extract attributed valid for this attribute type
+         pAttrValueStart = pBufferStart + bufferOffset + 4;
+         pAttrValueEnd = pBufferStart + bufferOffset + 4 + attributeLength;
+
+         // consume buffer bytes attr type, attr length, attr value
+         bufferOffset = checked((int)newBufferOffset);
+         return true;
+      }
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      private static bool ProduceTLVField(byte[] buffer, ref int bufferOffset, int bufferLength,
+         AttributeType attrType, byte[] binarizedAttribute, int binarizedAttributeLength)
+      {
+         // ensure buffer passed in is empty, this function should be our only write
+         for (int i = checked((int)16); i < checked((int)bufferOffset); i++)
+         {
+            Debug.Assert(buffer[i] == (byte)0);
+         }
+
+         // buffer length overflow check
+         int newBufferOffset = checked((int)(checked((int)bufferOffset + (ushort)binarizedAttributeLength + 4)));
+         if (newBufferOffset > bufferLength)
+         {
+            return false;
+         }
+
+         // encode values
+         if (EncodeType(attrType, out ushort encodedAttributeType) == false)
+         {
+            Debug.Assert(false, "Attempt to use unsupported attribute type '" + attrType.ToString() + "'");
+            return false;
+         }
+         buffer[bufferOffset +  0] = (byte)((encodedAttributeType >> 0x08) & 0xFF);
+         buffer[bufferOffset +  1] = (byte)((encodedAttributeType >> 0x00) & 0xFF);
+         buffer[bufferOffset +  2] = (byte)((binarizedAttributeLength >> 0x08) & 0xFF);
+         buffer[bufferOffset +  3] = (byte)((binarizedAttributeLength >> 0x00) & 0xFF);
+         for (int i = 0; i < binarizedAttributeLength; i++)
+         {
+            buffer[bufferOffset + 4 + i] = (byte)binarizedAttribute[i];
+         }
+
+         // consume buffer bytes attr type, attr length, attr value
+         bufferOffset = checked((int)newBufferOffset);
+         return true;
+      }
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      private static bool EncodeType(AttributeType attrType, out ushort encodedType)
+      {
+         switch ((int)attrType)
+         {
+         case (int)AttributeType.ErrorCode:
+            encodedType = 0x0009;
+            return true;
+         case (int)AttributeType.MappedAddress:
+            encodedType = 0x0001;
+            return true;
+         default:
+            encodedType = unchecked((ushort)0xCAFE);
+            return false;
+         }
+      }
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      private static AttributeType DecodeType(ushort encodedType)
+      {
+         switch (encodedType)
+         {
+         case 0x0000: return AttributeType.AlternateServer;
+         case 0x0001: return AttributeType.MappedAddress;
+         case 0x0002: return AttributeType.XorMappedAddress;
+         case 0x0003: return AttributeType.OtherAddress;
+         case 0x0004: return AttributeType.SourceAddress;
+         case 0x0005: return AttributeType.ChangeRequest;
+         case 0x0006: return AttributeType.ResponsePort;
+         case 0x0007: return AttributeType.UnknownAttributeList;
+         case 0x0009: return AttributeType.ErrorCode;
+         case 0x0098: return AttributeType.Software;
+         default: return AttributeType.Unknown;
+         }
+      }
+
+      #endregion
+   }
+}
