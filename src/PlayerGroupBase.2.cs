@@ -317,12 +317,12 @@ namespace Carbon.Network
 
 		#region Internal Methods
 
-		protected void SendMessageToPlayer(NetworkPlayerID playerID, Message message)
+		protected virtual void SendMessageToPlayer(NetworkPlayerID playerID, Message message)
 		{
 			throw null;
 		}
 
-		protected void SendMessageToPlayers(List<NetworkPlayerID> receipientPlayerIDs, Message message)
+		protected virtual void SendMessageToPlayers(IEnumerable<NetworkPlayerID> receipientPlayerIDs, Message message)
 		{
 			throw null;
 		}

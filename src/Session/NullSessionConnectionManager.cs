@@ -12,6 +12,9 @@ namespace Carbon.Network.Session
         public event SessionConnectionHandler OnConnectionOpened;
         public event SessionConnectionHandler OnConnectionClosed;
         public event SessionConnectionMessageHandler OnMessageReceived;
+        public event SessionConnectionQoSProbeHandler OnQoSProbeStarted;
+        public event SessionConnectionQoSFinishHandler OnQoSProbeFinished;
+        public event SesssionPeerDescriptorChangeHandler OnPeerDescriptorChanged;
 
         #endregion
 
@@ -21,6 +24,11 @@ namespace Carbon.Network.Session
         /// Has no setter and is never assigned, so it is always 0.
         /// </summary>
         public int HighestLatencyMS { get; }
+
+        /// <summary>
+        /// Offline there is no local peer, so there is no descriptor.
+        /// </summary>
+        public IPeerDescriptor LocalPeerDescriptor => null;
 
         #endregion
 
@@ -37,7 +45,15 @@ namespace Carbon.Network.Session
         {
         }
 
-        public void OpenConnection(NetworkPlayerID playerID)
+        /// <summary>
+        /// Offline the descriptor never changes.
+        /// </summary>
+        public bool EvaluatePeerDescriptor()
+        {
+            return false;
+        }
+
+        public void OpenConnection(NetworkPlayerID playerID, CarbonPeerDescriptor peerDescriptor)
         {
         }
 
@@ -55,6 +71,10 @@ namespace Carbon.Network.Session
         public bool IsConnected(NetworkPlayerID playerID)
         {
             return false;
+        }
+
+        public void PerformQoS(NetworkPlayerID player)
+        {
         }
 
         /// <summary>

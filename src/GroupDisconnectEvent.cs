@@ -1,0 +1,10 @@
+#if CARBON
+
+namespace Carbon.Network
+{
+	public class GroupDisconnectEvent : NetworkEventBase
+	{
+	}
+}
+
+#endif

@@ -1,0 +1,9 @@
+namespace Carbon.Network
+{
+    /// <summary>
+    /// Marks the messages that a lobby sends.
+    /// </summary>
+    public interface ILobbyMessage
+    {
+    }
+}

@@ -1,5 +1,0 @@
-using Carbon.Core;
-
-namespace Carbon.Network
-{
-}
