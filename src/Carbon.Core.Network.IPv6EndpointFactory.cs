@@ -94,9 +94,7 @@ namespace Carbon.Network
             // Read the address and port of a new endpoint from the stream.
 
             IPv6Endpoint newRemote = new IPv6Endpoint();
-            newRemote.Address  = reader.ReadBytes()
-                                       .MarshalToIPAddress();
-            newRemote.Port     = reader.ReadUShort();
+            newRemote.Read(reader);
 
             return newRemote;
         }
@@ -106,7 +104,7 @@ namespace Carbon.Network
         {
             // Convert an IPv6Address and port number into a string
             // representation.
-            return string.Format(kIPv6Format, endpoint.Address, endpoint.Port);
+            return string.Format(kIPv6Format, endpoint.Endpoint.Address, endpoint.Endpoint.Port);
         }
     }
 }

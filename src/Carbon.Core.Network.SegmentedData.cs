@@ -42,7 +42,7 @@ namespace Carbon.Network
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                return DataChannel.Protocol;
+                return DataChannel.OutOfBand;
             }
         }
 
@@ -58,6 +58,7 @@ namespace Carbon.Network
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Write(BinaryStreamWriter writer)
         {
+            base.Write(writer);
             writer.Write((byte)this.DeliveryRequirement);
             writer.Write((byte)this.DeliveryTimescale);
             writer.Write((byte)this.Tenancy);
@@ -72,6 +73,7 @@ namespace Carbon.Network
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Read(BinaryStreamReader reader)
         {
+            base.Read(reader);
             this.DeliveryRequirement = (DatagramDeliveryRequirement)
                                         reader.ReadByte();
             this.DeliveryTimescale   = (DatagramDeliveryTimescale)
@@ -79,11 +81,11 @@ namespace Carbon.Network
             this.Tenancy             = (DatagramTenancyAttribute)
                                         reader.ReadByte();
 
-            this.AssemblyID          = reader.ReadULong();
-            this.AssembledDataSize   = reader.ReadInt();
-            this.SegmentCount        = reader.ReadInt();
-            this.SegmentIndex        = reader.ReadInt();
-            this.SegmentDataSize     = reader.ReadInt();
+            this.AssemblyID          = reader.ReadUInt64();
+            this.AssembledDataSize   = reader.ReadInt32();
+            this.SegmentCount        = reader.ReadInt32();
+            this.SegmentIndex        = reader.ReadInt32();
+            this.SegmentDataSize     = reader.ReadInt32();
             this.SegmentData         = reader.ReadBytes(this.SegmentDataSize);
         }
     }

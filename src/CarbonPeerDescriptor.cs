@@ -58,6 +58,21 @@ namespace Carbon.Network
         {
             private string mDescriptor;
 
+            public CarbonPeerDescriptorPrototype(string descriptor) {
+                this.Descriptor = descriptor;
+            }
+
+            /// <summary>
+            /// Prototypes are equal when their JSON text is.
+            /// </summary>
+            public override bool Equals(object obj) {
+                return obj is IPeerDescriptorPrototype other && other.Descriptor == this.Descriptor;
+            }
+
+            public override int GetHashCode() {
+                return this.Descriptor.GetHashCode();
+            }
+
             public string Descriptor {
                 get {
                     return this.mDescriptor;
@@ -67,6 +82,11 @@ namespace Carbon.Network
                 }
             }
         }
+
+        /// <summary>
+        /// Set once any details have been given, by a Set*Details call or by Copy.
+        /// </summary>
+        public bool PeerDescriptorValid { get; private set; }
 
         public string Protocol {
             get {
@@ -119,7 +139,7 @@ namespace Carbon.Network
             get {
                 if (!this.PeerDescriptorValid) {
                     CarbonDebug.Error("Checking PlayerID of an unset descriptor: {0} ({1} v{2})", this, this.Protocol, this.ProtocolVersion);
-                    return NetworkPlayerID.None;
+                    return NetworkPlayerID.kInvalidID;
                 }
                 return this.mPlayerID;
             }
@@ -153,11 +173,11 @@ namespace Carbon.Network
             get {
                 if (!this.PeerDescriptorValid) {
                     CarbonDebug.Error("Checking Global features of an unset descriptor: {0} ({1} v{2})", this, this.Protocol, this.ProtocolVersion);
-                    return NatType.UnknownNat;
+                    return NatType.Unknown;
                 }
                 if (this.mGlobalMTUSize == 0 - 1) {
                     CarbonDebug.Error("Cannot request global NAT type without global MTU set: {0} ({1} v{2})", this, this.Protocol, this.ProtocolVersion);
-                    return NatType.UnknownNat;
+                    return NatType.Unknown;
                 }
                 return this.mNATType;
             }
@@ -239,11 +259,12 @@ namespace Carbon.Network
             result.mGlobalMTUSize = -1;
             result.mLocalMTUSize = -1;
             result.mGlobalIPv4Endpoint = IPv4Endpoint.None;
+            result.mGlobalUnicastIPv6Endpoint = IPv6Endpoint.None;
             result.mLocalIPv4Endpoints = new List<IPv4Endpoint>();
             result.mMACAddresses = new List<PhysicalAddress>();
             result.mLinkLocalIPv6Endpoints = new List<IPv6Endpoint>();
             result.mTags = new HashSet<string>();
-            result.mPlayerID = NetworkPlayerID.None;
+            result.mPlayerID = NetworkPlayerID.kInvalidID;
             result.mPlayerName = string.Empty;
             return result;
         }
@@ -287,7 +308,7 @@ namespace Carbon.Network
 
                     Tags = this.mTags.ToArray(),
 
-                    PlayerID = this.mPlayerID.Value,
+                    PlayerID = this.mPlayerID.ID,
                     PlayerName = this.mPlayerName,
 
                     Global = new JsonSerializedData.GlobalInterfaces {
@@ -379,6 +400,36 @@ namespace Carbon.Network
             // Rebuilds this instance from the parsed JSON through the same path as
             // CreateDescriptorFromPrototype.
             this.Copy(CarbonPeerDescriptor.CreateDescriptorPrototype(temp));
+        }
+
+        /// <summary>
+        /// Fills every field from the JSON of a prototype written by ExtractPrototype.
+        /// </summary>
+        private void Copy(IPeerDescriptorPrototype prototype) {
+            JsonSerializedData data = JsonConvert.DeserializeObject<JsonSerializedData>(prototype.Descriptor);
+            this.mProtocolVersion = data.ProtocolVersion;
+            this.mTags = new HashSet<string>(data.Tags);
+            this.mPlayerID = new NetworkPlayerID(data.PlayerID);
+            this.mPlayerName = data.PlayerName;
+            this.mNATType = (NatType)data.Global.NAT;
+            this.mGlobalMTUSize = data.Global.MTU;
+            this.mGlobalIPv4Endpoint = new IPv4Endpoint(ParseIPEndPoint(data.Global.IPv4));
+            this.mGlobalUnicastIPv6Endpoint = new IPv6Endpoint(ParseIPEndPoint(data.Global.IPv6));
+            this.mLocalMTUSize = data.Local.MTU;
+            this.mMACAddresses = data.Local.MAC.Select(PhysicalAddress.Parse).ToList();
+            this.mLocalIPv4Endpoints = data.Local.IPv4.Select(x => new IPv4Endpoint(ParseIPEndPoint(x))).ToList();
+            this.mLinkLocalIPv6Endpoints = data.Local.IPv6.Select(x => new IPv6Endpoint(ParseIPEndPoint(x))).ToList();
+            this.mPrototype = null;
+            this.PeerDescriptorValid = true;
+        }
+
+        /// <summary>
+        /// Parses the "address:port" text that the endpoints' ToString gives; the port follows
+        /// the last colon.
+        /// </summary>
+        private static System.Net.IPEndPoint ParseIPEndPoint(string text) {
+            int colon = text.LastIndexOf(':');
+            return new System.Net.IPEndPoint(System.Net.IPAddress.Parse(text.Substring(0, colon)), int.Parse(text.Substring(colon + 1)));
         }
 
         public bool Equals(IPeerDescriptorPrototype prototype) {

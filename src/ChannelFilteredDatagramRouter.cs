@@ -28,7 +28,7 @@ namespace Carbon.Network
             long filterBits = 0;
             foreach(var channel in channels)
             {
-                filterBits |= 1L << channel.Index;
+                filterBits |= 1L << (int)channel;
             }
 
             return new Filter{FilterBits = filterBits};
@@ -55,7 +55,7 @@ namespace Carbon.Network
         protected override bool AllowDatagram(IEndpoint  endpoint
                                               , Datagram datagram)
         {
-            long channelBit   = 1L << datagram.Channel.Index;
+            long channelBit   = 1L << (int)datagram.Channel;
             bool filterResult = ((mFilter.FilterBits & channelBit) != 0);
 
             if(mFilterMode == FilterMode.Inclusive)

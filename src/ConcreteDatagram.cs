@@ -36,9 +36,8 @@ namespace Carbon.Network
         /// <param name="factory">The DatagramFactory that mantains pointers to all DatagramBuilder objects, indexed by dataframe ID.</param>
         /// <param name="builder">A function delegate that provides Datagrams per dataframe ID from a dataframe BinaryStreamReader.</param>
         public static void RegisterBuilders(DatagramFactory factory, DatagramFactory.DatagramBuilderDelegate builder) {
-            // Registers the builder under this type's ID. The typeof(Type) argument ties the entry
-            // to the concrete class, not to ConcreteDatagram.
-            factory.RegisterDatagramBuilder(DatagramTypeID, builder, typeof(Type));
+            // Registers the builder under this type's ID.
+            factory.RegisterDatagramBuilder(DatagramTypeID, builder);
         }
 
         /// <summary>
@@ -47,7 +46,7 @@ namespace Carbon.Network
         /// <param name="factory">The associated factory into which the binding was registered.</param>
         public static void UnregisterBuilders(DatagramFactory factory) {
             // Removes by ID only, so the builder delegate need not be supplied again.
-            factory.UnregisterDatagramBuilder(DatagramTypeID);
+            factory.ClearDatagramBuilder(DatagramTypeID);
         }
         /// <summary>
         /// Provides the DatagramTypeID or constant value.

@@ -23,27 +23,26 @@ namespace Carbon.Network
 
         public void Write(BinaryStreamWriter writer)
         {
-            var bytes = PlayerGUID.ToByteArray();
-            writer.Stream.Write(bytes, 0, bytes.Length);
-            writer.Stream.Write(OpenedRemotely);
-            writer.Stream.Write(StallTimeoutMS);
-            writer.Stream.Write(LastHeartbeatTimeMS);
-            writer.Stream.Write(RoundTripLatencyMS);
-            writer.Stream.Write(MissedHeartbeatIntervals);
-            writer.Stream.Write((int)ConnectionState);
-            writer.Stream.Write((int)HeartbeatStatus);
+            writer.WriteGuid(PlayerGUID);
+            writer.WriteBoolean(OpenedRemotely);
+            writer.Write(StallTimeoutMS);
+            writer.Write(LastHeartbeatTimeMS);
+            writer.Write(RoundTripLatencyMS);
+            writer.Write(MissedHeartbeatIntervals);
+            writer.WriteInt32((int)ConnectionState);
+            writer.WriteInt32((int)HeartbeatStatus);
         }
 
         public void Read(BinaryStreamReader reader)
         {
-            reader.ReadGuid(out PlayerGUID);
-            reader.Stream.Read(out OpenedRemotely);
-            reader.Stream.Read(out StallTimeoutMS);
-            reader.Stream.Read(out LastHeartbeatTimeMS);
-            reader.Stream.Read(out RoundTripLatencyMS);
-            reader.Stream.Read(out MissedHeartbeatIntervals);
-            reader.Stream.Read(out int connectionState);
-            reader.Stream.Read(out int heartbeatStatus);
+            PlayerGUID = reader.ReadGuid();
+            OpenedRemotely = reader.ReadBoolean();
+            StallTimeoutMS = reader.ReadInt64();
+            LastHeartbeatTimeMS = reader.ReadInt64();
+            RoundTripLatencyMS = reader.ReadInt64();
+            MissedHeartbeatIntervals = reader.ReadInt64();
+            int connectionState = reader.ReadInt32();
+            int heartbeatStatus = reader.ReadInt32();
             ConnectionState = (ConnectionState)connectionState;
             HeartbeatStatus = (ConnectionHeartbeatStatus)heartbeatStatus;
         }

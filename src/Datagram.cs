@@ -45,25 +45,25 @@ namespace Carbon.Network
 		public virtual DatagramDeliveryRequirement Requirement
 		{
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			get => DatagramDeliveryRequirement.Reliable;
+			get => DatagramDeliveryRequirement.Guaranteed;
 		}
 
 		public virtual DatagramDeliveryTimescale Timescale
 		{
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			get => DatagramDeliveryTimescale.Sequential;
+			get => DatagramDeliveryTimescale.Normal;
 		}
 
 		public virtual DatagramTenancyAttribute TenancyAttribute
 		{
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			get => DatagramTenancyAttribute.Tenable;
+			get => DatagramTenancyAttribute.Standard;
 		}
 
 		public virtual DataChannel Channel
 		{
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			get => DataChannel.None;
+			get => DataChannel.OutOfBand;
 		}
 
 		/// <summary>

@@ -32,28 +32,19 @@ namespace Carbon.Network
             // instance.
             var bytes = IPAddress.Parse(matches.Groups[1].Value).GetAddressBytes();
 
-            return new IPv4Endpoint
-            {
-                Endpoint = new IPEndPoint(new IPAddress(bytes), port)
-            };
+            return new IPv4Endpoint(new IPEndPoint(new IPAddress(bytes), port));
         }
 
         public static IPv4Endpoint Create(IPAddress address, ushort port)
         {
             var bytes = address.GetAddressBytes();
-            return new IPv4Endpoint
-            {
-                Endpoint = new IPEndPoint(new IPAddress(bytes), port)
-            };
+            return new IPv4Endpoint(new IPEndPoint(new IPAddress(bytes), port));
         }
 
         public static IPv4Endpoint Create(IPEndPoint endpoint)
         {
             var bytes = endpoint.Address.GetAddressBytes();
-            return new IPv4Endpoint
-            {
-                Endpoint = new IPEndPoint(new IPAddress(bytes), (ushort) endpoint.Port)
-            };
+            return new IPv4Endpoint(new IPEndPoint(new IPAddress(bytes), (ushort) endpoint.Port));
         }
 
         public static IPv4Endpoint CreateFromStream(BinaryStreamReader reader)

@@ -57,22 +57,19 @@ namespace Carbon.Network
         }
 
         public override void Write(BinaryStreamWriter writer) {
-            // Layout: Int32 type ID, then 16 address bytes, then the port in big-endian order.
-            // That totals 22 bytes, or 18 without the type ID.
-            writer.WriteInt32(CarbonEndpoint.IPv6TypeID);
+            // Layout: 16 address bytes, then the port in big-endian order: 18 bytes in total.
             // Maps to IPv6 again, so exactly 16 address bytes are always written.
             writer.Write(this.mEndpoint.Address.MapToIPv6().GetAddressBytes());
             writer.WriteBE(this.mEndpoint.Port);
         }
 
         public override void Read(BinaryStreamReader reader) {
-            // Does not read a type ID, so the stream must be positioned at the 16 address bytes.
             byte[] raw = reader.ReadBytes(16);
             this.Endpoint = new IPEndPoint(new IPAddress(raw), reader.ReadUInt16BE());
         }
 
         static IPv6Endpoint() {
-            IPv6Endpoint.None = new IPv6Endpoint();
+            IPv6Endpoint.None = new IPv6Endpoint(IPAddress.IPv6None, 0);
         }
     }
 }

@@ -12,7 +12,7 @@ namespace Carbon.Network
       public override DataChannel Channel
       {
          [MethodImpl(MethodImplOptions.NoInlining)]
-         get { return DataChannel.Control; }
+         get { return DataChannel.Connections; }
       }
 
       public override DatagramDeliveryRequirement Requirement
@@ -44,18 +44,19 @@ namespace Carbon.Network
       public override void Write(BinaryStreamWriter writer)
       {
          ulong dummyValue = 0; // pad till 8-byte
-         writer.Write(in mHeartbeatID);
-         writer.Write(in mHeartbeatTimestamp);
-         writer.Write(in dummyValue);
+         base.Write(writer);
+         writer.Write(mHeartbeatID);
+         writer.Write(mHeartbeatTimestamp);
+         writer.Write(dummyValue);
       }
 
       [MethodImpl(MethodImplOptions.NoInlining)]
       public override void Read(BinaryStreamReader reader)
       {
-         ulong dummyValue;
-         reader.Read(out mHeartbeatID);
-         reader.Read(out mHeartbeatTimestamp);
-         reader.Read(out dummyValue);
+         base.Read(reader);
+         mHeartbeatID = reader.ReadUInt32();
+         mHeartbeatTimestamp = reader.ReadInt64();
+         reader.ReadUInt64();
       }
 
       #endregion
