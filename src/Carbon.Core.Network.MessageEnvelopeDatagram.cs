@@ -16,7 +16,7 @@ namespace Carbon.Network
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                return DatagramDeliveryRequirement.ReliableOrdered;
+                return DatagramDeliveryRequirement.Guaranteed;
             }
         }
 
@@ -34,11 +34,11 @@ namespace Carbon.Network
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                return DatagramTenancyAttribute.Exclusive;
+                return DatagramTenancyAttribute.NoDupes;
             }
         }
 
-        private NetworkMessageFactory MessageFactory
+        public NetworkMessageFactory MessageFactory
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
@@ -69,13 +69,15 @@ namespace Carbon.Network
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Write(BinaryStreamWriter writer)
         {
-            writer.Write(this.Message);
+            base.Write(writer);
+            NetworkMessageFactory.WriteMessageToStream(writer, this.Message);
             return;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void Read(BinaryStreamReader reader)
         {
+            base.Read(reader);
             this.Message = this.MessageFactory
                                .ConstructMessageFromStream(reader);
             return;

@@ -27,10 +27,7 @@ namespace Carbon.Network
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                return MessageTypeRegistry
-                      .Shared
-                      .MessageTypeFromStringRepresentation(
-                       "org.carbonsdk.messages.PlayerGroupPresenceMessage");
+                return MessageType.PlayerGroupPresence;
             }
         }
 
@@ -65,10 +62,17 @@ namespace Carbon.Network
         public List<NetworkPlayerID> GroupMembers = null;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
+        public PlayerGroupPresenceMessage(NetworkPlayerID playerID, PlayerGroupPresenceMessage.PresenceStatus status, ulong groupID)
+            : base(groupID)
+        {
+            this.mPlayerID = playerID;
+            this.mStatus = status;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static Message ConstructMessage(BinaryStreamReader reader)
         {
-            PlayerGroupPresenceMessage message = new PlayerGroupPresenceMessage();
-            message.Read(reader);
+            PlayerGroupPresenceMessage message = new PlayerGroupPresenceMessage(NetworkPlayerID.kInvalidID, PresenceStatus.Unknown, 0);
             return message;
         }
 
@@ -77,6 +81,7 @@ namespace Carbon.Network
         {
             base.Write(writer);
 
+            writer.WritePlayerID(this.mPlayerID);
             writer.Write((byte)this.mStatus);
 
             if(this.GroupMembers == null)
@@ -88,7 +93,7 @@ namespace Carbon.Network
             writer.Write(this.GroupMembers.Count);
             foreach(NetworkPlayerID memberID in this.GroupMembers)
             {
-                writer.Write(memberID);
+                writer.WritePlayerID(memberID);
             }
             return;
         }
@@ -98,9 +103,10 @@ namespace Carbon.Network
         {
             base.Read(reader);
 
+            this.mPlayerID = reader.ReadPlayerID();
             this.mStatus = (PlayerGroupPresenceMessage.PresenceStatus)reader.ReadByte();
 
-            int numMembers = reader.ReadInt();
+            int numMembers = reader.ReadInt32();
             if(numMembers > 0)
             {
                 this.GroupMembers = new List<NetworkPlayerID>();
@@ -108,8 +114,7 @@ namespace Carbon.Network
                     member < numMembers;
                     member++)
                 {
-                    NetworkPlayerID memberID = new NetworkPlayerID();
-                    reader.Read(memberID);
+                    NetworkPlayerID memberID = reader.ReadPlayerID();
                     this.GroupMembers.Add(memberID);
                 }
             }

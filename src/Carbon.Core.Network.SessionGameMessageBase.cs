@@ -8,12 +8,17 @@ namespace Carbon.Network
 
     public abstract class SessionGameMessageBase : SessionMessageBase
     {
+        protected SessionGameMessageBase(ulong destinationGroupID)
+            : base(destinationGroupID)
+        {
+        }
+
         public override DataChannel DeliveryChannel
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                return DataChannel.SessionGame;
+                return DataChannel.Game;
             }
         }
     }

@@ -1,12 +1,27 @@
 using System;
 using Carbon.Core;
+using Carbon.Core.IO.Streams;
 using System.Collections.Generic;
 
 namespace Carbon.Network
 {
     public sealed partial class CarbonConnectionStore : ProtocolSuiteAspect, IConnectionStore
     {
-        public CarbonConnectionStore(CarbonConnectionStore.Settings settings) { }
+        public CarbonConnectionStore(CarbonConnectionStore.Settings settings)
+        {
+            mConnectionContexts = new ConnectionContext[settings.MaxConcurrentConnections];
+            mConnectionContextsFreeList = new Stack<int>(settings.MaxConcurrentConnections);
+            for (int i = mConnectionContexts.Length - 1; i >= 0; --i)
+            {
+                mConnectionContexts[i] = new ConnectionContext(i);
+                mConnectionContextsFreeList.Push(i);
+            }
+            mConnectionContextByEndpointID = new Dictionary<uint, ConnectionContext>();
+            mConnectionContextByIConnection = new Dictionary<IConnection, ConnectionContext>();
+            mPendingOpenConnections = new Dictionary<Guid, UDPConnection>();
+            mRemoteClosedConnections = new List<UDPConnection>();
+            SetConnectionTimeoutValues(kConnectionTimeoutS, kHeartbeatPeriodMS, kNumHeartbeatsForStall, kNumStallPeriodsForTimeout);
+        }
 
         public event ConnectionOpenedDelegate OnConnectionOpened;
         public event ConnectionFailedDelegate OnConnectionFailed;
@@ -34,6 +49,8 @@ namespace Carbon.Network
             /// every update.
             /// </summary>
             public bool mStalled;
+
+            public ConnectionContext(int index) { mIndex = index; }
         }
 
         /// <summary>
@@ -101,12 +118,328 @@ namespace Carbon.Network
         }
     }
 
+    public sealed partial class CarbonConnectionStore
+    {
+        /// <summary>
+        /// Name under which each connection's datagram handler is attached to its endpoint.
+        /// </summary>
+        private const string kDatagramHandlerName = "CarbonConnectionStore";
+
+        public double ConnectionTimeoutS
+        {
+            get { return mConnectionTimeoutValues.ConnectionTimeoutS; }
+        }
+
+        public double HeartbeatPeriodMS
+        {
+            get { return mConnectionTimeoutValues.HeartbeatPeriodMS; }
+        }
+
+        public int NumHeartbeatsForStall
+        {
+            get { return mNumHeartbeatsForStall; }
+        }
+
+        public int NumStallPeriodsForTimeout
+        {
+            get { return mNumStallPeriodsForTimeout; }
+        }
+
+        protected override void OnBindSuite(IProtocolSuiteAspectHooks hooks, INetworkStatusNotifier notifier)
+        {
+            mEndpointStore = Suite.EndpointStore;
+            hooks.OnUpdateSuite += OnUpdateSuite;
+            hooks.OnStopSuite += OnStopSuite;
+            mEndpointStore.OnUnsolicitedContact += OnUnsolicitedContact;
+        }
+
+        protected override void OnRegisterDatagramBuilders()
+        {
+            ConcreteDatagram<UDPConnectionRequest>.RegisterBuilders(Suite.Factory, DatagramFactory.DefaultBuilder<UDPConnectionRequest>);
+            ConcreteDatagram<UDPConnectionHeartbeat>.RegisterBuilders(Suite.Factory, DatagramFactory.DefaultBuilder<UDPConnectionHeartbeat>);
+            ConcreteDatagram<UDPConnectionClosed>.RegisterBuilders(Suite.Factory, DatagramFactory.DefaultBuilder<UDPConnectionClosed>);
+            ConcreteDatagram<UDPConnectionHeartbeatResponse>.RegisterBuilders(Suite.Factory, DatagramFactory.DefaultBuilder<UDPConnectionHeartbeatResponse>);
+        }
+
+        public IConnection OpenConnection(uint endpointID, long cookie, IPeerDescriptor remoteIdentity, IPeerDescriptor localIdentity)
+        {
+            ConnectionContext context;
+            // An endpoint has at most one connection; further opens share it.
+            if (mConnectionContextByEndpointID.TryGetValue(endpointID, out context))
+            {
+                ++context.mRefCount;
+                return context.mConnection;
+            }
+            IEndpoint endpoint;
+            if (!mEndpointStore.TryGetEndpoint(endpointID, out endpoint))
+            {
+                CarbonDebug.Error("Cannot open a connection to unknown endpoint ID {0}.", endpointID);
+                return null;
+            }
+            context = AcquireContext(endpointID, endpoint, cookie, remoteIdentity, localIdentity);
+            if (context == null)
+            {
+                return null;
+            }
+            // The Open request is sent now and again each heartbeat period until the remote side
+            // acknowledges it, which it does with this GUID.
+            mPendingOpenConnections.Add(context.mConnection.LocalGuid, context.mConnection);
+            context.mConnection.BeginOpen();
+            return context.mConnection;
+        }
+
+        public void CloseConnection(IConnection connection)
+        {
+            ConnectionContext context;
+            if (connection == null || !mConnectionContextByIConnection.TryGetValue(connection, out context) || context.mRefCount == 0)
+            {
+                return;
+            }
+            if (--context.mRefCount > 0)
+            {
+                return;
+            }
+            // The last reference is gone: tell the remote side, then keep the slot until the close
+            // grace has passed.
+            mPendingOpenConnections.Remove(context.mConnection.LocalGuid);
+            context.mConnection.SendClosed();
+            context.mConnection.Close();
+        }
+
+        public void SetConnectionTimeoutValues(double connectionTimeoutS, double heartbeatPeriodMS, int numHeartbeatsForStall, int numStallsForTimeout)
+        {
+            mNumHeartbeatsForStall = numHeartbeatsForStall;
+            mNumStallPeriodsForTimeout = numStallsForTimeout;
+            mConnectionTimeoutValues.ConnectionTimeoutS = connectionTimeoutS;
+            mConnectionTimeoutValues.HeartbeatPeriodMS = heartbeatPeriodMS;
+            mConnectionTimeoutValues.HeartbeatStallThresholdMS = heartbeatPeriodMS * numHeartbeatsForStall;
+            mConnectionTimeoutValues.HeartbeatTimeoutThresholdMS = heartbeatPeriodMS * numHeartbeatsForStall * numStallsForTimeout;
+        }
+
+        /// <summary>
+        /// Takes a free slot for a new connection to the endpoint and attaches the connection's
+        /// datagram handler to it; returns null when every slot is in use.
+        /// </summary>
+        private ConnectionContext AcquireContext(uint endpointID, IEndpoint endpoint, long cookie, IPeerDescriptor remoteIdentity, IPeerDescriptor localIdentity)
+        {
+            if (mConnectionContextsFreeList.Count == 0)
+            {
+                CarbonDebug.Error("Cannot open a connection: all {0} connection slots are in use.", mConnectionContexts.Length);
+                return null;
+            }
+            ConnectionContext context = mConnectionContexts[mConnectionContextsFreeList.Pop()];
+            UDPConnection connection = new UDPConnection(context.mIndex, endpointID, endpoint, mEndpointStore, Suite.Factory, cookie, remoteIdentity, localIdentity, mConnectionTimeoutValues);
+            context.mRefCount = 1;
+            context.mEndpoint = endpoint as CarbonEndpoint;
+            context.mConnection = connection;
+            context.mStalled = false;
+            mConnectionContextByEndpointID.Add(endpointID, context);
+            mConnectionContextByIConnection.Add(connection, context);
+            connection.DatagramRouter.OnDatagramReceived += (IEndpoint from, Datagram datagram) => OnConnectionDatagram(connection, datagram);
+            mEndpointStore.AddDatagramHandler(endpointID, connection.DatagramRouter, kDatagramHandlerName);
+            return context;
+        }
+
+        /// <summary>
+        /// Detaches the connection from its endpoint and puts its slot back on the free list.
+        /// </summary>
+        private void ReleaseContext(ConnectionContext context)
+        {
+            UDPConnection connection = context.mConnection;
+            mEndpointStore.RemoveDatagramHandler(connection.EndpointID, kDatagramHandlerName);
+            mConnectionContextByEndpointID.Remove(connection.EndpointID);
+            mConnectionContextByIConnection.Remove(connection);
+            mPendingOpenConnections.Remove(connection.LocalGuid);
+            context.mRefCount = 0;
+            context.mEndpoint = null;
+            context.mConnection = null;
+            context.mStalled = false;
+            mConnectionContextsFreeList.Push(context.mIndex);
+        }
+
+        /// <summary>
+        /// An Open request from an endpoint the endpoint store doesn't know: register the endpoint
+        /// and accept the connection.
+        /// </summary>
+        private void OnUnsolicitedContact(IEndpoint from, Datagram datagram)
+        {
+            UDPConnectionRequest request = datagram as UDPConnectionRequest;
+            if (request == null || request.mRequestType != UDPConnectionRequest.ConnectionRequestType.Open)
+            {
+                return;
+            }
+            uint endpointID;
+            if (!mEndpointStore.RegisterPeer(from, out endpointID))
+            {
+                return;
+            }
+            ConnectionContext context = AcquireContext(endpointID, from, request.mConnectionCookie, request.mPeerIdentity, null);
+            if (context == null)
+            {
+                mEndpointStore.UnregisterPeer(endpointID);
+                return;
+            }
+            HandleRequest(context.mConnection, request);
+        }
+
+        private void OnConnectionDatagram(UDPConnection connection, Datagram datagram)
+        {
+            if (datagram is UDPConnectionHeartbeat heartbeat)
+            {
+                connection.HandleHeartbeat(heartbeat);
+            }
+            else if (datagram is UDPConnectionHeartbeatResponse response)
+            {
+                connection.HandleHeartbeatResponse(response);
+            }
+            else if (datagram is UDPConnectionRequest request)
+            {
+                HandleRequest(connection, request);
+            }
+            else if (datagram is UDPConnectionClosed && connection.Status != UDPConnectionStatus.Closed)
+            {
+                connection.Close();
+                mRemoteClosedConnections.Add(connection);
+            }
+        }
+
+        private void HandleRequest(UDPConnection connection, UDPConnectionRequest request)
+        {
+            switch (request.mRequestType)
+            {
+                case UDPConnectionRequest.ConnectionRequestType.Open:
+                    // A repeated Open means our acknowledgement went missing, one crossing our own
+                    // Open means both sides opened at once; both are answered.
+                    if (connection.Status == UDPConnectionStatus.Closed)
+                    {
+                        return;
+                    }
+                    connection.SendRequest(UDPConnectionRequest.ConnectionRequestType.Acknowledgement, request.mConnectionGuid);
+                    if (connection.Status == UDPConnectionStatus.Inactive || connection.Status == UDPConnectionStatus.Opening)
+                    {
+                        mPendingOpenConnections.Remove(connection.LocalGuid);
+                        connection.Accept(request.mConnectionGuid, request.mPeerIdentity);
+                        OnConnectionOpened?.Invoke(connection);
+                    }
+                    break;
+                case UDPConnectionRequest.ConnectionRequestType.Acknowledgement:
+                    UDPConnection pending;
+                    if (mPendingOpenConnections.TryGetValue(request.mConnectionGuid, out pending) && pending == connection && request.mConnectionCookie == connection.Cookie)
+                    {
+                        mPendingOpenConnections.Remove(request.mConnectionGuid);
+                        connection.Accept(UDPConnection.kInvalidConnectionGUID, request.mPeerIdentity);
+                        OnConnectionOpened?.Invoke(connection);
+                    }
+                    break;
+            }
+        }
+
+        private void OnUpdateSuite()
+        {
+            for (int i = 0; i < mRemoteClosedConnections.Count; ++i)
+            {
+                ConnectionContext context;
+                if (mConnectionContextByIConnection.TryGetValue(mRemoteClosedConnections[i], out context))
+                {
+                    ReleaseContext(context);
+                    OnConnectionDropped?.Invoke(mRemoteClosedConnections[i], ConnectionDroppedReason.Hangup);
+                }
+            }
+            mRemoteClosedConnections.Clear();
+
+            for (int i = 0; i < mConnectionContexts.Length; ++i)
+            {
+                ConnectionContext context = mConnectionContexts[i];
+                UDPConnection connection = context.mConnection;
+                if (connection == null)
+                {
+                    continue;
+                }
+                switch (connection.Update(kConnectionCloseGraceMS))
+                {
+                    case ConnectionUpdateStatus.Stalled:
+                        if (!context.mStalled)
+                        {
+                            context.mStalled = true;
+                            Log.Write(string.Format("Connection to endpoint {0} stalled.\n", connection.EndpointID));
+                        }
+                        break;
+                    case ConnectionUpdateStatus.DisconnectConnection:
+                        // Still pending means it never opened: the open failed rather than timed out.
+                        bool opening = mPendingOpenConnections.ContainsKey(connection.LocalGuid);
+                        ReleaseContext(context);
+                        if (opening)
+                        {
+                            OnConnectionFailed?.Invoke(connection);
+                        }
+                        else
+                        {
+                            OnConnectionDropped?.Invoke(connection, ConnectionDroppedReason.TimedOut);
+                        }
+                        break;
+                    case ConnectionUpdateStatus.CleanUp:
+                        ReleaseContext(context);
+                        OnConnectionDropped?.Invoke(connection, ConnectionDroppedReason.Normal);
+                        break;
+                    default:
+                        context.mStalled = false;
+                        break;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The suite is stopping: every live connection is closed towards its remote side and torn
+        /// down at once.
+        /// </summary>
+        private void OnStopSuite()
+        {
+            mRemoteClosedConnections.Clear();
+            for (int i = 0; i < mConnectionContexts.Length; ++i)
+            {
+                ConnectionContext context = mConnectionContexts[i];
+                UDPConnection connection = context.mConnection;
+                if (connection == null)
+                {
+                    continue;
+                }
+                if (connection.Status != UDPConnectionStatus.Closed)
+                {
+                    connection.SendClosed();
+                    connection.Close();
+                }
+                ReleaseContext(context);
+                OnConnectionDropped?.Invoke(connection, ConnectionDroppedReason.Normal);
+            }
+        }
+    }
+
     internal sealed partial class UDPConnectionClosed : ConcreteDatagram<UDPConnectionClosed>
     {
         /// <summary>
         /// Identifies which connection the remote side is closing.
         /// </summary>
         public int mConnectionId;
+    }
+
+    internal sealed partial class UDPConnectionClosed
+    {
+        public override DataChannel Channel
+        {
+            get { return DataChannel.Connections; }
+        }
+
+        public override void Write(BinaryStreamWriter writer)
+        {
+            base.Write(writer);
+            writer.Write(mConnectionId);
+        }
+
+        public override void Read(BinaryStreamReader reader)
+        {
+            base.Read(reader);
+            mConnectionId = reader.ReadInt32();
+        }
     }
 
     internal sealed partial class UDPConnectionHeartbeat : ConcreteDatagram<UDPConnectionHeartbeat>
@@ -121,6 +454,36 @@ namespace Carbon.Network
         /// reply.
         /// </summary>
         public Int64 HeartbeatTimestamp { get; set; }
+    }
+
+    internal sealed partial class UDPConnectionHeartbeat
+    {
+        public override DataChannel Channel
+        {
+            get { return DataChannel.Connections; }
+        }
+
+        /// <summary>
+        /// Heartbeats are sent every period anyway, so a lost one is not resent.
+        /// </summary>
+        public override DatagramDeliveryRequirement Requirement
+        {
+            get { return DatagramDeliveryRequirement.BestEffort; }
+        }
+
+        public override void Write(BinaryStreamWriter writer)
+        {
+            base.Write(writer);
+            writer.Write(HeartbeatID);
+            writer.Write(HeartbeatTimestamp);
+        }
+
+        public override void Read(BinaryStreamReader reader)
+        {
+            base.Read(reader);
+            HeartbeatID = reader.ReadUInt32();
+            HeartbeatTimestamp = reader.ReadInt64();
+        }
     }
 
     internal sealed partial class UDPConnectionRequest : ConcreteDatagram<UDPConnectionRequest>
@@ -144,6 +507,54 @@ namespace Carbon.Network
         /// </summary>
         public long mConnectionCookie;
         public IPeerDescriptor mPeerIdentity;
+    }
+
+    internal sealed partial class UDPConnectionRequest
+    {
+        public override DataChannel Channel
+        {
+            get { return DataChannel.Connections; }
+        }
+
+        /// <summary>
+        /// An Open is resent each heartbeat period until acknowledged, and a repeated Open is
+        /// acknowledged again, so neither needs the transport to resend it.
+        /// </summary>
+        public override DatagramDeliveryRequirement Requirement
+        {
+            get { return DatagramDeliveryRequirement.BestEffort; }
+        }
+
+        public override void Write(BinaryStreamWriter writer)
+        {
+            base.Write(writer);
+            writer.Write((int)mRequestType);
+            writer.Write(mConnectionId);
+            writer.Write(mConnectionGuid);
+            writer.Write(mConnectionCookie);
+            // The accepting side may not know its own identity, so the identity is optional.
+            writer.Write(mPeerIdentity != null);
+            if (mPeerIdentity != null)
+            {
+                mPeerIdentity.Write(writer);
+            }
+        }
+
+        public override void Read(BinaryStreamReader reader)
+        {
+            base.Read(reader);
+            mRequestType = (ConnectionRequestType)reader.ReadInt32();
+            mConnectionId = reader.ReadInt32();
+            mConnectionGuid = reader.ReadGuid();
+            mConnectionCookie = reader.ReadInt64();
+            mPeerIdentity = null;
+            if (reader.ReadBoolean())
+            {
+                CarbonPeerDescriptor identity = CarbonPeerDescriptor.CreateEmptyDescriptor();
+                identity.Read(reader);
+                mPeerIdentity = identity;
+            }
+        }
     }
 
     internal sealed partial class UDPConnection : IConnection, IEquatable<IConnection>
@@ -220,6 +631,261 @@ namespace Carbon.Network
             public double HeartbeatPeriodMS;
             public double HeartbeatStallThresholdMS;
             public double HeartbeatTimeoutThresholdMS;
+        }
+    }
+
+    internal sealed partial class UDPConnection
+    {
+        public UDPConnection(int connectionId, uint endpointID, IEndpoint endpoint, IEndpointStore endpointStore, DatagramFactory datagramFactory,
+                             long cookie, IPeerDescriptor remoteIdentity, IPeerDescriptor localIdentity, ConnectionTimeoutValues timeoutValues)
+        {
+            mConnectionId = connectionId;
+            mEndpointID = endpointID;
+            mEndpoint = endpoint;
+            mEndpointStore = endpointStore;
+            mDatagramFactory = datagramFactory;
+            mConnectionCookie = cookie;
+            mRemoteIdentity = remoteIdentity;
+            mLocalIdentity = localIdentity;
+            mConnectionTimeoutValues = timeoutValues;
+            mStatus = UDPConnectionStatus.Inactive;
+            mStatusStartTime = Clock.SystemTimestampMilliseconds;
+            mLocalGuid = Guid.NewGuid();
+            mRemoteGuid = kInvalidConnectionGUID;
+            mConnectionFilter = new ChannelFilteredDatagramRouter(ChannelFilteredDatagramRouter.FilterMode.Inclusive,
+                                                                  ChannelFilteredDatagramRouter.CreateFilter(new[] { DataChannel.Connections }));
+            mAverageRoundTripLatencySeconds = kInitialRTTLatencyS;
+            mAverageLossProbability = 0.0;
+            mMovingRTTDivisor = kQoSDivisorMin;
+            mMovingLossDivisor = kQoSDivisorMin;
+        }
+
+        public uint EndpointID
+        {
+            get { return mEndpointID; }
+        }
+
+        public IPeerDescriptor RemoteIdentity
+        {
+            get { return mRemoteIdentity; }
+        }
+
+        public bool Connected
+        {
+            get { return mStatus == UDPConnectionStatus.Open; }
+        }
+
+        public double AverageLatencySeconds
+        {
+            get { return mAverageRoundTripLatencySeconds; }
+        }
+
+        public double AverageLossProbability
+        {
+            get { return mAverageLossProbability; }
+        }
+
+        internal UDPConnectionStatus Status
+        {
+            get { return mStatus; }
+        }
+
+        internal Guid LocalGuid
+        {
+            get { return mLocalGuid; }
+        }
+
+        internal long Cookie
+        {
+            get { return mConnectionCookie; }
+        }
+
+        /// <summary>
+        /// Passes the Connections channel of the endpoint's traffic to this connection.
+        /// </summary>
+        internal ChannelFilteredDatagramRouter DatagramRouter
+        {
+            get { return mConnectionFilter; }
+        }
+
+        public bool Send(Datagram msg)
+        {
+            if (!Connected)
+            {
+                return false;
+            }
+            return mEndpointStore.SendDatagram(mEndpointID, msg);
+        }
+
+        public bool Equals(IConnection other)
+        {
+            return ReferenceEquals(this, other);
+        }
+
+        internal void BeginOpen()
+        {
+            SetStatus(UDPConnectionStatus.Opening);
+            mLastSentHeartbeatTime = Clock.SystemTimestampMilliseconds;
+            SendRequest(UDPConnectionRequest.ConnectionRequestType.Open, mLocalGuid);
+        }
+
+        /// <summary>
+        /// The remote side has answered: the connection is open and heartbeats start.
+        /// </summary>
+        internal void Accept(Guid remoteGuid, IPeerDescriptor remoteIdentity)
+        {
+            if (remoteGuid != kInvalidConnectionGUID)
+            {
+                mRemoteGuid = remoteGuid;
+            }
+            if (mRemoteIdentity == null)
+            {
+                mRemoteIdentity = remoteIdentity;
+            }
+            mLastSentHeartbeatTime = Clock.SystemTimestampMilliseconds;
+            mHeartbeatsPresumedLost = 0;
+            SetStatus(UDPConnectionStatus.Open);
+        }
+
+        internal void Close()
+        {
+            SetStatus(UDPConnectionStatus.Closed);
+        }
+
+        internal void SendRequest(UDPConnectionRequest.ConnectionRequestType requestType, Guid connectionGuid)
+        {
+            UDPConnectionRequest request = mDatagramFactory.BuildDatagram<UDPConnectionRequest>();
+            request.mRequestType = requestType;
+            request.mConnectionId = mConnectionId;
+            request.mConnectionGuid = connectionGuid;
+            request.mConnectionCookie = mConnectionCookie;
+            request.mPeerIdentity = mLocalIdentity;
+            mEndpointStore.SendDatagram(mEndpointID, request);
+        }
+
+        internal void SendClosed()
+        {
+            UDPConnectionClosed closed = mDatagramFactory.BuildDatagram<UDPConnectionClosed>();
+            closed.mConnectionId = mConnectionId;
+            mEndpointStore.SendDatagram(mEndpointID, closed);
+        }
+
+        internal void HandleHeartbeat(UDPConnectionHeartbeat heartbeat)
+        {
+            UDPConnectionHeartbeatResponse response = mDatagramFactory.BuildDatagram<UDPConnectionHeartbeatResponse>();
+            response.HeartbeatID = heartbeat.HeartbeatID;
+            response.HeartbeatTimestamp = heartbeat.HeartbeatTimestamp;
+            mEndpointStore.SendDatagram(mEndpointID, response);
+        }
+
+        internal void HandleHeartbeatResponse(UDPConnectionHeartbeatResponse response)
+        {
+            // Replies to older heartbeats than the last one answered are late or repeated.
+            if (response.HeartbeatID <= mLastReceivedHeartbeatID)
+            {
+                return;
+            }
+            // Heartbeats skipped between the last reply and this one count as lost.
+            uint lost = response.HeartbeatID - mLastReceivedHeartbeatID - 1;
+            mLastReceivedHeartbeatID = response.HeartbeatID;
+            mHeartbeatsPresumedLost = 0;
+            UpdateRunningAverage(ref mAverageRoundTripLatencySeconds, ref mMovingRTTDivisor, (Clock.SystemTimestampMilliseconds - response.HeartbeatTimestamp) / 1000.0);
+            UpdateRunningAverage(ref mAverageLossProbability, ref mMovingLossDivisor, lost / (lost + 1.0));
+            if (mStatus == UDPConnectionStatus.Stalled)
+            {
+                SetStatus(UDPConnectionStatus.Open);
+            }
+        }
+
+        /// <summary>
+        /// Resends a pending Open or sends a heartbeat when a period has passed, and judges the
+        /// open timeout, stall and timeout; the result tells the store what to do.
+        /// </summary>
+        internal ConnectionUpdateStatus Update(double closeGraceMS)
+        {
+            long now = Clock.SystemTimestampMilliseconds;
+            bool periodPassed = now - mLastSentHeartbeatTime >= mConnectionTimeoutValues.HeartbeatPeriodMS;
+            switch (mStatus)
+            {
+                case UDPConnectionStatus.Opening:
+                    if (now - mStatusStartTime >= mConnectionTimeoutValues.ConnectionTimeoutS * 1000.0 * kTimeoutFactor)
+                    {
+                        SetStatus(UDPConnectionStatus.Closed);
+                        return ConnectionUpdateStatus.DisconnectConnection;
+                    }
+                    if (periodPassed)
+                    {
+                        mLastSentHeartbeatTime = now;
+                        SendRequest(UDPConnectionRequest.ConnectionRequestType.Open, mLocalGuid);
+                    }
+                    return ConnectionUpdateStatus.Normal;
+                case UDPConnectionStatus.Open:
+                case UDPConnectionStatus.Stalled:
+                    if (periodPassed)
+                    {
+                        // The silence is judged by the heartbeats still unanswered.
+                        double silenceMS = mHeartbeatsPresumedLost * mConnectionTimeoutValues.HeartbeatPeriodMS;
+                        if (silenceMS >= mConnectionTimeoutValues.HeartbeatTimeoutThresholdMS * kTimeoutFactor)
+                        {
+                            SetStatus(UDPConnectionStatus.Closed);
+                            return ConnectionUpdateStatus.DisconnectConnection;
+                        }
+                        if (silenceMS >= mConnectionTimeoutValues.HeartbeatStallThresholdMS * kTimeoutFactor)
+                        {
+                            SetStatus(UDPConnectionStatus.Stalled);
+                        }
+                        mLastSentHeartbeatTime = now;
+                        SendHeartbeat(now);
+                        ++mHeartbeatsPresumedLost;
+                    }
+                    if (mStatus == UDPConnectionStatus.Stalled)
+                    {
+                        return ConnectionUpdateStatus.Stalled;
+                    }
+                    return periodPassed ? ConnectionUpdateStatus.UpdateHeartbeat : ConnectionUpdateStatus.Normal;
+                case UDPConnectionStatus.Closed:
+                    return now - mStatusStartTime >= closeGraceMS ? ConnectionUpdateStatus.CleanUp : ConnectionUpdateStatus.Normal;
+            }
+            return ConnectionUpdateStatus.Normal;
+        }
+
+        private void SendHeartbeat(long now)
+        {
+            UDPConnectionHeartbeat heartbeat = mDatagramFactory.BuildDatagram<UDPConnectionHeartbeat>();
+            heartbeat.HeartbeatID = ++mHeartbeatIDCounter;
+            heartbeat.HeartbeatTimestamp = now;
+            mEndpointStore.SendDatagram(mEndpointID, heartbeat);
+        }
+
+        private void SetStatus(UDPConnectionStatus status)
+        {
+            if (mStatus == status)
+            {
+                return;
+            }
+            bool wasConnected = Connected;
+            mStatus = status;
+            mStatusStartTime = Clock.SystemTimestampMilliseconds;
+            OnConnectionStatusChanged?.Invoke(this, status);
+            if (Connected != wasConnected)
+            {
+                OnConnectionStateChanged?.Invoke(Connected);
+            }
+        }
+
+        /// <summary>
+        /// Moves a running average towards a sample by 1/divisor; the divisor grows by one per
+        /// sample up to kQoSDivisorMax, and a sample outside the discontinuity factors divides it by
+        /// kQoSDiscontinuityCorrector (not below kQoSDivisorMin) so the average catches up quickly.
+        /// </summary>
+        private static void UpdateRunningAverage(ref double average, ref int divisor, double sample)
+        {
+            if (sample < average * kQoSDiscontinuityFactorSmall || sample > average * kQoSDiscontinuityFactorLarge)
+            {
+                divisor = Math.Max(kQoSDivisorMin, divisor / kQoSDiscontinuityCorrector);
+            }
+            average += (sample - average) / divisor;
+            divisor = Math.Min(kQoSDivisorMax, divisor + 1);
         }
     }
 
@@ -353,6 +1019,11 @@ namespace Carbon.Network
         bool IsMatchMakingConnected { get; }
         int ConnectedPlayerCount { get; }
         NetworkMessageFactory MessageFactory { get; }
+        long WorstCaseLatencyMS { get; }
+        IPeerDescriptor LocalPeerDescriptor { get; }
+
+        bool EvaluatePeerDescriptor();
+        void SetGroupClosed(bool isClosed);
 
         void Initialize(IClock clock, NetworkMessageFactory messageFactory, TransportLayerBase transportLayer);
         void Shutdown();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Carbon.Network;
 using Carbon.Core;
+using Carbon.Core.IO.Streams;
 
 namespace Carbon.Network
 {
@@ -45,14 +46,18 @@ namespace Carbon.Network
             /// One FIFO per endpoint. Datagrams wait here until PropagateDatagrams hands them to
             /// the endpoint's handlers.
             /// </summary>
-            private readonly Queue<Datagram> mDatagramQueue = null;
+            private readonly Queue<Datagram> mDatagramQueue = new Queue<Datagram>(kInitialQueueCapacity);
 
             public readonly int mIndex;
 
             public uint mRefCount;
             public uint mEndpointID;
             public IEndpoint mEndpoint;
-            public Dictionary<string, IDatagramRouter> mHandlers;
+            public Dictionary<string, IDatagramRouter> mHandlers = new Dictionary<string, IDatagramRouter>();
+
+            public EndpointManagementContext(int index) {
+                this.mIndex = index;
+            }
 
             public void Set(uint endpointID, IEndpoint endpoint) {
                 this.mEndpointID = endpointID;
@@ -61,6 +66,7 @@ namespace Carbon.Network
 
             public void Clear() {
                 this.mDatagramQueue.Clear();
+                this.mHandlers.Clear();
                 this.mRefCount = 0;
                 // Resets the ID to UInt32.MaxValue, this context's marker for a slot with no
                 // endpoint.
@@ -94,7 +100,7 @@ namespace Carbon.Network
         /// </summary>
         public uint InvalidEndpointID {
             get {
-                return 0u;
+                return EndpointManagementContext.kInvalidEndpointID;
             }
         }
 
@@ -121,7 +127,9 @@ namespace Carbon.Network
             this.mEndpointIDMask = 0u;
             this.mEndpointStoreID = 0u;
             this.mNextEndpointID = 0u;
-            this.mDatagramRouter = new ChannelFilteredDatagramRouter();
+            // Excludes no channel, so every datagram from the transport reaches the store's queues.
+            this.mDatagramRouter = new ChannelFilteredDatagramRouter(ChannelFilteredDatagramRouter.FilterMode.Exclusive, default(ChannelFilteredDatagramRouter.Filter));
+            this.mDatagramRouter.OnDatagramReceived += this.HandleDatagramFromTransport;
             // The context pool is fixed at MaxEndpoints. Once every slot is taken, registration
             // fails until an ID is released.
             this.mManagementContexts = new EndpointManagementContext[(int)settings.MaxEndpoints];
@@ -135,7 +143,7 @@ namespace Carbon.Network
                 // Every slot index starts on the free stack, so the first acquisitions pop the
                 // highest indices first.
                 this.mManagementContextFreeList.Push(i);
-                this.mManagementContexts[i] = new EndpointManagementContext();
+                this.mManagementContexts[i] = new EndpointManagementContext(i);
             }
         }
 
@@ -162,7 +170,8 @@ namespace Carbon.Network
             if (!endpoint.Copy(out copyEp)) {
                 return false;
             }
-            return this.RegisterPeer(endpoint, out this.mNextEndpointID);
+            uint endpointID;
+            return this.RegisterPeer(copyEp, out endpointID);
         }
 
         /// <summary>
@@ -173,6 +182,13 @@ namespace Carbon.Network
         /// <param name="endpointID">A out parameter to be set to the invalid ID if unsuccessful; otherwise to the newly assigned ID.</param>
         /// <returns>true if successfully registered.</returns>
         public bool RegisterPeer(IEndpoint endPoint, out uint endpointID) {
+            // An endpoint may map to only one context, so a duplicate is refused before a slot
+            // and ID are acquired.
+            if (this.mEndpointContext.ContainsKey(endPoint)) {
+                CarbonDebug.Error("RegisterPeer failed at indexing endpoint.");
+                endpointID = this.InvalidEndpointID;
+                return false;
+            }
             if (!this.AcquireManagementContext(endPoint as CarbonEndpoint, out endpointID)) {
                 return false;
             }
@@ -183,13 +199,8 @@ namespace Carbon.Network
                 CarbonDebug.Error("RegisterPeer failed at getting endpoint ID", endpointID);
                 return false;
             }
-            // An endpoint may map to only one context. On a duplicate, the slot and ID already
-            // acquired above stay allocated.
-            if (this.mEndpointContext.ContainsKey(endPoint)) {
-                CarbonDebug.Error("RegisterPeer failed at indexing endpoint.");
-                return false;
-            }
             this.mEndpointContext.Add(endPoint, ctx);
+            this.mTransport.AddRef(endPoint);
             return true;
         }
 
@@ -199,6 +210,10 @@ namespace Carbon.Network
         /// </summary>
         /// <param name="endpointID">The ID to be unregistered.</param>
         public void UnregisterPeer(uint endpointID) {
+            IEndpoint endpoint;
+            if (this.TryGetEndpoint(endpointID, out endpoint)) {
+                this.mTransport.DelRef(endpoint);
+            }
             this.ReleaseManagementContext(endpointID);
         }
 
@@ -240,7 +255,7 @@ namespace Carbon.Network
             }
             // Sends immediately through the transport. Only incoming datagrams are queued per
             // endpoint.
-            this.mTransport.PushDatagram(ctx.mEndpoint, datagram);
+            this.mTransport.SendTo(ctx.mEndpoint, datagram);
             return true;
         }
 
@@ -284,17 +299,19 @@ namespace Carbon.Network
         /// and received datagrams.
         /// </summary>
         /// <param name="hooks">Protocol suite hooks to bind to start/stop callbacks side-effect free.</param>
-        /// <param name="notifier">Network status notifier to equip the aspect with the transport layer.</param>
+        /// <param name="notifier">Network status notifier; the transport is taken from the suite.</param>
         /// <exception cref="System.Exception">Throws if there is no configured Datagram Factory in the Protocol Suite</exception>
         protected override void OnBindSuite(IProtocolSuiteAspectHooks hooks, INetworkStatusNotifier notifier) {
-            hooks.OnStartSuite(new Action(this.OnStartSuite));
-            hooks.OnStopSuite(new Action(this.OnStopSuite));
-            var mFactory = hooks.CreateDatagramFactory();
+            hooks.OnStartSuite += this.OnStartSuite;
+            hooks.OnStopSuite += this.OnStopSuite;
+            hooks.OnUpdateSuite += this.UpdateContexts;
+            this.mFactory = this.Suite.Factory;
             if ( null == mFactory) {
                 throw new System.Exception("The Carbon End Point Store requires a registered datagram factory in the suite");
             }
-            notifier.OnLocalPeerDescriptorChange(this.OnLocalPeerDescriptorUpdate);
-            notifier.OnDatagramReceived(this.OnDatagramReceived);
+            this.mTransport = this.Suite.Transport;
+            this.mTransport.OnLocalPeerDescriptorUpdated += this.OnLocalPeerDescriptorUpdate;
+            this.mTransport.OnDatagramReceived += this.OnDatagramReceived;
         }
 
         /// <summary>
@@ -311,19 +328,15 @@ namespace Carbon.Network
         /// Acquires the datagram factory of the parent suite.
         /// </summary>
         protected override void OnRegisterDatagramBuilders() {
-            this.mFactory = this.ParentSuite.CreateDatagramFactory();
+            this.mFactory = this.Suite.Factory;
         }
 
         /// <summary>
-        /// Called when the suite is started. Subscribes to local peer descriptor changes and re-applies
-        /// the last known local descriptor.
+        /// Called when the suite is started. Re-applies the last known local descriptor.
         /// </summary>
         private void OnStartSuite() {
 
-            var network = this.ParentSuite.GetAspect<IIPNetworkStatus>();
-            // Subscribes again on every start and then replays the last known descriptor, so state
-            // received before the start is applied.
-            network.OnLocalPeerDescriptorChange(this.OnLocalPeerDescriptorUpdate);
+            // Replays the last known descriptor, so state received before the start is applied.
             if (null != this.mLocalPeerDescriptor) {
                 this.OnLocalPeerDescriptorUpdate(this.mLocalPeerDescriptor);
             }
@@ -337,16 +350,16 @@ namespace Carbon.Network
         }
 
         private void UpdateContexts() {
-            foreach (var managementContext in this.mEndpointContext.Values ) {
+            // Walks the slot array, so handlers may register and unregister peers meanwhile.
+            foreach (var managementContext in this.mManagementContexts ) {
                 this.PropagateDatagrams(managementContext);
             }
         }
 
         private void PropagateDatagrams(EndpointManagementContext context) {
             Datagram datagram;
-            // Hands over at most one queued datagram per call, so draining a backlog takes one
-            // call per datagram.
-            if (context.TryDequeueDatagram(out datagram)) {
+            // Hands over every queued datagram, in the order they arrived.
+            while (context.TryDequeueDatagram(out datagram)) {
                 this.HandleDatagram(context, datagram);
             }
             datagram = null;
@@ -388,12 +401,12 @@ namespace Carbon.Network
         /// endpoint). Handlers for each context are also returned from lookups.
         /// </summary>
         /// <param name="endpoint">The new endpont to bind to a new datagram managemnt context.</param>
-        /// <param name="endpointID">The new endpoint ID that was assigned to the endpoint; endpoint ID is possibly 0 if an error occurs.</param>
+        /// <param name="endpointID">The new endpoint ID that was assigned to the endpoint; the invalid ID if an error occurs.</param>
         /// <returns>True if the endpoint context was allocated; otherwise false and an error was logged.</returns>
         private bool AcquireManagementContext(CarbonEndpoint endpoint, out uint endpointID) {
             if (this.mManagementContextFreeList.Count == 0) {
                 CarbonDebug.Error("Cannot regsiter new endpoint - exceeded maximum endpoint count.");
-                endpointID = 0u;
+                endpointID = this.InvalidEndpointID;
                 return false;
             }
             int contextIndex = this.mManagementContextFreeList.Pop();
@@ -401,9 +414,9 @@ namespace Carbon.Network
             // The counter keeps rising across releases, so freed IDs are not handed out again
             // straight away. When it wraps around, masking maps it back into the local range.
             uint sanitizedEndpointID = GetInternalEndpointID(mNextEndpointID++);
-            // Skips 0, which InvalidEndpointID reports as invalid, and any ID still held by a live
+            // Skips the ID whose external form is InvalidEndpointID, and any ID still held by a live
             // endpoint. This loop assumes a free ID exists in the masked range.
-            while (sanitizedEndpointID == 0u || this.mEndpointIDContext.ContainsKey(sanitizedEndpointID)) {
+            while ((this.mEndpointStoreID | sanitizedEndpointID) == this.InvalidEndpointID || this.mEndpointIDContext.ContainsKey(sanitizedEndpointID)) {
                 sanitizedEndpointID = GetInternalEndpointID(mNextEndpointID++);
             }
             context.Set(sanitizedEndpointID, endpoint);
@@ -444,14 +457,31 @@ namespace Carbon.Network
         /// <param name="datagram">The datagram to be sorted in a channel.</param>
         private void HandleDatagramFromTransport(IEndpoint src, Datagram datagram) {
             EndpointManagementContext context;
-            // Datagrams from endpoints not registered in the store are logged and dropped.
+            // Datagrams from endpoints not registered in the store are reported as unsolicited
+            // contact and go no further.
             if (!this.mEndpointContext.TryGetValue(src, out context)) {
-                CarbonDebug.Error("{0:16X}Received datagram from unregistered endpoint: {1}.", this.GetHashCode(),src);
+                this.OnUnsolicitedContact(src, datagram);
                 return;
             }
             context.EnqueueDatagram(datagram);
         }
 
+    }
+
+    internal static class EndpointCopyExtensions
+    {
+        /// <summary>
+        /// Copies an endpoint by writing it and reading it back into a new endpoint of its type.
+        /// </summary>
+        public static bool Copy(this IEndpoint endpoint, out IEndpoint copy) {
+            copy = (IEndpoint)Activator.CreateInstance(endpoint.GetType());
+            using (var writer = new BinaryStreamWriter()) {
+                endpoint.Write(writer);
+                writer.Stream.Position = 0;
+                copy.Read(new BinaryStreamReader(writer.Stream));
+            }
+            return true;
+        }
     }
 
 }

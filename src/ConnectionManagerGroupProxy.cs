@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 using Carbon.Core;
 using Carbon.Core.Collections;
@@ -148,8 +149,10 @@ namespace Carbon.Network
         }
 
         /// <summary>
-        /// OnPlayerLeave is raised only if the player was actually a member. The connection close
-        /// is requested every time, even for players who never joined.
+        /// OnPlayerLeave is raised only if the player was actually a member. When the host leaves,
+        /// the members that remain all pick the same new host, the lowest player ID, and raise
+        /// OnHostMigrated. The connection close is requested every time, even for players who
+        /// never joined.
         /// </summary>
         protected virtual void HandlePlayerLeft(NetworkPlayerID playerID)
         {
@@ -162,6 +165,11 @@ namespace Carbon.Network
             if (removed)
             {
                 OnPlayerLeave(playerID);
+            }
+            if (removed && playerID == this.mHostID && this.mMembers.Contains(this.mLocalPlayerID))
+            {
+                this.mHostID = this.mMembers.Min();
+                this.OnHostMigrated(this.mGroupID, playerID, this.mHostID);
             }
 
             // close connection to player

@@ -101,6 +101,18 @@ namespace Carbon.Network
 
         #endregion Events
 
+        /// <summary>
+        /// Wraps the connection manager that the caller hands in and listens to its connections.
+        /// </summary>
+        public GroupConnectionManager(IConnectionManager connectionManager)
+        {
+            mConnectionManager = connectionManager;
+            mConnectionManager.NetworkConnectionOpen += OnNetworkConnectionOpen;
+            mConnectionManager.NetworkConnectionClose += OnNetworkConnectionClose;
+            mConnectionManager.NetworkConnectionDisconnect += OnNetworkConnectionDisconnect;
+            mConnectionManager.NetworkConnectionMessageReceive += OnNetworkConnectionMessageReceive;
+        }
+
         #region Properties
 
         /// <summary>
@@ -110,8 +122,7 @@ namespace Carbon.Network
         protected IConnectionManager mConnectionManager;
 
         /// <summary>
-        /// Group is never set here, so callers must assign it before any notification fires or
-        /// handlers receive null as the group.
+        /// The group that owns this manager; the group assigns itself when it initializes.
         /// </summary>
         public PlayerGroupBase Group
         {
@@ -127,8 +138,6 @@ namespace Carbon.Network
         /// </summary>
         public long WorstCaseLatencyMS
         {
-            // mConnectionManager is never assigned in this class, so every forwarding member
-            // depends on a subclass or other code setting it first.
             get { return mConnectionManager.WorstCaseLatencyMS; }
         }
         #endregion Properites
@@ -162,9 +171,7 @@ namespace Carbon.Network
 
             if (playerHandler != null)
             {
-                // Join, leave and disconnect notices all pass mGroup as the sender, so a group
-                // assigned after the events were wired is the one reported.
-                playerHandler(mGroup, player);
+                playerHandler(player);
             }
         }
 
@@ -174,7 +181,7 @@ namespace Carbon.Network
 
             if (playerHandler != null)
             {
-                playerHandler(mGroup, player);
+                playerHandler(player);
             }
         }
 
@@ -184,7 +191,7 @@ namespace Carbon.Network
         /// <param name="player">Player.</param>
         private void OnNetworkConnectionClose(NetworkPlayerID player)
         {
-
+            HandlePlayerLeft(player);
         }
 
         /// <summary>
@@ -193,13 +200,13 @@ namespace Carbon.Network
         /// <param name="player">Player.</param>
         private void OnNetworkConnectionDisconnect(NetworkPlayerID player)
         {
-            // A disconnect notice is raised with whatever player ID the transport reports; no
-            // group membership check is made here.
+            // A disconnect notice is raised for whatever player the transport reports; no group
+            // membership check is made here.
             var disconnectHandler = mOnGroupDisconnection;
 
             if (disconnectHandler != null)
             {
-                disconnectHandler(mGroup, player);
+                disconnectHandler();
             }
         }
 
@@ -216,7 +223,7 @@ namespace Carbon.Network
 
             if (handler != null)
             {
-                handler(mGroup, player, message);
+                handler(player, message);
             }
         }
 

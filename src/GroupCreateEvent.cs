@@ -17,6 +17,12 @@ namespace Carbon.Network
 				mStatus = value;
 			}
 		}
+
+		public GroupCreateEvent(ulong groupID, PlayerGroupSetupStatus status)
+			: base(groupID)
+		{
+			mStatus = status;
+		}
 	}
 }
 

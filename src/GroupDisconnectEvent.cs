@@ -4,6 +4,10 @@ namespace Carbon.Network
 {
 	public class GroupDisconnectEvent : NetworkEventBase
 	{
+		public GroupDisconnectEvent(ulong groupID)
+			: base(groupID)
+		{
+		}
 	}
 }
 

@@ -17,6 +17,12 @@ namespace Carbon.Network
 				mNewGroupID = value;
 			}
 		}
+
+		public GroupMigrateEvent(ulong groupID, ulong newGroupID)
+			: base(groupID)
+		{
+			mNewGroupID = newGroupID;
+		}
 	}
 }
 

@@ -22,12 +22,18 @@ namespace Carbon.Network
 		public override MessageType UniqueType
 		{
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			get => LobbyMessageType.Lobby_ChatMessage;
+			get => MessageType.LobbyChat;
 		}
 
 		#endregion
 
 		#region Methods
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public LobbyChatMessage(ulong lobbyID, PlayerChatType chatType, string chatText)
+			: base(lobbyID, chatType, chatText)
+		{
+		}
 
 		/// <summary>
 		/// The reader is not consumed here. The new instance is empty, and its payload is filled
@@ -36,7 +42,7 @@ namespace Carbon.Network
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public new static Message ConstructMessage(BinaryStreamReader reader)
 		{
-			return new LobbyChatMessage();
+			return new LobbyChatMessage(0, default(PlayerChatType), string.Empty);
 		}
 
 		#endregion

@@ -37,5 +37,11 @@ namespace Carbon.Network
 		}
 
 		#endregion
+
+		public LobbyCountdownFinishEvent(NetworkPlayerID playerID, ulong lobbyID, CountdownType type)
+			: base(playerID, lobbyID)
+		{
+			this.Type = type;
+		}
 	}
 }

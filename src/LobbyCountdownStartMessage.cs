@@ -21,7 +21,7 @@ namespace Carbon.Network
 		public override MessageType UniqueType
 		{
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			get => LobbyMessageType.Lobby_CountdownStart;
+			get => MessageType.LobbyCountdownStart;
 		}
 
 		#endregion

@@ -18,7 +18,6 @@ namespace Carbon.Network
         {
             // The placeholder values are overwritten straight away by Read.
             var msg = new LobbyHostMigrateMessage(NetworkPlayerID.kInvalidID, 0);
-            msg.Read(reader);
             return msg;
         }
 

@@ -23,5 +23,11 @@ namespace Carbon.Network
 		}
 
 		#endregion
+
+		public LobbyLoadingFinishEvent(NetworkPlayerID playerID, ulong lobbyID, IPeerDescriptor gameplayPeerIdentity)
+			: base(playerID, lobbyID)
+		{
+			this.GameplayPeerIdentity = gameplayPeerIdentity;
+		}
 	}
 }

@@ -22,7 +22,7 @@ namespace Carbon.Network
 		public override MessageType UniqueType
 		{
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			get => LobbyMessageType.Lobby_LoadingFinish;
+			get => MessageType.LobbyLoadingFinish;
 		}
 
 		public NetworkPlayerID GameplayPlayerID
@@ -45,13 +45,21 @@ namespace Carbon.Network
 
 		#region Methods
 
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public LobbyLoadingFinishMessage(NetworkPlayerID gameplayPlayerID, IPeerDescriptor gameplayPeerIdentity, ulong lobbyID)
+			: base(lobbyID)
+		{
+			this.GameplayPlayerID = gameplayPlayerID;
+			this.GameplayPeerIdentity = gameplayPeerIdentity;
+		}
+
 		/// <summary>
 		/// Returns an empty instance; Read fills GameplayPlayerID and GameplayPeerIdentity.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public new static Message ConstructMessage(BinaryStreamReader reader)
 		{
-			return new LobbyLoadingFinishMessage();
+			return new LobbyLoadingFinishMessage(NetworkPlayerID.kInvalidID, null, 0);
 		}
 		
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -59,19 +67,19 @@ namespace Carbon.Network
 		{
 			// The field order must match Read: base payload, player ID, then peer descriptor.
 			base.Write(writer);
-			writer.Write(this.GameplayPlayerID);
-			// This always writes the sender's local peer, not GameplayPeerIdentity.
-			writer.Write((IPeerDescriptor)PlatformConfig.LocalPeer);
+			writer.WritePlayerID(this.GameplayPlayerID);
+			writer.Write(this.GameplayPeerIdentity);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public override void Read(BinaryStreamReader reader)
 		{
 			base.Read(reader);
-			this.GameplayPlayerID = reader.ReadNetworkPlayerID();
-			// The descriptor is parsed using the receiver's own platform, so both ends are taken
-			// to share one descriptor format.
-			this.GameplayPeerIdentity = new PlatformSpecificPeerDescriptor(reader, PlatformConfig.LocalPeer.Platform);
+			this.GameplayPlayerID = reader.ReadPlayerID();
+			// The descriptor is written and read as a CarbonPeerDescriptor.
+			var gameplayPeerIdentity = new CarbonPeerDescriptor();
+			gameplayPeerIdentity.Read(reader);
+			this.GameplayPeerIdentity = gameplayPeerIdentity;
 		}
 
 		#endregion

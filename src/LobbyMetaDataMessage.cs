@@ -21,12 +21,18 @@ namespace Carbon.Network
 		public override MessageType UniqueType
 		{
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			get => LobbyMessageType.Lobby_MetaData;
+			get => MessageType.LobbyMetaData;
 		}
 
 		#endregion
 
 		#region Methods
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public LobbyMetaDataMessage(ulong lobbyID, PlayerGroupMetaDataType metaDataType)
+			: base(lobbyID, metaDataType)
+		{
+		}
 
 		/// <summary>
 		/// Returns an empty instance; the reader is left for the later Read call.
@@ -34,7 +40,7 @@ namespace Carbon.Network
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public new static Message ConstructMessage(BinaryStreamReader reader)
 		{
-			return new LobbyMetaDataMessage();
+			return new LobbyMetaDataMessage(0, default(PlayerGroupMetaDataType));
 		}
 
 		#endregion

@@ -21,7 +21,7 @@ namespace Carbon.Network
 		public override MessageType UniqueType
 		{
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			get => LobbyMessageType.Lobby_Migrate;
+			get => MessageType.LobbyMigrate;
 		}
 
 		public ulong NewGroupID
@@ -36,13 +36,20 @@ namespace Carbon.Network
 
 		#region Methods
 
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public LobbyMigrateMessage(ulong lobbyID, ulong newGroupID)
+			: base(lobbyID)
+		{
+			this.NewGroupID = newGroupID;
+		}
+
 		/// <summary>
 		/// Returns an empty instance; Read fills NewGroupID.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public new static Message ConstructMessage(BinaryStreamReader reader)
 		{
-			return new LobbyMigrateMessage();
+			return new LobbyMigrateMessage(0, 0);
 		}
 		
 		[MethodImpl(MethodImplOptions.NoInlining)]

@@ -21,7 +21,7 @@ namespace Carbon.Network
 		public override MessageType UniqueType
 		{
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			get => LobbyMessageType.Lobby_KickPlayer;
+			get => MessageType.LobbyKickPlayer;
 		}
 
 		public NetworkPlayerID TargetPlayerID
@@ -36,13 +36,20 @@ namespace Carbon.Network
 
 		#region Methods
 
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public LobbyPlayerKickMessage(NetworkPlayerID targetPlayerID, ulong lobbyID)
+			: base(lobbyID)
+		{
+			this.TargetPlayerID = targetPlayerID;
+		}
+
 		/// <summary>
 		/// Returns an empty instance; Read fills TargetPlayerID.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public new static Message ConstructMessage(BinaryStreamReader reader)
 		{
-			return new LobbyPlayerKickMessage();
+			return new LobbyPlayerKickMessage(NetworkPlayerID.kInvalidID, 0);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -50,14 +57,14 @@ namespace Carbon.Network
 		{
 			// The base payload comes first, then the target ID, mirroring Write.
 			base.Read(reader);
-			this.TargetPlayerID = reader.ReadNetworkPlayerID();
+			this.TargetPlayerID = reader.ReadPlayerID();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public override void Write(BinaryStreamWriter writer)
 		{
 			base.Write(writer);
-			writer.Write(this.TargetPlayerID);
+			writer.WritePlayerID(this.TargetPlayerID);
 		}
 		
 		#endregion

@@ -24,5 +24,13 @@ namespace Carbon.Network
         /// </summary>
         /// <value>Dictionary of members in the session mapping <c>NetworkPlayerID</c> to <c>PeerDescriptor</c>.</value>
         public Dictionary<NetworkPlayerID, IPeerDescriptor> SessionMembers { get; private set; }
+
+        public LobbySessionStartEvent(NetworkPlayerID playerID, ulong lobbyID, ulong sessionID, NetworkPlayerID sessionHost, Dictionary<NetworkPlayerID, IPeerDescriptor> sessionMembers)
+            : base(playerID, lobbyID)
+        {
+            this.SessionID = sessionID;
+            this.SessionHost = sessionHost;
+            this.SessionMembers = sessionMembers;
+        }
     }
 }

@@ -19,19 +19,20 @@ namespace Carbon.Network
         /// </summary>
         public static Message ConstructMessage(BinaryStreamReader reader)
         {
-            // The initial message type must still be read
-            reader.ReadUInt16();
-
-            // Reads the fields that follow the type ID, which ConstructMessage has already
-            // consumed.
-            var msg = new LobbySessionStartMessage();
-            msg.Read(reader);
-
-            NetLog.Info("ConnectionMatchingStart sessionId = {0}", msg.SessionID);
+            // The message type was read with the header; Read fills the fields afterwards.
+            var msg = new LobbySessionStartMessage(0, NetworkPlayerID.kInvalidID, null, 0);
 
             return msg;
         }
-        public override MessageType UniqueType => LobbyMessageType.SessionStartMessage;
+
+        public LobbySessionStartMessage(ulong sessionID, NetworkPlayerID sessionHost, Dictionary<NetworkPlayerID, IPeerDescriptor> sessionMembers, ulong lobbyID)
+            : base(lobbyID)
+        {
+            SessionID = sessionID;
+            SessionHost = sessionHost;
+            SessionMembers = sessionMembers;
+        }
+        public override MessageType UniqueType => MessageType.LobbySessionStart;
 
         /// <summary>
         /// Unique identifier for the session.
@@ -60,7 +61,17 @@ namespace Carbon.Network
             // The field order is session ID, then host, then member map; Write must match it.
             SessionID = reader.ReadUInt64();
             SessionHost = reader.ReadPlayerID();
-            SessionMembers = reader.ReadEndpointMap<IPeerDescriptor>();
+            SessionMembers = new Dictionary<NetworkPlayerID, IPeerDescriptor>();
+            int numMembers = reader.ReadInt32();
+            for (int member = 0; member < numMembers; member++)
+            {
+                NetworkPlayerID memberID = reader.ReadPlayerID();
+                var memberPeer = new CarbonPeerDescriptor();
+                memberPeer.Read(reader);
+                SessionMembers.Add(memberID, memberPeer);
+            }
+
+            NetLog.Info("ConnectionMatchingStart sessionId = {0}", SessionID);
         }
 
         public override void Write(BinaryStreamWriter writer)
@@ -68,8 +79,13 @@ namespace Carbon.Network
             base.Write(writer);
 
             writer.Write(SessionID);
-            writer.Write(SessionHost);
-            writer.Write(SessionMembers);
+            writer.WritePlayerID(SessionHost);
+            writer.Write(SessionMembers.Count);
+            foreach (var member in SessionMembers)
+            {
+                writer.WritePlayerID(member.Key);
+                writer.Write(member.Value);
+            }
 
         }
     }

@@ -8,7 +8,7 @@ namespace Carbon.Network
 	#endregion
 
 	/// <summary>
-	/// Base for every network message. Delivery defaults to reliable and tenable, and subclasses
+	/// Base for every network message. Delivery defaults to guaranteed and standard tenancy, and subclasses
 	/// override only what differs.
 	/// </summary>
 	public abstract class Message : INetworkMessage, IBinaryStreamSerializable
@@ -22,13 +22,13 @@ namespace Carbon.Network
 		public virtual DatagramDeliveryRequirement DeliveryRequirement
 		{
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			get => DatagramDeliveryRequirement.Reliable;
+			get => DatagramDeliveryRequirement.Guaranteed;
 		}
 
 		public virtual DatagramTenancyAttribute DeliveryTenancy
 		{
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			get => DatagramTenancyAttribute.Tenable;
+			get => DatagramTenancyAttribute.Standard;
 		}
 
 		#endregion

@@ -56,7 +56,7 @@ namespace Carbon.Network
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void Write(BinaryStreamWriter writer)
 		{
-			writer.Write(this.MessageType);
+			writer.Write((ushort)this.MessageType);
 			writer.Write(this.NumDataBytes);
 		}
 
@@ -64,14 +64,14 @@ namespace Carbon.Network
 		public bool CanRead(BinaryStreamReader reader)
 		{
 			// Checks that a whole header is available before Read is called. The size is the
-			// marshalled size of MessageType plus 4 bytes for the length.
-			return reader.BytesLeft >= Marshal.SizeOf(typeof(MessageType)) + sizeof(int);
+			// 2 bytes of MessageType (a ushort enum) plus 4 bytes for the length.
+			return reader.BytesLeft >= sizeof(ushort) + sizeof(int);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void Read(BinaryStreamReader reader)
 		{
-			this.MessageType = reader.ReadMessageType();
+			this.MessageType = (MessageType)reader.ReadUInt16();
 			this.NumDataBytes = reader.ReadInt32();
 		}
 

@@ -35,6 +35,7 @@ namespace Carbon.Network
 		LobbyMigrate,
 		LobbyChat,
 		LobbySessionStart,
+		LobbyHostMigrate,
 
 
 		// Session messages
@@ -44,6 +45,9 @@ namespace Carbon.Network
 		SessionChat,
 		SessionExitGame,
 		SessionKickVote,
+		SessionPlayerAPM,
+		SessionPlayerSurrenderVote,
+		SessionPlayerVariancePing,
 
 
 		// Game messages

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 
 namespace Carbon.Network
@@ -19,7 +20,7 @@ namespace Carbon.Network
         #region Private Types
         private class QueryContext
         {
-            private const double kPhaseTimeoutMS = 15 * 1000;
+            public double PhaseTimeoutMS;
 
             public readonly CarbonEndpoint Server;
 
@@ -49,6 +50,15 @@ namespace Carbon.Network
             private object mLock;
 
             [MethodImpl(MethodImplOptions.NoInlining)]
+            public QueryContext(CarbonEndpoint server)
+            {
+                this.Server     = server;
+                this.Phase      = QueryPhase.Start;
+                this.mCallbacks = new List<NATQueryCompletionDelegate>();
+                this.mLock      = new object();
+            }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
             public void SetNextPhase(NATSTUNQueryManager.QueryPhase phase)
             {
                 if(this.RunAllPhases == false)
@@ -67,8 +77,9 @@ namespace Carbon.Network
                 lock(mLock)
                 {
                     this.PhaseStarted   = true;
+                    this.PhaseComplete  = false;
                     this.PhaseExpiryTime =
-                        (long)(DateTime.UtcNow.GetElapsedMS() + kPhaseTimeoutMS);
+                        (long)(DateTime.UtcNow.GetElapsedMS() + this.PhaseTimeoutMS);
                 }
                 return;
             }
@@ -127,7 +138,7 @@ namespace Carbon.Network
             Complete,
         }
 
-        private enum NATBehaviour
+        internal enum NATBehaviour
         {
             Unknown,
             None,
@@ -149,12 +160,54 @@ namespace Carbon.Network
         private List<Guid> mCompletedRequests;
 
         private IPAddress[] mLocalAddresses;
+
+        private readonly int mPhaseTimeoutMS;
+        #endregion
+        #region Construction
+        /// <summary>
+        /// phaseTimeoutMS bounds the wait for each STUN answer; a query whose binding request
+        /// goes unanswered that long ends without public endpoints.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public NATSTUNQueryManager(int phaseTimeoutMS)
+        {
+            mPhaseTimeoutMS    = phaseTimeoutMS;
+            mSTUNProtocol      = new UDPSTUNWireProtocol();
+            mQueries           = new Dictionary<CarbonEndpoint, QueryContext>();
+            mActiveRequests    = new Dictionary<Guid, QueryContext>();
+            mCompletedQueries  = new List<CarbonEndpoint>();
+            mCompletedRequests = new List<Guid>();
+            mLocalAddresses    = new IPAddress[0];
+        }
+
+        /// <summary>
+        /// The protocol whose packets the transport sends to, and receives from, the servers
+        /// announced by OnNATServerDependencyAdded.
+        /// </summary>
+        public UDPSTUNWireProtocol STUNProtocol
+        {
+            get { return mSTUNProtocol; }
+        }
         #endregion
         #region Macros
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetLocalAddresses(IPAddress[] addresses)
         {
             mLocalAddresses = addresses;
+            return;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void EvaluateRemoteIPAddress(CarbonEndpoint        stunServer
+                                          , bool                  runAllTests
+                                          , NATQueryCompletionDelegate completionCallback)
+        {
+            if(mQueries.ContainsKey(stunServer) == false)
+            {
+                mQueries[stunServer] = new QueryContext(stunServer) { PhaseTimeoutMS = mPhaseTimeoutMS };
+                this.AddServerDependency(stunServer);
+            }
+            this.QueryNATInfo(stunServer, runAllTests, completionCallback);
             return;
         }
 
@@ -182,22 +235,33 @@ namespace Carbon.Network
             // Loop over the phase tasks, and querying on each in a sequence.
             foreach(var context in mQueries.Values)
             {
-                // Check to see if the query has aborted.
-                if(context.PhaseExpiryTime <= DateTime.UtcNow.GetElapsedMS())
+                // Check to see if the request has been started.
+                if(context.PhaseStarted == false)
                 {
+                    this.Context_Start(context);
+                    continue;
+                }
+
+                // Check to see if the query has aborted.
+                if(context.PhaseComplete == false &&
+                   context.PhaseExpiryTime <= DateTime.UtcNow.GetElapsedMS())
+                {
+                    // A filtering NAT drops the answers of filtering tests 2
+                    // and 3: their silence is a result.
+                    if(context.Phase == QueryPhase.NATFiltering2 ||
+                       context.Phase == QueryPhase.NATFiltering3)
+                    {
+                        context.EndPhase();
+                    }
+                    else
+                    {
                     // Query expired without response. Probably no UDP
                     // connectivity, or the server timed out/didn't get the
                     // response.
                     context.FilteringBehaviour = NATBehaviour.Unknown;
                     this.Context_Complete(context);
                     continue;
-                }
-
-                // Check to see if the request has been started.
-                if(context.PhaseStarted == false)
-                {
-                    this.Context_Start(context);
-                    continue;
+                    }
                 }
 
                 // Check to see if the request has been completed.
@@ -206,7 +270,12 @@ namespace Carbon.Network
                     continue;
                 }
 
-                // Determine how to advance the query.
+                // Take the results of the phase's test.
+                this.Context_EndPhase(context);
+
+                // Determine how to advance the query. The filtering tests
+                // run before the mapping tests reach the server's other
+                // address, so the NAT has no binding towards it yet.
                 switch(context.Phase)
                 {
                     case QueryPhase.Start:
@@ -222,28 +291,32 @@ namespace Carbon.Network
                         }
                         break;
                     case QueryPhase.Connectivity:
-                        context.SetNextPhase(QueryPhase.NATMapping1);
-                        System.Diagnostics.Trace.WriteLine("Connectivity -> NATMapping1");
+                        context.SetNextPhase(QueryPhase.NATFiltering1);
+                        System.Diagnostics.Trace.WriteLine("Connectivity -> NATFiltering1");
                         break;
                     case QueryPhase.NATMapping1:
                         context.SetNextPhase(QueryPhase.NATMapping2);
                         System.Diagnostics.Trace.WriteLine("NATMapping1 -> NATMapping2");
                         break;
                     case QueryPhase.NATMapping2:
-                        context.SetNextPhase(QueryPhase.NATFiltering1);
-                        System.Diagnostics.Trace.WriteLine("NATMapping2 -> NATFiltering1");
+                        context.SetNextPhase(QueryPhase.NATMapping3);
+                        System.Diagnostics.Trace.WriteLine("NATMapping2 -> NATMapping3");
+                        break;
+                    case QueryPhase.NATMapping3:
+                        context.SetNextPhase(QueryPhase.Complete);
+                        System.Diagnostics.Trace.WriteLine("NATMapping3 -> Complete");
                         break;
                     case QueryPhase.NATFiltering1:
                         context.SetNextPhase(QueryPhase.NATFiltering2);
                         System.Diagnostics.Trace.WriteLine("NATFiltering1 -> NATFiltering2");
                         break;
                     case QueryPhase.NATFiltering2:
-                        context.SetNextPhase(QueryPhase.Complete);
-                        System.Diagnostics.Trace.WriteLine("NATFiltering2 -> Complete");
+                        context.SetNextPhase(QueryPhase.NATFiltering3);
+                        System.Diagnostics.Trace.WriteLine("NATFiltering2 -> NATFiltering3");
                         break;
                     case QueryPhase.NATFiltering3:
-                        context.SetNextPhase(QueryPhase.Complete);
-                        System.Diagnostics.Trace.WriteLine("NATFiltering3 -> Complete");
+                        context.SetNextPhase(QueryPhase.NATMapping1);
+                        System.Diagnostics.Trace.WriteLine("NATFiltering3 -> NATMapping1");
                         break;
                     case QueryPhase.BindingLifetime:
                         context.SetNextPhase(QueryPhase.Complete);
@@ -252,11 +325,14 @@ namespace Carbon.Network
                     case QueryPhase.Complete:
                         this.Context_Complete(context);
                         System.Diagnostics.Trace.WriteLine("Query now done.");
-                        break;
+                        continue;
                     default:
                         // Not an expected case.
                         break;
                 }
+
+                // Start the test of the new phase.
+                this.Context_BeginPhase(context);
             } // foreach queries
 
             foreach(var serverEndpoint in mCompletedQueries)
@@ -269,9 +345,7 @@ namespace Carbon.Network
 
             foreach(var transactionID in mCompletedRequests)
             {
-                var context = mActiveRequests[transactionID];
                 mActiveRequests.Remove(transactionID);
-                mQueries.Remove(context.Server);
             }
             mCompletedRequests.Clear();
             return;
@@ -280,22 +354,16 @@ namespace Carbon.Network
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Context_Start(QueryContext context)
         {
-            var address = mLocalAddresses.GetFirstAddressForFamily(
-                            context.Server.Endpoint.Address.GetAddressFamily()
-                          );
-
             // Register for the callback to obtain (if we haven't already).
             if(context.PhaseContextKey == null)
             {
-                context.PhaseContextKey = new Object();
+                context.PhaseContextKey = context.Server;
 
-                mSTUNProtocol.OnReceivedBindingResponse += 
+                mSTUNProtocol.OnTransactionResponseReceived += 
                 (contextKey, transactionID) =>
                 {
                     if((context.PhaseContextKey == contextKey) &&
-                       (context.PhaseTransactionID == transactionID) &&
-                       (context.Phase != QueryPhase.NATMapping2) &&
-                       (context.Phase != QueryPhase.NATMapping3))
+                       (context.PhaseTransactionID == transactionID))
                     {
                         var protocol = mSTUNProtocol;
                         var attribs  = new Dictionary<UDPSTUNWireProtocol.AttributeType, Object>(10);
@@ -310,11 +378,11 @@ namespace Carbon.Network
                 };
             }
             context.PhaseTransactionID = 
-                                   mSTUNProtocol.SendBindingRequest(
-                                       context.Server.Endpoint
-                                     , address
-                                     , 0
-                                     , context.PhaseContextKey
+                                   this.SendBindingRequest(
+                                       context
+                                     , context.Server
+                                     , false
+                                     , false
                                      );
             mActiveRequests[context.PhaseTransactionID] = context;
 
@@ -332,17 +400,85 @@ namespace Carbon.Network
 
             mCompletedQueries.Add(context.Server);
 
+            var publicAddress = context.ConnectivityAddress;
             context.RunCallbacks(NATSTUNQueryManager.MapToNATType(
                                         context.MappingBehaviour
                                       , context.FilteringBehaviour)
-                               , context.ConnectivityAddress
-                               , context.ConnectivityAltAddress);
+                               , publicAddress?.AddressFamily == AddressFamily.InterNetwork   ? publicAddress : null
+                               , publicAddress?.AddressFamily == AddressFamily.InterNetworkV6 ? publicAddress : null);
 
-            if(this.OnNATServerDependencyRemoved != null)
+            this.RemoveServerDependency(context.Server);
+            this.RemoveServerDependency(context.ServerAlt);
+            this.RemoveServerDependency(context.ServerAltAddrOnly);
+
+            return;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void Context_BeginPhase(QueryContext context)
+        {
+            this.BeginConnectivityTest(context);
+            this.BeginNATMappingTest(context);
+            this.BeginNATFilteringTest(context);
+            this.BeginBindingLifetimeTest(context);
+
+            // Filtering test 1 is the binding request of the start phase,
+            // and the summary of the complete phase sends nothing.
+            if(context.Phase == QueryPhase.NATFiltering1 ||
+               context.Phase == QueryPhase.Complete)
             {
-                this.OnNATServerDependencyRemoved(context.Server);
+                context.EndPhase();
             }
+            return;
+        }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void Context_EndPhase(QueryContext context)
+        {
+            this.EndConnectivityTest(context);
+            this.EndNATMappingTest(context);
+            this.EndNATFilteringTest(context);
+            this.EndBindingLifetimeTest(context);
+            return;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private Guid SendBindingRequest(QueryContext context
+                                      , CarbonEndpoint server
+                                      , bool changeIP
+                                      , bool changePort)
+        {
+            UDPSTUNWireProtocol.TransactionRequestWriteToken token;
+            UDPSTUNWireProtocol.CreateBindingRequest(out token);
+            if(changeIP || changePort)
+            {
+                UDPSTUNWireProtocol.WriteChangeRequestAttribute(ref token, changeIP, changePort);
+            }
+            context.PhaseContextKey = server;
+            return mSTUNProtocol.SendRequest(server, token);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void AddServerDependency(CarbonEndpoint server)
+        {
+            // The transport sends this server's packets from the host socket.
+            this.OnNATServerDependencyAdded(server, true);
+            if(mSTUNProtocol.IsContextActive(server) == false)
+            {
+                mSTUNProtocol.CreateSerializationContext(server);
+            }
+            return;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void RemoveServerDependency(CarbonEndpoint server)
+        {
+            if(server == null)
+            {
+                return;
+            }
+            mSTUNProtocol.DestroySerializationContext(server);
+            this.OnNATServerDependencyRemoved(server);
             return;
         }
 
@@ -363,8 +499,9 @@ namespace Carbon.Network
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void EndConnectivityTest(QueryContext context)
         {
-            // Check to see if this is the correct phase.
-            if(context.Phase != QueryPhase.Connectivity)
+            // Check to see if this is the correct phase: the primary
+            // packet exchange is the start phase's binding request.
+            if(context.Phase != QueryPhase.Start || context.PhaseAttributes == null)
             {
                 return;
             }
@@ -374,7 +511,7 @@ namespace Carbon.Network
                 UDPSTUNWireProtocol.AttributeType.XorMappedAddress
                                    , out resultAddrObj);
             context.PhaseAttributes.TryGetValue(
-                UDPSTUNWireProtocol.AttributeType.XorMappedAddressAlt
+                UDPSTUNWireProtocol.AttributeType.OtherAddress
                                    , out resultAddrAltObj);
 
             // We should at least receive the primary address
@@ -386,11 +523,22 @@ namespace Carbon.Network
                 // deterministic binding that preserves internal port offsets.
                 context.ConnectivityAddress =
                     (IPEndPoint)resultAddrObj;
+
+                // The mapping of a local address: no NAT (RFC 5780 4.3).
+                if(Array.IndexOf(mLocalAddresses, context.ConnectivityAddress.Address) >= 0)
+                {
+                    context.MappingBehaviour = NATBehaviour.None;
+                }
             }
-            if(resultAddrAltObj != null)
+            if(resultAddrAltObj != null && context.RunAllPhases)
             {
-                context.ConnectivityAltAddress =
-                    (IPEndPoint)resultAddrAltObj;
+                // The server's other address (RFC 5780 OTHER-ADDRESS), and
+                // its other IP on the primary port.
+                var serverAlt = (IPEndPoint)resultAddrAltObj;
+                context.ServerAlt = new IPv4Endpoint(serverAlt);
+                context.ServerAltAddrOnly = new IPv4Endpoint(serverAlt.Address, (ushort)context.Server.Endpoint.Port);
+                this.AddServerDependency(context.ServerAlt);
+                this.AddServerDependency(context.ServerAltAddrOnly);
             }
 
             // Discard results.
@@ -402,10 +550,37 @@ namespace Carbon.Network
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void BeginNATMappingTest(QueryContext context)
         {
-            // 2 phases here to test endpoint independent mapping.
+            // Check to see if this is the correct phase, and if the mapping
+            // is still to find (no NAT, or stable at phase 2, ends it) with
+            // the server's other address.
+            if((context.Phase != QueryPhase.NATMapping1) &&
+               (context.Phase != QueryPhase.NATMapping2) &&
+               (context.Phase != QueryPhase.NATMapping3))
+            {
+                return;
+            }
+            if(context.MappingBehaviour != NATBehaviour.Unknown || context.ServerAlt == null)
+            {
+                context.EndPhase();
+                return;
+            }
+
+            // 3 phases here to test endpoint independent mapping.
             // This replicates the logic in
-            // https://tools.ietf.org/html/rfc5780#section-4.3.1.
-            if(context.Phase == QueryPhase.NATMapping2)
+            // https://tools.ietf.org/html/rfc5780#section-4.3.
+            if(context.Phase == QueryPhase.NATMapping1)
+            {
+                // Send a mapping request for the secondary IP, primary port.
+                context.PhaseTransactionID  = this.SendBindingRequest(
+                                                  context
+                                                , context.ServerAltAddrOnly
+                                                , false
+                                                , false
+                                                );
+                mActiveRequests[context.PhaseTransactionID] = context;
+                context.StartPhase();
+            }
+            else if(context.Phase == QueryPhase.NATMapping2)
             {
                 // If our mapping is stable, keep running transactions.
                 if(object.Equals(context.ConnectivityAddress, context.ConnectivityAltAddress))
@@ -417,16 +592,12 @@ namespace Carbon.Network
                 }
                 else
                 {
-                    // Send a mapping request for the secondary IP and test.
-                    var address = mLocalAddresses.GetFirstAddressForFamily(
-                                      context.Server.Endpoint.Address.GetAddressFamily()
-                                  );
-                    context.PhaseComplete       = false;
-                    context.PhaseTransactionID  = mSTUNProtocol.SendBindingRequest(
-                                                      context.ServerAltAddrOnly.Endpoint
-                                                    , address
-                                                    , 0
-                                                    , context.PhaseContextKey
+                    // Send a mapping request for the secondary IP and port and test.
+                    context.PhaseTransactionID  = this.SendBindingRequest(
+                                                      context
+                                                    , context.ServerAlt
+                                                    , false
+                                                    , false
                                                     );
                     mActiveRequests[context.PhaseTransactionID] = context;
                     context.StartPhase();
@@ -442,52 +613,42 @@ namespace Carbon.Network
                     System.Diagnostics.Trace.Assert((context.Phase == QueryPhase.NATMapping3), "Incorrect query manager context phase.");
                 }
 
-                // Victory lap.
+                // Victory lap: phase 3 mapped apart from phase 2.
                 context.MappingBehaviour = NATBehaviour.AddressPortDependent;
                 context.EndPhase();
             }
-
-            // Call this regardless to deal with the weird case where we don't
-            // support primary connectivity in the first instance.
-            mCompletedQueries.Add(context.Server);
-
-            context.RunCallbacks(NATSTUNQueryManager.MapToNATType(
-                                        context.MappingBehaviour
-                                      , context.FilteringBehaviour)
-                               , context.ConnectivityAddress
-                               , context.ConnectivityAltAddress);
-
-            if(this.OnNATServerDependencyRemoved != null)
-            {
-                this.OnNATServerDependencyRemoved(context.Server);
-            }
-
             return;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void EndNATMappingTest(QueryContext context)
         {
-            if((context.Phase != QueryPhase.NATMapping2) &&
-               (context.Phase != QueryPhase.NATMapping3))
+            if(((context.Phase != QueryPhase.NATMapping1) &&
+                (context.Phase != QueryPhase.NATMapping2)) ||
+               (context.PhaseAttributes == null))
             {
                 return;
             }
 
             Object resultAddrAltObj;
             context.PhaseAttributes.TryGetValue(
-                UDPSTUNWireProtocol.AttributeType.XorMappedAddressAlt
+                UDPSTUNWireProtocol.AttributeType.XorMappedAddress
                                    , out resultAddrAltObj);
 
             // We should at least receive the primary address
             // value for a binding request.
-            if(resultAddrAltObj != null)
+            if(resultAddrAltObj != null && context.Phase == QueryPhase.NATMapping1)
             {
                 // From https://tools.ietf.org/html/rfc4787#section-10
                 // all NAT devices are expected to support a predictable
                 // deterministic binding that preserves internal port offsets.
                 context.ConnectivityAltAddress =
                     (IPEndPoint)resultAddrAltObj;
+            }
+            else if(object.Equals(resultAddrAltObj, context.ConnectivityAltAddress))
+            {
+                // Phase 3 mapped like phase 2: the mapping follows the address.
+                context.MappingBehaviour = NATBehaviour.AddressDependent;
             }
 
             // Discard results.
@@ -501,6 +662,12 @@ namespace Carbon.Network
         {
             // Do nothing if we're not doing a filtering test.
             // ***two stage*** to determine presence of an ALG.
+            if((context.Phase != QueryPhase.NATFiltering2) &&
+               (context.Phase != QueryPhase.NATFiltering3) &&
+               (context.Phase != QueryPhase.Complete))
+            {
+                return;
+            }
             if(context.Phase == QueryPhase.NATFiltering2)
             {
                 // Only bother to test filtering if the server
@@ -509,11 +676,11 @@ namespace Carbon.Network
                 {
                     // Send a modified binding request from the alt., fail if
                     // we get a response.
-                    context.PhaseTransactionID  = mSTUNProtocol.SendFilterChangeRequest(
-                                                        context.ServerAlt.Endpoint
-                                                      , context.Server.Endpoint
+                    context.PhaseTransactionID  = this.SendBindingRequest(
+                                                        context
+                                                      , context.Server
                                                       , true  // change both ports
-                                                      , context.PhaseContextKey
+                                                      , true
                                                       );
                     mActiveRequests[context.PhaseTransactionID] = context;
                     context.StartPhase();
@@ -528,13 +695,20 @@ namespace Carbon.Network
             }
             else if(context.Phase == QueryPhase.NATFiltering3)
             {
+                // Skip when phase 2 passed the filter or had no alt. endpoint.
+                if(context.FilteringBehaviour != NATBehaviour.Unknown || context.ServerAlt == null)
+                {
+                    context.EndPhase();
+                    return;
+                }
                 // Test to see if we get passed an AddressDependent
-                // filter over from the alt. endpoint.
-                context.PhaseTransactionID  = mSTUNProtocol.SendFilterChangeRequest(
-                                                    context.Server.Endpoint
-                                                  , context.ServerAlt.Endpoint
-                                                  , false // change IP only
-                                                  , context.PhaseContextKey
+                // filter over from the alt. endpoint: the answer comes from
+                // the primary IP on the alt. port.
+                context.PhaseTransactionID  = this.SendBindingRequest(
+                                                    context
+                                                  , context.ServerAlt
+                                                  , true  // change IP only
+                                                  , false
                                                   );
                 mActiveRequests[context.PhaseTransactionID] = context;
                 context.StartPhase();
@@ -550,8 +724,11 @@ namespace Carbon.Network
                 }
 
                 // Call this regardless in case we skip stage 3.
-                // Report address and port dependent filtering.
-                if(context.FilteringBehaviour != NATBehaviour.EndpointIndependent)
+                // Report address and port dependent filtering when both
+                // stages ran unanswered.
+                if(context.RunAllPhases &&
+                   context.ServerAlt != null &&
+                   context.FilteringBehaviour == NATBehaviour.Unknown)
                 {
                     context.FilteringBehaviour = NATBehaviour.AddressPortDependent;
                 }
@@ -571,12 +748,22 @@ namespace Carbon.Network
 
             if(context.Phase == QueryPhase.NATFiltering2)
             {
+                // An answer from the alt. address passed the filter.
+                if(context.PhaseAttributes != null)
+                {
+                    context.FilteringBehaviour = NATBehaviour.EndpointIndependent;
+                }
                 // Discard results.
                 context.PhaseAttributes = null;
                 context.EndPhase();
             }
             else if(context.Phase == QueryPhase.NATFiltering3)
             {
+                // An answer from the primary IP, alt. port passed the filter.
+                if(context.PhaseAttributes != null)
+                {
+                    context.FilteringBehaviour = NATBehaviour.AddressDependent;
+                }
                 // Discard results.
                 context.PhaseAttributes = null;
                 context.EndPhase();
@@ -655,21 +842,74 @@ namespace Carbon.Network
             //       STUN.
             //
             Object attribVal;
+            UDPSTUNWireProtocol.TransactionResponseReadToken response, token;
+            IPEndPoint address;
+            if(protocol.ReadResponseBegin(contextKey, transactionID, out response) == false)
+            {
+                return;
+            }
 
-            attribVal = protocol.RetrieveAttribute(
-                            contextKey
-                          , transactionID
+            // Each read starts from the first attribute.
+            token = response;
+            attribVal = UDPSTUNWireProtocol.ReadAddressTypeAttribute(
+                            ref token
+                          , out address
                           , UDPSTUNWireProtocol.AttributeType.XorMappedAddress
-                        );
+                        ) ? address : null;
             responseDict[UDPSTUNWireProtocol.AttributeType.XorMappedAddress] = attribVal;
 
-            attribVal = protocol.RetrieveAttribute(
-                            contextKey
-                          , transactionID
-                          , UDPSTUNWireProtocol.AttributeType.XorMappedAddressAlt
-                        );
-            responseDict[UDPSTUNWireProtocol.AttributeType.XorMappedAddressAlt] = attribVal;
+            token = response;
+            attribVal = UDPSTUNWireProtocol.ReadAddressTypeAttribute(
+                            ref token
+                          , out address
+                          , UDPSTUNWireProtocol.AttributeType.OtherAddress
+                        ) ? address : null;
+            responseDict[UDPSTUNWireProtocol.AttributeType.OtherAddress] = attribVal;
+
+            protocol.ReadResponseEnd(contextKey, transactionID);
             return;
+        }
+
+        /// <summary>
+        /// The NAT type of RFC 5780's mapping and filtering behaviours
+        /// (RFC 4787 terms; cones are the endpoint independent mappings).
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static NatType MapToNATType(NATBehaviour mapping
+                                          , NATBehaviour filtering)
+        {
+            if(mapping == NATBehaviour.None)
+            {
+                return NatType.None;
+            }
+            switch(mapping)
+            {
+                case NATBehaviour.EndpointIndependent:
+                    switch(filtering)
+                    {
+                        case NATBehaviour.EndpointIndependent:  return NatType.FullCone;
+                        case NATBehaviour.AddressDependent:     return NatType.RestrictedCone;
+                        case NATBehaviour.AddressPortDependent: return NatType.PortRestrictedCone;
+                    }
+                    break;
+                case NATBehaviour.AddressDependent:
+                    switch(filtering)
+                    {
+                        case NATBehaviour.EndpointIndependent:  return NatType.Type4_ADM_EIF;
+                        case NATBehaviour.AddressDependent:     return NatType.Type5_ADM_ADF;
+                        case NATBehaviour.AddressPortDependent: return NatType.Type6_ADM_APDF;
+                    }
+                    break;
+                case NATBehaviour.AddressPortDependent:
+                    switch(filtering)
+                    {
+                        case NATBehaviour.EndpointIndependent:  return NatType.Type7_APDM_EIF;
+                        case NATBehaviour.AddressDependent:     return NatType.Type8_ADPM_ADF;
+                        case NATBehaviour.AddressPortDependent: return NatType.Symmetric;
+                    }
+                    break;
+            }
+            return NatType.Unknown;
         }
         #endregion
     } // NATSTUNQueryManager

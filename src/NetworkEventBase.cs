@@ -13,5 +13,10 @@ namespace Carbon.Network
         /// The unique ID value for the destination group.
         /// </summary>
         public ulong DestinationGroupID { get; private set; }
+
+        protected NetworkEventBase(ulong destinationGroupID)
+        {
+            this.DestinationGroupID = destinationGroupID;
+        }
     }
 }

@@ -16,6 +16,12 @@ namespace Carbon.Network
         /// uint.MaxValue is reserved to mean "no endpoint" across all suites.
         /// </summary>
         private const uint kGloballyInvalidEndpointID = uint.MaxValue;
+        /// <summary>
+        /// Endpoint IDs carry their suite in these bits: all set for the Carbon suite, the suite ID
+        /// for any other suite.
+        /// </summary>
+        private const uint kProtocolSuiteIDBits = 0x00F00000;
+        private const int kProtocolSuiteIDShift = 20;
         private bool mNetworkAvailable = false;
         private Dictionary<int, IProtocolSuite> mProtocolSuites;
         private int mNextProtocolSuiteID = 0;
@@ -71,7 +77,8 @@ namespace Carbon.Network
             suiteID = mNextProtocolSuiteID;
             ++mNextProtocolSuiteID;
 
-            suite.BindProtocolSuite(this, suiteID);
+            // The Carbon suite's endpoints carry mProtocolSuiteIDMask, those of other suites their ID.
+            suite.BindSuite(mProtocolSuiteIDMask != 0 ? mProtocolSuiteIDMask : (uint)suiteID << kProtocolSuiteIDShift, kProtocolSuiteIDBits);
         }
 
         public IProtocolSuite GetProtocolSuite(int suiteID)
@@ -121,14 +128,9 @@ namespace Carbon.Network
             mNetworkAvailable = true;
 
             // Start the Carbon suite.  All other protocols will not receive messages until the network traffic is enabled.
-            IPeerDescriptor lDescriptor = null;
-            // The Carbon suite is bound again before it starts, with the same ID it got when it
-            // was added.
-            mProtocolSuites[mCarbonProtocolSuiteID].BindProtocolSuite(this, mCarbonProtocolSuiteID);
-            mProtocolSuites[mCarbonProtocolSuiteID].StartPeerLayer(out lDescriptor);
+            // Its transport reports the local peer descriptor through PeerDescriptorChanged as it starts.
+            mProtocolSuites[mCarbonProtocolSuiteID].Start();
 
-            // The peer descriptor may change during protocol suite startup (Steam needs to ready its P2P).
-            PeerDescriptorChanged(lDescriptor);
             OnNetworkAvailabilityChanged?.Invoke(true);
         }
 
@@ -141,7 +143,7 @@ namespace Carbon.Network
 
             mNetworkAvailable = false;
             // Only the Carbon suite's peer layer is stopped. Other suites keep being pumped.
-            mProtocolSuites[mCarbonProtocolSuiteID].StopPeerLayer();
+            mProtocolSuites[mCarbonProtocolSuiteID].Stop();
 
             OnNetworkAvailabilityChanged?.Invoke(false);
         }
@@ -151,17 +153,10 @@ namespace Carbon.Network
         /// </summary>
         public void PumpNetwork()
         {
-            // Process the layers in lock step; they are ordered in reverse of dependency by design.
+            // Process the suites in the order they were added.
             foreach(KeyValuePair<int, IProtocolSuite> lProtocolSuite in mProtocolSuites)
             {
-                // Every suite finishes ProcessLayer before any suite runs its epilogue.
-                lProtocolSuite.Value.ProcessLayer();    // should be one tick of any async functionality needed by that suite.
-            }
-
-            // Now the peer descriptor has been eval'd to service static association to connections.
-            foreach (KeyValuePair<int, IProtocolSuite> lProtocolSuite in mProtocolSuites)
-            {
-                lProtocolSuite.Value.ProcessLayerEpilogue(); // should be one tick of any async functionality needed by that suite.
+                lProtocolSuite.Value.Update();    // should be one tick of any async functionality needed by that suite.
             }
         }
 
@@ -170,62 +165,74 @@ namespace Carbon.Network
         /// </summary>
         private void CreateCarbonSuite(CarbonSuiteSettings settings)
         {
-            // Allocate the carbon suite and window system support layer.
-            CarbonProtocolSuite lCarbonProtocolSuite = new CarbonProtocolSuite();
+            // The datagram factory is shared by the suite's aspects and the application's datagrams.
+            mDatagramFactory = new DatagramFactory();
+            mDatagramFactory.Initialize();
 
-            // Need the transport layer to satisify creation of the Carbon suite network.
-            bool lNetworkLayerReady = lCarbonProtocolSuite.SetupNetworkLayer(this, settings.GamePort, mProtocolSuiteIDMask);
-            // This check exists only in debug builds. A failed setup continues in release builds.
-            System.Diagnostics.Debug.Assert(lNetworkLayerReady, "NetworkManager.SetupCarbonSuite: configuration of the Carbon transport layer has failed.");
+            // The simulation sits between the transport's socket and its wire protocol when asked for.
+            OSIModelSimulation lSimulator = null;
+            if (settings.ApplyNetworkSimulation)
+            {
+                lSimulator = new OSIModelSimulation();
+                lSimulator.Initialize();
+            }
 
-            // Hook up the Carbon suite to event callbacks from the NetworkManager.
-            OnNetworkInformationChanged += lCarbonProtocolSuite.OnNetworkInformationChanged;
+            UDPTransportManager lTransport = new UDPTransportManager(new UDPTransportManager.UDPTransportSettings
+            {
+                Simulator = lSimulator,
+                WireProtocol = new ReliableUDPWireProtocol(new ReliableUDPWireProtocol.Settings
+                {
+                    MaximumExpectedContexts = settings.MaxPeers,
+                    NetworkPacketLogFile = settings.NetworkPacketLogFile,
+                }),
+                ListenPort = settings.GamePort,
+                MaxPeers = settings.MaxPeers,
+                PerSocketSendBuffer = kDefaultPerSocketSendBufferSize,
+                PerSocketRecvBuffer = kDefaultPerSocketRecvBufferSize,
+                PerPhaseSendBudget = kDefaultPerPhaseSendBudget,
+                SendPhaseFrequencyHz = kDefaultSendPhaseFrequencyHz,
+                EndpointShutdownGracePeriodMS = kDefaultEndpointShutdownTimeMS,
+                EndpointIdleGracePeriodMS = kDefaultEndpointIdleGraceTimeMS,
+                SegmentReassemblyGraceTimeMS = kDefaultSegmentReassemblyGraceTimeMS,
+                LocalNetworkOnly = settings.LocalPlayOnly,
+                CaptureNetworkTraffic = settings.CaptureGameTraffic,
+                CaptureFilename = settings.NetworkPcapFile,
+            });
 
-            // Allocate the suites for the managed protocol suites - order is important!
-            List<IProtocolSuite> lProtocolSuiteList = new List<IProtocolSuite>();
-            // The Carbon suite is first in the list, and the other layers follow in the order they
-            // are added.
-            lProtocolSuiteList.Add(lCarbonProtocolSuite);
+            ProtocolSuiteConfig lSuiteConfig = new ProtocolSuiteConfig
+            {
+                Notifier = this,
+                Factory = mDatagramFactory,
+                TransportManager = lTransport,
+                QoSManager = new QoSProbeManager(new QoSProbeManager.Settings { MaxConcurrentProbes = kDefaultMaxConcurrentQoSProbes }),
+                // The endpoint store takes a power of two.
+                EndpointStore = new CarbonEndpointStore(new CarbonEndpointStore.Settings { MaxEndpoints = (ushort)System.Numerics.BitOperations.RoundUpToPowerOf2((uint)settings.MaxPeers) }),
+                ConnectionStore = new CarbonConnectionStore(new CarbonConnectionStore.Settings { MaxConcurrentConnections = settings.MaxPeers }),
+            };
 
-            // Create a debug network layer for profiling mnetwork simulation (can switch between network simulation and profiling of the steam RPC without recompile).
-            UDPDebugNetworkLayer lTransport = new CarbonAuthenticationTransportLayer();
+            // The transport reports the local peer descriptor when it starts and whenever it changes.
+            lTransport.OnLocalPeerDescriptorUpdated += PeerDescriptorChanged;
+            mCarbonPeerDescriptor = CarbonPeerDescriptor.CreateEmptyDescriptor();
 
-            SessionConnectionManagerLayer lSessionConnectionLayer = new SessionConnectionManagerLayer();
-
-            QualityOfServiceLayer lQOSLayer = new QualityOfServiceLayer();
-            SessionStateLayer lSessionLayer = new SessionStateLayer();
-            ReliableTransportLayer lReliableTransportLayer = new ReliableTransportLayer();
-
-            // Shutdown these layers after the engine has had a chance to destroy all the objects.
-            lSessionLayer.RegisterPostClientShutdown(lReliableTransportLayer.Shutdown);
-            lReliableTransportLayer.RegisterPostClientShutdown(lTransport.Shutdown);
-
-            // Transfer ownership of these protocol layers to the protocol suite.
-            lProtocolSuiteList.Add(lSessionConnectionLayer);
-            lProtocolSuiteList.Add(lQOSLayer);
-            lProtocolSuiteList.Add(lSessionLayer);
-            lProtocolSuiteList.Add(lReliableTransportLayer);
-            lProtocolSuiteList.Add(lTransport);
-
-            // REVIEW: is there any purpose behind layer determinism (does it improve startup or shutdown order) defined by the add protocol suite call position?
             mProtocolSuiteIDMask = 0x00F00000;
-            AddProtocolSuite(new ProtocolSuite(lProtocolSuiteList.ToArray()), out mCarbonProtocolSuiteID);
+            AddProtocolSuite(ProtocolSuite<UDPTransportManager, QoSProbeManager, CarbonEndpointStore, CarbonConnectionStore>.BuildSuite(lSuiteConfig), out mCarbonProtocolSuiteID);
             mProtocolSuiteIDMask = 0;
-
-            // Make sure to use the peer layer for the actual peer descriptor as the Steam peer layer may override the CarbonPeerDescriptor that is actually reported.
-            mCarbonPeerDescriptor = (IPeerDescriptor)lSessionConnectionLayer.GetPeerDescriptor();
         }
 
         public void AttachProfilingHooks(Action<string> scopeBegin, Action<string> scopeEnd)
         {
-            MeasureProfilerTimer.ScopeBeginHook = scopeBegin;
-            MeasureProfilerTimer.ScopeEndHook = scopeEnd;
+            foreach (IProtocolSuite lProtocolSuite in mProtocolSuites.Values)
+            {
+                lProtocolSuite.AttachProfilingHooks(scopeBegin, scopeEnd);
+            }
         }
 
         public void DetachProfilingHooks()
         {
-            MeasureProfilerTimer.ScopeBeginHook = null;
-            MeasureProfilerTimer.ScopeEndHook = null;
+            foreach (IProtocolSuite lProtocolSuite in mProtocolSuites.Values)
+            {
+                lProtocolSuite.DetachProfilingHooks();
+            }
         }
 
         public struct CarbonSuiteSettings
@@ -255,9 +262,19 @@ namespace Carbon.Network
 
         private void PeerDescriptorChanged(IPeerDescriptor newDescriptor)
         {
-            // Ensure that the peer descriptor being seen externally belongs to the NetworkManager suite.
-            System.Diagnostics.Debug.Assert(ExtractProtocolSuiteID(newDescriptor.EndpointID) == mProtocolSuiteIDMask, "NetworkManager.PeerDescriptorChanged : The provided descriptor does not belong to the NetworkManager probability suite.");
+            // Ensure that the peer descriptor being seen externally belongs to the Carbon suite.
+            System.Diagnostics.Debug.Assert(newDescriptor is CarbonPeerDescriptor, "NetworkManager.PeerDescriptorChanged : The provided descriptor does not belong to the NetworkManager Carbon suite.");
+            mCarbonPeerDescriptor = newDescriptor;
             OnNetworkPeerDescriptorChanged?.Invoke(newDescriptor);
+        }
+
+        /// <summary>
+        /// The suite an endpoint ID belongs to, from its bits 0x00F00000.
+        /// </summary>
+        private int ExtractProtocolSuiteID(uint endpointID)
+        {
+            uint lSuiteBits = endpointID & kProtocolSuiteIDBits;
+            return lSuiteBits == kProtocolSuiteIDBits ? mCarbonProtocolSuiteID : (int)(lSuiteBits >> kProtocolSuiteIDShift);
         }
         #endregion
     }

@@ -4,8 +4,7 @@ namespace Carbon.Network
 	using Core.Events;
 
 	/// <summary>
-	/// Reports a change in matchmaking connectivity. State has a private setter, so it is filled in
-	/// outside the shown code.
+	/// Reports a change in matchmaking connectivity. State is filled in by the constructor.
 	/// </summary>
 	public class NetworkMatchMakingConnectivityEvent : NetworkEventBase
 	{
@@ -20,5 +19,14 @@ namespace Carbon.Network
 		}
 
 		#endregion
+
+		/// <summary>
+		/// Uses ulong.MaxValue as the group id because matchmaking connectivity belongs to no group.
+		/// </summary>
+		public NetworkMatchMakingConnectivityEvent(NetworkConnectivityState state)
+			: base(ulong.MaxValue)
+		{
+			this.State = state;
+		}
 	}
 }

@@ -20,6 +20,16 @@ namespace Carbon.Network
 
 		#endregion
 
+		#region Constructors
+
+		protected NetworkPlayerEventBase(NetworkPlayerID playerID, ulong destinationGroupID)
+			: base(destinationGroupID)
+		{
+			this.PlayerID = playerID;
+		}
+
+		#endregion
+
 		#region Methods
 
 		[MethodImpl(MethodImplOptions.NoInlining)]

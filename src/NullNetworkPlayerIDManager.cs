@@ -35,9 +35,9 @@ namespace Carbon.Network
 
 		public NullNetworkPlayerIDManager()
 		{
-			// mNextPlayerID is a per-instance field starting at 0, so every manager built this way
-			// gets a local ID of 0.
-			this.mLocalPlayerID.ID = this.mNextPlayerID++;
+			// mNextPlayerID is a per-instance field starting at 0; it is advanced first, so every
+			// manager built this way gets a local ID of 1 and never kInvalidID (0).
+			this.mLocalPlayerID.ID = ++this.mNextPlayerID;
 		}
 
 		public override NetworkPlayerID GetPlayerID(ulong id)

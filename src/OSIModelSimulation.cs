@@ -13,7 +13,7 @@ namespace Carbon.Network
         /// <summary>
         /// Settings used for simulating network conditions within the stack.
         /// </summary>
-        public Settings SimSettings { get; private set; }
+        public Settings SimSettings { get; set; }
         
         private bool mActive;
 
@@ -35,8 +35,10 @@ namespace Carbon.Network
         private System.Random mRandomizer;
         private HashSet<IEndpoint> mAddressExclusions;
         private Queue<SimulatedSendRecvRecord> mDelayedRecvRecords;
+        private Queue<SimulatedSendRecvRecord> mDelayedSendRecords;
         private ObjectPool<SimulatedSendRecvRecord> mRecordPool;
-        private long mEarliestRelease;
+        private long mEarliestRecvRelease;
+        private long mEarliestSendRelease;
         private long mLastUpdate;
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -44,8 +46,10 @@ namespace Carbon.Network
         {
             mRandomizer = new System.Random();
             mDelayedRecvRecords = new Queue<SimulatedSendRecvRecord>();
+            mDelayedSendRecords = new Queue<SimulatedSendRecvRecord>();
             mRecordPool = new ObjectPool<SimulatedSendRecvRecord>(1, ()=> new SimulatedSendRecvRecord());
-            mEarliestRelease = long.MaxValue;
+            mEarliestRecvRelease = long.MaxValue;
+            mEarliestSendRelease = long.MaxValue;
             mLastUpdate = -1;
         }
 
@@ -61,6 +65,20 @@ namespace Carbon.Network
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void Receive()
         {
+            Release(mDelayedRecvRecords, ref mEarliestRecvRelease, OnSimulatedRecv);
+        }
+
+        /// <summary>
+        /// Releases the outbound network data whose simulated delay has passed.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void Send()
+        {
+            Release(mDelayedSendRecords, ref mEarliestSendRelease, OnSimulatedSend);
+        }
+
+        private void Release(Queue<SimulatedSendRecvRecord> records, ref long earliestRelease, SimulatedNetworkPacketReleasedDelegate release)
+        {
             if (!Active)
             {
                 return;
@@ -72,30 +90,28 @@ namespace Carbon.Network
                 mLastUpdate = currTime;
             }
 
-            // Nothing is released before the earliest recorded release time; once reached, the
-            // whole queue is drained, including records whose own release time is later.
-            bool shouldSend = currTime >= mEarliestRelease;
+            // Nothing is released before the earliest recorded release time; once reached, every
+            // record that is due is released and the others keep their places in the queue.
+            bool shouldSend = currTime >= earliestRelease;
 
             if (shouldSend)
             {
-                // Reset so the next SimulateReceive sets a fresh earliest release time.
-                mEarliestRelease = long.MaxValue;
+                // Recomputed from the records that stay queued.
+                earliestRelease = long.MaxValue;
 
-                if (mDelayedRecvRecords.Count > 0)
+                int count = records.Count;
+                for (int i = 0; i < count; ++i)
                 {
-                    SimulatedSendRecvRecord record = mDelayedRecvRecords.Dequeue();
-                    while (record != null)
+                    SimulatedSendRecvRecord record = records.Dequeue();
+                    if (record.ReleaseTimestamp > currTime)
                     {
-                        OnSimulatedRecv.Invoke(record.From, record.Msg, record.MsgSize);
-                        mRecordPool.Return(record);
-
-                        if (mDelayedRecvRecords.Count <= 0)
-                        {
-                            break;
-                        }
-
-                        record = mDelayedRecvRecords.Dequeue();
+                        records.Enqueue(record);
+                        earliestRelease = System.Math.Min(earliestRelease, record.ReleaseTimestamp);
+                        continue;
                     }
+
+                    release.Invoke(record.From, record.Msg, record.MsgSize);
+                    mRecordPool.Release(record);
                 }
             }
 
@@ -105,10 +121,21 @@ namespace Carbon.Network
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public bool SimulateReceive(IEndpoint src, byte[] msg, int msgSize)
         {
+            return Simulate(mDelayedRecvRecords, ref mEarliestRecvRelease, OnSimulatedRecv, src, msg, msgSize);
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public bool SimulateSend(IEndpoint dst, byte[] msg, int msgSize)
+        {
+            return Simulate(mDelayedSendRecords, ref mEarliestSendRelease, OnSimulatedSend, dst, msg, msgSize);
+        }
+
+        private bool Simulate(Queue<SimulatedSendRecvRecord> records, ref long earliestRelease, SimulatedNetworkPacketReleasedDelegate release, IEndpoint src, byte[] msg, int msgSize)
+        {
             if (!Active)
             {
                 // When inactive, packets are delivered at once with no simulated effects.
-                OnSimulatedRecv.Invoke(src, msg, msgSize);
+                release.Invoke(src, msg, msgSize);
                 return true;
             }
 
@@ -120,23 +147,15 @@ namespace Carbon.Network
 
             if (ShouldApplyDuplication())
             {
-                // A duplicated packet is delivered twice now, on top of the delayed copy queued
+                // A duplicated packet is delivered once now, on top of the delayed copy queued
                 // below.
-                OnSimulatedRecv.Invoke(src, msg, msgSize);
-                OnSimulatedRecv.Invoke(src, msg, msgSize);
-            }
-
-            if (ShouldApplyCorruption())
-            {
-                // Corruption changes the caller's buffer in place, and the queued record refers to
-                // that buffer.
-                CorruptPacketData(msg, msgSize);
+                release.Invoke(src, msg, msgSize);
             }
 
             double simLatency = SimSettings.BaselineLatency;
-            // Random latency is used only when the variance exceeds the baseline; otherwise the
-            // baseline alone applies.
-            if (SimSettings.LatencyVariance > simLatency)
+            // Random latency is used only when there is a variance; otherwise the baseline alone
+            // applies.
+            if (SimSettings.LatencyVariance > 0)
             {
                 simLatency = CalculateLatency();
             }
@@ -154,13 +173,19 @@ namespace Carbon.Network
                  releaseTime += (long)additionalLag;
             }
 
-            var pooledRecord = mRecordPool.Get();
+            var pooledRecord = mRecordPool.Checkout();
             pooledRecord.Prepare(src, msg, msgSize, currTime, releaseTime);
-            mDelayedRecvRecords.Enqueue(pooledRecord);
+            records.Enqueue(pooledRecord);
 
-            if (releaseTime < mEarliestRelease)
+            if (ShouldApplyCorruption())
             {
-                mEarliestRelease = releaseTime;
+                // Corruption changes the record's own copy, never the caller's buffer.
+                CorruptPacketData(pooledRecord.Msg, msgSize);
+            }
+
+            if (releaseTime < earliestRelease)
+            {
+                earliestRelease = releaseTime;
             }
             
             return true;
@@ -169,12 +194,21 @@ namespace Carbon.Network
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void Flush()
         {
+            while (mDelayedSendRecords.Count > 0)
+            {
+                SimulatedSendRecvRecord record = mDelayedSendRecords.Dequeue();
+                OnSimulatedSend.Invoke(record.From, record.Msg, record.MsgSize);
+                mRecordPool.Release(record);
+            }
+            mEarliestSendRelease = long.MaxValue;
+
             while (mDelayedRecvRecords.Count > 0)
             {
                 SimulatedSendRecvRecord record = mDelayedRecvRecords.Dequeue();
                 OnSimulatedRecv.Invoke(record.From, record.Msg, record.MsgSize);
-                mRecordPool.Return(record);
+                mRecordPool.Release(record);
             }
+            mEarliestRecvRelease = long.MaxValue;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -185,12 +219,17 @@ namespace Carbon.Network
             double baseline = SimSettings.BaselineLatency;
             do
             {
-                // The random factor is Next() % sizeof(float), an integer 0 to 3, e.g. baseline 50
-                // and variance 10 give 50, 60, 70 or 80.
-                nextLatency = baseline + variance * (mRandomizer.Next() % sizeof(float));
+                // The random factor is between -1 and 1, e.g. baseline 50 and variance 10 give 40
+                // to 60.
+                nextLatency = baseline + variance * RandomFactor();
             } while (nextLatency < 0);
 
             return nextLatency;
+        }
+
+        private double RandomFactor()
+        {
+            return mRandomizer.NextDouble() * 2.0 - 1.0;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -212,7 +251,7 @@ namespace Carbon.Network
         private bool ShouldApplyLoss()
         {
             double lossProbability = SimSettings.BaselineLossProbability +
-                SimSettings.LossVariance * (mRandomizer.Next() % sizeof(float));
+                SimSettings.LossVariance * RandomFactor();
 
             // The roll gives 0.00 to 0.99 in steps of 0.01, so a probability of 1.0 or more always
             // applies and 0 never does.
@@ -224,7 +263,7 @@ namespace Carbon.Network
         private bool ShouldApplyDuplication()
         {
             double duplicateProbability = SimSettings.BaselineDuplicateProbability +
-                SimSettings.DuplicateVariance * (mRandomizer.Next() % sizeof(float));
+                SimSettings.DuplicateVariance * RandomFactor();
 
             int diceRoll = mRandomizer.Next() % 100;
             return (diceRoll / 100.0f) < System.Math.Min(duplicateProbability, 1.0);
@@ -234,7 +273,7 @@ namespace Carbon.Network
         private bool ShouldApplyCorruption()
         {
             double corruptProbability = SimSettings.BaselineCorruptionProbability +
-                SimSettings.CorruptionVariance * (mRandomizer.Next() % sizeof(float));
+                SimSettings.CorruptionVariance * RandomFactor();
 
             int diceRoll = mRandomizer.Next() % 100;
             return (diceRoll / 100.0f) < System.Math.Min(corruptProbability, 1.0);
@@ -244,7 +283,7 @@ namespace Carbon.Network
         private bool ShouldApplyOutOfOrder()
         {
             double oooProbability = SimSettings.BaselineOutOfOrderProbability +
-                SimSettings.OutOfOrderVariance * (mRandomizer.Next() % sizeof(float));
+                SimSettings.OutOfOrderVariance * RandomFactor();
 
             int diceRoll = mRandomizer.Next() % 100;
             return (diceRoll / 100.0f) < System.Math.Min(oooProbability, 1.0);
@@ -283,13 +322,26 @@ namespace Carbon.Network
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             public static Settings Preset_Internet()
             {
-                return default(Settings);
+                return new Settings()
+                {
+                    BaselineLatency = 50,
+                    LatencyVariance = 20,
+                    BaselineLossProbability = 0.02,
+                    LossVariance = 0.01,
+                    BaselineDuplicateProbability = 0.01,
+                    BaselineOutOfOrderProbability = 0.02,
+                    OutOfOrderVariance = 0.01,
+                };
             }
 
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             public static Settings Preset_LAN()
             {
-                return default(Settings);
+                return new Settings()
+                {
+                    BaselineLatency = 2,
+                    LatencyVariance = 1,
+                };
             }
 
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -306,6 +358,21 @@ namespace Carbon.Network
             public int MsgSize { get; private set; }
             public long OriginalTimestamp { get; private set; }
             public long ReleaseTimestamp { get; private set; }
+
+            public void Prepare(IEndpoint from, byte[] msg, int msgSize, long originalTimestamp, long releaseTimestamp)
+            {
+                // The bytes are copied, since callers reuse their buffers.
+                if (Msg == null || Msg.Length < msgSize)
+                {
+                    Msg = new byte[msgSize];
+                }
+                System.Buffer.BlockCopy(msg, 0, Msg, 0, msgSize);
+
+                From = from;
+                MsgSize = msgSize;
+                OriginalTimestamp = originalTimestamp;
+                ReleaseTimestamp = releaseTimestamp;
+            }
         }
     }
 }

@@ -15,5 +15,11 @@ namespace Carbon.Network
 		}
 
 		#endregion
+
+		public PartyJoinLobbyEvent(ulong partyID, ulong lobbyIDToJoin)
+			: base(partyID)
+		{
+			this.LobbyIDToJoin = lobbyIDToJoin;
+		}
 	}
 }

@@ -6,7 +6,7 @@ namespace Carbon.Network
 {
 	public partial class PartyJoinLobbyMessage : PlayerGroupMessageBase, IPartyMessage
 	{
-		public override MessageType UniqueType { get => MessageType.Party_JoinLobby; }
+		public override MessageType UniqueType { get => MessageType.PartyJoinLobby; }
 
 		ulong mLobbyIDToJoin;
 
@@ -22,12 +22,16 @@ namespace Carbon.Network
 			}
 		}
 
+		public PartyJoinLobbyMessage(ulong destinationGroupID, ulong lobbyIDToJoin)
+			: base(destinationGroupID)
+		{
+			mLobbyIDToJoin = lobbyIDToJoin;
+		}
+
 		public static Message ConstructMessage(BinaryStreamReader reader)
 		{
 			PartyJoinLobbyMessage partyJoinLobbyMessage;
 			partyJoinLobbyMessage = new PartyJoinLobbyMessage(0uL, 0uL);
-
-			partyJoinLobbyMessage.Read(reader);
 
 			return partyJoinLobbyMessage;
 		}

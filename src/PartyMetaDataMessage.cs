@@ -6,14 +6,17 @@ namespace Carbon.Network
 {
 	public partial class PartyMetaDataMessage : PlayerGroupMetaDataMessageBase, IPartyMessage
 	{
-		public override MessageType UniqueType { get => MessageType.Party_MetaData; }
+		public override MessageType UniqueType { get => MessageType.PartyMetaData; }
+
+		public PartyMetaDataMessage(ulong destinationGroupID, PlayerGroupMetaDataType metaDataType)
+			: base(destinationGroupID, metaDataType)
+		{
+		}
 
 		public static Message ConstructMessage(BinaryStreamReader reader)
 		{
 			PartyMetaDataMessage partyMetaDataMessage;
 			partyMetaDataMessage = new PartyMetaDataMessage(0uL, default(PlayerGroupMetaDataType));
-
-			partyMetaDataMessage.Read(reader);
 
 			return partyMetaDataMessage;
 		}

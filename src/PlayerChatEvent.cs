@@ -31,6 +31,13 @@ namespace Carbon.Network
 				mChatText = value;
 			}
 		}
+
+		public PlayerChatEvent(NetworkPlayerID playerID, ulong groupID, PlayerChatType chatType, string chatText)
+			: base(playerID, groupID)
+		{
+			mChatType = chatType;
+			mChatText = chatText;
+		}
 	}
 }
 

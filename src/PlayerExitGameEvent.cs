@@ -4,6 +4,10 @@ namespace Carbon.Network
 {
 	public class PlayerExitGameEvent : NetworkPlayerEventBase
 	{
+		public PlayerExitGameEvent(NetworkPlayerID playerID, ulong groupID)
+			: base(playerID, groupID)
+		{
+		}
 	}
 }
 

@@ -77,7 +77,7 @@ namespace Carbon.Network
 		/// This list is shared with subclasses; when it is changed while events are being handled,
 		/// use mLockObject.
 		/// </summary>
-		protected List<NetworkPlayerID> mPlayerIDs;
+		protected List<NetworkPlayerID> mPlayerIDs = new List<NetworkPlayerID>();
 
 		protected GroupCreationStage mCreationStage;
 
@@ -88,9 +88,9 @@ namespace Carbon.Network
 		/// <summary>
 		/// This holds network events that arrived too early to be handled.
 		/// </summary>
-		private List<NetworkEventBase> mCachedNetworkEvents;
+		private List<NetworkEventBase> mCachedNetworkEvents = new List<NetworkEventBase>();
 
-		private NetworkEventSystem mNetworkEventSystem;
+		private NetworkEventSystem mNetworkEventSystem = new NetworkEventSystem();
 
 		private ulong mGroupID;
 
@@ -138,12 +138,12 @@ namespace Carbon.Network
 		{
 			get
 			{
-				throw null;
+				return mGroupID;
 			}
 
 			set
 			{
-				throw null;
+				mGroupID = value;
 			}
 		}
 
@@ -151,7 +151,7 @@ namespace Carbon.Network
 		{
 			get
 			{
-				throw null;
+				return GroupID != kInvalidID;
 			}
 		}
 
@@ -159,7 +159,7 @@ namespace Carbon.Network
 		{
 			get
 			{
-				throw null;
+				return mCreationStage == GroupCreationStage.Active;
 			}
 		}
 
@@ -167,22 +167,22 @@ namespace Carbon.Network
 		{
 			get
 			{
-				throw null;
+				return mMemberLimit;
 			}
 
 			set
 			{
-				throw null;
+				mMemberLimit = value;
 			}
 		}
 
 		public NetworkPlayerID HostPlayerID
 		{
-			get { throw null; }
+			get { return mHostPlayerID; }
 
 			set
 			{
-				throw null;
+				mHostPlayerID = value;
 			}
 		}
 
@@ -190,27 +190,27 @@ namespace Carbon.Network
 		{
 			get
 			{
-				throw null;
+				return mHostPlayerID == LocalPlayerID;
 			}
 		}
 
 		public NetworkPlayerID LocalPlayerID
 		{
-			get { throw null; }
+			get { return NetworkPlayerIDManager.Instance.LocalPlayerID; }
 		}
 
 		public List<NetworkPlayerID> PlayerIDs
 		{
-			get { throw null; }
+			get { return mPlayerIDs; }
 			set
 			{
-				throw null;
+				mPlayerIDs = value;
 			}
 		}
 
 		public int PlayerCount
 		{
-			get { throw null; }
+			get { return mPlayerIDs.Count; }
 		}
 
 		#endregion
@@ -219,61 +219,111 @@ namespace Carbon.Network
 
 		public override string ToString()
 		{
-			throw null;
+			return $"{GroupType} [GroupID: {mGroupID}, Host: {mHostPlayerID}, Players: {PlayerCount}]";
 		}
 
 		#endregion
 
 		#region Public Methods
 
+		/// <summary>
+		/// The group becomes active when its GroupCreateEvent is handled.
+		/// </summary>
 		public virtual bool CreateGroup(int memberLimit)
 		{
-			throw null;
+			InternalInitialize();
+			MemberLimit = memberLimit;
+			mCreationStage = GroupCreationStage.Creating;
+			return true;
 		}
 
+		/// <summary>
+		/// The group becomes active when its GroupEnterEvent is handled.
+		/// </summary>
 		public virtual bool JoinGroup(ulong groupID)
 		{
-			throw null;
+			InternalInitialize();
+			GroupID = groupID;
+			mCreationStage = GroupCreationStage.Joining;
+			return true;
 		}
 
 		public virtual void LeaveGroup(PlayerGroupLeaveReason reason)
 		{
-			throw null;
+			RemoveAllRemotePlayers();
+			InternalRemovePlayerIDFromGroup(LocalPlayerID, reason);
+			InvokeOnPlayerLeave(LocalPlayerID, reason);
+			InternalShutdown();
 		}
 
 		public bool IsPlayerHost(NetworkPlayerID playerID)
 		{
-			throw null;
+			return playerID == mHostPlayerID;
 		}
 
 		public virtual bool IsPlayerInGroup(NetworkPlayerID playerID)
 		{
-			throw null;
+			lock (mLockObject)
+			{
+				return mPlayerIDs.Contains(playerID);
+			}
 		}
 
 		public virtual void SendChatToPlayer(NetworkPlayerID playerID, PlayerChatType chatType, string chatText)
 		{
-			throw null;
+			SendMessageToPlayer(playerID, (Message)CreateChatMessage(chatType, chatText, mGroupID));
 		}
 
 		public virtual void SendChatToAllPlayers(PlayerChatType chatType, string chatText)
 		{
-			throw null;
+			SendMessageToAllPlayers((Message)CreateChatMessage(chatType, chatText, mGroupID));
 		}
 
+		/// <summary>
+		/// Delivers the events posted since the last update. Once the group is active, the events
+		/// held back until then are posted, to be delivered on the next update.
+		/// </summary>
 		public virtual void Update()
 		{
-			throw null;
+			mNetworkEventSystem.Update();
+
+			if (IsActive)
+			{
+				NetworkEventBase[] cachedEvents;
+				lock (mLockObject)
+				{
+					cachedEvents = mCachedNetworkEvents.ToArray();
+					mCachedNetworkEvents.Clear();
+				}
+
+				foreach (NetworkEventBase e in cachedEvents)
+				{
+					HandleNetworkEventForCurrentGroup(e);
+				}
+			}
 		}
 
 		protected void AddNetworkHandler<T>(Carbon.Core.Events.EventHandler<T> handler) where T : NetworkEventBase
 		{
-			throw null;
+			mNetworkEventSystem.AddHandler(handler);
 		}
 
+		/// <summary>
+		/// FullySetup events are held while the group is not active, and after it becomes active
+		/// until the held ones are posted, so they keep their order.
+		/// </summary>
 		protected void PostNetworkEvent(NetworkEventBase e, NetworkEventType type)
 		{
-			throw null;
+			lock (mLockObject)
+			{
+				if (type == NetworkEventType.FullySetup && (!IsActive || mCachedNetworkEvents.Count > 0))
+				{
+					mCachedNetworkEvents.Add(e);
+					return;
+				}
+			}
+
+			HandleNetworkEventForCurrentGroup(e);
 		}
 
 		/// <summary>
@@ -283,34 +333,83 @@ namespace Carbon.Network
 		protected abstract IChatMessage CreateChatMessage(PlayerChatType chatType, string chatText,
 			ulong destinationGroupID);
 
+		/// <summary>
+		/// Adds the group's network event handlers and, when the group runs over a connection
+		/// manager, listens to its players leaving and its messages.
+		/// </summary>
 		protected virtual void InternalInitialize()
 		{
-			throw null;
+			AddNetworkHandler<GroupCreateEvent>(OnGroupCreate);
+			AddNetworkHandler<GroupEnterEvent>(OnGroupEnter);
+			AddNetworkHandler<GroupMigrateEvent>(OnGroupMigrate);
+			AddNetworkHandler<GroupDisconnectEvent>(OnGroupDisconnect);
+			AddNetworkHandler<PlayerJoinEvent>(OnPlayerJoin);
+			AddNetworkHandler<PlayerLeaveEvent>(OnPlayerLeave);
+			AddNetworkHandler<PlayerChatEvent>(OnPlayerChat);
+			AddNetworkHandler<PlayerExitGameEvent>(OnPlayerExitGame);
+
+			if (mConnectionManager != null)
+			{
+				mConnectionManager.Group = this;
+				mConnectionManager.GroupPlayerLeft += OnNetworkConnectionDisconnect;
+				mConnectionManager.GroupMessageReceive += OnLobbyMessageReceive;
+			}
 		}
 
+		/// <summary>
+		/// Drops the handlers, the pending events and the public event listeners, and returns the
+		/// group to the NotSet stage.
+		/// </summary>
 		protected virtual void InternalShutdown()
 		{
-			throw null;
+			if (mConnectionManager != null)
+			{
+				mConnectionManager.GroupPlayerLeft -= OnNetworkConnectionDisconnect;
+				mConnectionManager.GroupMessageReceive -= OnLobbyMessageReceive;
+			}
+
+			mNetworkEventSystem.RemoveAllHandlers();
+			lock (mLockObject)
+			{
+				mCachedNetworkEvents.Clear();
+			}
+
+			InternalClearEventHandlers();
+			mCreationStage = GroupCreationStage.NotSet;
 		}
 
 		protected virtual void InternalClearEventHandlers()
 		{
-			throw null;
+			GroupCreate = null;
+			GroupEnter = null;
+			GroupMigrate = null;
+			GroupHostMigrate = null;
+			GroupDisconnect = null;
+			PlayerJoin = null;
+			PlayerLeave = null;
+			PlayerChat = null;
+			PlayerExitGame = null;
 		}
 
 		protected virtual void InternalAddPlayerIDToGroup(NetworkPlayerID playerID)
 		{
-			throw null;
+			lock (mLockObject)
+			{
+				mPlayerIDs.Add(playerID);
+			}
 		}
 
 		protected virtual void InternalRemovePlayerIDFromGroup(NetworkPlayerID playerID, PlayerGroupLeaveReason reason)
 		{
-			throw null;
+			lock (mLockObject)
+			{
+				mPlayerIDs.Remove(playerID);
+			}
 		}
 
 		protected virtual void InvokeOnHostMigrate(NetworkPlayerID previousHostID, NetworkPlayerID newHostID)
 		{
-			throw null;
+			GroupHostMigrate?.Invoke(previousHostID, newHostID);
 		}
 
 		#endregion
@@ -319,17 +418,26 @@ namespace Carbon.Network
 
 		protected virtual void SendMessageToPlayer(NetworkPlayerID playerID, Message message)
 		{
-			throw null;
+			mConnectionManager.SendMessage(playerID, message);
 		}
 
 		protected virtual void SendMessageToPlayers(IEnumerable<NetworkPlayerID> receipientPlayerIDs, Message message)
 		{
-			throw null;
+			mConnectionManager.SendMessageToPlayers(receipientPlayerIDs, message);
 		}
 
+		/// <summary>
+		/// Sends to every member but the local player.
+		/// </summary>
 		protected void SendMessageToAllPlayers(Message message)
 		{
-			throw null;
+			List<NetworkPlayerID> remotePlayerIDs;
+			lock (mLockObject)
+			{
+				remotePlayerIDs = mPlayerIDs.FindAll(playerID => playerID != LocalPlayerID);
+			}
+
+			SendMessageToPlayers(remotePlayerIDs, message);
 		}
 
 		#endregion
@@ -338,32 +446,68 @@ namespace Carbon.Network
 
 		private void OnNetworkConnectionDisconnect(NetworkPlayerID playerID)
 		{
-			throw null;
+			OnPlayerLeave(playerID, PlayerGroupLeaveReason.ConnectionClose);
 		}
 
+		/// <summary>
+		/// The creator becomes the host and the first member.
+		/// </summary>
 		protected void OnGroupCreate(GroupCreateEvent e)
 		{
-			throw null;
+			if (e.Status == PlayerGroupSetupStatus.Successful)
+			{
+				mCreationStage = GroupCreationStage.Active;
+				mHostPlayerID = LocalPlayerID;
+				InternalAddPlayerIDToGroup(LocalPlayerID);
+			}
+			else
+			{
+				mCreationStage = GroupCreationStage.NotSet;
+			}
+
+			GroupCreate?.Invoke(e.Status);
 		}
 
 		protected virtual void OnGroupEnter(GroupEnterEvent e)
 		{
-			throw null;
+			if (e.Status == PlayerGroupSetupStatus.Successful)
+			{
+				mCreationStage = GroupCreationStage.Active;
+				InternalAddPlayerIDToGroup(LocalPlayerID);
+			}
+			else
+			{
+				mCreationStage = GroupCreationStage.NotSet;
+			}
+
+			GroupEnter?.Invoke(e.Status);
 		}
 
 		protected void OnGroupMigrate(GroupMigrateEvent e)
 		{
-			throw null;
+			mGroupID = e.NewGroupID;
+			GroupMigrate?.Invoke(e.NewGroupID);
 		}
 
 		protected virtual void OnGroupDisconnect(GroupDisconnectEvent e)
 		{
-			throw null;
+			RemoveAllRemotePlayers();
+			mCreationStage = GroupCreationStage.NotSet;
+			GroupDisconnect?.Invoke();
 		}
 
+		/// <summary>
+		/// Adds the player to the roster and raises PlayerJoin, once per player.
+		/// </summary>
 		protected virtual void OnPlayerJoin(PlayerJoinEvent e)
 		{
-			throw null;
+			if (IsPlayerInGroup(e.PlayerID))
+			{
+				return;
+			}
+
+			InternalAddPlayerIDToGroup(e.PlayerID);
+			InvokeOnPlayerJoin(e.PlayerID);
 		}
 
 		/// <summary>
@@ -372,12 +516,28 @@ namespace Carbon.Network
 		/// </summary>
 		protected virtual bool OnPlayerJoin(NetworkPlayerID playerID)
 		{
-			throw null;
+			// The local player's own join while joining is what enters the group.
+			if (playerID == LocalPlayerID && mCreationStage == GroupCreationStage.Joining)
+			{
+				PostNetworkEvent(new GroupEnterEvent(mGroupID, PlayerGroupSetupStatus.Successful), NetworkEventType.Always);
+			}
+
+			PostNetworkEvent(new PlayerJoinEvent(playerID, mGroupID, JoinType.Automatic), NetworkEventType.FullySetup);
+			return true;
 		}
 
+		/// <summary>
+		/// Removes the player from the roster and raises PlayerLeave, only for members.
+		/// </summary>
 		protected virtual void OnPlayerLeave(PlayerLeaveEvent e)
 		{
-			throw null;
+			if (!IsPlayerInGroup(e.PlayerID))
+			{
+				return;
+			}
+
+			InternalRemovePlayerIDFromGroup(e.PlayerID, e.Reason);
+			InvokeOnPlayerLeave(e.PlayerID, e.Reason);
 		}
 
 		/// <summary>
@@ -386,32 +546,40 @@ namespace Carbon.Network
 		/// </summary>
 		protected virtual bool OnPlayerLeave(NetworkPlayerID playerID, PlayerGroupLeaveReason reason)
 		{
-			throw null;
+			PostNetworkEvent(new PlayerLeaveEvent(playerID, mGroupID, reason), NetworkEventType.FullySetup);
+			return true;
 		}
 
 		private void OnPlayerChat(PlayerChatEvent e)
 		{
-			throw null;
+			PlayerChat?.Invoke(e.PlayerID, e.ChatType, e.ChatText);
 		}
 
 		private void OnPlayerExitGame(PlayerExitGameEvent e)
 		{
-			throw null;
+			PlayerExitGame?.Invoke(e.PlayerID);
 		}
 
 		protected virtual void InvokeOnPlayerJoin(NetworkPlayerID playerID)
 		{
-			throw null;
+			PlayerJoin?.Invoke(playerID);
 		}
 
 		protected virtual void InvokeOnPlayerLeave(NetworkPlayerID playerID, PlayerGroupLeaveReason reason)
 		{
-			throw null;
+			PlayerLeave?.Invoke(playerID, reason);
 		}
 
+		/// <summary>
+		/// Posts the event to the group's event system when it is addressed to this group or to
+		/// every group; events for other groups are dropped.
+		/// </summary>
 		protected void HandleNetworkEventForCurrentGroup(NetworkEventBase e)
 		{
-			throw null;
+			if (e.DestinationGroupID == mGroupID || e.DestinationGroupID == kAllGroupsID)
+			{
+				mNetworkEventSystem.Post(e);
+			}
 		}
 
 		/// <summary>
@@ -422,7 +590,10 @@ namespace Carbon.Network
 
 		private void RemoveAllRemotePlayers()
 		{
-			throw null;
+			foreach (NetworkPlayerID playerID in mPlayerIDs.FindAll(id => id != LocalPlayerID))
+			{
+				InternalRemovePlayerIDFromGroup(playerID, PlayerGroupLeaveReason.Normal);
+			}
 		}
 
 		#endregion

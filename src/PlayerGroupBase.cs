@@ -51,6 +51,8 @@ namespace Carbon.Network
         protected override void InternalInitialize()
         {
             base.InternalInitialize();
+            this.mGroupProxy.OnGroupCreated += OnProxyGroupCreated;
+            this.mGroupProxy.OnHostMigrated += OnProxyHostMigrated;
             this.mGroupProxy.OnPlayerJoin += OnProxyPlayerJoin;
             this.mGroupProxy.OnPlayerLeave += OnProxyPlayerLeave;
             this.mGroupProxy.OnPlayerMessage += OnProxyPlayerMessage;
@@ -58,12 +60,59 @@ namespace Carbon.Network
 
         protected override void InternalShutdown()
         {
+            this.mGroupProxy.OnGroupCreated -= OnProxyGroupCreated;
+            this.mGroupProxy.OnHostMigrated -= OnProxyHostMigrated;
             this.mGroupProxy.OnPlayerJoin -= OnProxyPlayerJoin;
             this.mGroupProxy.OnPlayerLeave -= OnProxyPlayerLeave;
             this.mGroupProxy.OnPlayerMessage -= OnProxyPlayerMessage;
 
             this.mGroupProxy.Leave();
             base.InternalShutdown();
+        }
+
+        /// <summary>
+        /// The proxy creates the group as its host; the group becomes active when the proxy
+        /// reports the group created.
+        /// </summary>
+        public override bool CreateGroup(int memberLimit)
+        {
+            return base.CreateGroup(memberLimit) && this.mGroupProxy.Create(memberLimit, false);
+        }
+
+        /// <summary>
+        /// The proxy asks the host to join; the group is entered when the proxy reports the local
+        /// player joined.
+        /// </summary>
+        public override bool JoinGroup(ulong groupID)
+        {
+            return base.JoinGroup(groupID) && this.mGroupProxy.Join();
+        }
+
+        private void OnProxyGroupCreated(ulong groupID)
+        {
+            this.GroupID = groupID;
+            PostNetworkEvent(new GroupCreateEvent(groupID, PlayerGroupSetupStatus.Successful), NetworkEventType.Always);
+        }
+
+        private void OnProxyHostMigrated(ulong groupID, NetworkPlayerID preHost, NetworkPlayerID newHost)
+        {
+            this.HostPlayerID = newHost;
+            InvokeOnHostMigrate(preHost, newHost);
+        }
+
+        private void OnProxyPlayerJoin(NetworkPlayerID playerID)
+        {
+            OnPlayerJoin(playerID);
+        }
+
+        private void OnProxyPlayerLeave(NetworkPlayerID playerID)
+        {
+            OnPlayerLeave(playerID, PlayerGroupLeaveReason.Normal);
+        }
+
+        private void OnProxyPlayerMessage(NetworkPlayerID playerID, Message msg)
+        {
+            OnLobbyMessageReceive(playerID, msg);
         }
 
         /// <summary>

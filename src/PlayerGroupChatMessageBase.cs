@@ -34,6 +34,13 @@ namespace Carbon.Network
 			}
 		}
 
+		protected PlayerGroupChatMessageBase(ulong destinationGroupID, PlayerChatType chatType, string chatText)
+			: base(destinationGroupID)
+		{
+			mChatType = chatType;
+			mChatText = chatText;
+		}
+
 		public override void Write(BinaryStreamWriter writer)
 		{
 			base.Write(writer);

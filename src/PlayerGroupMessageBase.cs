@@ -24,8 +24,12 @@ namespace Carbon.Network
 		{
 			get
 			{
-				return DataChannel.LOBBY;
+				return DataChannel.Topology;
 			}
+		}
+
+		protected PlayerGroupMessageBase()
+		{
 		}
 
 		protected PlayerGroupMessageBase(ulong destinationGroupID)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 
 // Carbon framework
 using Carbon.Core;
+using Carbon.Core.IO.Streams;
 
 namespace Carbon.Network
 {
@@ -12,6 +13,18 @@ namespace Carbon.Network
 	public class PlayerGroupMetaDataItem
 	{
 		public string Key, Data;
+
+		public void Write(BinaryStreamWriter writer)
+		{
+			writer.WriteString(Key);
+			writer.WriteString(Data);
+		}
+
+		public void Read(BinaryStreamReader reader)
+		{
+			Key = reader.ReadString();
+			Data = reader.ReadString();
+		}
 	}
 
 	internal class PlayerGroupMetaDataPerPlayerInfo

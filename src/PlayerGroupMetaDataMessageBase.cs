@@ -23,6 +23,12 @@ namespace Carbon.Network
 			}
 		}
 
+		protected PlayerGroupMetaDataMessageBase(ulong destinationGroupID, PlayerGroupMetaDataType metaDataType)
+			: base(destinationGroupID)
+		{
+			mMetaDataType = metaDataType;
+		}
+
 		public override void Write(BinaryStreamWriter writer)
 		{
 			base.Write(writer);

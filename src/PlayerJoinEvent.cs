@@ -19,6 +19,12 @@ namespace Carbon.Network
 				mJoinType = value;
 			}
 		}
+
+		public PlayerJoinEvent(NetworkPlayerID playerID, ulong groupID, JoinType joinType)
+			: base(playerID, groupID)
+		{
+			mJoinType = joinType;
+		}
 	}
 }
 

@@ -17,6 +17,12 @@ namespace Carbon.Network
 				mReason = value;
 			}
 		}
+
+		public PlayerLeaveEvent(NetworkPlayerID playerID, ulong groupID, PlayerGroupLeaveReason reason)
+			: base(playerID, groupID)
+		{
+			mReason = reason;
+		}
 	}
 }
 

@@ -109,8 +109,6 @@ namespace Carbon.Network
 
 		private ConnectionStoreImpl mConnections;
 
-		private List<ProtocolSuiteAspect> mAspects = new List<ProtocolSuiteAspect>();
-
 		private ScopeBasedProfiler<ProfilingCategories> mAspectProfiler;
 
 		private ProfilingCategories mCurrentProfilerCategory;
@@ -121,45 +119,28 @@ namespace Carbon.Network
 		public static IProtocolSuite BuildSuite(ProtocolSuiteConfig suiteConfig)
 		{
 			ProtocolSuite<TransportImpl, QoSImpl, EndpointStoreImpl, ConnectionStoreImpl> protocolSuite = new ProtocolSuite<TransportImpl, QoSImpl, EndpointStoreImpl, ConnectionStoreImpl>();
-			EnvironmentContext.Instance.CorePerformanceProfiler.Start(typeof(TransportImpl).Name);
-			// The datagram factory is built first because every aspect reads it from the suite
+			// The datagram factory is set first because every aspect reads it from the suite
 			// when it is bound below.
-			protocolSuite.mFactory = DatagramFactoryBuilder.BuildStrandedFactory(DatagramFactoryBuilder.defaultBuilders, suiteConfig.MaxDatagramSize);
-			protocolSuite.mTransport = DynamicInterfaceRegistry.Instance.Construct<TransportImpl>(suiteConfig.HALDomain);
-			protocolSuite.mQoS = DynamicInterfaceRegistry.Instance.Construct<QoSImpl>(suiteConfig.QoSConfig);
-			protocolSuite.mEndpoints = DynamicInterfaceRegistry.Instance.Construct<EndpointStoreImpl>(suiteConfig.ConnectionConfig);
-			protocolSuite.mConnections = DynamicInterfaceRegistry.Instance.Construct<ConnectionStoreImpl>(suiteConfig.ConnectionConfig);
-			EnvironmentContext.Instance.CorePerformanceProfiler.Stop();
-			EnvironmentContext.Instance.CorePerformanceProfiler.Start(typeof(ProtocolManagerBase));
-			// The notifier handed to every aspect is a second, separate suite instance, not this
-			// one.
-			protocolSuite.mNotifier = new ProtocolSuite<TransportImpl, QoSImpl, EndpointStoreImpl, ConnectionStoreImpl>();
-			protocolSuite.mTransport.BindSuite(protocolSuite, protocolSuite.mNotifier);
-			protocolSuite.mQoS.BindSuite(protocolSuite, protocolSuite.mNotifier);
-			protocolSuite.mEndpoints.BindSuite(protocolSuite, protocolSuite.mNotifier);
-			protocolSuite.mConnections.BindSuite(protocolSuite, protocolSuite.mNotifier);
-			// The QoS prober is attached as a branch under the transport, so stopping the
-			// transport's top-level owner in Stop reaches it through that chain.
-			protocolSuite.mTransport.BindBranch(protocolSuite.mQoS);
-			EnvironmentContext.Instance.CorePerformanceProfiler.Stop();
-			// Statistics are switched on only after binding, because they are enabled through the
-			// already-bound transport.
-			if (suiteConfig.HALConfig.RecordStatistics)
-			{
-				EnvironmentContext.Instance.CorePerformanceProfiler.Start(typeof(TransportStatisticsModule).Name);
-				protocolSuite.mTransport.EnableHALStatistics();
-				EnvironmentContext.Instance.CorePerformanceProfiler.Stop();
-			}
-			// Closes the profiler scope opened with the transport type name at the start of the
-			// build; the Start and Stop calls must stay paired.
-			EnvironmentContext.Instance.CorePerformanceProfiler.Stop();
+			protocolSuite.mFactory = suiteConfig.Factory;
+			protocolSuite.mTransport = (TransportImpl)suiteConfig.TransportManager;
+			protocolSuite.mQoS = (QoSImpl)suiteConfig.QoSManager;
+			protocolSuite.mEndpoints = (EndpointStoreImpl)suiteConfig.EndpointStore;
+			protocolSuite.mConnections = (ConnectionStoreImpl)suiteConfig.ConnectionStore;
+			protocolSuite.mAspectProfiler = new ScopeBasedProfiler<ProfilingCategories>();
+			protocolSuite.mNotifier = suiteConfig.Notifier;
+			// The aspects subscribe to the suite's hooks in this order, so they start, stop and
+			// update in it, and register their datagram builders in it.
+			protocolSuite.mTransport.BindSuite(protocolSuite, protocolSuite, protocolSuite.mNotifier);
+			protocolSuite.mQoS.BindSuite(protocolSuite, protocolSuite, protocolSuite.mNotifier);
+			protocolSuite.mEndpoints.BindSuite(protocolSuite, protocolSuite, protocolSuite.mNotifier);
+			protocolSuite.mConnections.BindSuite(protocolSuite, protocolSuite, protocolSuite.mNotifier);
 			return protocolSuite;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void BindSuite(uint endpointStoreId, uint endpointStoreMask)
 		{
-			mTransport.BindEndpointStore(endpointStoreId, endpointStoreMask, mEndpoints);
+			mEndpoints.ConfigureEndpointRange(endpointStoreId, endpointStoreMask);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -188,9 +169,8 @@ namespace Carbon.Network
 					EndpointBuilder endpointBuilder = mEndpointBuilders[index];
 					if (endpointBuilder.mBasisType == basisType && endpointType.IsAssignableFrom(endpointBuilder.mBaseType))
 					{
-						// The cast holds only when the requested endpoint type equals the
-						// registered base type; a wider request type makes this cast throw
-						// InvalidCastException.
+						// The cast holds for the registered base type and, since Func is
+						// covariant in its result, for any wider request type.
 						Func<BasisType, EndpointType> func = (Func<BasisType, EndpointType>)endpointBuilder.mBuilder;
 						return func(basis);
 					}
@@ -207,17 +187,8 @@ namespace Carbon.Network
 			// Work done while starting is profiled as out-of-band; the category only switches to
 			// Update once every aspect has started.
 			mCurrentProfilerCategory = ProfilingCategories.OutOfBand;
-			// Subscribers are notified before any aspect starts, so they cannot rely on the
-			// transport already running.
-			OnStartSuite(this);
-			mTransport.Start();
-			mQoS.Start();
-			mEndpoints.Start();
-			mConnections.Start();
-			mAspects.ForEach(delegate(ProtocolSuiteAspect aspect)
-			{
-				aspect.Start();
-			});
+			// The aspects start from this event, in the order they subscribed: the transport first.
+			OnStartSuite();
 			mCurrentProfilerCategory = ProfilingCategories.Update;
 		}
 
@@ -225,23 +196,13 @@ namespace Carbon.Network
 		public void Stop()
 		{
 			mCurrentProfilerCategory = ProfilingCategories.OutOfBand;
-			// The transport is stopped through its top-level owner, and when there is no owner it
-			// is not stopped here at all.
-			ProtocolSuiteAspect topLevelOwner = mTransport.TopLevelOwner;
-			if (topLevelOwner != null)
+			// The aspects stop from this event in the reverse of the order they subscribed, so the
+			// stores can still send through the transport while they stop.
+			Delegate[] stopHandlers = OnStopSuite.GetInvocationList();
+			for (int i = stopHandlers.Length - 1; i >= 0; --i)
 			{
-				topLevelOwner.Stop();
+				((ProtocolSuiteStopDelegate)stopHandlers[i])();
 			}
-			mQoS.Stop();
-			mEndpoints.Stop();
-			mConnections.Stop();
-			mAspects.ForEach(delegate(ProtocolSuiteAspect aspect)
-			{
-				aspect.Stop();
-			});
-			// Subscribers hear about the stop only after every aspect has stopped, the reverse of
-			// the start order.
-			OnStopSuite(this);
 			mCurrentProfilerCategory = ProfilingCategories.Update;
 		}
 
@@ -251,16 +212,11 @@ namespace Carbon.Network
 			// Each phase sets the profiler category before raising its event, so scopes opened
 			// from handlers are filed under that phase.
 			mCurrentProfilerCategory = ProfilingCategories.PreUpdate;
-			OnPreUpdate(this);
-			// Queued actions are applied before OnUpdateSuite runs, so update handlers see the
-			// state those actions produced.
-			mTransport.ApplyActions();
-			mEndpoints.ApplyActions();
-			mConnections.ApplyActions();
+			OnPreUpdate();
 			mCurrentProfilerCategory = ProfilingCategories.Update;
-			OnUpdateSuite(this);
+			OnUpdateSuite();
 			mCurrentProfilerCategory = ProfilingCategories.PostUpdate;
-			OnPostUpdate(this);
+			OnPostUpdate();
 			// Between frames the category stays OutOfBand, so scopes opened outside Update are not
 			// counted as frame work.
 			mCurrentProfilerCategory = ProfilingCategories.OutOfBand;

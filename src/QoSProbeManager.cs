@@ -2,10 +2,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Carbon.Core;
 using Carbon.Core.Collections;
-using Carbon.Core.Environments;
 using Carbon.Core.IO.Streams;
-using Carbon.Core.Services;
-using Carbon.Core.Services.Jobs;
 
 namespace Carbon.Network
 {
@@ -20,7 +17,7 @@ namespace Carbon.Network
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
-				return DatagramDeliveryRequirement.ReliableRequired;
+				return DatagramDeliveryRequirement.Guaranteed;
 			}
 		}
 
@@ -29,7 +26,7 @@ namespace Carbon.Network
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
-				return STD_Channel.QoSControl;
+				return DataChannel.QoS;
 			}
 		}
 	}
@@ -41,7 +38,7 @@ namespace Carbon.Network
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
-				return DatagramDeliveryRequirement.ReliableRequired;
+				return DatagramDeliveryRequirement.Guaranteed;
 			}
 		}
 
@@ -50,7 +47,7 @@ namespace Carbon.Network
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
-				return STD_Channel.QoSControl;
+				return DataChannel.QoS;
 			}
 		}
 	}
@@ -70,7 +67,7 @@ namespace Carbon.Network
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
-				return STD_Channel.QoSControl;
+				return DataChannel.QoS;
 			}
 		}
 
@@ -79,7 +76,7 @@ namespace Carbon.Network
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
-				return DatagramTenancyAttribute.SharedTenancy;
+				return DatagramTenancyAttribute.Standard;
 			}
 		}
 
@@ -88,6 +85,7 @@ namespace Carbon.Network
 		{
 			// Wire layout is two Int32 values, series then action, and must match QoSEchoResponse
 			// and Read.
+			base.Write(writer);
 			writer.WriteInt32(mTestSeriesID);
 			writer.WriteInt32(mTestActionID);
 		}
@@ -95,6 +93,7 @@ namespace Carbon.Network
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public override void Read(BinaryStreamReader reader)
 		{
+			base.Read(reader);
 			mTestSeriesID = reader.ReadInt32();
 			mTestActionID = reader.ReadInt32();
 		}
@@ -111,13 +110,14 @@ namespace Carbon.Network
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
-				return STD_Channel.QoSControl;
+				return DataChannel.QoS;
 			}
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public override void Write(BinaryStreamWriter writer)
 		{
+			base.Write(writer);
 			writer.WriteInt32(mTestSeriesID);
 			writer.WriteInt32(mTestActionID);
 		}
@@ -125,6 +125,7 @@ namespace Carbon.Network
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public override void Read(BinaryStreamReader reader)
 		{
+			base.Read(reader);
 			mTestSeriesID = reader.ReadInt32();
 			mTestActionID = reader.ReadInt32();
 		}
@@ -141,7 +142,7 @@ namespace Carbon.Network
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
-				return DatagramDeliveryRequirement.ReliableRequired;
+				return DatagramDeliveryRequirement.Guaranteed;
 			}
 		}
 
@@ -150,7 +151,7 @@ namespace Carbon.Network
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
-				return STD_Channel.QoSControl;
+				return DataChannel.QoS;
 			}
 		}
 	}
@@ -164,7 +165,7 @@ namespace Carbon.Network
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
-				return DatagramDeliveryRequirement.ReliableRequired;
+				return DatagramDeliveryRequirement.Guaranteed;
 			}
 		}
 
@@ -173,19 +174,21 @@ namespace Carbon.Network
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
-				return STD_Channel.QoSControl;
+				return DataChannel.QoS;
 			}
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public override void Write(BinaryStreamWriter writer)
 		{
+			base.Write(writer);
 			writer.WriteBoolean(mRequestAccepted);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public override void Read(BinaryStreamReader reader)
 		{
+			base.Read(reader);
 			mRequestAccepted = reader.ReadBoolean();
 		}
 	}
@@ -238,6 +241,8 @@ namespace Carbon.Network
 
 			public int mNextActionID;
 
+			public long mNextActionTime;
+
 			public int mNextExpectedResponseActionID;
 
 			public bool mRequested;
@@ -269,6 +274,8 @@ namespace Carbon.Network
 		/// </summary>
 		private const double kTestActionCompletionGraceTime = 1.0;
 
+		private readonly int mMaxConcurrentProbes;
+
 		private ITransportManager mTransport;
 
 		private DatagramFactory mFactory;
@@ -284,19 +291,12 @@ namespace Carbon.Network
 		{
 			return new QosProbeResults
 			{
-				ProbeResult = QoSProbeResult.Success,
-				Evaluation = QoSEvaluationResult.NetworkParametersMet,
-				ThroughputEager = 12500000.0,
-				ThroughputPersistent = 12500000.0,
-				LinkQuality = new ConnectionQualityMetrics
-				{
-					AverageRoundTripTime = 0.05,
-					AverageRoundTripTimeVariance = 0.0,
-					LossRatio = 0.0,
-					OutOfOrderRatio = 0.0,
-					AverageThroughput = 12500000.0,
-					AverageThroughputVariance = 0.0
-				}
+				rttSeconds = 0.05,
+				jitterSeconds = 0.0,
+				lossProportion = 0.0,
+				reorderingProportion = 0.0,
+				bandwidthUpKiB = 12500000.0 / 1024.0,
+				bandwidthDownKiB = 12500000.0 / 1024.0
 			};
 		}
 
@@ -304,6 +304,7 @@ namespace Carbon.Network
 		public QoSProbeManager(Settings settings)
 		{
 			mLockObject = new object();
+			mMaxConcurrentProbes = settings.MaxConcurrentProbes;
 			mTransport = null;
 			mFactory = null;
 			mProbes = new Dictionary<IEndpoint, QoSProbeContext>();
@@ -360,26 +361,22 @@ namespace Carbon.Network
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		protected override void OnBindSuite(IProtocolSuiteAspectHooks hooks, INetworkStatusNotifier notifier)
 		{
-			mTransport = hooks.Transport;
-			mFactory = hooks.Factory;
-			// UpdateProbes is registered as a transport action under this key, so it runs whenever
-			// the transport processes its actions.
-			mTransport.SetActionProcessingFunc("qos_probe_manager", UpdateProbes);
-			mTransport.OnDatagram += Transport_OnDatagram;
-			mTransport.OnConnectionLost += Transport_OnConnectionLost;
-			mTransport.OnConnectionAvailable += Transport_OnConnectionAvailable;
-			mTransport.OnOnline += Transport_OnOnline;
+			mTransport = Suite.Transport;
+			mFactory = Suite.Factory;
+			// UpdateProbes runs on every update of the suite.
+			hooks.OnUpdateSuite += UpdateProbes;
+			mTransport.OnDatagramReceived += Transport_OnDatagram;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		protected override void OnRegisterDatagramBuilders()
 		{
-			mFactory.AddBuilder(new ConcreteDatagramBuilder<QoSProbeRequest>(), "QoS client probe request");
-			mFactory.AddBuilder(new ConcreteDatagramBuilder<QoSProbeRequestAck>(), "QoS service probe request ack");
-			mFactory.AddBuilder(new ConcreteDatagramBuilder<QoSProbeComplete>(), "QoS probe complete");
-			mFactory.AddBuilder(new ConcreteDatagramBuilder<QoSProbeCompleteAck>(), "QoS probe complete ack");
-			mFactory.AddBuilder(new ConcreteDatagramBuilder<QoSEcho>(), "QoS link quality probe echo");
-			mFactory.AddBuilder(new ConcreteDatagramBuilder<QoSEchoResponse>(), "QoS link quality probe echo response");
+			QoSProbeRequest.RegisterBuilders(mFactory, DatagramFactory.DefaultBuilder<QoSProbeRequest>);
+			QoSProbeRequestAck.RegisterBuilders(mFactory, DatagramFactory.DefaultBuilder<QoSProbeRequestAck>);
+			QoSProbeComplete.RegisterBuilders(mFactory, DatagramFactory.DefaultBuilder<QoSProbeComplete>);
+			QoSProbeCompleteAck.RegisterBuilders(mFactory, DatagramFactory.DefaultBuilder<QoSProbeCompleteAck>);
+			QoSEcho.RegisterBuilders(mFactory, DatagramFactory.DefaultBuilder<QoSEcho>);
+			QoSEchoResponse.RegisterBuilders(mFactory, DatagramFactory.DefaultBuilder<QoSEchoResponse>);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -390,51 +387,87 @@ namespace Carbon.Network
 				// Finished endpoints are collected first and removed after the loop, because a
 				// Dictionary cannot be changed while it is being enumerated.
 				List<IEndpoint> list = new List<IEndpoint>();
+				long now = Clock.SystemTimestampMilliseconds;
+				// Probes past the first MaxConcurrentProbes requested ones wait for a free place.
+				int inFlight = 0;
+				foreach (QoSProbeContext probe in mProbes.Values)
+				{
+					if (probe.mRequested)
+					{
+						inFlight++;
+					}
+				}
 				foreach (KeyValuePair<IEndpoint, QoSProbeContext> mProbe in mProbes)
 				{
 					IEndpoint key = mProbe.Key;
 					QoSProbeContext value = mProbe.Value;
 					if (!value.mRequested)
 					{
+						if (inFlight >= mMaxConcurrentProbes)
+						{
+							continue;
+						}
+						inFlight++;
 						value.mRequested = true;
 						// The request waits 2.5 seconds, matching kQoSRequestWaitTimeSeconds. An
 						// accepted ack replaces this expiry with the test duration.
-						value.mExpiryTime = JobTimestamp.Now.OffsetSeconds(2.5);
+						value.mExpiryTime = now + (long)(QoSProbeContext.kQoSRequestWaitTimeSeconds * 1000.0);
 						QoSProbeRequest p = new QoSProbeRequest();
-						key.QueueDatagramSend(p);
+						mTransport.SendTo(key, p);
 					}
 					else if (value.mActive)
 					{
 						// A finished link-quality test ends when its grace time passes; any other
 						// active probe ends when it expires.
-						if (value.mRequestedTests.mLinkQualityProbe && value.mTestComplete && value.mGraceTime != 0L)
+						if ((value.mRequestedTests & QoSProbeRequestDescriptor.LinkQualityTests) != 0 && value.mTestComplete && value.mGraceTime != 0L)
 						{
-							if (JobTimestamp.Now >= value.mGraceTime)
+							if (now >= value.mGraceTime)
 							{
 								value.mActive = false;
 								list.Add(key);
 							}
 						}
-						else if (JobTimestamp.Now >= value.mExpiryTime)
+						else if (now >= value.mExpiryTime)
 						{
 							value.mActive = false;
 							list.Add(key);
 						}
+						else if ((value.mRequestedTests & QoSProbeRequestDescriptor.LinkQualityTests) != 0 && value.mNextActionID <= kLinkQualityEchoTestActions && now >= value.mNextActionTime)
+						{
+							// Sends the next link-quality echo and records it as pending.
+							QoSProbeActionRecord record = new QoSProbeActionRecord
+							{
+								mTestSeries = QoSProbeRequestDescriptor.LinkQualityTests,
+								mProbeActionID = value.mNextActionID,
+								mStartTime = now
+							};
+							value.mLinkQualityActions[record.mProbeActionID] = record;
+							value.mPendingProbeActions.Enqueue(record);
+							value.mNextActionID++;
+							value.mNextActionTime = now + (long)(kLinkQualityEchoTestInterval * 1000.0);
+							mTransport.SendTo(key, new QoSEcho { mTestSeriesID = (int)record.mTestSeries, mTestActionID = record.mProbeActionID });
+						}
+					}
+					else if (now >= value.mExpiryTime)
+					{
+						// A request that was refused or never answered ends at its expiry.
+						list.Add(key);
 					}
 				}
 				int i = 0;
 				for (int count = list.Count; i < count; i++)
 				{
 					IEndpoint key2 = list[i];
-					mProbes.GetValue(key2, out var value2);
+					mProbes.TryGetValue(key2, out var value2);
 					QosProbeResults value3 = ParseProbeResults(key2, value2);
-					// The callback runs while the lock is held, so it must not call back into this
-					// manager from another thread.
-					value2.mCallback(value3);
 					// If results for this endpoint are already stored and not yet retrieved, the
 					// older results are kept.
-					mCompleteProbes.GetValueOrPut(out var _, key2, () => value3);
+					mCompleteProbes.TryAdd(key2, value3);
 					mProbes.Remove(key2);
+					mTransport.SendTo(key2, new QoSProbeComplete());
+					// The callback runs while the lock is held, so it must not call back into this
+					// manager from another thread.
+					value2.mCallback(key2);
 				}
 			}
 		}
@@ -454,15 +487,22 @@ namespace Carbon.Network
 			long transferredBytes = 0L;
 			double variance = 0.0;
 			double throughput = 0.0;
-			if (probe.mRequestedTests.mLinkQualityProbe)
+			int answeredCount = 0;
+			if ((probe.mRequestedTests & QoSProbeRequestDescriptor.LinkQualityTests) != 0)
 			{
 				Carbon.Core.Collections.Enumerator<SortedCollection<int, QoSProbeActionRecord>.Entry> enumerator = probe.mLinkQualityActions.GetEnumerator();
 				while (enumerator.MoveNext())
 				{
 					SortedCollection<int, QoSProbeActionRecord>.Entry entry = enumerator.Current;
-					// The sums are in JobTimestamp ticks, while lost actions add 10.0 as seconds,
-					// so the two units are mixed in effectiveRoundTrip.
-					averageRoundTrip += (double)entry.Value.mCompletionTime - (double)entry.Value.mStartTime;
+					// An echo never answered (completion time 0) counts as lost and stays out of
+					// the round-trip average. The sums are in milliseconds, while lost actions add
+					// 10.0 as seconds, so the two units are mixed in effectiveRoundTrip.
+					entry.Value.mLost |= entry.Value.mCompletionTime == 0L;
+					if (!entry.Value.mLost)
+					{
+						averageRoundTrip += (double)entry.Value.mCompletionTime - (double)entry.Value.mStartTime;
+						answeredCount++;
+					}
 					if (entry.Value.mLost)
 					{
 						effectiveRoundTrip += 10.0;
@@ -482,19 +522,23 @@ namespace Carbon.Network
 						outOfOrderCount++;
 					}
 				}
-				if (actionCount > 0)
+				if (answeredCount > 0)
 				{
-					averageRoundTrip /= (double)actionCount;
+					averageRoundTrip /= (double)answeredCount;
 					effectiveRoundTrip /= (double)actionCount;
 					// Throughput is total bytes divided by the average round trip. For example,
-					// 3000 bytes over an average of 200 ticks gives 15 per tick. It stays 0 when
-					// there are no actions.
+					// 3000 bytes over an average of 200 ms gives 15 per ms. It stays 0 when no
+					// action was answered.
 					throughput = (double)transferredBytes / averageRoundTrip;
 				}
 				enumerator = probe.mLinkQualityActions.GetEnumerator();
 				while (enumerator.MoveNext())
 				{
 					SortedCollection<int, QoSProbeActionRecord>.Entry entry2 = enumerator.Current;
+					if (entry2.Value.mLost)
+					{
+						continue;
+					}
 					double deviation = (double)(entry2.Value.mCompletionTime - entry2.Value.mStartTime) - averageRoundTrip;
 					// When throughput is 0, this division gives infinity or NaN.
 					double transferRatio = (double)entry2.Value.mTransferredBytes / throughput;
@@ -504,30 +548,21 @@ namespace Carbon.Network
 						variance += transferRatio * transferRatio;
 					}
 				}
-				if (actionCount > 1)
+				if (answeredCount > 1)
 				{
-					// Divides by n−1 to get a sample variance; with one action the raw sum is
-					// kept.
-					variance /= (double)(actionCount - 1);
+					// Divides by n−1 to get a sample variance; with one answered action the raw
+					// sum is kept.
+					variance /= (double)(answeredCount - 1);
 				}
 			}
-			// Only LinkQuality reflects the measurements. The outcome and the eager and persistent
-			// throughput are fixed values, and the same variance fills both variance fields.
+			// Times are in milliseconds; the jitter is the round trip's standard deviation. A probe
+			// that performed no echo reports a round trip of 0.
 			return new QosProbeResults
 			{
-				ProbeResult = QoSProbeResult.Success,
-				Evaluation = QoSEvaluationResult.NetworkParametersMet,
-				ThroughputEager = 12500000.0,
-				ThroughputPersistent = 12500000.0,
-				LinkQuality = new ConnectionQualityMetrics
-				{
-					AverageRoundTripTime = averageRoundTrip,
-					AverageRoundTripTimeVariance = variance,
-					LossRatio = ((actionCount > 0) ? ((double)lostCount / (double)actionCount) : 0.0),
-					OutOfOrderRatio = ((actionCount > 0) ? ((double)outOfOrderCount / (double)actionCount) : 0.0),
-					AverageThroughput = throughput,
-					AverageThroughputVariance = variance
-				}
+				rttSeconds = averageRoundTrip / 1000.0,
+				jitterSeconds = System.Math.Sqrt(variance) / 1000.0,
+				lossProportion = ((actionCount > 0) ? ((double)lostCount / (double)actionCount) : 0.0),
+				reorderingProportion = ((actionCount > 0) ? ((double)outOfOrderCount / (double)actionCount) : 0.0)
 			};
 		}
 
@@ -557,7 +592,7 @@ namespace Carbon.Network
 						p = rejectedAck;
 					}
 				}
-				endpoint.QueueDatagramSend(p);
+				mTransport.SendTo(endpoint, p);
 			}
 			void handleProbeRequestAck(QoSProbeRequestAck reply)
 			{
@@ -569,10 +604,10 @@ namespace Carbon.Network
 					}
 					if (reply.mRequestAccepted)
 					{
-						// The expiry is set to the maximum test duration, scaled by the transport
-						// time-dilation factor. For example, 5 with a factor of 2 gives 10
-						// seconds.
-						value.mExpiryTime = JobTimestamp.Now.OffsetSeconds((double)value.mRequestedTests.mMaxTestDuration * EnvironmentContext.Instance.CoreConfiguration.NetworkTransportSettings.TimeDilationFactor);
+						// The expiry is set to the longest the echo test can take: every echo at
+						// its interval, then the grace time.
+						value.mActive = true;
+						value.mExpiryTime = Clock.SystemTimestampMilliseconds + (long)((kLinkQualityEchoTestActions * kLinkQualityEchoTestInterval + kTestActionCompletionGraceTime) * 1000.0);
 					}
 					else
 					{
@@ -593,7 +628,7 @@ namespace Carbon.Network
 				// The ack is sent even when no local probe exists, so the peer's probe-complete
 				// exchange still finishes.
 				Datagram p = new QoSProbeCompleteAck();
-				endpoint.QueueDatagramSend(p);
+				mTransport.SendTo(endpoint, p);
 			}
 			void handleProbeEchoRequest(QoSEcho msg)
 			{
@@ -601,7 +636,7 @@ namespace Carbon.Network
 				response.mTestSeriesID = msg.mTestSeriesID;
 				response.mTestActionID = msg.mTestActionID;
 				QoSEchoResponse p = response;
-				endpoint.QueueDatagramSend(p);
+				mTransport.SendTo(endpoint, p);
 			}
 			void handleProbeEcho(QoSEchoResponse msg)
 			{
@@ -620,13 +655,13 @@ namespace Carbon.Network
 						}
 						// Walks the queue at most once. Records ahead of the matching ID are
 						// marked lost, given the lost receipt ID so they never match again, and
-						// put back at the end of the queue.
+						// leave the queue.
 						while (processed++ < count)
 						{
 							QoSProbeActionRecord qoSProbeActionRecord = value.mPendingProbeActions.Dequeue();
 							if (qoSProbeActionRecord.mProbeActionID == msg.mTestActionID)
 							{
-								qoSProbeActionRecord.mCompletionTime = JobTimestamp.Now;
+								qoSProbeActionRecord.mCompletionTime = Clock.SystemTimestampMilliseconds;
 								int nextExpectedResponseActionID = msg.mTestActionID + 1;
 								value.mNextExpectedResponseActionID = nextExpectedResponseActionID;
 								break;
@@ -634,14 +669,13 @@ namespace Carbon.Network
 							qoSProbeActionRecord.mLost = true;
 							qoSProbeActionRecord.mProbeActionID = int.MaxValue;
 							qoSProbeActionRecord.mTransferredBytes = 0;
-							value.mPendingProbeActions.Enqueue(qoSProbeActionRecord);
 						}
 						// The test is complete only when more than 150 actions have been issued
 						// and none is left pending; this starts the 1-second grace period.
 						if (value.mPendingProbeActions.Count == 0 && value.mNextActionID > 150)
 						{
 							value.mTestComplete = true;
-							value.mGraceTime = JobTimestamp.Now.OffsetSeconds(1.0);
+							value.mGraceTime = Clock.SystemTimestampMilliseconds + (long)(kTestActionCompletionGraceTime * 1000.0);
 						}
 					}
 				}
@@ -680,7 +714,7 @@ namespace Carbon.Network
 					foreach (IEndpoint endpoint in mProbes.Keys)
 					{
 						QoSProbeRequest p = new QoSProbeRequest();
-						endpoint.QueueDatagramSend(p);
+						mTransport.SendTo(endpoint, p);
 					}
 				}
 			}
@@ -694,7 +728,7 @@ namespace Carbon.Network
 				foreach (IEndpoint endpoint in mProbes.Keys)
 				{
 					QoSProbeRequest p = new QoSProbeRequest();
-					endpoint.QueueDatagramSend(p);
+					mTransport.SendTo(endpoint, p);
 				}
 			}
 		}
@@ -707,7 +741,7 @@ namespace Carbon.Network
 				foreach (IEndpoint endpoint in mProbes.Keys)
 				{
 					QoSProbeRequest p = new QoSProbeRequest();
-					endpoint.QueueDatagramSend(p);
+					mTransport.SendTo(endpoint, p);
 				}
 			}
 		}

@@ -27,9 +27,17 @@ namespace Carbon.Network
         {
 #if ENABLE_TRACING || DEBUG
             sTrace = CreateLog(nameof(ReliableUDPWireProtocol));
-            sTrace.AddProbe(Callsite.Debug1);
-            sTrace.AddProbe(Callsite.Debug2);
+            sTrace.AddProbe(Probe.Debug1);
+            sTrace.AddProbe(Probe.Debug2);
 #endif
+        }
+        #endregion
+
+        #region Constructor
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public ReliableUDPWireProtocol(Settings settings)
+        {
+            mSettings = settings;
         }
         #endregion
 
@@ -50,7 +58,7 @@ namespace Carbon.Network
             }
             else
             {
-                existingContext = mContextPool.New();
+                existingContext = mContextPool.Checkout();
                 mContextStore.Add(contextKey, existingContext);
             }
 
@@ -65,7 +73,7 @@ namespace Carbon.Network
                 return;
 
             mContextStore.Remove(contextKey);
-            mContextPool.Return(context);
+            mContextPool.Release(context);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -78,16 +86,17 @@ namespace Carbon.Network
             var context = mContextStore[contextKey];
 
             var lastSegment = context.PendingReliable.LastOrDefault();
-            if (lastSegment == null || LowlevelDatagramPayloader.GetSegmentCount(lastSegment) >= kMaximumSegmentDatagramCount)
+            if (lastSegment == null || LowlevelDatagramPayloader.GetSegmentCount(lastSegment) >= kMaximumSegmentDatagramCount ||
+                lastSegment.Size + LowlevelDatagramPayloader.MeasureDatagram(msg) > mSettings.MaximumSegmentedPayloadSize)
             {
-                context.PendingReliable.Enqueue(lastSegment = LowlevelDatagramPayloader.CreateSegment(msg));
+                context.PendingReliable.Enqueue(lastSegment = LowlevelDatagramPayloader.CreateSegment());
             }
 
             LowlevelDatagramPayloader.AddDatagram(lastSegment, msg);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool IsDataQueuedForSerialization(object contextKey) => mContextStore[contextKey].PendingReliable.Count > 0;
+        public bool IsDataQueuedForSerialization(object contextKey) => mContextStore[contextKey].IsDataQueuedForSerialization();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SerializePacket(object contextKey, BinaryStreamWriter packetWriter, uint packetBudget)
@@ -139,6 +148,18 @@ namespace Carbon.Network
                 context.State = ContextState.Active;
             }
 
+            // An active packet in the ack state: the peer has ended the handshake. A handshake
+            // packet in the active state: the peer still waits for a packet that ends its own.
+            if (context.State == ContextState.Ack && packetReader.BytesAvailable > kMaxHandshakePacketSize)
+            {
+                context.State = ContextState.Active;
+            }
+            else if (context.State == ContextState.Active && packetReader.BytesAvailable <= kMaxHandshakePacketSize)
+            {
+                context.ForceSendRemoteSequenceNo = true;
+                return false;
+            }
+
             switch (context.State)
             {
                 case ContextState.Idle:
@@ -186,18 +207,16 @@ namespace Carbon.Network
             var metadata = new PacketDescriptorFields();
 
             // Allocate a temporary buffer to write to
-            const uint kTemporaryBufferSize = kMaxPacketSize;
+            const int kTemporaryBufferSize = kMaxPacketSize;
             var tempPacketBuf = new byte[kTemporaryBufferSize];
             using (var writer = new BinaryStreamWriter(tempPacketBuf, 0, kTemporaryBufferSize, bitPacked: true))
             {
-                var profile = new PacketSerializationProfile();
+                var reliableBudget = CalculatePayloadBudget(context, (ushort)Math.Min(packetBudget, kTemporaryBufferSize));
 
-                var reliableBudget = (ushort)Math.Min(packetBudget - LowlevelDatagramPayloader.HeaderSize, ushort.MaxValue);
-
-                profile.Configure(context, (ushort)packetBudget, reliableBudget);
+                var profile = PreparePacketTransmitProfile(context, (ushort)Math.Min(packetBudget, kTemporaryBufferSize), reliableBudget);
 
                 // Placeholder for packet header & controlblock
-                DummyHeaderWriter.Write(writer, profile.PendingPayloadSpan > 0);
+                DummyHeaderWriter.Write(writer, context.Nonce, profile.PendingPayloadSpan > 0);
 
                 TraceTxProfile(profile);
 
@@ -330,10 +349,9 @@ namespace Carbon.Network
             var now = txProfile.Now;
             var ctx = txProfile.Context;
 
-            var descriptors     = BinaryStreamWriter.NullStream;
-            var sequenceNo      = BinaryStreamWriter.NullStream;
-            var datagramCount   = BinaryStreamWriter.NullStream;
-            var blobPayload     = BinaryStreamWriter.NullStream;
+            var descriptors     = writer;
+            var sequenceNo      = writer;
+            var blobPayload     = writer;
 
             const bool isSparse = true;
 
@@ -351,7 +369,7 @@ namespace Carbon.Network
                 reliableRecord.SendCount++;
 
                 var hammingWeight = CalculateHammingWeight((uint)(reliableRecord.SequenceNo - txProfile.SequenceNo), isSparse);
-                descriptors.WriteBits(hammingWeight, 4);
+                descriptors.WriteBits((uint)hammingWeight, 4);
 
                 txProfile.CalculateAckPayloadView(reliableRecord, isSparse);
 
@@ -374,7 +392,7 @@ namespace Carbon.Network
 
                 if (writer.ByteOffset + reliableRecord.SerializedDataSize <= txProfile.PacketBudget)
                 {
-                    blobPayload.WriteBytes(reliableRecord.SerializedData, 0, reliableRecord.SerializedDataSize);
+                    blobPayload.WriteByteRange(reliableRecord.SerializedData, 0, reliableRecord.SerializedDataSize);
                 }
             }
 
@@ -388,11 +406,6 @@ namespace Carbon.Network
             {
                 txProfile.NonSeqView32b = 1;
             }
-
-            descriptors.ReleaseTempPagedStream();
-            sequenceNo.ReleaseTempPagedStream();
-            datagramCount.ReleaseTempPagedStream();
-            blobPayload.ReleaseTempPagedStream();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -430,6 +443,8 @@ namespace Carbon.Network
                 if (rxProfile.PayloadSize > tempPacketBuf.Length)
                     throw new ProtocolDeserializationException($"Context #{context.Nonce} received a payload of {rxProfile.PayloadSize} bytes, exceeding {tempPacketBuf.Length} bytes.");
 
+                packetReader.Read(tempPacketBuf, 0, rxProfile.PayloadSize);
+
                 using (var reader = new BinaryStreamReader(tempPacketBuf, 0, rxProfile.PayloadSize, bitPacked: true))
                 {
                     // Read control block
@@ -439,8 +454,7 @@ namespace Carbon.Network
 
                     Debug1.Assert(rxProfile.PayloadSpan <= kMaxReliableSeqNoSpan, "window invariant violated > 2048");
 
-                    // Read reliable datagrams
-                    if (rxProfile.PayloadSpan > 0)
+                    // Read reliable datagrams and acknowledgements
                     {
                         DeserializeReliablePayload(rxProfile, reader);
                     }
@@ -460,13 +474,38 @@ namespace Carbon.Network
         {
             switch (context.State)
             {
+                case ContextState.Idle:
+                case ContextState.Syn:
+                case ContextState.SynAck:
+                    // The peer's syn, or its ack when it already has our syn; both sides keep
+                    // the smaller nonce
+                    if (reader.BytesAvailable > kSynPacketSize)
+                    {
+                        context.RemoteSynSequenceNo = reader.ReadUInt16();
+                        context.Nonce = Math.Min(context.Nonce, reader.ReadUInt32());
+                    }
+                    else
+                    {
+                        context.Nonce = Math.Min(context.Nonce, reader.ReadUInt32());
+                        context.RemoteSynSequenceNo = reader.ReadUInt16();
+                    }
+
+                    context.RemoteSequenceNo = context.RemoteSynSequenceNo;
+                    context.State = ContextState.Ack;
+                    break;
+
                 case ContextState.Ack:
+                    // A late syn changes nothing
+                    if (reader.BytesAvailable <= kSynPacketSize)
+                        break;
+
                     var synSequenceNo = reader.ReadUInt16();
                     var nonce = reader.ReadUInt32();
                     Debug1.Assert(context.Nonce == nonce);
 
                     context.RemoteSynSequenceNo = synSequenceNo;
                     context.RemoteSequenceNo = synSequenceNo;
+                    context.State = ContextState.Ready;
                     break;
 
                 default:
@@ -483,7 +522,7 @@ namespace Carbon.Network
                 if (hasSyncSequenceNo)
                 {
                     var synSequenceNo = reader.ReadUInt16();
-                    context.RemoteSequenceNo = synSequenceNo;
+                    rxProfile.SequenceNo = synSequenceNo;
 
                     var hasSendViewShort = reader.ReadBoolean();
                     if (hasSendViewShort)
@@ -507,6 +546,7 @@ namespace Carbon.Network
                 {
                     var remoteAckSequenceNo = reader.ReadUInt16();
                     context.LocalAckedSequenceNo = remoteAckSequenceNo;
+                    rxProfile.AckSequenceNo = remoteAckSequenceNo;
 
                     var hasNonSeqViewShort = reader.ReadBoolean();
                     if (hasNonSeqViewShort)
@@ -523,6 +563,9 @@ namespace Carbon.Network
                 }
             }
 
+            UnpackCompressedReliableSequenceView(rxProfile.SequenceNo, rxProfile.PayloadView, false, rxProfile.PayloadSeqnos);
+            UnpackCompressedReliableSequenceView((ushort)(rxProfile.AckSequenceNo + kAckViewSpan), rxProfile.AckView, false, rxProfile.AckSeqnos);
+
             rxProfile.PayloadSpan = rxProfile.PayloadSeqnos.Count;
             rxProfile.NonSeqAckSpan = rxProfile.AckSeqnos.Count;
 
@@ -535,11 +578,10 @@ namespace Carbon.Network
             var context = rxProfile.Context;
 
             var descriptors = new byte[rxProfile.PayloadSpan];
-            for (var i = 0; i < descriptors.Length; i++)
-                descriptors[i] = reader.ReadByte();
 
             for (var i = 0; i < rxProfile.PayloadSpan; i++)
             {
+                descriptors[i] = (byte)reader.ReadBits32(4);
                 var seqNo = reader.ReadUInt16();
 
                 var recordSize = reader.ReadUInt16();
@@ -547,30 +589,33 @@ namespace Carbon.Network
 
                 rxProfile.PayloadSize = (ushort)(recordSize + sizeof(short) + sizeof(ushort));
 
-                if (seqNo != rxProfile.SequenceNo)
+                // Every record received, even a duplicate, is acknowledged
+                context.ForceSendRemoteSequenceNo = true;
+
+                // Drop duplicates: records up to the cumulative acknowledgement or already held
+                if ((short)(seqNo - context.RemoteSequenceNo) <= 0 || context.RecvCache.ContainsKey(seqNo))
                 {
-                    reader.ByteOffset -= rxProfile.PayloadSize;
                     reader.ByteOffset += recordSize;
                     continue;
                 }
 
                 rxProfile.PayloadSeqnos.Add(seqNo);
 
-                var ready = true;
-
                 // We have to buffer an entire datagram before it can be serialized
-                using (var helper = ReservePayloadConsumer(includeTypes: false, reader.BaseStream.GetBuffer(), (int)reader.ByteOffset))
+                using (var helper = ReservePayloadConsumer(includeTypes: false, reader.Stream.GetBuffer(), (int)reader.ByteOffset + recordSize))
                 {
                     var datagramReader = helper.Helper.Reader;
-                    var recvCacheIndex = (ushort)(seqNo - context.RecvCache.BaseSerialNr - 1);
-                    if (recvCacheIndex >= context.RecvCache.Capacity)
+                    datagramReader.ByteOffset = reader.ByteOffset;
+                    var recvCacheIndex = (ushort)(seqNo - context.RemoteSequenceNo - 1);
+                    if (recvCacheIndex >= kInitialContextReservation)
                         throw new ProtocolDeserializationException($"@{context.Nonce}:Sequence number {seqNo} is outside of the receive window.");
-                    var recvCacheSlot = context.RecvCache[recvCacheIndex];
+                    var recvCacheSlot = context.RecordPool.Checkout();
+                    recvCacheSlot.Configure(seqNo);
+                    context.RecvCache[seqNo] = recvCacheSlot;
                     recvCacheSlot.DatagramCount += datagramCount;
                     while (datagramCount-- > 0)
                     {
                         var datagramSize = (int)(datagramReader.ReadUInt16() - sizeof(int));
-                        recvCacheSlot.SerializedDataSize = (ushort)(datagramReader.ReadUInt16() + recvCacheSlot.SerializedDataSize);
 #if DEBUG || ENABLE_TRACING
                         var readHeader = datagramReader.ReadUInt32();
                         Debug1.Assert(readHeader == 0x810F, $"@{context.Nonce}:Expected datagram header 'DATAGRAM' but got '{readHeader:X2}' at offset {datagramReader.ByteOffset} with datagram span {recordSize}.");
@@ -586,28 +631,16 @@ namespace Carbon.Network
                             data[serializeBufferOffset++] = datagramReader.ReadByte();
 
                         recvCacheSlot.SerializedDataSize = (ushort)(datagramSize + recvCacheSlot.SerializedDataSize);
-
-                        if (ready)
-                        {
-                            context.ReliableDatagramsReady++;
-                        }
                     }
                 }
 
                 reader.ByteOffset += recordSize;
             }
 
-            rxProfile.NonSeqAckSpan = 0 - context.RecvCache.Head;
-            for (var i = 0; i < rxProfile.NonSeqAckSpan; ++i)
+            // Advance the cumulative acknowledgement over the records now held in order
+            while (context.RecvCache.ContainsKey((ushort)(context.RemoteSequenceNo + 1)))
             {
-                if (context.RecvCache.GetAndMoveNext(out var recvCacheSlot))
-                {
-                    if (recvCacheSlot.DatagramCount == 0)
-                    {
-                        context.RecvCache.MoveNext(out _);
-                        continue;
-                    }
-                }
+                context.RemoteSequenceNo = (ushort)(context.RemoteSequenceNo + 1);
             }
 
             // Drop any records that have been acknowledged
@@ -615,12 +648,19 @@ namespace Carbon.Network
             {
                 var sendCacheSlot = context.SendCache.Peek();
 
-                var distance = rxProfile.AckSequenceNo - sendCacheSlot.SequenceNo;
-                if (distance <= 0)
+                var distance = (short)(rxProfile.AckSequenceNo - sendCacheSlot.SequenceNo);
+                if (distance < 0)
                     break;
 
                 // Handle acknowledge update for this datagram
-                context.SendCache.Dequeue();
+                context.RecordPool.Release(context.SendCache.Dequeue());
+            }
+
+            // Records acknowledged beyond the cumulative acknowledgement are not resent
+            foreach (var sendCacheSlot in context.SendCache)
+            {
+                if (rxProfile.AckSeqnos.Contains(sendCacheSlot.SequenceNo))
+                    sendCacheSlot.SendCount = ushort.MaxValue;
             }
         }
 
@@ -637,19 +677,19 @@ namespace Carbon.Network
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static PooledMeter ReserveMeter(bool includeType)
         {
-            return new PooledMeter(sMeterPool.New(), includeType);
+            return new PooledMeter(sMeterPool.Checkout(), includeType);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static PooledPayloadHelper<PayloadProducer> ReservePayloadProducer(bool includeTypes)
         {
-            return new PooledPayloadHelper<PayloadProducer>(sPayloadProducerPool.New(), null, 0, includeTypes: includeTypes);
+            return new PooledPayloadHelper<PayloadProducer>(sPayloadProducerPool.Checkout(), null, 0, includeTypes: includeTypes);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static PooledPayloadHelper<PayloadConsumer> ReservePayloadConsumer(bool includeTypes, byte[] data, int dataSize)
         {
-            return new PooledPayloadHelper<PayloadConsumer>(sPayloadConsumerPool.New(), data, dataSize, includeTypes: includeTypes);
+            return new PooledPayloadHelper<PayloadConsumer>(sPayloadConsumerPool.Checkout(), data, dataSize, includeTypes: includeTypes);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -681,7 +721,7 @@ namespace Carbon.Network
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static bool AnyResends(Context context, long now)
         {
-            using (var sendEnumerator = context.SendCache.GetEnumerator())
+            using (IEnumerator<ReliablePayloadRecord> sendEnumerator = context.SendCache.GetEnumerator())
             {
                 if (!sendEnumerator.MoveNext())
                     return false;
@@ -708,7 +748,7 @@ namespace Carbon.Network
 
             // ? = timeout expired && !abandon
             // : = false
-            return threshold && elapsed > context.AutoRetransmitInterval.TotalMilliseconds;
+            return threshold && record.SendCount != ushort.MaxValue && elapsed > context.AutoRetransmitInterval.TotalMilliseconds;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -834,28 +874,17 @@ namespace Carbon.Network
             if (payloadBudget == 0)
                 return;
 
-            var writable = false;
-            ReliablePayloadRecord lastRecord = null;
-            if (context.SendCache.Count > 0)
+            while (context.PendingReliable.Count > 0)
             {
-                var peekRecord = context.SendCache.Peek();
-                lastRecord = peekRecord;
-                writable = (ushort)(peekRecord.SequenceNo - context.LocalSequenceNo - 1) <= ushort.MaxValue;
-            }
+                // Segments go in order: one that does not fit waits for a larger budget
+                var segment = context.PendingReliable.Peek();
+                if (segment.Size + kRecordOverhead > reliableBudget)
+                    break;
 
-            foreach (var segment in context.PendingReliable)
-            {
-                if (segment.Size > reliableBudget)
-                    continue;
-
+                // The peer's receive window spans this many records from the oldest unacknowledged
+                var writable = context.SendCache.Count < kInitialContextReservation;
                 if (!writable)
-                {
-                    var current = context.SendCache
-                        .Reverse()
-                        .FirstOrDefault(s => s.DatagramCount > 0);
-
-                    writable = current == null ? context.SendCache.Count < context.RecvCache.Capacity : current.SequenceNo - (lastRecord?.SequenceNo ?? 0) < 256;
-                }
+                    break;
 
                 using (var mono = ReservePayloadProducer(includeTypes: true))
                 {
@@ -868,19 +897,17 @@ namespace Carbon.Network
                     // Serialization should normally result in a noop seek
                     stream.Seek(stream.Position, System.IO.SeekOrigin.Begin);
 
-                    var nextRecord = context.RecordPool.New();
+                    var nextRecord = context.RecordPool.Checkout();
 
-                    nextRecord.SequenceNo = context.LocalSequenceNo;
-                    nextRecord.DatagramCount = LowlevelDatagramPayloader.GetSegmentCount(segment);
-                    nextRecord.SerializedData = stream.GetBuffer();
-                    nextRecord.SerializedDataSize = (ushort)stream.Length;
+                    nextRecord.Configure((ushort)(context.LocalSequenceNo + 1), LowlevelDatagramPayloader.GetSegmentCount(segment), stream, (ushort)stream.Length);
 
                     context.LocalSequenceNo = (ushort)(context.LocalSequenceNo + 1);
 
                     var customPayloadLength = nextRecord.SerializedDataSize;
                     var payloadReservation = LowlevelDatagramPayloader.HeaderSize;
 
-                    context.RecordPool.Return(nextRecord);
+                    context.SendCache.Enqueue(nextRecord);
+                    context.PendingReliable.Dequeue();
 
                     if (customPayloadLength + payloadReservation > payloadBudget)
                         break;
@@ -891,12 +918,24 @@ namespace Carbon.Network
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static int EnumerateReliableRecords(Context context)
         {
-            return 0;
+            // Only the records up to the cumulative acknowledgement are held in order
+            var ready = 0;
+            foreach (var entry in context.RecvCache)
+            {
+                if ((short)(entry.Key - context.RemoteSequenceNo) > 0)
+                    break;
+
+                ready += entry.Value.DatagramCount;
+            }
+
+            context.ReliableDatagramsReady = ready;
+            return ready;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void ProcessReliableRecords(Context context, DatagramFactory factory, ICollection<Datagram> datagrams)
         {
+            EnumerateReliableRecords(context);
             while (context.ReliableDatagramsReady > 0)
             {
                 if (!context.RecvCache.TryPeek(out var recvCacheSlot))
@@ -909,7 +948,15 @@ namespace Carbon.Network
                     {
                         recvCacheSlot.DatagramCount--;
 
-                        factory.DisambiguateDatagram(reader, false, out var typeID, out var tokenFactory);
+                        if (!factory.DisambiguateDatagram(reader, false, out var typeID, out var tokenFactory))
+                        {
+                            // The rest of the record cannot be read without the type's size
+                            Trace.Error($"Context #{context.Nonce} dropped {recvCacheSlot.DatagramCount + 1} datagrams from unknown type {typeID}.");
+                            context.ReliableDatagramsReady -= recvCacheSlot.DatagramCount + 1;
+                            recvCacheSlot.DatagramCount = 0;
+                            break;
+                        }
+
                         var datagram = tokenFactory(reader);
                         datagrams.Add(datagram);
 
@@ -917,10 +964,11 @@ namespace Carbon.Network
                     }
                 }
 
-                context.RecvCache.MoveNext(out _);
+                context.RecvCache.Remove(recvCacheSlot.SequenceNo);
 
                 SeqNo seq = recvCacheSlot.SequenceNo;
                 TraceEvent($"#{context.Nonce}<: read #{seq} dataready {context.ReliableDatagramsReady}d h{context.SerializationCount}");
+                context.RecordPool.Release(recvCacheSlot);
             }
         }
 
@@ -1032,10 +1080,10 @@ namespace Carbon.Network
         private static class DummyHeaderWriter
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            public static void Write(BinaryStreamWriter writer, bool hasReliable)
+            public static void Write(BinaryStreamWriter writer, uint nonce, bool hasReliable)
             {
+                writer.WriteUInt32(nonce);
                 writer.WriteUInt16(0);
-                writer.WriteUInt32((uint)kProtoID);
 
                 // dynamically place layout cookies for offsets 
                 writer.WriteUInt16((ushort)(hasReliable ? 0x010 : 0x0));
@@ -1294,7 +1342,6 @@ namespace Carbon.Network
 
                 RecvCache.Clear();
                 RecvCache.Capacity = kInitialContextReservation;
-                RecordPool.Preload(0, kInitialContextReservation - RecordPool.Allocated);
             }
 
             [MethodImpl(MethodImplOptions.NoInlining)]
@@ -1304,7 +1351,7 @@ namespace Carbon.Network
                 State = ContextState.Active;
             }
 
-            public readonly Queue<Datagram> PendingReliable = new Queue<Datagram>(kInitialPendingReliableQueueSize);
+            public readonly Queue<DatagramSegment> PendingReliable = new Queue<DatagramSegment>(kInitialPendingReliableQueueSize);
             public readonly Queue<Datagram> PendingUnreliable = new Queue<Datagram>(kInitialPendingUnreliableQueueSize);
             public readonly Queue<ReliablePayloadRecord> SendCache = new Queue<ReliablePayloadRecord>(kInitialContextReservation);
             public readonly SortedCollection<SeqNo, ReliablePayloadRecord> RecvCache = new SortedCollection<SeqNo, ReliablePayloadRecord>();
@@ -1349,6 +1396,7 @@ namespace Carbon.Network
                 Context = context;
                 PacketBudget = packetBudget;
                 ReliableBudget = reliableBudget;
+                Now = GetTimestamp();
                 PendingSend = false;
                 PendingResend = false;
                 PendingAck = false;
@@ -1445,7 +1493,7 @@ namespace Carbon.Network
             }
 
             [MethodImpl(MethodImplOptions.NoInlining)]
-            public void Dispose() => sMeterPool.Return(mMeter);
+            public void Dispose() => sMeterPool.Release(mMeter);
         }
 
         private partial class PayloadProducer : IPayloaderHelper

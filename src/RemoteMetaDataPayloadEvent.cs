@@ -33,6 +33,13 @@ namespace Carbon.Network
 				mDataPayload = value;
 			}
 		}
+
+		public RemoteMetaDataPayloadEvent(NetworkPlayerID playerID, ulong groupID, PlayerGroupMetaDataType metaDataType, List<PlayerGroupMetaDataItem> dataPayload)
+			: base(playerID, groupID)
+		{
+			mMetaDataType = metaDataType;
+			mDataPayload = dataPayload;
+		}
 	}
 }
 

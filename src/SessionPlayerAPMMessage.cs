@@ -14,7 +14,6 @@ namespace Carbon.Network
         {
             // The zero values are placeholders that Read replaces.
             var msg = new SessionPlayerAPMMessage(0, 0);
-            msg.Read(reader);
             return msg;
         }
 

@@ -16,7 +16,6 @@ namespace Carbon.Network
         {
             // The placeholder values are replaced by Read.
             var msg = new SessionPlayerSurrenderVoteMessage(0, SurrenderState.Standby, false, 0);
-            msg.Read(reader);
             return msg;
         }
 

@@ -14,7 +14,6 @@ namespace Carbon.Network
         {
             // The zero values are placeholders until Read fills them in.
             var msg = new SessionPlayerVariancePingMessage(0, 0);
-            msg.Read(reader);
             return msg;
         }
 

@@ -18,7 +18,7 @@ namespace Carbon.Network
         /// <summary>
         /// One descriptor per player; Shutdown clears the map.
         /// </summary>
-        protected readonly Dictionary<NetworkPlayerID, IPeerDescriptor> mPlayerToPeerIdentity;
+        protected readonly Dictionary<NetworkPlayerID, IPeerDescriptor> mPlayerToPeerIdentity = new Dictionary<NetworkPlayerID, IPeerDescriptor>();
 
         #region Public API
 

@@ -33,7 +33,7 @@ namespace Carbon.Network
         /// Sets up the instance for filtered routing.
         /// </summary>
         /// <param name="mode">Specifies whether the router is inclusive or exclusive.</param>
-        private TypeFilteredDatagramRouter(FilterMode mode) {
+        public TypeFilteredDatagramRouter(FilterMode mode) {
             this.mMode = mode;
             this.mFilteredDatagramTypes = new HashSet<uint>();
         }

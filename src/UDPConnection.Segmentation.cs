@@ -27,38 +27,69 @@ namespace Carbon.Network
       private List<ulong> mExpiredContexts;
 
       [MethodImpl(MethodImplOptions.NoInlining)]
+      public SegmentationManager(int reassemblyGraceTimeMS)
+      {
+         kReassemblyGraceTimeMS = reassemblyGraceTimeMS;
+         mWriteBuffer = new byte[kBufferSize];
+         mReadBuffer = new byte[kBufferSize];
+         mWriteStream = new MemoryStream(mWriteBuffer, 0, kBufferSize, true, true);
+         mReadStream = new MemoryStream(mReadBuffer, 0, kBufferSize, true, true);
+         mStreamWriter = new BinaryStreamWriter(mWriteStream);
+         mStreamMeter = new BinaryStreamWriter(new MemoryStream());
+         mStreamReader = new BinaryStreamReader(mReadStream);
+         mContexts = new Dictionary<ulong, ReassemblyContext>();
+         mExpiredContexts = new List<ulong>();
+      }
+
+      /// <summary>Writes the datagram's type ID and then the datagram, as ReassembleDatagram reads them back.</summary>
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      private static void PutWriteBytes(BinaryStreamWriter writer, Datagram dgram)
+      {
+         writer.Write(dgram.DatagramType);
+         dgram.Write(writer);
+      }
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      private static long EvaluateSize(BinaryStreamWriter writer, Datagram dgram)
+      {
+         writer.ByteOffset = 0;
+         PutWriteBytes(writer, dgram);
+         return writer.ByteOffset;
+      }
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
       public bool EvaluateRequiresSegmentation(Datagram dgram, int mtuSize)
       {
-         return (mStreamMeter.EvaluateSize(dgram) > mtuSize);
+         return (EvaluateSize(mStreamMeter, dgram) > mtuSize);
       }
 
       [MethodImpl(MethodImplOptions.NoInlining)]
       public IEnumerable<SegmentedData> SegmentDatagram(DatagramFactory factory,
          Datagram dgram, int segmentSize)
       {
-         if (mStreamWriter.EvaluateSize(dgram) <= segmentSize)
+         if (EvaluateSize(mStreamWriter, dgram) <= segmentSize)
          {
-            factory.Store(dgram);
-            throw new InvalidOperationException("You should've called this function if you wanted to segment this datagram.");
+            factory.ReleaseDatagram(dgram);
+            throw new InvalidOperationException("You shouldn't have called this function: this datagram fits in one segment.");
          }
-         ulong assemblyID = (ulong)dgram.UniqueIntID << 0x20 | (ulong)new Random().Next();
+         ulong assemblyID = (dgram.DatagramID & 0xFFFFFFFF00000000UL) | (ulong)new Random().Next();
 
          // note: Wasted by SegmentedData, performance issue
          mWriteStream.Position = 0;
-         mStreamWriter.PutWriteBytes(dgram);
+         PutWriteBytes(mStreamWriter, dgram);
          uint segmentCount = (uint)((mWriteStream.Position + segmentSize - 1) / segmentSize);
 
          byte[] writeBuffer = mWriteStream.GetBuffer();
-         SegmentedData rv = factory.Borrow<SegmentedData>();
          for(uint i = 0; i < segmentCount; ++i)
          {
-            rv.Reset();
+            SegmentedData rv = factory.BuildDatagram<SegmentedData>();
             rv.AssemblyID = assemblyID;
-            rv.AssemblyOffset = checked((int)i * segmentSize);
-            rv.AssemblySegmentCount = checked((int)segmentCount);
-            rv.AssemblyByteCount = checked((int)mWriteStream.Position);
-            rv.Segment = new ArraySegment<byte>(writeBuffer, checked((int)rv.AssemblyOffset), (int)Math.Min(segmentSize, mWriteStream.Position - rv.AssemblyOffset));
-            rv.Requirement = (i == (segmentCount - 1)) ? dgram.Requirement : DatagramDeliveryRequirement.CallerManaged;
+            rv.SegmentIndex = checked((int)i);
+            rv.SegmentCount = checked((int)segmentCount);
+            rv.AssembledDataSize = checked((int)mWriteStream.Position);
+            rv.SegmentData = new ArraySegment<byte>(writeBuffer, checked((int)i * segmentSize), (int)Math.Min(segmentSize, mWriteStream.Position - i * segmentSize)).ToArray();
+            rv.SegmentDataSize = rv.SegmentData.Length;
+            rv.DeliveryRequirement = dgram.Requirement;
             yield return rv;
          }
       }
@@ -67,13 +98,11 @@ namespace Carbon.Network
       public int ProcessSegment(SegmentedData dgram)
       {
          ulong assemblyID = dgram.AssemblyID;
-         int assemblySegmentCount = dgram.AssemblySegmentCount;
-         int assemblyByteCount = dgram.AssemblyByteCount;
-         int assemblyOffset = dgram.AssemblyOffset;
+         int assemblySegmentCount = dgram.SegmentCount;
+         int assemblyByteCount = dgram.AssembledDataSize;
          if (assemblyByteCount <= 0 || assemblyByteCount > kBufferSize ||
              assemblySegmentCount <= 0 || assemblySegmentCount > assemblyByteCount ||
-             assemblyOffset < 0 || assemblyOffset >= assemblyByteCount ||
-             dgram.Segment.Count > assemblyByteCount - assemblyOffset)
+             dgram.SegmentData.Length > assemblyByteCount)
          {
             throw new InvalidDataException("Segment assembly parameters are out of range.");
          }
@@ -81,9 +110,9 @@ namespace Carbon.Network
          {
             mContexts.Add(assemblyID, context = new ReassemblyContext(
                assemblyID,
-               dgram.AssemblySegmentCount,
-               dgram.AssemblyByteCount) {
-               Segments               = new byte[dgram.AssemblySegmentCount][],
+               assemblySegmentCount,
+               assemblyByteCount) {
+               Segments               = new byte[assemblySegmentCount][],
             });
          }
 
@@ -93,7 +122,7 @@ namespace Carbon.Network
             throw new InvalidDataException("Segment assembly parameters do not match the pending assembly.");
          }
 
-         int index = checked((int)((long)assemblyOffset * assemblySegmentCount / assemblyByteCount));
+         int index = dgram.SegmentIndex;
          int remainingSegments = context.AssemblySegmentCount;
          ReassemblyContext ctx = context;
          byte[][] segments = ctx.Segments;
@@ -103,7 +132,7 @@ namespace Carbon.Network
          }
          if (segments[index] == null)
          {
-            segments[index] = dgram.Segment.ToArray();
+            segments[index] = dgram.SegmentData;
          }
          for (int i = segments.Length; i-- > 0;)
          {
@@ -114,7 +143,6 @@ namespace Carbon.Network
          }
          if (remainingSegments == 0)
          {
-            mExpiredContexts.Add(assemblyID);
             return -1;
          }
          else
@@ -131,25 +159,26 @@ namespace Carbon.Network
          ReassemblyContext context = mContexts[assemblyID];
          if (context.AssemblyByteCount == context.AssemblySegmentCount * context.Segments[0].Length)
          {
-            mWriteStream.Position = 0;
+            mReadStream.Position = 0;
             foreach (byte[] segment in context.Segments)
             {
-               mWriteStream.Write(segment, 0, segment.Length);
+               mReadStream.Write(segment, 0, segment.Length);
             }
-            mWriteStream.SetLength(context.AssemblyByteCount);
+            mReadStream.SetLength(context.AssemblyByteCount);
          }
          else
          {
-            mWriteStream.SetLength(context.AssemblyByteCount);
-            mWriteStream.Position = 0;
+            mReadStream.SetLength(context.AssemblyByteCount);
+            mReadStream.Position = 0;
             foreach (byte[] segment in context.Segments)
             {
-               mWriteStream.Write(segment, 0, segment.Length);
+               mReadStream.Write(segment, 0, segment.Length);
             }
          }
 
-         mWriteStream.Position = 0;
-         mStreamReader.GetReadDatagram<Datagram>(out Datagram rv);
+         mReadStream.Position = 0;
+         Datagram rv = factory.BuildDatagram(mStreamReader);
+         rv.Read(mStreamReader);
          mContexts.Remove(assemblyID);
          return rv;
       }

@@ -130,6 +130,12 @@ namespace Carbon.Network
       #region IWireProtocol interface
 
       [MethodImpl(MethodImplOptions.NoInlining)]
+      public UDPSTUNWireProtocol()
+      {
+         mContexts = new Dictionary<object, Context>();
+      }
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
       static UDPSTUNWireProtocol()
       {
          kRetransmitGenerationIntervals = new TimeSpan[]
@@ -180,7 +186,7 @@ namespace Carbon.Network
       public bool IsDataQueuedForSerialization(
          object contextKey)
       {
-         throw new NotSupportedException();
+         return FindDueTransaction(contextKey, DateTime.UtcNow.GetElapsedMS()) != null;
       }
 
       [MethodImpl(MethodImplOptions.NoInlining)]
@@ -189,7 +195,19 @@ namespace Carbon.Network
          BinaryStreamWriter packetWriter,
          uint packetBudget)
       {
-         throw new NotSupportedException();
+         // one STUN message per packet: the request whose (re)transmission is due
+         long now = DateTime.UtcNow.GetElapsedMS();
+         TransactionMemento m = FindDueTransaction(contextKey, now);
+         if (m == null || m.PayloadSize > packetBudget)
+         {
+            return;
+         }
+         packetWriter.WriteByteRange(m.Payload, 0, m.PayloadSize);
+         m.LastTransmitTime = now;
+         m.NextTransmitTime = m.Generation < kRetransmitGenerationIntervals.Length
+            ? now + (long)kRetransmitGenerationIntervals[m.Generation].TotalMilliseconds
+            : long.MaxValue;
+         m.Generation++;
       }
 
       [MethodImpl(MethodImplOptions.NoInlining)]
@@ -197,13 +215,67 @@ namespace Carbon.Network
          object contextKey,
          BinaryStreamReader packetReader)
       {
-         throw new NotSupportedException();
+         byte[] data = packetReader.ReadBytes(checked((int)packetReader.BytesAvailable));
+         if (TestSample(new MemoryStream(data)) == false ||
+            (ushort)((data[0] << 8) | data[1]) != kBindingResponse)
+         {
+            return false;
+         }
+         int size = 20 + ((data[2] << 8) | data[3]);
+         if (size > data.Length)
+         {
+            return false;
+         }
+
+         // match the transaction: the response may come from another address of the server
+         // (CHANGE-REQUEST), so every context is searched
+         foreach (KeyValuePair<object, Context> context in mContexts)
+         {
+            foreach (KeyValuePair<Guid, TransactionMemento> transaction in context.Value.mActiveTransactions)
+            {
+               TransactionMemento m = transaction.Value;
+               bool match = m.Response == null;
+               for (int i = 8; match && i < 20; i++)
+               {
+                  match = m.Payload[i] == data[i];
+               }
+               if (match)
+               {
+                  m.Response = new byte[size];
+                  Array.Copy(data, m.Response, size);
+                  OnTransactionResponseReceived?.Invoke(context.Key, transaction.Key);
+                  return true;
+               }
+            }
+         }
+         return false;
+      }
+
+      /// <summary>
+      /// True when the sample at the stream's position starts with a STUN header: the two top
+      /// bits and the length's two low bits clear, and the magic cookie.
+      /// </summary>
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      public bool TestSample(MemoryStream sample)
+      {
+         byte[] header = new byte[8];
+         long position = sample.Position;
+         int read = sample.Read(header, 0, 8);
+         sample.Position = position;
+         if (read < 8)
+         {
+            return false;
+         }
+         uint first = ((uint)header[0] << 0x18) | ((uint)header[1] << 0x10) | ((uint)header[2] << 0x08) | header[3];
+         uint cookie = ((uint)header[4] << 0x18) | ((uint)header[5] << 0x10) | ((uint)header[6] << 0x08) | header[7];
+         return (first & kSTUNHeaderMask) == 0 && cookie == kMagicCookie;
       }
 
       [MethodImpl(MethodImplOptions.NoInlining)]
       public int EnumerateExtractableDatagrams(object contextKey)
       {
-         throw new NotSupportedException();
+         // responses are handed over through OnTransactionResponseReceived, never as datagrams
+         return 0;
       }
 
       [MethodImpl(MethodImplOptions.NoInlining)]
@@ -212,7 +284,7 @@ namespace Carbon.Network
          DatagramFactory factory,
          ICollection<Datagram> outPackets)
       {
-         throw new NotSupportedException();
+         // responses are handed over through OnTransactionResponseReceived, never as datagrams
       }
 
       #endregion
@@ -236,20 +308,12 @@ namespace Carbon.Network
             response:      m.Response,
             transactionID: transactionID.ToByteArray());
 
-         // discard leading
-         byte[] data = token.Response;
-         int offset = 0;
-
-         int packetSizeReduceMask = (int)((
-              (((uint)data[offset + 2] << 0x18) | 
-               ((uint)data[offset + 3] << 0x10) | 
-               ((uint)data[offset + 4] << 0x08) | 
-               ((uint)data[offset + 5])) + 19) & 0x00000003);
-         int dataAdvance = packetSizeReduceMask + 16;
+         // discard leading 20-byte header, attributes follow
+         int dataAdvance = 20;
          token.Offset = dataAdvance;
 
-         // tokens do not survive packet deserilization, we must also ensure client api is aware of a pending transaction
-         return activeTransactions.Remove(transactionID);
+         // the transaction stays until ReadResponseEnd, so several reads may begin on one response
+         return true;
       }
 
       [MethodImpl(MethodImplOptions.NoInlining)]
@@ -257,7 +321,7 @@ namespace Carbon.Network
          object contextKey,
          Guid transactionID)
       {
-         throw new NotSupportedException();
+         mContexts[contextKey].mActiveTransactions.Remove(transactionID);
       }
 
       [MethodImpl(MethodImplOptions.NoInlining)]
@@ -279,7 +343,7 @@ namespace Carbon.Network
       {
          token = new TransactionRequestWriteToken()
          {
-            Request = new byte[20],
+            Request = new byte[20 + 8 + 8],
             TransactionID = Guid.NewGuid().ToByteArray(),
             Size = 0,
          };
@@ -320,7 +384,7 @@ namespace Carbon.Network
          // mark as pending
          Dictionary<Guid, TransactionMemento> activeTransactions = mContexts[contextKey].mActiveTransactions;
          Guid transactionID = new Guid(token.TransactionID);
-         activeTransactions.Add(transactionID, new TransactionMemento(request, request.Length) {
+         activeTransactions.Add(transactionID, new TransactionMemento(request, 20 + token.Size) {
             Response = null,
          });
 
@@ -353,7 +417,7 @@ namespace Carbon.Network
          bool changeIP, bool changePort)
       {
          byte[] data = token.Request;
-         int offset = checked((int)token.Size);
+         int offset = checked((int)token.Size + 20);
          ulong changeRequest = 0;
          if (changeIP == true)
          {
@@ -375,7 +439,7 @@ namespace Carbon.Network
             // buffer overflow
             return false;
          }
-         token.Size = checked((int)(offset));
+         token.Size = checked((int)(offset - 20));
          return true;
       }
 
@@ -384,7 +448,7 @@ namespace Carbon.Network
          int responsePort)
       {
          byte[] data = token.Request;
-         int offset = checked((int)token.Size);
+         int offset = checked((int)token.Size + 20);
          ulong portLeast16Bits = (ulong)responsePort & 0x00000000FFFF;
          byte[] changeRequestBytes = new byte[] {
             (byte)((portLeast16Bits >> 0x08) & 0xFF),
@@ -397,7 +461,7 @@ namespace Carbon.Network
             // buffer overflow
             return false;
          }
-         token.Size = checked((int)(offset));
+         token.Size = checked((int)(offset - 20));
          return true;
       }
 
@@ -431,13 +495,17 @@ namespace Carbon.Network
                      }
                      if (attrType == addressAttribute)
                      {
-                        // Family: 1 = IPv4 (Byte[3])
-                        // Port: add Byte[4] and Byte[5] or in network endianness
-                        // Address: overlaid into uint begining at Byte[7]
-                        int a = (int)data[offset + 4];
-                        int b = (int)data[offset + 5];
-                        ushort port = (ushort)(checked((ushort)a << 8) | checked((ushort)b));
-                        endpoint = new IPEndPoint(new IPAddress(new byte[] { data[offset + 7], data[offset + 8], data[offset + 9], data[offset + 10] }), port);
+                        // Family: 1 = IPv4 (Byte[5])
+                        // Port: Byte[6] and Byte[7] in network endianness
+                        // Address: Byte[8..11]
+                        // XOR-MAPPED-ADDRESS holds both XOR'd with the magic cookie
+                        uint xor = attrType == AttributeType.XorMappedAddress ? kMagicCookie : 0;
+                        int a = (int)data[offset + 6];
+                        int b = (int)data[offset + 7];
+                        ushort port = (ushort)((checked((ushort)a << 8) | checked((ushort)b)) ^ (xor >> 0x10));
+                        endpoint = new IPEndPoint(new IPAddress(new byte[] {
+                           (byte)(data[offset +  8] ^ (xor >> 0x18)), (byte)(data[offset +  9] ^ (xor >> 0x10)),
+                           (byte)(data[offset + 10] ^ (xor >> 0x08)), (byte)(data[offset + 11] ^ xor) }), port);
                         return true;
                      }
                   }
@@ -475,21 +543,20 @@ namespace Carbon.Network
                      if (attrType == AttributeType.ErrorCode)
                      {
                         {
-                           // Class = Byte[3] & 0x07
-                           // Number = Byte[4]
-                           // Reason = Byte[5..]
-                           uint errClass = (uint)(data[offset + 7] & 0x07);
-                           uint errClass_ = ((errClass & 0x07) << 8);
-                           uint errNumber = (uint)data[offset + 8];
-                           if ((errClass_ | errNumber) == (uint)0)
+                           // Class = Byte[6] & 0x07
+                           // Number = Byte[7]
+                           // Reason = Byte[8..]
+                           uint errClass = (uint)(data[offset + 6] & 0x07);
+                           uint errClass_ = ((errClass & 0x07) * 100);
+                           uint errNumber = (uint)data[offset + 7];
+                           if ((errClass_ + errNumber) == (uint)0)
                            {
-                              // in some environments empty error codes are sent, skip the phrase bytes and continue looking for our response
-                              token.Offset += checked((int)pEnd - (int)pStart) - 4;
+                              // in some environments empty error codes are sent, the attribute is consumed, continue looking for our response
                               continue;
                            }
                            errorInf = new ErrorInformation() {
-                              Code = (Errno)(errClass_ | errNumber),
-                              Phrase = Encoding.ASCII.GetString(data, offset + 9, (((int)pEnd - (int)pStart) - 4)),
+                              Code = (Errno)(errClass_ + errNumber),
+                              Phrase = Encoding.ASCII.GetString(data, offset + 8, (int)(pEnd - pStart) - 4),
                            };
                            return true;
                         }
@@ -530,7 +597,7 @@ namespace Carbon.Network
                      }
                      if (attrType == AttributeType.Software)
                      {
-                        softwareInfo = Encoding.ASCII.GetString(data, offset, checked((int)((int)pEnd - (int)pStart)) - 4);
+                        softwareInfo = Encoding.ASCII.GetString(data, offset + 4, (int)(pEnd - pStart));
                         return true;
                      }
                   }
@@ -567,6 +634,25 @@ namespace Carbon.Network
 
       #endregion
       #region internal methods
+
+      [MethodImpl(MethodImplOptions.NoInlining)]
+      private TransactionMemento FindDueTransaction(object contextKey, long now)
+      {
+         // the query may have destroyed its context while the transport still holds the endpoint
+         Context context;
+         if (mContexts.TryGetValue(contextKey, out context) == false)
+         {
+            return null;
+         }
+         foreach (TransactionMemento m in context.mActiveTransactions.Values)
+         {
+            if (m.Response == null && m.NextTransmitTime <= now)
+            {
+               return m;
+            }
+         }
+         return null;
+      }
 
       [MethodImpl(MethodImplOptions.NoInlining)]
       private static AttributeType PeekNextAttributeType(byte[] data, ref int offset)
@@ -612,7 +698,8 @@ namespace Carbon.Network
 
          // determine attribute length and verify we don't overflow
          ushort attributeLength = (ushort)(((uint)(pBufferStart != null ? pBufferStart[bufferOffset + 2] : 0x00) << 0x08) | (uint)(pBufferStart != null ? pBufferStart[bufferOffset + 3] : 0x00));
-         newBufferOffset += attributeLength;
+         // values are padded to a multiple of 4 bytes
+         newBufferOffset += (attributeLength + 3) & ~3;
          if (newBufferOffset > bufferLength)
          {
             sTrace.Error("Malformed attr type or attr length");
@@ -634,13 +721,13 @@ namespace Carbon.Network
          AttributeType attrType, byte[] binarizedAttribute, int binarizedAttributeLength)
       {
          // ensure buffer passed in is empty, this function should be our only write
-         for (int i = checked((int)16); i < checked((int)bufferOffset); i++)
+         for (int i = checked((int)bufferOffset); i < bufferLength; i++)
          {
             Debug.Assert(buffer[i] == (byte)0);
          }
 
          // buffer length overflow check
-         int newBufferOffset = checked((int)(checked((int)bufferOffset + (ushort)binarizedAttributeLength + 4)));
+         int newBufferOffset = checked((int)(checked((int)bufferOffset + (((ushort)binarizedAttributeLength + 3) & ~3) + 4)));
          if (newBufferOffset > bufferLength)
          {
             return false;
@@ -677,6 +764,12 @@ namespace Carbon.Network
          case (int)AttributeType.MappedAddress:
             encodedType = 0x0001;
             return true;
+         case (int)AttributeType.ChangeRequest:
+            encodedType = 0x0003;
+            return true;
+         case (int)AttributeType.ResponsePort:
+            encodedType = 0x0027;
+            return true;
          default:
             encodedType = unchecked((ushort)0xCAFE);
             return false;
@@ -688,20 +781,26 @@ namespace Carbon.Network
       {
          switch (encodedType)
          {
-         case 0x0000: return AttributeType.AlternateServer;
+         case 0x8023: return AttributeType.AlternateServer;
          case 0x0001: return AttributeType.MappedAddress;
-         case 0x0002: return AttributeType.XorMappedAddress;
-         case 0x0003: return AttributeType.OtherAddress;
-         case 0x0004: return AttributeType.SourceAddress;
-         case 0x0005: return AttributeType.ChangeRequest;
-         case 0x0006: return AttributeType.ResponsePort;
-         case 0x0007: return AttributeType.UnknownAttributeList;
+         case 0x0020: return AttributeType.XorMappedAddress;
+         case 0x802C: return AttributeType.OtherAddress;
+         case 0x802B: return AttributeType.SourceAddress;
+         case 0x0003: return AttributeType.ChangeRequest;
+         case 0x0027: return AttributeType.ResponsePort;
+         case 0x000A: return AttributeType.UnknownAttributeList;
          case 0x0009: return AttributeType.ErrorCode;
-         case 0x0098: return AttributeType.Software;
+         case 0x8022: return AttributeType.Software;
          default: return AttributeType.Unknown;
          }
       }
 
       #endregion
+   }
+
+   public static class TransportProtocol
+   {
+      // IP protocol number of UDP
+      public const byte kUnreliableUDP = 0x11;
    }
 }

@@ -60,7 +60,7 @@ namespace Carbon.Network
 		private DatagramFactory											mFactory;
 		private IOSIModelSimulation                                     mSimulator;
 		private IWireProtocol                                           mWireProtocol;
-		private IWireProtocol                                           mSTUNProtocol;
+		private UDPSTUNWireProtocol                                           mSTUNProtocol;
 		private SegmentationManager                                     mSegmentationManager;
 		private NATSTUNQueryManager                                     mNATQueryManager;
 
@@ -87,6 +87,7 @@ namespace Carbon.Network
 		private ulong 													mPcapAlt;
 
 		private bool													mActive;
+		private CarbonPeerDescriptor									mLocalPeerDescriptor;
 		private Dictionary<IEndpoint, TransportManagementContext>       mAddrLookup;
 		private Dictionary<IPEndPoint, TransportManagementContext>      mRecvLookup;
 		private Queue<TransportManagementContext>                       mShutdownList;
@@ -110,7 +111,7 @@ namespace Carbon.Network
 
 		public UDPTransportManager( UDPTransportSettings settings )
 		{
-			Log.Write("[Transport] ADD REF UDP TRANSPORT\n");
+			NetLog.Info("[Transport] ADD REF UDP TRANSPORT");
 			mSettings = settings;
 
 			mActive     				 = false;
@@ -123,6 +124,7 @@ namespace Carbon.Network
 			mSimulator                   = settings.Simulator;
 			mWireProtocol                = settings.WireProtocol;
 			mListenPort                  = settings.ListenPort;
+			mSegmentationManager         = new SegmentationManager( settings.SegmentReassemblyGraceTimeMS );
 			// With SendPhaseFrequencyHz of zero this division gives positive infinity rather than
 			// throwing, because it is done in Double.
 			kSendIntervalMS				 = 1000.0d / mSettings.SendPhaseFrequencyHz;
@@ -136,6 +138,8 @@ namespace Carbon.Network
 			// range.
 			mPcapHost                    = ulong.MaxValue;
 			mPcapAlt                     = ulong.MaxValue-1;
+
+			mLocalPeerDescriptor         = CarbonPeerDescriptor.CreateEmptyDescriptor();
 		}
 
 		public void AddRef( IEndpoint endpoint )
@@ -154,14 +158,15 @@ namespace Carbon.Network
 			}
 
 			context.RefCount++;
-			var uptime = Aspect<PerfHelper>().Counter2HostMS(Aspect<PerfHelper>().Ticks);
+			var uptime = Clock.SystemTimestampMilliseconds;
 
 			// Only the step from zero back to one rebuilds the context, and only when the endpoint
 			// is not on the host socket; the new context replaces the entry that was found.
 			if( context.RefCount == 1 && context.CommSocket != mHostSocket )
 			{
-				Log.Write("[ENDPOINT] (restored) {0}@{1}ms",endpoint,uptime);
+				NetLog.Info("[ENDPOINT] (restored) {0}@{1}ms",endpoint,uptime);
 				mAddrLookup[ ep ] = CreateEndpointContext( ep , mWireProtocol , mHostSocket );
+				mRecvLookup[ ep.Endpoint ] = mAddrLookup[ ep ];
 			}
 		}
 
@@ -182,15 +187,15 @@ namespace Carbon.Network
 			if( hasValue != true )
 				throw new KeyNotFoundException( $"[{GetType().Name}] attempt to flush non-existent endpoint NOT OKAY {endpoint}" );
 
-			// A null, zero-length send pushes whatever the wire protocol has queued for this
-			// endpoint.
-			ProcessSend( endpoint , null , 0 );
+			// Pushes whatever the wire protocol has queued for this endpoint, within one phase's
+			// send budget.
+			SendQueued( context , mSettings.PerPhaseSendBudget );
 		}
 
 		public void FlushAll()
 		{
 			foreach( var kvp in mAddrLookup )
-				ProcessSend( kvp.Key , null , 0 );
+				Flush( kvp.Key );
 		}
 
 		public void QueryStatus( IEndpoint endpoint , out bool isKnown , out Int32 mtu , out Int32 nPacketsSent , out Int32 nPacketsRecd )
@@ -217,23 +222,16 @@ namespace Carbon.Network
 			if( hasValue == false )
 				throw new KeyNotFoundException( $"[{GetType().Name}] attempt to send message to unknown endpoint {endpoint}!!!" );
 
-			byte[] bufferedData;
-
-			int bufferedSize;
-
-			using( var datagramBuilder = context.WireProtocol.CreateDatagramBuilder() )
-			{
-				datagramBuilder.EmplaceDatagram( msg , context.CommAddress.GUID );
-				datagramBuilder.Build( out bufferedData , out bufferedSize );
-			}
-
-			// A datagram goes out in bursts only if it is secure and its built size is over 400
-			// bytes; everything else is flushed at once.
-			bool usingBursts   =  msg.Secure && bufferedSize > kMaxUnsegmentedPayloadSize;
+			// A datagram larger than the unsegmented limit is queued as segments and goes out in
+			// bursts; everything else is flushed at once.
+			bool usingBursts   =  mSegmentationManager.EvaluateRequiresSegmentation( msg , kMaxUnsegmentedPayloadSize );
 
 			if( usingBursts )
 			{
-				long time = Aspect<PerfHelper>().Counter2HostMS( Aspect<PerfHelper>().Ticks );
+				foreach( var segment in mSegmentationManager.SegmentDatagram( mFactory , msg , kSegmentSize ) )
+					context.WireProtocol.QueueForSerialization( context , segment );
+
+				long time = Clock.SystemTimestampMilliseconds;
 
 				// If the window has fallen a full send interval or more behind, it is pulled up to
 				// now so a long idle spell does not bank send credit.
@@ -242,72 +240,75 @@ namespace Carbon.Network
 
 				// While the window is no more than two intervals ahead of now, the datagram is
 				// flushed immediately and the window moves on by one interval. At 50 Hz the
-				// interval is 20 ms, so about three large secure datagrams go out at once before
+				// interval is 20 ms, so about three large datagrams go out at once before
 				// later ones wait for the regular send phase.
-				if( context.NextSendPhaseWindow+kSendIntervalMS*2 >= time )
+				if( context.NextSendPhaseWindow <= time+kSendIntervalMS*2 )
 				{
 					context.NextSendPhaseWindow += (long)kSendIntervalMS;
 					usingBursts = false;
 				}
 			}
+			else
+				context.WireProtocol.QueueForSerialization( context , msg );
 
-			context.WireProtocol.ScheduleTransmit( endpoint,bufferedData,bufferedSize );
-
-			// A null, zero-length transmit is scheduled after the payload; it is queued only when
-			// the datagram is not left for burst sending.
+			// The queued data is flushed now only when the datagram is not left for burst sending.
 			if( usingBursts == false )
-				context.WireProtocol.ScheduleTransmit( endpoint , null , 0 );
+				Flush( endpoint );
 
-			ProcessSend( endpoint , null , 0 );
 			return true;
 		}
 
 		protected override void OnBindSuite( IProtocolSuiteAspectHooks hooks , INetworkStatusNotifier notifier )
 		{
-			hooks.OnActivate         = Start;
-			hooks.OnDeactivate       = Stop;
-			hooks.OnPreUpdate        = PreUpdatePhase;
-			hooks.OnUpdate           = UpdatePhase;
-			hooks.OnBroadcastReceive = HandleOutOfBandDatagram;
+			hooks.OnStartSuite       += Start;
+			hooks.OnStopSuite        += Stop;
+			hooks.OnPreUpdate        += PreUpdatePhase;
+			hooks.OnUpdateSuite      += UpdatePhase;
+			hooks.OnPostUpdate       += PostUpdatePhase;
 
-            notifier.OnChanged       = HandleNetworkInformationChanged;
+            notifier.OnNetworkInformationChanged += HandleNetworkInformationChanged;
 
-			OnDatagramReceived       = HandleOutOfBandDatagram;
-            OnLocalPeerDescriptorUpdated=(u)=>{ Log.Write($"WHO CARES ABOUT THIS UPDATE!!! {u.Nickname}"); };
+			mFactory                 = Suite.Factory;
+
+			// The suite builds this transport's endpoints from their ipv4:// and ipv6:// strings.
+			Suite.AddEndpointBuilder<string, IPv4Endpoint, IPv4Endpoint>( IPv4EndpointFactory.Create );
+			Suite.AddEndpointBuilder<string, IPv6Endpoint, IPv6Endpoint>( IPv6EndpointFactory.Create );
+
+			if( mSimulator != null )
+			{
+				mSimulator.OnSimulatedSend += ( dst , msg , msgSize ) => ProcessSend( dst , msg , msgSize );
+				mSimulator.OnSimulatedRecv += ProcessRecv;
+			}
 		}
 
 		protected override void OnRegisterDatagramBuilders()
 		{
-			mFactory.Register<ISegmentedDatagram>(
-				new SegmentedDatagramBuilder()
-			);
-			mFactory.Register<ISegmentedDatagramParity>(
-				new SegmentedDatagramParityBuilder()
-			);
+			SegmentedData.RegisterBuilders( mFactory , DatagramFactory.DefaultBuilder<SegmentedData> );
 		}
 
 		private void Start()
 		{
-			// Both the write stream and the read stream wrap this single 1472-byte buffer, which
-			// matches kInitialLocalMTU, so received data and written data share the same storage.
-			mScratchBuffer = new byte[1472];
-			mStream = new MemoryStream(mScratchBuffer);
+			// Received datagrams land in a buffer of the largest UDP payload; packets are written to
+			// a stream of their own, so a send from a receive handler cannot overwrite them.
+			mScratchBuffer = new byte[kMaxRecvBufferSize];
+			mStream = new MemoryStream(kInitialLocalMTU);
 			mStreamWriter = new BinaryStreamWriter(mStream);
-			mReadStream = new MemoryStream(mScratchBuffer);
-			mStreamReader = new BinaryStreamReader(mReadStream);
 
 			EvaluateLocalIPAddresses();
 
 			mNATQueryManager = new NATSTUNQueryManager(5 * 1000);
 
+			StartHostSocket();
+
 			mActive = true;
 
-			Thread.Sleep(Time.kSubframeDuration);
+			if( mPcap != null )
+			{
+				mPcap.StartCapture( mSettings.CaptureFilename );
+				NetLog.Info("[PCAP] enabled");
+			}
 
-			// GUID -1 marks the STUN pseudo-endpoint. CreateEndpointContext neither sets its count
-			// nor lets it propagate packets, and ReferenceEndpoint sets its count to one.
-			ReferenceEndpoint( new CarbonEndpoint() { GUID = -1 } , Aspect<STUNWireProtocol>() , mHostSocket );
-			Log.Write("[PCAP] enabled");
+			UpdatePeerDescriptor();
 		}
 
 		private void Stop()
@@ -356,14 +357,16 @@ namespace Carbon.Network
 
 				mDataGramScratchpad.Clear();
 
-				long   currentTime = Aspect<PerfHelper>().Counter2HostMS( Aspect<PerfHelper>().Ticks );
+				long   currentTime = Clock.SystemTimestampMilliseconds;
 
 				// Obsolescence comes before finalization so that contexts retired in this phase
 				// join the queue before it is drained. Receives come last, after sends.
 				ProcessObsolescence( currentTime );
 				ProcessFinalizations( currentTime );
 				ProcessSends( currentTime );
+				mSimulator?.Send();
 				ProcessRecvs();
+				mSimulator?.Receive();
 			}
 		}
 
@@ -374,6 +377,7 @@ namespace Carbon.Network
 			//
 
 			mNATQueryManager?.Update();
+			mSegmentationManager.Update();
 		}
 
 		private void PostUpdatePhase()
@@ -383,17 +387,35 @@ namespace Carbon.Network
 
 		private void EvaluateLocalIPAddresses()
 		{
-			var netInfo     =  Aspect<INetworkStatusNotifier>();
+			var addresses   =  new List<IPAddress>();
+			var macs        =  new List<PhysicalAddress>();
+
+			// Interfaces that are up give their addresses and hardware addresses; local-only play
+			// keeps to the loopback interface.
+			foreach( var netInterface in NetworkInterface.GetAllNetworkInterfaces() )
+			{
+				bool isLoopback = netInterface.NetworkInterfaceType == NetworkInterfaceType.Loopback;
+
+				if( netInterface.OperationalStatus == OperationalStatus.Down || ( mSettings.LocalNetworkOnly && isLoopback == false ) )
+					continue;
+
+				foreach( var address in netInterface.GetIPProperties().UnicastAddresses )
+					addresses.Add( address.Address );
+
+				if( netInterface.GetPhysicalAddress().GetAddressBytes().Length > 0 )
+					macs.Add( netInterface.GetPhysicalAddress() );
+			}
 
 			// The previous state is read before the address list is replaced, so a change in
 			// connectivity is logged only once.
 			var hadNetwork  = mLocalIPAddresses!=null && mLocalIPAddresses.Count>0;
-			var hasNetwork  = netInfo.Quality != NetworkQuality.None;
+			var hasNetwork  = addresses.Count > 0;
 
-			mLocalIPAddresses = netInfo.GetIPAddresses();
+			mLocalIPAddresses = addresses;
+			mMACAddresses     = macs;
 
 			if(hasNetwork!=hadNetwork)
-				Log.Write("[UDPTransportManager] {0} local network","connected to ".When(hasNetwork, "disconnected from "));
+				NetLog.Info("[UDPTransportManager] {0} local network","connected to".When(hasNetwork, "disconnected from"));
 		}
 
 		public void EvaluateRemoteIPAddress( CarbonEndpoint stunServer , bool runAllTests , STUNServerQueryCompleteDelegate onComplete = null )
@@ -404,6 +426,8 @@ namespace Carbon.Network
 				mPublicIPv4Endpoint = publicIPv4;
 				mPublicIPv6Endpoint = publicIPv6;
 
+				UpdatePeerDescriptor();
+
 				// The query counts as a success if either a public IPv4 or a public IPv6 address
 				// came back.
 				onComplete?.Invoke( stunServer , publicIPv4 != null || publicIPv6 != null );
@@ -412,31 +436,79 @@ namespace Carbon.Network
 
 		private void UpdatePeerDescriptor()
 		{
-			OnLocalPeerDescriptorUpdated( null );
+			var localIPv4Endpoints = new List<IPv4Endpoint>();
+			var localIPv6Endpoints = new List<IPv6Endpoint>();
+
+			// The host socket is reached on each local IPv4 address at the listen port; the
+			// link-local IPv6 addresses are listed alike.
+			foreach( var address in mLocalIPAddresses )
+			{
+				if( address.AddressFamily == AddressFamily.InterNetwork )
+					localIPv4Endpoints.Add( IPv4EndpointFactory.Create( address , mListenPort ) );
+				else if( address.IsIPv6LinkLocal )
+					localIPv6Endpoints.Add( IPv6EndpointFactory.Create( address , mListenPort ) );
+			}
+
+			mLocalPeerDescriptor.SetLocalDetails( kInitialLocalMTU , localIPv4Endpoints , mMACAddresses , localIPv6Endpoints );
+
+			// The global details come from NAT discovery, once it has found a public endpoint.
+			if( mPublicIPv4Endpoint != null || mPublicIPv6Endpoint != null )
+				mLocalPeerDescriptor.SetGlobalDetails( kInitialLocalMTU , mNATType
+													 , mPublicIPv4Endpoint != null ? IPv4EndpointFactory.Create( mPublicIPv4Endpoint ) : IPv4Endpoint.None
+													 , mPublicIPv6Endpoint != null ? IPv6EndpointFactory.Create( mPublicIPv6Endpoint ) : IPv6Endpoint.None );
+
+			OnLocalPeerDescriptorUpdated?.Invoke( mLocalPeerDescriptor );
 		}
 
 		private void StartHostSocket()
 		{
+			// Local-only play binds to loopback, so no other machine can reach the socket.
+			mHostEndpoint = new IPEndPoint( mSettings.LocalNetworkOnly ? IPAddress.Loopback : IPAddress.Any , mListenPort );
+
+			mHostSocket = new Socket( mHostEndpoint.Address.AddressFamily , SocketType.Dgram , ProtocolType.Udp )
+			{
+				Blocking      = false,
+				SendBufferSize = (int)mSettings.PerSocketSendBuffer,
+				ReceiveBufferSize = (int)mSettings.PerSocketRecvBuffer,
+			};
+			mHostSocket.Bind( mHostEndpoint );
 		}
 
 		private void StopHostSocket()
 		{
+			mHostSocket?.Close();
+			mHostSocket = null;
+
+			mAltSocket?.Close();
+			mAltSocket = null;
 		}
 
 		private void ReferenceEndpoint( CarbonEndpoint endpoint , IWireProtocol wireProtocol , Socket commSocket )
 		{
 			bool isNewEntry = mAddrLookup.TryGetValue( endpoint , out var context ) == false;
 
-			if( isNewEntry )
+			// An address whose packets arrived before it was referenced already has a context; the
+			// endpoint takes it over, so its traffic is delivered under this endpoint.
+			if( isNewEntry && mRecvLookup.TryGetValue( endpoint.Endpoint , out context ) )
+			{
+				mAddrLookup.Remove( context.CommAddress );
+
+				context.CommAddress       = endpoint;
+				context.RefCount++;
+
+				mAddrLookup[endpoint]     = context;
+			}
+			else if( isNewEntry )
 			{
 				context                   = CreateEndpointContext( endpoint , wireProtocol , commSocket );
 				context.RefCount          = 1;
 
 				mAddrLookup[endpoint]     = context;
+				mRecvLookup[endpoint.Endpoint] = context;
 
-				var uptime = Aspect<PerfHelper>().Counter2HostMS(Aspect<PerfHelper>().Ticks);
+				var uptime = Clock.SystemTimestampMilliseconds;
 
-				Log.Write("[ENDPOINT] (created) {0}@{1}ms",endpoint,uptime);
+				NetLog.Info("[ENDPOINT] (created) {0}@{1}ms",endpoint,uptime);
 			}
 		}
 
@@ -452,9 +524,9 @@ namespace Carbon.Network
 				// reaches zero.
 				if( context.RefCount == 0 && context.CommSocket != mHostSocket )
 				{
-					var uptime = Aspect<PerfHelper>().Counter2HostMS(Aspect<PerfHelper>().Ticks);
+					var uptime = Clock.SystemTimestampMilliseconds;
 
-					Log.Write("[ENDPOINT] (obsolete) {0}@{1}ms",endpoint,uptime);
+					NetLog.Info("[ENDPOINT] (obsolete) {0}@{1}ms",endpoint,uptime);
 
 					DiscardContext( context );
 				}
@@ -470,14 +542,12 @@ namespace Carbon.Network
 			context.WireProtocol       = wireProtocol;
 			context.CommSocket         = commSocket;
 			context.MTU                = (Int16)kInitialLocalMTU;
-			context.LastActivity       = Aspect<PerfHelper>().Counter2HostMS(Aspect<PerfHelper>().Ticks);
-			context.NextSendPhaseWindow = Aspect<PerfHelper>().Counter2HostMS(Aspect<PerfHelper>().Ticks);
+			context.LastActivity       = Clock.SystemTimestampMilliseconds;
+			context.NextSendPhaseWindow = Clock.SystemTimestampMilliseconds;
+			context.CanPropagatePackets = true;
 
-			if(endpoint.GUID!=-1)
-			{
-				context.CanPropagatePackets = true;
-				context.RefCount = 1;
-			}
+			// The context itself keys its state in the wire protocol.
+			wireProtocol.CreateSerializationContext( context );
 
 			return context;
 		}
@@ -489,11 +559,11 @@ namespace Carbon.Network
             {
                 mShutdownList.Enqueue(context);
 
-                long time = Aspect<PerfHelper>().Ticks;
+                long time = Clock.SystemTimestampMilliseconds;
 
                 // The deadline is in host milliseconds, the same unit as the timeNow that
                 // ProcessFinalizations compares it with.
-                long shutdownDelay = Aspect<PerfHelper>().Counter2HostMS(time) + mSettings.EndpointShutdownGracePeriodMS;
+                long shutdownDelay = time + mSettings.EndpointShutdownGracePeriodMS;
 
                 context.FinalizationTime = shutdownDelay;
             }
@@ -513,7 +583,7 @@ namespace Carbon.Network
 
                 // An endpoint counts as live only when its protocol is not STUN and it was active
                 // within the idle grace period.
-                bool isConnected = context.WireProtocol!=null && context.WireProtocol.GetType() != typeof(STUNWireProtocol);
+                bool isConnected = context.WireProtocol!=null && context.WireProtocol.GetType() != typeof(UDPSTUNWireProtocol);
                 bool isActivity = timeNow - context.LastActivity <= mSettings.EndpointIdleGracePeriodMS;
 
                 if (isConnected && isActivity)
@@ -524,6 +594,7 @@ namespace Carbon.Network
                     // The entry is taken out of the lookup right away, and its count is set to one
                     // before it is queued for shutdown.
                     mAddrLookup.Remove( context.CommAddress );
+                    mRecvLookup.Remove( context.CommAddress.Endpoint );
                     context.RefCount = 1;
 
                     DiscardContext( context );
@@ -578,6 +649,8 @@ namespace Carbon.Network
                 context.CommSocket = null;
             }
 
+            context.WireProtocol?.DestroySerializationContext( context );
+
             // The queue is popped only when this context is at its head; contexts finalized from
             // Stop stay in place.
             if( mShutdownList.Count > 0 && mShutdownList.Peek() == context )
@@ -597,19 +670,17 @@ namespace Carbon.Network
 				// later in the dictionary can be starved.
 				while( numSent < mSettings.PerPhaseSendBudget )
 				{
-					// context.WireProtocol is transient
-					if( context.RefCount > 0 && context.WireProtocol != null )
+					// context.WireProtocol is transient. Contexts nobody references still send, so
+					// a peer that is not yet registered gets its handshake and acknowledgements.
+					if( context.WireProtocol != null && context.CommSocket != null )
 					{
-						var txCount = context.DatagramsSent;
+						var txCount = SendQueued( context , mSettings.PerPhaseSendBudget - numSent );
 
-						// context.WireProtocol is transient !!
-						context.WireProtocol?.Transmit( endpoint , ProcessSend );
-
-						numSent += context.DatagramsSent - txCount;
+						numSent += txCount;
 
 						// When a transmit sends nothing, this endpoint's queue is empty and the
 						// loop moves on to the next one.
-						if( context.DatagramsSent == txCount )
+						if( txCount == 0 || context.WireProtocol.IsDataQueuedForSerialization( context ) == false )
 							break;
 					}
 					else
@@ -638,80 +709,117 @@ namespace Carbon.Network
 
 					int recvSize = socket.ReceiveFromGuarded( mScratchBuffer , SocketFlags.None , ref remoteEP , out socketStatus );
 
-					// The error is logged and the loop continues, which relies on Available to end
-					// it.
-					if( recvSize == -1 && socketStatus != SocketError.WouldBlock )
+					// Nothing more to read ends the loop; any other error is logged and the loop
+					// continues, which relies on Available to end it.
+					if( recvSize == -1 )
 					{
-						Log.Write("[TRANSPORT] RECV rc {0}",socketStatus);
+						if( socketStatus == SocketError.WouldBlock )
+							break;
+
+						NetLog.Info("[TRANSPORT] RECV rc {0}",socketStatus);
 						continue;
 					}
 
-					IEndpoint endpoint;
+					IPEndPoint ipep = (IPEndPoint)remoteEP;
 
-					if( socket == mHostSocket )
+					// Packets are matched to their context by address. An address seen for the
+					// first time gets a context nobody references yet, so its packets still reach
+					// the wire protocol and the endpoint store hears of the unsolicited contact.
+					if( mRecvLookup.TryGetValue( ipep , out var context ) == false )
 					{
-						IPEndPoint ipep = (IPEndPoint)remoteEP;
+						context = CreateEndpointContext( IPv4EndpointFactory.Create( ipep ) , mWireProtocol , mHostSocket );
 
-						if (mRecvLookup.ContainsKey(ipep))
-						{
-							endpoint = mRecvLookup[ipep].CommAddress;
-						}
-						else
-						{
-							endpoint = ipep.AsEndpoint();
-						}
+						mAddrLookup[context.CommAddress] = context;
+						mRecvLookup[ipep]                = context;
 					}
-					else
-						endpoint = remoteEP.AsEndpoint();
 
-					var hasContext = mAddrLookup.TryGetValue( endpoint , out var context );
-
-					// Datagrams from addresses with no context are dropped.
-					if( hasContext == false )
-					{
-					    Log.Write("[RECV] killl");
-						continue;
-					}
+					context.LastActivity = Clock.SystemTimestampMilliseconds;
 
 					if(mPcap!=null && mPcap.IsCapturing )
 					{
-						mPcap.LogUDP(context.CommAddress.As<IPEndPoint>(),mHostEndpoint,mScratchBuffer,recvSize,true);
+						mPcap.LogUDP(context.CommAddress.Endpoint,mHostEndpoint,mScratchBuffer,recvSize,true);
 					}
 
-					// When the simulator returns true, the datagram is dropped before it is
-					// counted or decoded.
-					if( mSimulator?.Evaluate( EndpointRef.InboundTraffic , recvSize , null , (r,n,ep,p) => mScratchBuffer ) == true )
-						continue;
-
 					context.DatagramsReceived++;
+
+					// When the simulator takes the packet, it is decoded when the simulator
+					// releases it through OnSimulatedRecv.
+					if( mSimulator?.SimulateReceive( context.CommAddress , mScratchBuffer , recvSize ) == true )
+						continue;
 
 					ProcessRecv( context.CommAddress , mScratchBuffer , recvSize );
 				}
 			}
 			catch( Exception e )
 			{
-				Log.Write( "Process recv\n{0}",e.Message );
+				NetLog.Info( "Process recv\n{0}",e.Message );
 				socket.Close();
 			}
 		}
 
+		private long SendQueued( TransportManagementContext context , long budget )
+		{
+			long numSent = 0;
+
+			// One packet is serialized even when no datagram is queued, so the wire protocol can
+			// send its handshake, acknowledgements and resends.
+			do
+			{
+				var packetSize = SerializeSend( context );
+
+				if( packetSize == 0 )
+					break;
+
+				numSent += packetSize;
+			}
+			while( numSent < budget && context.WireProtocol.IsDataQueuedForSerialization( context ) );
+
+			return numSent;
+		}
+
+		private int SerializeSend( TransportManagementContext context )
+		{
+			mStream.Position = 0;
+			mStream.SetLength( 0 );
+
+			context.WireProtocol.SerializePacket( context , mStreamWriter , (uint)context.MTU );
+
+			var packetSize = (int)mStream.Position;
+
+			if( packetSize == 0 )
+				return 0;
+
+			// The simulator copies the packet and releases it through OnSimulatedSend.
+			if( mSimulator != null )
+				mSimulator.SimulateSend( context.CommAddress , mStream.GetBuffer() , packetSize );
+			else
+				ProcessSend( context.CommAddress , mStream.GetBuffer() , packetSize );
+
+			return packetSize;
+		}
+
 		private void ProcessSend( IEndpoint dst , byte[] msg , Int32 msgSize )
 		{
-			// This indexer throws if the destination is no longer in the lookup.
-			var socket = mAddrLookup[dst].CommSocket;
+			// A packet the simulator releases late may find its destination gone.
+			if( mAddrLookup.TryGetValue( dst , out var context ) == false )
+				return;
+
+			var socket = context.CommSocket;
 
 			if( socket == null )
 				return;
 
-			Int32 commStatus = socket.SendToGuarded( msg , msgSize , (IPEndPoint)dst );
+			var dstEndpoint = ((CarbonEndpoint)dst).Endpoint;
+
+			Int32 commStatus = socket.SendToGuarded( msg , msgSize , dstEndpoint );
 
 			if( commStatus == 0 )
 			{
-				mAddrLookup[dst].DatagramsSent++;
+				context.DatagramsSent++;
 
 				if( mPcap!=null && mPcap.IsCapturing )
 				{
-					mPcap.LogUDP(mHostEndpoint.AsCarbonEndpoint(),dst,msg,msgSize,false);
+					mPcap.LogUDP(mHostEndpoint,dstEndpoint,msg,msgSize,false);
 				}
 			}
 
@@ -722,7 +830,7 @@ namespace Carbon.Network
 			{
 				if( socket == mHostSocket )
 				{
-					Log.Write( "[TRANSPORT #### ] Socket error {0} is not recoverable, allocating new", commStatus );
+					NetLog.Info( "[TRANSPORT #### ] Socket error {0} is not recoverable, allocating new", commStatus );
 
 					var newSocket = new Socket( mHostEndpoint.Address.AddressFamily , SocketType.Dgram , ProtocolType.Udp )
 					{
@@ -734,10 +842,10 @@ namespace Carbon.Network
 
 					mAltSocket = newSocket;
 
-					mAltSocket.SendToGuarded( msg , msgSize , (IPEndPoint)dst );
+					mAltSocket.SendToGuarded( msg , msgSize , dstEndpoint );
 				}
 				else
-					Log.Write( "[TRANSPORT XXXX ] Socket error {0} is not recoverable", commStatus );
+					NetLog.Info( "[TRANSPORT XXXX ] Socket error {0} is not recoverable", commStatus );
 			}
 		}
 
@@ -746,53 +854,39 @@ namespace Carbon.Network
 			if( mActive == false )
 				return;
 
-			var wireProtocol = mAddrLookup[ src ].WireProtocol;
+			// A packet the simulator releases late may find its source gone.
+			if( mAddrLookup.TryGetValue( src , out var context ) == false )
+				return;
 
-			// The read stream is trimmed to the received size so the reader cannot run into stale
-			// bytes left in the shared buffer.
-			mReadStream.Position = 0;
-			mReadStream.SetLength( msgSize );
+			var wireProtocol = context.WireProtocol;
+
+			// The reader gets a stream over just the received bytes; trimming the shared stream
+			// with SetLength would zero them.
+			mReadStream  = new MemoryStream( msg , 0 , msgSize , false );
+			mStreamReader = new BinaryStreamReader( mReadStream );
 
 			BinaryStreamReader br          = mStreamReader;
-			Datagram           dgram;
-			Boolean 		   shouldAble  = false;
 
-			while( mActive )
+			if( wireProtocol.DeserializePacket( context , br ) == false || wireProtocol.EnumerateExtractableDatagrams( context ) == 0 )
+				return;
+
+			mDataGramScratchpad.Clear();
+			wireProtocol.ExtractDatagrams( context , mFactory , mDataGramScratchpad );
+
+			foreach( var extracted in mDataGramScratchpad )
 			{
-				using( var reader = wireProtocol.CreateDatagramReader() )
-				{
-					reader.Consume( br,out	dgram );
+				Datagram dgram = extracted;
 
-					// A datagram is delivered only when it is not a DecodedDatagram and is one of
-					// the Unknown, Encoded, Encrypted or segmented types.
-					shouldAble = !( dgram is DecodedDatagram ||
-								  !( dgram is UnknownDatagram ||
-									 dgram is EncodedDatagram ||
-									 dgram is EncryptedDatagram ||
-									 dgram is ISegmentedDatagram ) );
+				// Segments are passed on only once their datagram is whole again.
+				if( dgram is SegmentedData segdgram )
+				{
+					if( mSegmentationManager.ProcessSegment( segdgram ) != -1 )
+						continue;
+
+					dgram = mSegmentationManager.ReassembleDatagram( mFactory , segdgram );
 				}
 
-				if( shouldAble == true )
-				{
-					ISegmentedDatagram segdgram = dgram as ISegmentedDatagram;
-					if( dgram is UnknownDatagram )
-					{
-						Console.WriteLine($"dgram {dgram.GetType().Name} : {dgram.Signature}");
-					}
-
-					bool isSegmented = segdgram != null;
-
-					// Segmented datagrams are not passed on from here.
-					if( isSegmented == false )
-					{
-						OnDatagramReceived(src, dgram);
-					}
-				}
-
-				// One UDP payload can hold several datagrams, so reading goes on until the stream
-				// is used up.
-				if( br.Remaining < 1 )
-					break;
+				OnDatagramReceived?.Invoke( src , dgram );
 			}
 		}
 
@@ -808,32 +902,5 @@ namespace Carbon.Network
 				return mSTUNProtocol;
 			return mWireProtocol;
 		}
-
-		private void HandleOutOfBandDatagram( IEndpoint src , Datagram dgram )
-		{
-            // PROCESS CONTROL MESSAGE FUNCTION
-            if (dgram.Timestamp> 0)
-            {
-                if (dgram is ProcessControlMessage pdgram)
-                {
-                    long localTimestamp = Aspect<PerfHelper>().Counter2HostMS(Aspect<PerfHelper>().Ticks);
-
-                    // compTime is the local round trip since the probe left. For example, with
-                    // origin 1000, remote 5050 and now 1100: compTime is 100 and travelTime is
-                    // 5050 + 50 - 1100 = 4000.
-                    long compTime = localTimestamp - pdgram.LocalOriginMS;
-                    long travelTime = pdgram.RemoteTimestampMS + (compTime / 2) - localTimestamp;
-                    // This works out to the sum of compTime and travelTime; in the example above
-                    // it is 4100.
-                    long rtt = (localTimestamp + travelTime) - pdgram.LocalOriginMS;
-
-                    Log.Write("PING {1}ms FROM/TO {0}", pdgram.EndPointToPing, rtt);
-                    Log.Write("TIME DIFF {0}ms, REMOTE -> LOCAL ({1} -> {2})", compTime, pdgram.RemoteTimestampMS, localTimestamp);
-                    Log.Write("DEDUCED LATENCY {0}ms, TTL IF NO CONGESTION {1}ms\n", travelTime, (pdgram.RemoteTimestampMS + (compTime / 2) + travelTime) - localTimestamp);
-
-                    return; // early out, not recorded
-                }
-            }
-        }
     }
 }

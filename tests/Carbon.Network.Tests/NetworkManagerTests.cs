@@ -1,0 +1,132 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Carbon.Core.IO.Streams;
+using Xunit;
+
+namespace Carbon.Network.Tests
+{
+    public class NetworkManagerTests
+    {
+        private sealed class TextDatagram : ConcreteDatagram<TextDatagram>
+        {
+            public string Text;
+
+            public override void Write(BinaryStreamWriter writer)
+            {
+                base.Write(writer);
+                writer.WriteString(Text);
+            }
+
+            public override void Read(BinaryStreamReader reader)
+            {
+                base.Read(reader);
+                Text = reader.ReadString();
+            }
+        }
+
+        private static NetworkManager StartPeer(ushort port, Action<IPeerDescriptor> onDescriptor = null)
+        {
+            var manager = new NetworkManager();
+            if (onDescriptor != null)
+                manager.OnNetworkPeerDescriptorChanged += d => onDescriptor(d);
+            manager.InitializeCarbonSuite(new NetworkManager.CarbonSuiteSettings { GamePort = port, MaxPeers = 4, LocalPlayOnly = true });
+            TextDatagram.RegisterBuilders(manager.DatagramFactory, DatagramFactory.DefaultBuilder<TextDatagram>);
+            manager.StartNetwork();
+            return manager;
+        }
+
+        /// <summary>
+        /// Registers the peer at the given port and collects the text of the datagrams it sends.
+        /// </summary>
+        private static uint RegisterPeer(NetworkManager manager, ushort peerPort, List<string> received)
+        {
+            IProtocolSuite suite = manager.GetProtocolSuite(manager.CarbonSuite);
+            CarbonEndpoint peer = suite.CreateEndpoint<string, CarbonEndpoint>($"ipv4://127.0.0.1:{peerPort}");
+            Assert.True(suite.EndpointStore.RegisterPeer(peer, out uint endpointID));
+
+            var router = new TypeFilteredDatagramRouter(TypeFilteredDatagramRouter.FilterMode.Inclusive);
+            router.AddDatagramType(TextDatagram.DatagramTypeID);
+            router.OnDatagramReceived += (from, datagram) => received.Add(((TextDatagram)datagram).Text);
+            suite.EndpointStore.AddDatagramHandler(endpointID, router, "text");
+            return endpointID;
+        }
+
+        private static void Pump(Func<bool> done, int timeoutMS, params NetworkManager[] managers)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!done() && clock.ElapsedMilliseconds < timeoutMS)
+            {
+                foreach (var manager in managers)
+                    manager.PumpNetwork();
+                Thread.Sleep(1);
+            }
+        }
+
+        [Fact]
+        public void TwoPeersExchangeDatagramsOnceAndInOrder()
+        {
+            NetworkManager a = StartPeer(40101), b = StartPeer(40102);
+            var receivedByA = new List<string>();
+            var receivedByB = new List<string>();
+            uint bAtA = RegisterPeer(a, 40102, receivedByA);
+            uint aAtB = RegisterPeer(b, 40101, receivedByB);
+
+            var fromA = Enumerable.Range(0, 6).Select(i => "a" + i + new string('x', i * 37)).ToList();
+            var fromB = Enumerable.Range(0, 6).Select(i => "b" + i + new string('y', 150 - i * 25)).ToList();
+            foreach (var text in fromA)
+                Assert.True(a.GetProtocolSuite(a.CarbonSuite).EndpointStore.SendDatagram(bAtA, new TextDatagram { Text = text }));
+            foreach (var text in fromB)
+                Assert.True(b.GetProtocolSuite(b.CarbonSuite).EndpointStore.SendDatagram(aAtB, new TextDatagram { Text = text }));
+
+            Pump(() => receivedByA.Count >= fromB.Count && receivedByB.Count >= fromA.Count, 5000, a, b);
+            // A little more pumping, so a datagram delivered twice would show.
+            Pump(() => false, 200, a, b);
+
+            Assert.Equal(fromA, receivedByB);
+            Assert.Equal(fromB, receivedByA);
+
+            a.StopNetwork();
+            b.StopNetwork();
+
+            // Stopping closed the sockets, so their ports can be bound again.
+            using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+                socket.Bind(new IPEndPoint(IPAddress.Loopback, 40101));
+        }
+
+        [Fact]
+        public void StartingReportsTheLocalDescriptorWithTheGamePort()
+        {
+            IPeerDescriptor reported = null;
+            NetworkManager manager = StartPeer(40103, d => reported = d);
+
+            var descriptor = Assert.IsType<CarbonPeerDescriptor>(reported);
+            Assert.Contains(descriptor.LocalIPv4Endpoints, e => e.Endpoint.Equals(new IPEndPoint(IPAddress.Loopback, 40103)));
+
+            manager.StopNetwork();
+        }
+
+        [Fact]
+        public void DatagramFromAnUnregisteredPeerIsReportedAsUnsolicitedContact()
+        {
+            NetworkManager a = StartPeer(40104), b = StartPeer(40105);
+            uint bAtA = RegisterPeer(a, 40105, new List<string>());
+            IEndpoint contact = null;
+            Datagram contactDatagram = null;
+            b.GetProtocolSuite(b.CarbonSuite).EndpointStore.OnUnsolicitedContact += (from, datagram) => { contact = from; contactDatagram = datagram; };
+
+            a.GetProtocolSuite(a.CarbonSuite).EndpointStore.SendDatagram(bAtA, new TextDatagram { Text = "hello" });
+            Pump(() => contact != null, 5000, a, b);
+
+            Assert.Equal(new IPEndPoint(IPAddress.Loopback, 40104), ((CarbonEndpoint)contact).Endpoint);
+            Assert.Equal("hello", ((TextDatagram)contactDatagram).Text);
+
+            a.StopNetwork();
+            b.StopNetwork();
+        }
+    }
+}
