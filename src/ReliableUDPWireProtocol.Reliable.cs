@@ -26,6 +26,9 @@ namespace Carbon.Network
         #endregion
 
         #region Statics
+        /// <summary>
+        /// The protocol's trace log; built on first use when the static constructor did not build it.
+        /// </summary>
         private static Carbon.Core.TraceLogger Trace => sTrace ?? (sTrace = CreateLog(nameof(ReliableUDPWireProtocol)));
 
         /// <summary>
@@ -40,13 +43,23 @@ namespace Carbon.Network
         private partial class Context
         {
             /// <summary>
-            /// True while the handshake runs, when queued datagrams fit the send window, when an
-            /// acknowledgement is owed, and when a record awaits its first send or its resend.
+            /// The handshake state of the last handshake packet sent, and when it was sent.
+            /// </summary>
+            public ContextState HandshakeSentState;
+            public long HandshakeSentTime;
+
+            /// <summary>
+            /// During the handshake: when its state has a packet not yet sent, or the last one is
+            /// older than the retransmit interval. Once ready: when queued datagrams fit the send
+            /// window, an acknowledgement is owed, or a record awaits its first send or its resend.
             /// </summary>
             [MethodImpl(MethodImplOptions.NoInlining)]
             public bool IsDataQueuedForSerialization()
             {
-                if (State != ContextState.Active || ForceSendRemoteSequenceNo ||
+                if (State != ContextState.Active && State != ContextState.Ready)
+                    return State != HandshakeSentState || GetTimestamp() - HandshakeSentTime > AutoRetransmitInterval.Ticks;
+
+                if (State == ContextState.Ready || ForceSendRemoteSequenceNo ||
                     (PendingReliable.Count > 0 && SendCache.Count < kInitialContextReservation))
                     return true;
 

@@ -199,6 +199,9 @@ namespace Carbon.Network
 
             // Write payload
             SerializeHandshakePayload(context, packetWriter);
+
+            context.HandshakeSentState = context.State;
+            context.HandshakeSentTime = GetTimestamp();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -715,7 +718,7 @@ namespace Carbon.Network
             var packetMods = LowlevelDatagramPayloader.HeaderSize;
 
             payloadBudget -= packetMods;
-            return (ushort)Math.Min(ushort.MaxValue, payloadBudget);
+            return (ushort)Math.Max(0, Math.Min(ushort.MaxValue, payloadBudget));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -1319,6 +1322,7 @@ namespace Carbon.Network
                 Nonce = BitConverter.ToUInt32(nonceBytes, 0);
 
                 State = ContextState.Idle;
+                HandshakeSentState = ContextState.Idle;
 
                 SerializationCount = 0;
                 DeserializationCount = 0;
