@@ -361,7 +361,7 @@ namespace Carbon.Network
                         if (!context.mStalled)
                         {
                             context.mStalled = true;
-                            Log.Write(string.Format("Connection to endpoint {0} stalled.\n", connection.EndpointID));
+                            NetLog.Info("[Connections] connection to endpoint {0:X8} stalled", connection.EndpointID);
                         }
                         break;
                     case ConnectionUpdateStatus.DisconnectConnection:

@@ -173,7 +173,7 @@ namespace Carbon.Network
             OSIModelSimulation lSimulator = null;
             if (settings.ApplyNetworkSimulation)
             {
-                lSimulator = new OSIModelSimulation();
+                lSimulator = new OSIModelSimulation { SimSettings = settings.NetworkSimulationSettings, Active = true };
                 lSimulator.Initialize();
             }
 
@@ -195,8 +195,8 @@ namespace Carbon.Network
                 EndpointIdleGracePeriodMS = kDefaultEndpointIdleGraceTimeMS,
                 SegmentReassemblyGraceTimeMS = kDefaultSegmentReassemblyGraceTimeMS,
                 LocalNetworkOnly = settings.LocalPlayOnly,
-                CaptureNetworkTraffic = settings.CaptureGameTraffic,
-                CaptureFilename = settings.NetworkPcapFile,
+                CaptureNetworkTraffic = settings.CaptureGameTraffic || NetworkConfig.sPacketCaptureEnabled.Value,
+                CaptureFilename = settings.NetworkPcapFile ?? NetworkConfig.sPacketCaptureFile.Value,
             });
 
             ProtocolSuiteConfig lSuiteConfig = new ProtocolSuiteConfig

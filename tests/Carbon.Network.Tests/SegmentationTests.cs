@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using Carbon.Core.IO.Streams;
@@ -28,6 +30,56 @@ namespace Carbon.Network.Tests
 
     public class SegmentationTests
     {
+        private static NetworkManager StartPeer(ushort port)
+        {
+            var manager = new NetworkManager();
+            manager.InitializeCarbonSuite(new NetworkManager.CarbonSuiteSettings { GamePort = port, MaxPeers = 4, LocalPlayOnly = true });
+            SegmentationTestBlob.RegisterBuilders(manager.DatagramFactory, DatagramFactory.DefaultBuilder<SegmentationTestBlob>);
+            manager.StartNetwork();
+            return manager;
+        }
+
+        private static uint RegisterPeer(NetworkManager manager, ushort peerPort, List<byte[]> received)
+        {
+            IProtocolSuite suite = manager.GetProtocolSuite(manager.CarbonSuite);
+            Assert.True(suite.EndpointStore.RegisterPeer(suite.CreateEndpoint<string, CarbonEndpoint>($"ipv4://127.0.0.1:{peerPort}"), out uint endpointID));
+            var router = new TypeFilteredDatagramRouter(TypeFilteredDatagramRouter.FilterMode.Inclusive);
+            router.AddDatagramType(SegmentationTestBlob.DatagramTypeID);
+            router.OnDatagramReceived += (from, datagram) => received.Add(((SegmentationTestBlob)datagram).Payload);
+            suite.EndpointStore.AddDatagramHandler(endpointID, router, "blobs");
+            return endpointID;
+        }
+
+        [Fact]
+        public void LargeDatagramArrivesOnceWholeAndInItsPlace()
+        {
+            NetworkManager a = StartPeer(46001), b = StartPeer(46002);
+            var receivedByB = new List<byte[]>();
+            uint bAtA = RegisterPeer(a, 46002, new List<byte[]>());
+            RegisterPeer(b, 46001, receivedByB);
+
+            var large = new byte[5000];
+            new Random(5).NextBytes(large);
+            var sent = new List<byte[]> { new byte[] { 1 }, new byte[] { 2, 2 }, large, new byte[] { 3 } };
+            foreach (var payload in sent)
+            {
+                Assert.True(a.GetProtocolSuite(a.CarbonSuite).EndpointStore.SendDatagram(bAtA, new SegmentationTestBlob { Payload = payload }));
+            }
+
+            var clock = Stopwatch.StartNew();
+            // Pumping goes on a little after the last arrives, so a datagram delivered twice would show.
+            while (clock.ElapsedMilliseconds < 5000 && (receivedByB.Count < sent.Count || clock.ElapsedMilliseconds < 300))
+            {
+                a.PumpNetwork();
+                b.PumpNetwork();
+                Thread.Sleep(1);
+            }
+
+            Assert.Equal(sent, receivedByB);
+            a.StopNetwork();
+            b.StopNetwork();
+        }
+
         private static DatagramFactory MakeFactory()
         {
             var factory = new DatagramFactory();
