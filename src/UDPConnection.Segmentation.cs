@@ -72,7 +72,7 @@ namespace Carbon.Network
             factory.ReleaseDatagram(dgram);
             throw new InvalidOperationException("You shouldn't have called this function: this datagram fits in one segment.");
          }
-         ulong assemblyID = (dgram.DatagramID & 0xFFFFFFFF00000000UL) | (ulong)new Random().Next();
+         ulong assemblyID = (dgram.DatagramID & 0xFFFFFFFF00000000UL) | (uint)new Random().Next();
 
          // note: Wasted by SegmentedData, performance issue
          mWriteStream.Position = 0;

@@ -2,7 +2,12 @@ using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.IO;
+using System.Diagnostics;
+using System.Linq;
 using System.Net;
+using System.Text;
+using System.Threading;
+using Carbon.Core.IO.Streams;
 using Carbon.Network;
 using Xunit;
 
@@ -10,6 +15,23 @@ namespace Carbon.Network.Tests
 {
     public class PacketCaptureTests
     {
+        private sealed class TextDatagram : ConcreteDatagram<TextDatagram>
+        {
+            public string Text;
+
+            public override void Write(BinaryStreamWriter writer)
+            {
+                base.Write(writer);
+                writer.WriteString(Text);
+            }
+
+            public override void Read(BinaryStreamReader reader)
+            {
+                base.Read(reader);
+                Text = reader.ReadString();
+            }
+        }
+
         private sealed class CapturedPacket
         {
             public bool Inbound;
@@ -73,6 +95,91 @@ namespace Carbon.Network.Tests
                 packets.Add(packet);
             }
             return packets;
+        }
+
+        private static NetworkManager StartPeer(ushort port, string captureFile)
+        {
+            var manager = new NetworkManager();
+            manager.InitializeCarbonSuite(new NetworkManager.CarbonSuiteSettings
+            {
+                GamePort = port, MaxPeers = 4, LocalPlayOnly = true,
+                CaptureGameTraffic = true, NetworkPcapFile = captureFile,
+            });
+            TextDatagram.RegisterBuilders(manager.DatagramFactory, DatagramFactory.DefaultBuilder<TextDatagram>);
+            manager.StartNetwork();
+            return manager;
+        }
+
+        private static uint RegisterPeer(NetworkManager manager, ushort peerPort, List<string> received, out CarbonEndpoint peer)
+        {
+            IProtocolSuite suite = manager.GetProtocolSuite(manager.CarbonSuite);
+            peer = suite.CreateEndpoint<string, CarbonEndpoint>($"ipv4://127.0.0.1:{peerPort}");
+            Assert.True(suite.EndpointStore.RegisterPeer(peer, out uint endpointID));
+
+            var router = new TypeFilteredDatagramRouter(TypeFilteredDatagramRouter.FilterMode.Inclusive);
+            router.AddDatagramType(TextDatagram.DatagramTypeID);
+            router.OnDatagramReceived += (from, datagram) => received.Add(((TextDatagram)datagram).Text);
+            suite.EndpointStore.AddDatagramHandler(endpointID, router, "text");
+            return endpointID;
+        }
+
+        private static void Pump(Func<bool> done, int timeoutMS, params NetworkManager[] managers)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!done() && clock.ElapsedMilliseconds < timeoutMS)
+            {
+                foreach (var manager in managers)
+                    manager.PumpNetwork();
+                Thread.Sleep(1);
+            }
+        }
+
+        private static bool Contains(byte[] payload, string text)
+        {
+            return payload.AsSpan().IndexOf(Encoding.UTF8.GetBytes(text)) >= 0;
+        }
+
+        [Fact]
+        public void CaptureListsTheUDPPacketsBothPeersSentAndReceived()
+        {
+            string directory = Path.Combine(Path.GetTempPath(), $"carbon-capture-{Guid.NewGuid():N}");
+            string fileA = Path.Combine(directory, "a.pcap"), fileB = Path.Combine(directory, "b.pcap");
+            NetworkManager a = StartPeer(43101, fileA), b = StartPeer(43102, fileB);
+            var receivedByA = new List<string>();
+            var receivedByB = new List<string>();
+            uint bAtA = RegisterPeer(a, 43102, receivedByA, out CarbonEndpoint peerB);
+            uint aAtB = RegisterPeer(b, 43101, receivedByB, out _);
+
+            var fromA = Enumerable.Range(0, 4).Select(i => $"capture-a{i}").ToList();
+            foreach (var text in fromA)
+                a.GetProtocolSuite(a.CarbonSuite).EndpointStore.SendDatagram(bAtA, new TextDatagram { Text = text });
+            b.GetProtocolSuite(b.CarbonSuite).EndpointStore.SendDatagram(aAtB, new TextDatagram { Text = "capture-b" });
+            Pump(() => receivedByB.Count >= fromA.Count && receivedByA.Count >= 1, 5000, a, b);
+            // B alone reads the last of A's packets; what B sends meanwhile stays unread at A.
+            Pump(() => false, 100, b);
+
+            a.GetProtocolSuite(a.CarbonSuite).Transport.QueryStatus(peerB, out _, out _, out int sentByA, out int receivedFromB);
+            a.StopNetwork();
+            b.StopNetwork();
+            Assert.Equal(fromA, receivedByB);
+
+            var capturedA = ReadCapture(fileA);
+            var capturedB = ReadCapture(fileB);
+            var aToB = capturedA.Where(p => !p.Inbound).ToList();
+            var bToA = capturedA.Where(p => p.Inbound).ToList();
+
+            // A's file holds every packet A sent and received, from its port to B's and back.
+            Assert.Equal(sentByA, aToB.Count);
+            Assert.Equal(receivedFromB, bToA.Count);
+            Assert.All(aToB, p => Assert.Equal((IPAddress.Loopback, 43101, IPAddress.Loopback, 43102), (p.Source, p.SourcePort, p.Destination, p.DestinationPort)));
+            Assert.All(bToA, p => Assert.Equal((IPAddress.Loopback, 43102, IPAddress.Loopback, 43101), (p.Source, p.SourcePort, p.Destination, p.DestinationPort)));
+            Assert.All(fromA, text => Assert.Contains(aToB, p => Contains(p.Payload, text)));
+            Assert.Contains(bToA, p => Contains(p.Payload, "capture-b"));
+
+            // B's file holds the same packets seen from the other side.
+            Assert.Equal(aToB.Select(p => p.Payload), capturedB.Where(p => p.Inbound).Select(p => p.Payload));
+            Assert.Equal(bToA.Select(p => p.Payload), capturedB.Where(p => !p.Inbound).Select(p => p.Payload).Take(bToA.Count));
+            Directory.Delete(directory, true);
         }
 
         [Fact]

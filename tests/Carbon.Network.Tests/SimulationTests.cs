@@ -156,7 +156,7 @@ namespace Carbon.Network.Tests
             // some of the packets that reached its socket.
             Assert.Equal(numbers, simulated.ReceivedByB);
             long plainMedian = plain.DeliveryTimesMS.OrderBy(t => t).ElementAt(numbers.Count / 2);
-            Assert.True(simulated.DeliveryTimesMS.Min() >= 100 && plainMedian < -1, $"{simulated.DeliveryTimesMS.Min()} ms against {plainMedian} ms; {string.Join(",", simulated.DeliveryTimesMS)} / {string.Join(",", plain.DeliveryTimesMS)}");
+            Assert.True(simulated.DeliveryTimesMS.Min() >= 100 && plainMedian < 50, $"{simulated.DeliveryTimesMS.Min()} ms against {plainMedian} ms; {string.Join(",", simulated.DeliveryTimesMS)} / {string.Join(",", plain.DeliveryTimesMS)}");
             Assert.True(simulated.ReleasedAtB < arrived, $"{simulated.ReleasedAtB} of {arrived} packets released");
         }
 
