@@ -80,6 +80,61 @@ namespace Carbon.Network.Tests
             Assert.Equal(90, next.PlayerAPM);
         }
 
+        [Fact]
+        public void EnvelopesCarryMessagesOverAConnectionBetweenTwoPeers()
+        {
+            var managers = new[] { new NetworkManager(), new NetworkManager() };
+            var descriptors = new IPeerDescriptor[2];
+            var suites = new IProtocolSuite[2];
+            var opened = new List<IConnection>[] { new List<IConnection>(), new List<IConnection>() };
+            for (int i = 0; i < 2; i++)
+            {
+                int peer = i;
+                var messageFactory = new NetworkMessageFactory();
+                CarbonNetworkMessageRegistrar.Register(messageFactory);
+                managers[i].OnNetworkPeerDescriptorChanged += d => descriptors[peer] = d;
+                managers[i].InitializeCarbonSuite(new NetworkManager.CarbonSuiteSettings { GamePort = (ushort)(45001 + i), MaxPeers = 4, LocalPlayOnly = true });
+                MessageEnvelopeDatagram.RegisterBuilders(managers[i].DatagramFactory, () => new MessageEnvelopeDatagram { MessageFactory = messageFactory });
+                suites[i] = managers[i].GetProtocolSuite(managers[i].CarbonSuite);
+                suites[i].ConnectionStore.OnConnectionOpened += c => opened[peer].Add(c);
+                managers[i].StartNetwork();
+            }
+            void Pump(System.Func<bool> done)
+            {
+                var clock = System.Diagnostics.Stopwatch.StartNew();
+                while (!done() && clock.ElapsedMilliseconds < 5000)
+                {
+                    foreach (var manager in managers)
+                        manager.PumpNetwork();
+                    System.Threading.Thread.Sleep(1);
+                }
+            }
+
+            CarbonEndpoint endpointOfB = suites[0].CreateEndpoint<string, CarbonEndpoint>("ipv4://127.0.0.1:45002");
+            Assert.True(suites[0].EndpointStore.RegisterPeer(endpointOfB, out uint endpointID));
+            IConnection connection = suites[0].ConnectionStore.OpenConnection(endpointID, 99, descriptors[1], descriptors[0]);
+            Pump(() => opened[0].Count > 0 && opened[1].Count > 0);
+            var received = new List<Message>();
+            var router = new TypeFilteredDatagramRouter(TypeFilteredDatagramRouter.FilterMode.Inclusive);
+            router.AddDatagramType(MessageEnvelopeDatagram.DatagramTypeID);
+            router.OnDatagramReceived += (from, datagram) => received.Add(((MessageEnvelopeDatagram)datagram).Message);
+            suites[1].EndpointStore.AddDatagramHandler(opened[1][0].EndpointID, router, "messages");
+
+            var sent = new Message[] { new LobbyChatMessage(7, PlayerChatType.LobbyGlobal, "gl hf"), new SessionPlayerSurrenderVoteMessage(2, SurrenderState.Accept, true, 8) };
+            foreach (var message in sent)
+                Assert.True(connection.Send(new MessageEnvelopeDatagram { Message = message }));
+            Pump(() => received.Count == sent.Length);
+
+            Assert.Equal(sent.Length, received.Count);
+            for (int i = 0; i < sent.Length; i++)
+            {
+                Assert.IsType(sent[i].GetType(), received[i]);
+                AssertSameFields(sent[i], received[i]);
+            }
+            foreach (var manager in managers)
+                manager.StopNetwork();
+        }
+
         private static CarbonPeerDescriptor Peer(ulong playerID)
         {
             var descriptor = CarbonPeerDescriptor.CreateEmptyDescriptor();
