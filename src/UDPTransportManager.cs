@@ -63,6 +63,7 @@ namespace Carbon.Network
 		private UDPSTUNWireProtocol                                           mSTUNProtocol;
 		private SegmentationManager                                     mSegmentationManager;
 		private NATSTUNQueryManager                                     mNATQueryManager;
+		private List<CarbonEndpoint>                                    mSTUNServers;
 
 		private UInt16                                                  mListenPort;
 		private List<IPAddress>                                         mLocalIPAddresses;
@@ -297,6 +298,10 @@ namespace Carbon.Network
 			EvaluateLocalIPAddresses();
 
 			mNATQueryManager = new NATSTUNQueryManager(5 * 1000);
+			mSTUNProtocol    = mNATQueryManager.STUNProtocol;
+			mSTUNServers     = new List<CarbonEndpoint>();
+			mNATQueryManager.OnNATServerDependencyAdded   += ( server , useHostSocket ) => mSTUNServers.Add( server );
+			mNATQueryManager.OnNATServerDependencyRemoved += server => mSTUNServers.Remove( server );
 
 			StartHostSocket();
 
@@ -420,6 +425,9 @@ namespace Carbon.Network
 
 		public void EvaluateRemoteIPAddress( CarbonEndpoint stunServer , bool runAllTests , STUNServerQueryCompleteDelegate onComplete = null )
 		{
+			// A public endpoint on a local address means no NAT.
+			mNATQueryManager.SetLocalAddresses( mLocalIPAddresses.ToArray() );
+
 			mNATQueryManager.EvaluateRemoteIPAddress( stunServer , runAllTests , ( returnedStunServer , natType , publicIPv4 , publicIPv6 ) =>
 			{
 				mNATType            = natType;
@@ -687,6 +695,19 @@ namespace Carbon.Network
 						break;
 				}
 			}
+
+			// STUN requests go from the host socket straight to the NAT query's servers, outside the
+			// endpoint contexts: their answers may come from the server's other addresses.
+			foreach( var server in mSTUNServers )
+			{
+				while( mSTUNProtocol.IsDataQueuedForSerialization( server ) )
+				{
+					mStream.Position = 0;
+					mStream.SetLength( 0 );
+					mSTUNProtocol.SerializePacket( server , mStreamWriter , (uint)kInitialLocalMTU );
+					mHostSocket.SendToGuarded( mStream.GetBuffer() , (int)mStream.Position , server.Endpoint );
+				}
+			}
 		}
 
 		private void ProcessRecvs()
@@ -721,6 +742,14 @@ namespace Carbon.Network
 					}
 
 					IPEndPoint ipep = (IPEndPoint)remoteEP;
+
+					// STUN answers, told apart by the STUN header mask and magic cookie, go to the
+					// NAT query whichever address sent them.
+					if( socket == mHostSocket && GetProtocol( mScratchBuffer ) == mSTUNProtocol )
+					{
+						mSTUNProtocol.DeserializePacket( ipep , new BinaryStreamReader( new MemoryStream( mScratchBuffer , 0 , recvSize , false ) ) );
+						continue;
+					}
 
 					// Packets are matched to their context by address. An address seen for the
 					// first time gets a context nobody references yet, so its packets still reach

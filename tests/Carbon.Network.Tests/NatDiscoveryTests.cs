@@ -22,6 +22,43 @@ namespace Carbon.Network.Tests
             "80280004c07d4c96");
 
         [Fact]
+        public void EvaluateRemoteIPAddress_PutsNatTypeAndPublicEndpointInLocalDescriptor()
+        {
+            using Process stunServer = StartStunServer(44478, 44479);
+            var manager = new NetworkManager();
+            try
+            {
+                IPeerDescriptor descriptor = null;
+                manager.OnNetworkPeerDescriptorChanged += d => descriptor = d;
+                manager.InitializeCarbonSuite(new NetworkManager.CarbonSuiteSettings { GamePort = 44400, MaxPeers = 4, LocalPlayOnly = true });
+                manager.StartNetwork();
+                IProtocolSuite suite = manager.GetProtocolSuite(manager.CarbonSuite);
+                CarbonEndpoint server = suite.CreateEndpoint<string, CarbonEndpoint>("ipv4://127.0.0.1:44478");
+
+                int calls = 0;
+                bool success = false;
+                ((UDPTransportManager)suite.Transport).EvaluateRemoteIPAddress(server, true, (s, ok) => { calls++; success = ok; Assert.Same(server, s); });
+                var watch = Stopwatch.StartNew();
+                while (watch.ElapsedMilliseconds < 3000 && (calls == 0 || watch.ElapsedMilliseconds < 200))
+                {
+                    manager.PumpNetwork();
+                    Thread.Sleep(1);
+                }
+
+                Assert.Equal(1, calls);
+                Assert.True(success);
+                var local = Assert.IsType<CarbonPeerDescriptor>(descriptor);
+                Assert.Equal(NatType.None, local.NATType);
+                Assert.Equal(new IPEndPoint(IPAddress.Loopback, 44400), local.GlobalIPv4Endpoint.Endpoint);
+            }
+            finally
+            {
+                manager.StopNetwork();
+                stunServer.Kill();
+            }
+        }
+
+        [Fact]
         public void StunMessages_EncodeAndDecodeRfc5389Layout()
         {
             var stun = new UDPSTUNWireProtocol();
