@@ -49,6 +49,8 @@ namespace Carbon.Network
         private const int kDefaultEndpointShutdownTimeMS = 2000;
         private const int kDefaultEndpointIdleGraceTimeMS = 30000;
         private const int kDefaultSegmentReassemblyGraceTimeMS = 10000;
+        // Time a reliable record waits for its ack before it is sent again.
+        private const float kDefaultReliableRetransmitThresholdMS = 100;
 
         #region INetworkManager Events
         public event NetworkInformationChangedDelegate OnNetworkInformationChanged = delegate () { };
@@ -183,6 +185,7 @@ namespace Carbon.Network
                 WireProtocol = new ReliableUDPWireProtocol(new ReliableUDPWireProtocol.Settings
                 {
                     MaximumExpectedContexts = settings.MaxPeers,
+                    ReliableRetransmitThresholdMs = kDefaultReliableRetransmitThresholdMS,
                     NetworkPacketLogFile = settings.NetworkPacketLogFile,
                 }),
                 ListenPort = settings.GamePort,

@@ -153,9 +153,9 @@ namespace Carbon.Network
             }
 
             double simLatency = SimSettings.BaselineLatency;
-            // Random latency is used only when there is a variance; otherwise the baseline alone
-            // applies.
-            if (SimSettings.LatencyVariance > 0)
+            // Random latency is used only when the variance exceeds the baseline; otherwise the
+            // baseline alone applies.
+            if (SimSettings.LatencyVariance > simLatency)
             {
                 simLatency = CalculateLatency();
             }
