@@ -291,8 +291,8 @@ namespace Carbon.Network
                         }
                         break;
                     case QueryPhase.Connectivity:
-                        context.SetNextPhase(QueryPhase.NATFiltering1);
-                        System.Diagnostics.Trace.WriteLine("Connectivity -> NATFiltering1");
+                        context.SetNextPhase(QueryPhase.NATMapping1);
+                        System.Diagnostics.Trace.WriteLine("Connectivity -> NATMapping1");
                         break;
                     case QueryPhase.NATMapping1:
                         context.SetNextPhase(QueryPhase.NATMapping2);
@@ -303,8 +303,8 @@ namespace Carbon.Network
                         System.Diagnostics.Trace.WriteLine("NATMapping2 -> NATMapping3");
                         break;
                     case QueryPhase.NATMapping3:
-                        context.SetNextPhase(QueryPhase.Complete);
-                        System.Diagnostics.Trace.WriteLine("NATMapping3 -> Complete");
+                        context.SetNextPhase(QueryPhase.NATFiltering1);
+                        System.Diagnostics.Trace.WriteLine("NATMapping3 -> NATFiltering1");
                         break;
                     case QueryPhase.NATFiltering1:
                         context.SetNextPhase(QueryPhase.NATFiltering2);
@@ -315,8 +315,8 @@ namespace Carbon.Network
                         System.Diagnostics.Trace.WriteLine("NATFiltering2 -> NATFiltering3");
                         break;
                     case QueryPhase.NATFiltering3:
-                        context.SetNextPhase(QueryPhase.NATMapping1);
-                        System.Diagnostics.Trace.WriteLine("NATFiltering3 -> NATMapping1");
+                        context.SetNextPhase(QueryPhase.Complete);
+                        System.Diagnostics.Trace.WriteLine("NATFiltering3 -> Complete");
                         break;
                     case QueryPhase.BindingLifetime:
                         context.SetNextPhase(QueryPhase.Complete);

@@ -11,8 +11,8 @@ internal static class Program
 
     private static int Main(string[] args)
     {
-        ushort portA = args.Length > 0 ? ushort.Parse(args[0]) : (ushort)47001;
-        ushort portB = args.Length > 1 ? ushort.Parse(args[1]) : (ushort)47002;
+        ushort portA = args.Length > 0 ? ushort.Parse(args[0]) : (ushort)27001;
+        ushort portB = args.Length > 1 ? ushort.Parse(args[1]) : (ushort)27002;
         string stunServer = args.Length > 2 ? args[2] : null;
         try
         {

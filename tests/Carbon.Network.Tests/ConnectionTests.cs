@@ -84,11 +84,11 @@ namespace Carbon.Network.Tests
         [Fact]
         public void ConnectionOpensCarriesADatagramAndCloses()
         {
-            Peer a = new Peer(41001), b = new Peer(41002);
+            Peer a = new Peer(21001), b = new Peer(21002);
             a.Connections.SetConnectionTimeoutValues(5.0, 50, 4, 10);
             b.Connections.SetConnectionTimeoutValues(5.0, 50, 4, 10);
 
-            IConnection atA = Open(a, b, 41002);
+            IConnection atA = Open(a, b, 21002);
             IConnection atB = b.Opened[0];
             Assert.True(atA.Connected);
             Assert.True(atB.Connected);
@@ -124,10 +124,10 @@ namespace Carbon.Network.Tests
         [Fact]
         public void SilentPeerStallsThenTimesOut()
         {
-            Peer a = new Peer(41011), b = new Peer(41012);
+            Peer a = new Peer(21011), b = new Peer(21012);
             // Stalled after 2 unanswered heartbeats of 50 ms, timed out after 3 such stalls.
             a.Connections.SetConnectionTimeoutValues(5.0, 50, 2, 3);
-            IConnection connection = Open(a, b, 41012);
+            IConnection connection = Open(a, b, 21012);
             var states = new List<bool>();
             connection.OnConnectionStateChanged += connected => states.Add(connected);
 
@@ -146,10 +146,10 @@ namespace Carbon.Network.Tests
         [Fact]
         public void OpenTowardsASilentPortFailsAfterTheConnectionTimeout()
         {
-            Peer a = new Peer(41021);
+            Peer a = new Peer(21021);
             a.Connections.SetConnectionTimeoutValues(0.3, 50, 4, 10);
             var clock = Stopwatch.StartNew();
-            IConnection connection = a.Connections.OpenConnection(a.Register(41022), 1234, null, a.Descriptor);
+            IConnection connection = a.Connections.OpenConnection(a.Register(21022), 1234, null, a.Descriptor);
 
             Pump(() => a.Failed.Count > 0, 5000, a);
 
@@ -165,8 +165,8 @@ namespace Carbon.Network.Tests
         [Fact]
         public void SecondOpenSharesTheConnectionUntilTheLastClose()
         {
-            Peer a = new Peer(41031), b = new Peer(41032);
-            IConnection first = Open(a, b, 41032);
+            Peer a = new Peer(21031), b = new Peer(21032);
+            IConnection first = Open(a, b, 21032);
             IConnection second = a.Connections.OpenConnection(first.EndpointID, 1234, b.Descriptor, a.Descriptor);
             Assert.Same(first, second);
 
@@ -188,11 +188,11 @@ namespace Carbon.Network.Tests
         public void OpenWithEverySlotInUseReturnsNull()
         {
             // Three connection slots; the endpoint store has room for four endpoints.
-            Peer a = new Peer(41041, maxPeers: 3);
-            for (ushort port = 41042; port < 41045; ++port)
+            Peer a = new Peer(21041, maxPeers: 3);
+            for (ushort port = 21042; port < 21045; ++port)
                 Assert.NotNull(a.Connections.OpenConnection(a.Register(port), 1, null, a.Descriptor));
 
-            Assert.Null(a.Connections.OpenConnection(a.Register(41045), 1, null, a.Descriptor));
+            Assert.Null(a.Connections.OpenConnection(a.Register(21045), 1, null, a.Descriptor));
 
             a.Manager.StopNetwork();
         }

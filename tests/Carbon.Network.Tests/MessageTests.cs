@@ -93,7 +93,7 @@ namespace Carbon.Network.Tests
                 var messageFactory = new NetworkMessageFactory();
                 CarbonNetworkMessageRegistrar.Register(messageFactory);
                 managers[i].OnNetworkPeerDescriptorChanged += d => descriptors[peer] = d;
-                managers[i].InitializeCarbonSuite(new NetworkManager.CarbonSuiteSettings { GamePort = (ushort)(45001 + i), MaxPeers = 4, LocalPlayOnly = true });
+                managers[i].InitializeCarbonSuite(new NetworkManager.CarbonSuiteSettings { GamePort = (ushort)(25001 + i), MaxPeers = 4, LocalPlayOnly = true });
                 MessageEnvelopeDatagram.RegisterBuilders(managers[i].DatagramFactory, () => new MessageEnvelopeDatagram { MessageFactory = messageFactory });
                 suites[i] = managers[i].GetProtocolSuite(managers[i].CarbonSuite);
                 suites[i].ConnectionStore.OnConnectionOpened += c => opened[peer].Add(c);
@@ -110,7 +110,7 @@ namespace Carbon.Network.Tests
                 }
             }
 
-            CarbonEndpoint endpointOfB = suites[0].CreateEndpoint<string, CarbonEndpoint>("ipv4://127.0.0.1:45002");
+            CarbonEndpoint endpointOfB = suites[0].CreateEndpoint<string, CarbonEndpoint>("ipv4://127.0.0.1:25002");
             Assert.True(suites[0].EndpointStore.RegisterPeer(endpointOfB, out uint endpointID));
             IConnection connection = suites[0].ConnectionStore.OpenConnection(endpointID, 99, descriptors[1], descriptors[0]);
             Pump(() => opened[0].Count > 0 && opened[1].Count > 0);

@@ -24,16 +24,16 @@ namespace Carbon.Network.Tests
         [Fact]
         public void EvaluateRemoteIPAddress_PutsNatTypeAndPublicEndpointInLocalDescriptor()
         {
-            using Process stunServer = StartStunServer(44478, 44479);
+            using Process stunServer = StartStunServer(24478, 24479);
             var manager = new NetworkManager();
             try
             {
                 IPeerDescriptor descriptor = null;
                 manager.OnNetworkPeerDescriptorChanged += d => descriptor = d;
-                manager.InitializeCarbonSuite(new NetworkManager.CarbonSuiteSettings { GamePort = 44400, MaxPeers = 4, LocalPlayOnly = true });
+                manager.InitializeCarbonSuite(new NetworkManager.CarbonSuiteSettings { GamePort = 24400, MaxPeers = 4, LocalPlayOnly = true });
                 manager.StartNetwork();
                 IProtocolSuite suite = manager.GetProtocolSuite(manager.CarbonSuite);
-                CarbonEndpoint server = suite.CreateEndpoint<string, CarbonEndpoint>("ipv4://127.0.0.1:44478");
+                CarbonEndpoint server = suite.CreateEndpoint<string, CarbonEndpoint>("ipv4://127.0.0.1:24478");
 
                 int calls = 0;
                 bool success = false;
@@ -49,7 +49,7 @@ namespace Carbon.Network.Tests
                 Assert.True(success);
                 var local = Assert.IsType<CarbonPeerDescriptor>(descriptor);
                 Assert.Equal(NatType.None, local.NATType);
-                Assert.Equal(new IPEndPoint(IPAddress.Loopback, 44400), local.GlobalIPv4Endpoint.Endpoint);
+                Assert.Equal(new IPEndPoint(IPAddress.Loopback, 24400), local.GlobalIPv4Endpoint.Endpoint);
             }
             finally
             {
@@ -110,7 +110,7 @@ namespace Carbon.Network.Tests
         public void UnansweredQuery_EndsWithoutEndpointsAfterTimeout()
         {
             var queries = new NATSTUNQueryManager(300);
-            var server = new IPv4Endpoint(IPAddress.Loopback, 44001);
+            var server = new IPv4Endpoint(IPAddress.Loopback, 24001);
             int calls = 0;
             IPEndPoint publicIPv4 = null;
             var watch = Stopwatch.StartNew();

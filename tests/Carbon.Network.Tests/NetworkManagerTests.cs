@@ -70,11 +70,11 @@ namespace Carbon.Network.Tests
         [Fact]
         public void TwoPeersExchangeDatagramsOnceAndInOrder()
         {
-            NetworkManager a = StartPeer(40101), b = StartPeer(40102);
+            NetworkManager a = StartPeer(20101), b = StartPeer(20102);
             var receivedByA = new List<string>();
             var receivedByB = new List<string>();
-            uint bAtA = RegisterPeer(a, 40102, receivedByA);
-            uint aAtB = RegisterPeer(b, 40101, receivedByB);
+            uint bAtA = RegisterPeer(a, 20102, receivedByA);
+            uint aAtB = RegisterPeer(b, 20101, receivedByB);
 
             var fromA = Enumerable.Range(0, 6).Select(i => "a" + i + new string('x', i * 37)).ToList();
             var fromB = Enumerable.Range(0, 6).Select(i => "b" + i + new string('y', 150 - i * 25)).ToList();
@@ -95,17 +95,17 @@ namespace Carbon.Network.Tests
 
             // Stopping closed the sockets, so their ports can be bound again.
             using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
-                socket.Bind(new IPEndPoint(IPAddress.Loopback, 40101));
+                socket.Bind(new IPEndPoint(IPAddress.Loopback, 20101));
         }
 
         [Fact]
         public void StartingReportsTheLocalDescriptorWithTheGamePort()
         {
             IPeerDescriptor reported = null;
-            NetworkManager manager = StartPeer(40103, d => reported = d);
+            NetworkManager manager = StartPeer(20103, d => reported = d);
 
             var descriptor = Assert.IsType<CarbonPeerDescriptor>(reported);
-            Assert.Contains(descriptor.LocalIPv4Endpoints, e => e.Endpoint.Equals(new IPEndPoint(IPAddress.Loopback, 40103)));
+            Assert.Contains(descriptor.LocalIPv4Endpoints, e => e.Endpoint.Equals(new IPEndPoint(IPAddress.Loopback, 20103)));
 
             manager.StopNetwork();
         }
@@ -113,8 +113,8 @@ namespace Carbon.Network.Tests
         [Fact]
         public void DatagramFromAnUnregisteredPeerIsReportedAsUnsolicitedContact()
         {
-            NetworkManager a = StartPeer(40104), b = StartPeer(40105);
-            uint bAtA = RegisterPeer(a, 40105, new List<string>());
+            NetworkManager a = StartPeer(20104), b = StartPeer(20105);
+            uint bAtA = RegisterPeer(a, 20105, new List<string>());
             IEndpoint contact = null;
             Datagram contactDatagram = null;
             b.GetProtocolSuite(b.CarbonSuite).EndpointStore.OnUnsolicitedContact += (from, datagram) => { contact = from; contactDatagram = datagram; };
@@ -122,7 +122,7 @@ namespace Carbon.Network.Tests
             a.GetProtocolSuite(a.CarbonSuite).EndpointStore.SendDatagram(bAtA, new TextDatagram { Text = "hello" });
             Pump(() => contact != null, 5000, a, b);
 
-            Assert.Equal(new IPEndPoint(IPAddress.Loopback, 40104), ((CarbonEndpoint)contact).Endpoint);
+            Assert.Equal(new IPEndPoint(IPAddress.Loopback, 20104), ((CarbonEndpoint)contact).Endpoint);
             Assert.Equal("hello", ((TextDatagram)contactDatagram).Text);
 
             a.StopNetwork();

@@ -144,11 +144,11 @@ namespace Carbon.Network.Tests
         {
             string directory = Path.Combine(Path.GetTempPath(), $"carbon-capture-{Guid.NewGuid():N}");
             string fileA = Path.Combine(directory, "a.pcap"), fileB = Path.Combine(directory, "b.pcap");
-            NetworkManager a = StartPeer(43101, fileA), b = StartPeer(43102, fileB);
+            NetworkManager a = StartPeer(23101, fileA), b = StartPeer(23102, fileB);
             var receivedByA = new List<string>();
             var receivedByB = new List<string>();
-            uint bAtA = RegisterPeer(a, 43102, receivedByA, out CarbonEndpoint peerB);
-            uint aAtB = RegisterPeer(b, 43101, receivedByB, out _);
+            uint bAtA = RegisterPeer(a, 23102, receivedByA, out CarbonEndpoint peerB);
+            uint aAtB = RegisterPeer(b, 23101, receivedByB, out _);
 
             var fromA = Enumerable.Range(0, 4).Select(i => $"capture-a{i}").ToList();
             foreach (var text in fromA)
@@ -171,8 +171,8 @@ namespace Carbon.Network.Tests
             // A's file holds every packet A sent and received, from its port to B's and back.
             Assert.Equal(sentByA, aToB.Count);
             Assert.Equal(receivedFromB, bToA.Count);
-            Assert.All(aToB, p => Assert.Equal((IPAddress.Loopback, 43101, IPAddress.Loopback, 43102), (p.Source, p.SourcePort, p.Destination, p.DestinationPort)));
-            Assert.All(bToA, p => Assert.Equal((IPAddress.Loopback, 43102, IPAddress.Loopback, 43101), (p.Source, p.SourcePort, p.Destination, p.DestinationPort)));
+            Assert.All(aToB, p => Assert.Equal((IPAddress.Loopback, 23101, IPAddress.Loopback, 23102), (p.Source, p.SourcePort, p.Destination, p.DestinationPort)));
+            Assert.All(bToA, p => Assert.Equal((IPAddress.Loopback, 23102, IPAddress.Loopback, 23101), (p.Source, p.SourcePort, p.Destination, p.DestinationPort)));
             Assert.All(fromA, text => Assert.Contains(aToB, p => Contains(p.Payload, text)));
             Assert.Contains(bToA, p => Contains(p.Payload, "capture-b"));
 
@@ -186,8 +186,8 @@ namespace Carbon.Network.Tests
         public void CaptureWritesIPv6RecordsInBothDirections()
         {
             string file = Path.Combine(Path.GetTempPath(), $"carbon-capture-{Guid.NewGuid():N}", "ipv6.pcap");
-            var local = new IPEndPoint(IPAddress.IPv6Loopback, 43100);
-            var remote = new IPEndPoint(IPAddress.Parse("fe80::1"), 43101);
+            var local = new IPEndPoint(IPAddress.IPv6Loopback, 23100);
+            var remote = new IPEndPoint(IPAddress.Parse("fe80::1"), 23101);
 
             var pcap = new Pcap();
             pcap.StartCapture(file);
@@ -199,10 +199,10 @@ namespace Carbon.Network.Tests
             Assert.Equal(2, packets.Count);
             Assert.False(packets[0].Inbound);
             Assert.Equal(IPAddress.IPv6Loopback, packets[0].Source);
-            Assert.Equal(43101, packets[0].DestinationPort);
+            Assert.Equal(23101, packets[0].DestinationPort);
             Assert.Equal(new byte[] { 1, 2, 3 }, packets[0].Payload);
             Assert.True(packets[1].Inbound);
-            Assert.Equal(43101, packets[1].SourcePort);
+            Assert.Equal(23101, packets[1].SourcePort);
             Assert.Equal(new byte[] { 4, 5 }, packets[1].Payload);
             Directory.Delete(Path.GetDirectoryName(file), true);
         }

@@ -37,10 +37,10 @@ namespace Carbon.Network.Tests
         [Fact]
         public void ProbeBetweenTwoPeersMeasuresTheLink()
         {
-            NetworkManager a = StartPeer(42001), b = StartPeer(42002);
+            NetworkManager a = StartPeer(22001), b = StartPeer(22002);
             try
             {
-                IEndpoint bAtA = RegisterPeer(a, 42002), aAtB = RegisterPeer(b, 42001);
+                IEndpoint bAtA = RegisterPeer(a, 22002), aAtB = RegisterPeer(b, 22001);
                 IQoSProbeManager qosA = a.GetProtocolSuite(a.CarbonSuite).QoS;
                 int completions = 0;
                 // A probe request is accepted by a peer that probes back.
@@ -66,10 +66,10 @@ namespace Carbon.Network.Tests
         [Fact]
         public void ProbeTowardsAPeerThatNeverAnswersEndsAtItsExpiry()
         {
-            NetworkManager a = StartPeer(42011);
+            NetworkManager a = StartPeer(22011);
             try
             {
-                IEndpoint silent = RegisterPeer(a, 42012);
+                IEndpoint silent = RegisterPeer(a, 22012);
                 IQoSProbeManager qos = a.GetProtocolSuite(a.CarbonSuite).QoS;
                 int completions = 0;
                 var clock = Stopwatch.StartNew();
@@ -150,7 +150,7 @@ namespace Carbon.Network.Tests
         public void UnansweredEchoesCountAsLossAndStayOutOfTheRoundTrip()
         {
             var (suite, qos) = Bind(1);
-            IEndpoint peer = IPv4EndpointFactory.Create("ipv4://127.0.0.1:42021");
+            IEndpoint peer = IPv4EndpointFactory.Create("ipv4://127.0.0.1:22021");
             bool complete = false;
             qos.RequestProbe(peer, QoSProbeRequestDescriptor.LinkQualityTests, endpoint => complete = true);
             suite.Update();
@@ -184,7 +184,7 @@ namespace Carbon.Network.Tests
         public void ProbesBeyondTheConcurrencyLimitWait()
         {
             var (suite, qos) = Bind(1);
-            IEndpoint first = IPv4EndpointFactory.Create("ipv4://127.0.0.1:42031"), second = IPv4EndpointFactory.Create("ipv4://127.0.0.1:42032");
+            IEndpoint first = IPv4EndpointFactory.Create("ipv4://127.0.0.1:22031"), second = IPv4EndpointFactory.Create("ipv4://127.0.0.1:22032");
             qos.RequestProbe(first, QoSProbeRequestDescriptor.LinkQualityTests, endpoint => { });
             qos.RequestProbe(second, QoSProbeRequestDescriptor.LinkQualityTests, endpoint => { });
 

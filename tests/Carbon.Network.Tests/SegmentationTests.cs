@@ -53,10 +53,10 @@ namespace Carbon.Network.Tests
         [Fact]
         public void LargeDatagramArrivesOnceWholeAndInItsPlace()
         {
-            NetworkManager a = StartPeer(46001), b = StartPeer(46002);
+            NetworkManager a = StartPeer(26001), b = StartPeer(26002);
             var receivedByB = new List<byte[]>();
-            uint bAtA = RegisterPeer(a, 46002, new List<byte[]>());
-            RegisterPeer(b, 46001, receivedByB);
+            uint bAtA = RegisterPeer(a, 26002, new List<byte[]>());
+            RegisterPeer(b, 26001, receivedByB);
 
             var large = new byte[5000];
             new Random(5).NextBytes(large);

@@ -142,12 +142,12 @@ namespace Carbon.Network.Tests
         {
             var numbers = Enumerable.Range(0, 30).ToList();
 
-            var plain = new PeerPair(43001, 43002, false, default);
+            var plain = new PeerPair(23001, 23002, false, default);
             plain.SendFromAToB(numbers, 5);
             plain.SettleAndStop();
             Assert.Equal(numbers, plain.ReceivedByB);
 
-            var simulated = new PeerPair(43003, 43004, true, new OSIModelSimulation.Settings { BaselineLatency = 50, BaselineLossProbability = 0.2 });
+            var simulated = new PeerPair(23003, 23004, true, new OSIModelSimulation.Settings { BaselineLatency = 50, BaselineLossProbability = 0.2 });
             simulated.SendFromAToB(numbers, 5);
             int arrived = simulated.SettleAndStop();
 
@@ -163,7 +163,7 @@ namespace Carbon.Network.Tests
         [Fact]
         public void DuplicatedPacketsAreDeliveredOnceToTheUser()
         {
-            var peers = new PeerPair(43005, 43006, true, new OSIModelSimulation.Settings { BaselineDuplicateProbability = 1.0 });
+            var peers = new PeerPair(23005, 23006, true, new OSIModelSimulation.Settings { BaselineDuplicateProbability = 1.0 });
             var numbers = Enumerable.Range(0, 10).ToList();
 
             peers.SendFromAToB(numbers, 2);
@@ -181,7 +181,7 @@ namespace Carbon.Network.Tests
             return simulation;
         }
 
-        private static readonly IEndpoint sPeer = new IPv4Endpoint(IPAddress.Loopback, 43000);
+        private static readonly IEndpoint sPeer = new IPv4Endpoint(IPAddress.Loopback, 23000);
 
         [Fact]
         public void LossDropsPacketsNearItsProbability()
