@@ -9,23 +9,6 @@ namespace Carbon.Network.Tests
 {
     public class ConnectionTests
     {
-        private sealed class TextDatagram : ConcreteDatagram<TextDatagram>
-        {
-            public string Text;
-
-            public override void Write(BinaryStreamWriter writer)
-            {
-                base.Write(writer);
-                writer.WriteString(Text);
-            }
-
-            public override void Read(BinaryStreamReader reader)
-            {
-                base.Read(reader);
-                Text = reader.ReadString();
-            }
-        }
-
         private sealed class Peer
         {
             public NetworkManager Manager;

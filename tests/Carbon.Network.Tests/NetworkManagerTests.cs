@@ -7,28 +7,12 @@ using System.Net.Sockets;
 using System.Threading;
 using Carbon.Core.IO.Streams;
 using Xunit;
+using static Carbon.Network.Tests.Peers;
 
 namespace Carbon.Network.Tests
 {
     public class NetworkManagerTests
     {
-        private sealed class TextDatagram : ConcreteDatagram<TextDatagram>
-        {
-            public string Text;
-
-            public override void Write(BinaryStreamWriter writer)
-            {
-                base.Write(writer);
-                writer.WriteString(Text);
-            }
-
-            public override void Read(BinaryStreamReader reader)
-            {
-                base.Read(reader);
-                Text = reader.ReadString();
-            }
-        }
-
         private static NetworkManager StartPeer(ushort port, Action<IPeerDescriptor> onDescriptor = null)
         {
             var manager = new NetworkManager();
@@ -54,17 +38,6 @@ namespace Carbon.Network.Tests
             router.OnDatagramReceived += (from, datagram) => received.Add(((TextDatagram)datagram).Text);
             suite.EndpointStore.AddDatagramHandler(endpointID, router, "text");
             return endpointID;
-        }
-
-        private static void Pump(Func<bool> done, int timeoutMS, params NetworkManager[] managers)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!done() && clock.ElapsedMilliseconds < timeoutMS)
-            {
-                foreach (var manager in managers)
-                    manager.PumpNetwork();
-                Thread.Sleep(1);
-            }
         }
 
         [Fact]

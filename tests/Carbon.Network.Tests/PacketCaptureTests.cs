@@ -10,28 +10,12 @@ using System.Threading;
 using Carbon.Core.IO.Streams;
 using Carbon.Network;
 using Xunit;
+using static Carbon.Network.Tests.Peers;
 
 namespace Carbon.Network.Tests
 {
     public class PacketCaptureTests
     {
-        private sealed class TextDatagram : ConcreteDatagram<TextDatagram>
-        {
-            public string Text;
-
-            public override void Write(BinaryStreamWriter writer)
-            {
-                base.Write(writer);
-                writer.WriteString(Text);
-            }
-
-            public override void Read(BinaryStreamReader reader)
-            {
-                base.Read(reader);
-                Text = reader.ReadString();
-            }
-        }
-
         private sealed class CapturedPacket
         {
             public bool Inbound;
@@ -121,17 +105,6 @@ namespace Carbon.Network.Tests
             router.OnDatagramReceived += (from, datagram) => received.Add(((TextDatagram)datagram).Text);
             suite.EndpointStore.AddDatagramHandler(endpointID, router, "text");
             return endpointID;
-        }
-
-        private static void Pump(Func<bool> done, int timeoutMS, params NetworkManager[] managers)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!done() && clock.ElapsedMilliseconds < timeoutMS)
-            {
-                foreach (var manager in managers)
-                    manager.PumpNetwork();
-                Thread.Sleep(1);
-            }
         }
 
         private static bool Contains(byte[] payload, string text)

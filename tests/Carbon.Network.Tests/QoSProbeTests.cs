@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using Xunit;
+using static Carbon.Network.Tests.Peers;
 
 namespace Carbon.Network.Tests
 {
@@ -21,17 +22,6 @@ namespace Carbon.Network.Tests
             CarbonEndpoint peer = suite.CreateEndpoint<string, CarbonEndpoint>($"ipv4://127.0.0.1:{peerPort}");
             Assert.True(suite.EndpointStore.RegisterPeer(peer, out _));
             return peer;
-        }
-
-        private static void Pump(Func<bool> done, int timeoutMS, params NetworkManager[] managers)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!done() && clock.ElapsedMilliseconds < timeoutMS)
-            {
-                foreach (var manager in managers)
-                    manager.PumpNetwork();
-                Thread.Sleep(1);
-            }
         }
 
         [Fact]

@@ -9,6 +9,7 @@ using Carbon.Core;
 using Carbon.Core.IO.Streams;
 using Carbon.Network;
 using Xunit;
+using static Carbon.Network.Tests.Peers;
 
 namespace Carbon.Network.Tests
 {
@@ -123,17 +124,6 @@ namespace Carbon.Network.Tests
                 A.StopNetwork();
                 B.StopNetwork();
                 return arrived;
-            }
-        }
-
-        private static void Pump(Func<bool> done, int timeoutMS, params NetworkManager[] managers)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!done() && clock.ElapsedMilliseconds < timeoutMS)
-            {
-                foreach (var manager in managers)
-                    manager.PumpNetwork();
-                Thread.Sleep(1);
             }
         }
 
