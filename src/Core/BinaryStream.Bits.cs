@@ -125,8 +125,6 @@ namespace Carbon.Core.IO.Streams
 
         public override void Write(bool value) => WriteBits(value ? 1UL : 0UL, 1);
         public override void Write(byte value) => WriteBits(value, 8);
-        public override void Write(sbyte value) => WriteBits((byte)value, 8);
-        public override void Write(short value) => WriteBits((ushort)value, 16);
         public override void Write(ushort value) => WriteBits(value, 16);
         public override void Write(int value) => WriteBits((uint)value, 32);
         public override void Write(uint value) => WriteBits(value, 32);
@@ -191,8 +189,6 @@ namespace Carbon.Core.IO.Streams
 
         public override bool ReadBoolean() => ReadBits(1) != 0;
         public override byte ReadByte() => (byte)ReadBits(8);
-        public override sbyte ReadSByte() => (sbyte)ReadBits(8);
-        public override short ReadInt16() => (short)ReadBits(16);
         public override ushort ReadUInt16() => (ushort)ReadBits(16);
         public override int ReadInt32() => (int)ReadBits(32);
         public override uint ReadUInt32() => (uint)ReadBits(32);

@@ -40,16 +40,12 @@ namespace Carbon.Core.IO.Streams
         }
 
         public void Write(byte value) => mWriter.Write(value);
-        public void Write(sbyte value) => mWriter.Write(value);
         public void Write(bool value) => mWriter.Write(value);
-        public void Write(short value) => mWriter.Write(value);
         public void Write(ushort value) => mWriter.Write(value);
         public void Write(int value) => mWriter.Write(value);
         public void Write(uint value) => mWriter.Write(value);
         public void Write(long value) => mWriter.Write(value);
         public void Write(ulong value) => mWriter.Write(value);
-        public void Write(float value) => mWriter.Write(value);
-        public void Write(double value) => mWriter.Write(value);
         public void Write(Guid value) => mWriter.Write(value.ToByteArray());
         public void Write(byte[] value) => mWriter.Write(value);
         public void Write(IBinaryStreamSerializable value) => value.Write(this);
@@ -57,13 +53,10 @@ namespace Carbon.Core.IO.Streams
         public void WriteByte(byte value) => Write(value);
         public void WriteUInt8(byte value) => Write(value);
         public void WriteBoolean(bool value) => Write(value);
-        public void WriteInt16(short value) => Write(value);
         public void WriteUInt16(ushort value) => Write(value);
         public void WriteInt32(int value) => Write(value);
         public void WriteUInt32(uint value) => Write(value);
-        public void WriteInt64(long value) => Write(value);
         public void WriteUInt64(ulong value) => Write(value);
-        public void WriteDouble(double value) => Write(value);
         public void WriteGuid(Guid value) => Write(value);
 
         public void WriteByteRange(byte[] data, int offset, int count) => mWriter.Write(data, offset, count);
@@ -136,16 +129,12 @@ namespace Carbon.Core.IO.Streams
         public long BytesLeft => BytesAvailable;
 
         public byte ReadByte() => mReader.ReadByte();
-        public sbyte ReadSByte() => mReader.ReadSByte();
         public bool ReadBoolean() => mReader.ReadBoolean();
-        public short ReadInt16() => mReader.ReadInt16();
         public ushort ReadUInt16() => mReader.ReadUInt16();
         public int ReadInt32() => mReader.ReadInt32();
         public uint ReadUInt32() => mReader.ReadUInt32();
         public long ReadInt64() => mReader.ReadInt64();
         public ulong ReadUInt64() => mReader.ReadUInt64();
-        public float ReadSingle() => mReader.ReadSingle();
-        public double ReadDouble() => mReader.ReadDouble();
         public Guid ReadGuid() => new Guid(ReadBytes(16));
 
         public byte[] ReadBytes(int count)
