@@ -1,9 +1,0 @@
-// Namespaces that the suite, transport and endpoint store files name in their using lines and
-// that hold nothing they call.
-namespace Carbon.Core.Reporting { }
-namespace Carbon.Core.Environments { }
-namespace Carbon.Core.CryptoServices.Utilities { }
-namespace Carbon.Core.Exceptions { }
-namespace Carbon.Network.STUN { }
-namespace Carbon.Network.Profiling { }
-namespace Carbon.Network.Profiling.Concrete { }
