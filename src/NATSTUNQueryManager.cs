@@ -273,9 +273,7 @@ namespace Carbon.Network
                 // Take the results of the phase's test.
                 this.Context_EndPhase(context);
 
-                // Determine how to advance the query. The filtering tests
-                // run before the mapping tests reach the server's other
-                // address, so the NAT has no binding towards it yet.
+                // Determine how to advance the query.
                 switch(context.Phase)
                 {
                     case QueryPhase.Start:
@@ -878,12 +876,10 @@ namespace Carbon.Network
         internal static NatType MapToNATType(NATBehaviour mapping
                                           , NATBehaviour filtering)
         {
-            if(mapping == NATBehaviour.None)
-            {
-                return NatType.None;
-            }
             switch(mapping)
             {
+                case NATBehaviour.None:
+                    return NatType.None;
                 case NATBehaviour.EndpointIndependent:
                     switch(filtering)
                     {

@@ -24,11 +24,6 @@ namespace Carbon.Network
 			mConstructors.Remove(messageType);
 		}
 
-		public bool IsRegistered(MessageType messageType)
-		{
-			return mConstructors.ContainsKey(messageType);
-		}
-
 		/// <summary>
 		/// Writes a MessageHeader (the message type and the body length) and then the message
 		/// body, as ConstructMessageFromStream reads them.

@@ -7,7 +7,6 @@ namespace Carbon.Core
     /// </summary>
     public interface IClock
     {
-        long TimestampMilliseconds { get; }
     }
 
     /// <summary>
