@@ -495,13 +495,17 @@ namespace Carbon.Network
 		{
 			bool isNewEntry = mAddrLookup.TryGetValue( endpoint , out var context ) == false;
 
-			// An address whose packets arrived before it was referenced already has a context; the
-			// endpoint takes it over, so its traffic is delivered under this endpoint.
+			// An address whose packets arrived before it was referenced already has a context; an
+			// endpoint takes over a context nobody references yet, so its traffic is delivered
+			// under this endpoint. A context another endpoint holds is shared with it.
 			if( isNewEntry && mRecvLookup.TryGetValue( endpoint.Endpoint , out context ) )
 			{
-				mAddrLookup.Remove( context.CommAddress );
+				if( context.RefCount == 0 )
+				{
+					mAddrLookup.Remove( context.CommAddress );
 
-				context.CommAddress       = endpoint;
+					context.CommAddress   = endpoint;
+				}
 				context.RefCount++;
 
 				mAddrLookup[endpoint]     = context;

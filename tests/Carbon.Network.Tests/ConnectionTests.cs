@@ -168,6 +168,35 @@ namespace Carbon.Network.Tests
         }
 
         [Fact]
+        public void RegisteringAConnectedPeerAgainKeepsTheConnection()
+        {
+            Peer a = new Peer(21051), b = new Peer(21052);
+            IConnection atA = Open(a, b, 21052);
+            IConnection atB = b.Opened[0];
+
+            // B's game code registers A itself, beside the endpoint the connection store made.
+            uint again = b.Register(21051);
+            Pump(() => false, 300, a, b);
+            Assert.True(atA.Connected);
+            Assert.True(atB.Connected);
+
+            var received = new List<string>();
+            var router = new TypeFilteredDatagramRouter(TypeFilteredDatagramRouter.FilterMode.Inclusive);
+            router.AddDatagramType(TextDatagram.DatagramTypeID);
+            router.OnDatagramReceived += (from, datagram) => received.Add(((TextDatagram)datagram).Text);
+            a.Suite.EndpointStore.AddDatagramHandler(atA.EndpointID, router, "text");
+            Assert.True(atB.Send(new TextDatagram { Text = "over the connection" }));
+            Assert.True(b.Suite.EndpointStore.SendDatagram(again, new TextDatagram { Text = "to the second ID" }));
+            Pump(() => received.Count > 1, 5000, a, b);
+            Assert.Equal(new[] { "over the connection", "to the second ID" }, received);
+            Assert.Empty(a.Dropped);
+            Assert.Empty(b.Dropped);
+
+            a.Manager.StopNetwork();
+            b.Manager.StopNetwork();
+        }
+
+        [Fact]
         public void OpenWithEverySlotInUseReturnsNull()
         {
             // Three connection slots; the endpoint store has room for four endpoints.
