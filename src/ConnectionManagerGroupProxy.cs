@@ -151,8 +151,8 @@ namespace Carbon.Network
         /// <summary>
         /// OnPlayerLeave is raised only if the player was actually a member. When the host leaves,
         /// the members that remain all pick the same new host, the lowest player ID, and raise
-        /// OnHostMigrated. The connection close is requested every time, even for players who
-        /// never joined.
+        /// OnHostMigrated. The close of the player's connection is requested whether or not they
+        /// were a member.
         /// </summary>
         protected virtual void HandlePlayerLeft(NetworkPlayerID playerID)
         {

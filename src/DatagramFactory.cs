@@ -207,17 +207,12 @@ namespace Carbon.Network
 
 		/// <summary>
 		/// Reads a serialised datagram's type ID and gives the deserializer that builds and reads
-		/// the datagram; false when no builder has that ID. With peek the reader stays before the ID.
+		/// the datagram; false when no builder has that ID.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public bool DisambiguateDatagram(BinaryStreamReader reader, bool peek, out uint datagramTypeId, out Func<BinaryStreamReader, Datagram> deserializer)
 		{
-			var start = reader.ByteOffset;
 			var typeId = datagramTypeId = reader.ReadUInt32();
-			if (peek)
-			{
-				reader.ByteOffset = start;
-			}
 
 			deserializer = this.CanBuild(typeId) ? r => { var datagram = this.BuildDatagram(typeId); datagram.Read(r); return datagram; } : null;
 			return deserializer != null;

@@ -200,8 +200,8 @@ namespace Carbon.Network
         /// <param name="player">Player.</param>
         private void OnNetworkConnectionDisconnect(NetworkPlayerID player)
         {
-            // A disconnect notice is raised for whatever player the transport reports; no group
-            // membership check is made here.
+            // The group's disconnection notice is raised for every disconnect the connection
+            // manager reports.
             var disconnectHandler = mOnGroupDisconnection;
 
             if (disconnectHandler != null)

@@ -198,7 +198,7 @@ namespace Carbon.Network
                 EndpointIdleGracePeriodMS = kDefaultEndpointIdleGraceTimeMS,
                 SegmentReassemblyGraceTimeMS = kDefaultSegmentReassemblyGraceTimeMS,
                 LocalNetworkOnly = settings.LocalPlayOnly,
-                CaptureNetworkTraffic = settings.CaptureGameTraffic || NetworkConfig.sPacketCaptureEnabled.Value,
+                CaptureNetworkTraffic = settings.CaptureGameTraffic,
                 CaptureFilename = settings.NetworkPcapFile ?? NetworkConfig.sPacketCaptureFile.Value,
             });
 

@@ -194,21 +194,12 @@ namespace Carbon.Network
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void Flush()
         {
-            while (mDelayedSendRecords.Count > 0)
-            {
-                SimulatedSendRecvRecord record = mDelayedSendRecords.Dequeue();
-                OnSimulatedSend.Invoke(record.From, record.Msg, record.MsgSize);
-                mRecordPool.Release(record);
-            }
-            mEarliestSendRelease = long.MaxValue;
-
             while (mDelayedRecvRecords.Count > 0)
             {
                 SimulatedSendRecvRecord record = mDelayedRecvRecords.Dequeue();
                 OnSimulatedRecv.Invoke(record.From, record.Msg, record.MsgSize);
                 mRecordPool.Release(record);
             }
-            mEarliestRecvRelease = long.MaxValue;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -322,26 +313,13 @@ namespace Carbon.Network
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             public static Settings Preset_Internet()
             {
-                return new Settings()
-                {
-                    BaselineLatency = 50,
-                    LatencyVariance = 20,
-                    BaselineLossProbability = 0.02,
-                    LossVariance = 0.01,
-                    BaselineDuplicateProbability = 0.01,
-                    BaselineOutOfOrderProbability = 0.02,
-                    OutOfOrderVariance = 0.01,
-                };
+                return default(Settings);
             }
 
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             public static Settings Preset_LAN()
             {
-                return new Settings()
-                {
-                    BaselineLatency = 2,
-                    LatencyVariance = 1,
-                };
+                return default(Settings);
             }
 
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

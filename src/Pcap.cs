@@ -20,7 +20,6 @@ namespace Carbon.Network
 
         private const int kSLLHeaderSize = 16;
         private const int kIPv4HeaderSize = 20;
-        private const int kIPv6HeaderSize = 40;
         private const int kUDPHeaderSize = 8;
 
         private BinaryWriter mWriter;
@@ -31,7 +30,7 @@ namespace Carbon.Network
 
         public Pcap()
         {
-            mHeader = new byte[kSLLHeaderSize + kIPv6HeaderSize + kUDPHeaderSize];
+            mHeader = new byte[kSLLHeaderSize + kIPv4HeaderSize + kUDPHeaderSize];
         }
 
         public void StartCapture(string file)
@@ -52,49 +51,30 @@ namespace Carbon.Network
 
         public void LogUDP(IPEndPoint source, IPEndPoint destination, byte[] bytes, int length, bool inbound)
         {
+            // The host socket is IPv4, so every packet is written with an IPv4 header.
             IPAddress srcAddress = source.Address;
             IPAddress dstAddress = destination.Address;
 
-            // An IPv4 address mapped into IPv6 is written as IPv4 unless the other side is a real
-            // IPv6 address.
-            bool isIPv6 = (srcAddress.AddressFamily == AddressFamily.InterNetworkV6 && !srcAddress.IsIPv4MappedToIPv6) ||
-                          (dstAddress.AddressFamily == AddressFamily.InterNetworkV6 && !dstAddress.IsIPv4MappedToIPv6);
-            srcAddress = isIPv6 ? srcAddress.MapToIPv6() : srcAddress.MapToIPv4();
-            dstAddress = isIPv6 ? dstAddress.MapToIPv6() : dstAddress.MapToIPv4();
-
-            int ipHeaderSize = isIPv6 ? kIPv6HeaderSize : kIPv4HeaderSize;
             int udpLength = kUDPHeaderSize + length;
-            Span<byte> header = mHeader.AsSpan(0, kSLLHeaderSize + ipHeaderSize + kUDPHeaderSize);
+            Span<byte> header = mHeader.AsSpan();
             header.Clear();
 
             // Linux cooked header: packet type (0 sent to us, 4 sent by us), ARPHRD_NONE, no
             // link-layer address, then the IP ethertype.
             BinaryPrimitives.WriteUInt16BigEndian(header.Slice(0), (ushort)(inbound ? 0 : 4));
             BinaryPrimitives.WriteUInt16BigEndian(header.Slice(2), 0xfffe);
-            BinaryPrimitives.WriteUInt16BigEndian(header.Slice(14), (ushort)(isIPv6 ? 0x86dd : 0x0800));
+            BinaryPrimitives.WriteUInt16BigEndian(header.Slice(14), 0x0800);
 
-            Span<byte> ip = header.Slice(kSLLHeaderSize, ipHeaderSize);
-            Span<byte> udp = header.Slice(kSLLHeaderSize + ipHeaderSize, kUDPHeaderSize);
-            if (isIPv6)
-            {
-                ip[0] = 0x60;
-                BinaryPrimitives.WriteUInt16BigEndian(ip.Slice(4), (ushort)udpLength);
-                ip[6] = (byte)ProtocolType.Udp;
-                ip[7] = 64;
-                srcAddress.TryWriteBytes(ip.Slice(8, 16), out _);
-                dstAddress.TryWriteBytes(ip.Slice(24, 16), out _);
-            }
-            else
-            {
-                ip[0] = 0x45;
-                BinaryPrimitives.WriteUInt16BigEndian(ip.Slice(2), (ushort)(kIPv4HeaderSize + udpLength));
-                BinaryPrimitives.WriteUInt16BigEndian(ip.Slice(4), mNextIPv4ID++);
-                ip[8] = 64;
-                ip[9] = (byte)ProtocolType.Udp;
-                srcAddress.TryWriteBytes(ip.Slice(12, 4), out _);
-                dstAddress.TryWriteBytes(ip.Slice(16, 4), out _);
-                BinaryPrimitives.WriteUInt16BigEndian(ip.Slice(10), (ushort)~Fold(Sum(ip, 0)));
-            }
+            Span<byte> ip = header.Slice(kSLLHeaderSize, kIPv4HeaderSize);
+            Span<byte> udp = header.Slice(kSLLHeaderSize + kIPv4HeaderSize, kUDPHeaderSize);
+            ip[0] = 0x45;
+            BinaryPrimitives.WriteUInt16BigEndian(ip.Slice(2), (ushort)(kIPv4HeaderSize + udpLength));
+            BinaryPrimitives.WriteUInt16BigEndian(ip.Slice(4), mNextIPv4ID++);
+            ip[8] = 64;
+            ip[9] = (byte)ProtocolType.Udp;
+            srcAddress.TryWriteBytes(ip.Slice(12, 4), out _);
+            dstAddress.TryWriteBytes(ip.Slice(16, 4), out _);
+            BinaryPrimitives.WriteUInt16BigEndian(ip.Slice(10), (ushort)~Fold(Sum(ip, 0)));
 
             BinaryPrimitives.WriteUInt16BigEndian(udp.Slice(0), (ushort)source.Port);
             BinaryPrimitives.WriteUInt16BigEndian(udp.Slice(2), (ushort)destination.Port);
@@ -102,8 +82,7 @@ namespace Carbon.Network
 
             // The UDP checksum covers the pseudo header (both addresses, protocol and length), the
             // UDP header and the payload; a result of 0 is sent as 0xffff.
-            int addressSize = isIPv6 ? 16 : 4;
-            ulong sum = Sum(ip.Slice(isIPv6 ? 8 : 12, addressSize * 2), 0);
+            ulong sum = Sum(ip.Slice(12, 8), 0);
             sum += (ulong)ProtocolType.Udp + (ulong)udpLength;
             sum = Sum(udp, sum);
             sum = Sum(bytes.AsSpan(0, length), sum);

@@ -20,12 +20,6 @@ namespace Carbon.Network
 			}
 		}
 
-		protected PlayerGroupMigrateMessageBase(ulong destinationGroupID, ulong newGroupID)
-			: base(destinationGroupID)
-		{
-			mNewGroupID = newGroupID;
-		}
-
 		public override void Write(BinaryStreamWriter writer)
 		{
 			base.Write(writer);

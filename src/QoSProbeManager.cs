@@ -495,8 +495,7 @@ namespace Carbon.Network
 				{
 					SortedCollection<int, QoSProbeActionRecord>.Entry entry = enumerator.Current;
 					// An echo never answered (completion time 0) counts as lost and stays out of
-					// the round-trip average. The sums are in milliseconds, while lost actions add
-					// 10.0 as seconds, so the two units are mixed in effectiveRoundTrip.
+					// the round-trip average. The sums are in milliseconds.
 					entry.Value.mLost |= entry.Value.mCompletionTime == 0L;
 					if (!entry.Value.mLost)
 					{

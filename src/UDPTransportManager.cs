@@ -271,9 +271,8 @@ namespace Carbon.Network
 
 			mFactory                 = Suite.Factory;
 
-			// The suite builds this transport's endpoints from their ipv4:// and ipv6:// strings.
+			// The suite builds this transport's endpoints from their ipv4:// strings.
 			Suite.AddEndpointBuilder<string, IPv4Endpoint, IPv4Endpoint>( IPv4EndpointFactory.Create );
-			Suite.AddEndpointBuilder<string, IPv6Endpoint, IPv6Endpoint>( IPv6EndpointFactory.Create );
 
 			if( mSimulator != null )
 			{

@@ -201,12 +201,6 @@ namespace Carbon.Core.IO.Streams
             return base.Read(buffer, index, count);
         }
 
-        public override int Read(Span<byte> buffer)
-        {
-            mPartialBits = 0;
-            return base.Read(buffer);
-        }
-
         public override byte[] ReadBytes(int count)
         {
             mPartialBits = 0;

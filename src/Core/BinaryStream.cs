@@ -103,8 +103,6 @@ namespace Carbon.Core.IO.Streams
     {
         private readonly BinaryReader mReader;
 
-        public BinaryStreamReader(byte[] data) : this(new MemoryStream(data, 0, data.Length, false, true)) { }
-
         public BinaryStreamReader(MemoryStream stream)
         {
             Stream = stream;

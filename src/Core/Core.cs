@@ -14,7 +14,6 @@ namespace Carbon.Core
     /// </summary>
     public interface IUpdate
     {
-        void Update();
     }
 
     /// <summary>

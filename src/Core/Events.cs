@@ -14,10 +14,5 @@ namespace Carbon.Core.Events
     /// </summary>
     public interface IEventSystem
     {
-        void Post(EventBase eventBase);
-        void AddHandler<T>(EventHandler<T> handler) where T : EventBase;
-        void RemoveHandler<T>(EventHandler<T> handler) where T : EventBase;
-        void RemoveAllHandlers();
-        void Update();
     }
 }

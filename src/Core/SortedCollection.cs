@@ -1,4 +1,3 @@
-using System.Collections;
 using System.Collections.Generic;
 
 namespace Carbon.Core.Collections
@@ -6,7 +5,7 @@ namespace Carbon.Core.Collections
     /// <summary>
     /// Enumerates a list by index.
     /// </summary>
-    public struct Enumerator<T> : IEnumerator<T>
+    public struct Enumerator<T>
     {
         private readonly IReadOnlyList<T> mList;
         private int mIndex;
@@ -19,13 +18,7 @@ namespace Carbon.Core.Collections
 
         public T Current => mList[mIndex];
 
-        object IEnumerator.Current => Current;
-
         public bool MoveNext() => ++mIndex < mList.Count;
-
-        public void Reset() => mIndex = -1;
-
-        public void Dispose() { }
     }
 
     /// <summary>
@@ -41,8 +34,6 @@ namespace Carbon.Core.Collections
 
         private readonly List<Entry> mEntries = new List<Entry>();
         private readonly IComparer<TKey> mComparer = Comparer<TKey>.Default;
-
-        public int Count => mEntries.Count;
 
         /// <summary>
         /// The number of entries held without growing the storage.

@@ -80,8 +80,8 @@ namespace Carbon.Network.Tests
             stun.OnTransactionResponseReceived += (contextKey, id) => { raisedKey = contextKey; Assert.Equal(transactionID, id); };
             byte[] wrongCookie = (byte[])kRfc5769Response.Clone();
             wrongCookie[4] ^= 0xFF;
-            Assert.False(stun.DeserializePacket(key, new BinaryStreamReader(wrongCookie)));
-            Assert.True(stun.DeserializePacket(key, new BinaryStreamReader(kRfc5769Response)));
+            Assert.False(stun.DeserializePacket(key, new BinaryStreamReader(new MemoryStream(wrongCookie))));
+            Assert.True(stun.DeserializePacket(key, new BinaryStreamReader(new MemoryStream(kRfc5769Response))));
             Assert.Same(key, raisedKey);
 
             Assert.True(stun.ReadResponseBegin(key, transactionID, out var response));

@@ -26,7 +26,7 @@ namespace Carbon.Network.Tests
             public byte[] Payload;
         }
 
-        // Reads a classic pcap file of Linux cooked records holding IPv4 or IPv6 UDP packets,
+        // Reads a classic pcap file of Linux cooked records holding IPv4 UDP packets,
         // checking the headers' lengths on the way.
         private static List<CapturedPacket> ReadCapture(string file)
         {
@@ -51,26 +51,13 @@ namespace Carbon.Network.Tests
                 var packet = new CapturedPacket { Inbound = packetType == 0 };
                 Assert.True(packetType == 0 || packetType == 4);
 
-                ReadOnlySpan<byte> udp;
-                if (etherType == 0x0800)
-                {
-                    Assert.Equal(0x45, ip[0]);
-                    Assert.Equal(ip.Length, BinaryPrimitives.ReadUInt16BigEndian(ip.Slice(2)));
-                    Assert.Equal(17, ip[9]);
-                    packet.Source = new IPAddress(ip.Slice(12, 4));
-                    packet.Destination = new IPAddress(ip.Slice(16, 4));
-                    udp = ip.Slice(20);
-                }
-                else
-                {
-                    Assert.Equal(0x86dd, etherType);
-                    Assert.Equal(0x60, ip[0]);
-                    Assert.Equal(ip.Length - 40, BinaryPrimitives.ReadUInt16BigEndian(ip.Slice(4)));
-                    Assert.Equal(17, ip[6]);
-                    packet.Source = new IPAddress(ip.Slice(8, 16));
-                    packet.Destination = new IPAddress(ip.Slice(24, 16));
-                    udp = ip.Slice(40);
-                }
+                Assert.Equal(0x0800, etherType);
+                Assert.Equal(0x45, ip[0]);
+                Assert.Equal(ip.Length, BinaryPrimitives.ReadUInt16BigEndian(ip.Slice(2)));
+                Assert.Equal(17, ip[9]);
+                packet.Source = new IPAddress(ip.Slice(12, 4));
+                packet.Destination = new IPAddress(ip.Slice(16, 4));
+                ReadOnlySpan<byte> udp = ip.Slice(20);
 
                 packet.SourcePort = BinaryPrimitives.ReadUInt16BigEndian(udp);
                 packet.DestinationPort = BinaryPrimitives.ReadUInt16BigEndian(udp.Slice(2));
@@ -153,31 +140,6 @@ namespace Carbon.Network.Tests
             Assert.Equal(aToB.Select(p => p.Payload), capturedB.Where(p => p.Inbound).Select(p => p.Payload));
             Assert.Equal(bToA.Select(p => p.Payload), capturedB.Where(p => !p.Inbound).Select(p => p.Payload).Take(bToA.Count));
             Directory.Delete(directory, true);
-        }
-
-        [Fact]
-        public void CaptureWritesIPv6RecordsInBothDirections()
-        {
-            string file = Path.Combine(Path.GetTempPath(), $"carbon-capture-{Guid.NewGuid():N}", "ipv6.pcap");
-            var local = new IPEndPoint(IPAddress.IPv6Loopback, 23100);
-            var remote = new IPEndPoint(IPAddress.Parse("fe80::1"), 23101);
-
-            var pcap = new Pcap();
-            pcap.StartCapture(file);
-            pcap.LogUDP(local, remote, new byte[] { 1, 2, 3, 9 }, 3, false);
-            pcap.LogUDP(remote, local, new byte[] { 4, 5 }, 2, true);
-            pcap.StopCapture();
-
-            var packets = ReadCapture(file);
-            Assert.Equal(2, packets.Count);
-            Assert.False(packets[0].Inbound);
-            Assert.Equal(IPAddress.IPv6Loopback, packets[0].Source);
-            Assert.Equal(23101, packets[0].DestinationPort);
-            Assert.Equal(new byte[] { 1, 2, 3 }, packets[0].Payload);
-            Assert.True(packets[1].Inbound);
-            Assert.Equal(23101, packets[1].SourcePort);
-            Assert.Equal(new byte[] { 4, 5 }, packets[1].Payload);
-            Directory.Delete(Path.GetDirectoryName(file), true);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Carbon.Core.IO.Streams;
@@ -56,7 +57,7 @@ namespace Carbon.Network.Tests
 
             public void Receive(byte[] packet)
             {
-                if (packet != null && mProtocol.DeserializePacket(mRemoteKey, new BinaryStreamReader(packet)) &&
+                if (packet != null && mProtocol.DeserializePacket(mRemoteKey, new BinaryStreamReader(new MemoryStream(packet, 0, packet.Length, false, true))) &&
                     mProtocol.EnumerateExtractableDatagrams(mRemoteKey) > 0)
                 {
                     mProtocol.ExtractDatagrams(mRemoteKey, mFactory, Received);
