@@ -195,6 +195,11 @@ namespace Carbon.Network
                     // Handle Join
                     if (presence.Status == PlayerGroupPresenceMessage.PresenceStatus.Join)
                     {
+                        // a player may only ask the host to join as itself; a client takes joins from the host only
+                        if (mHostID.IsLocalPlayer() ? presence.PlayerID != player : player != this.mHostID)
+                        {
+                            break;
+                        }
                         // The full or closed check runs before HandlePlayerJoin. Once a player has
                         // been added, later joins from them are accepted quietly, so it would be
                         // too late to reject them.

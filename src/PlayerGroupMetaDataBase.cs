@@ -121,7 +121,7 @@ namespace Carbon.Network
 			var items = new List<PlayerGroupMetaDataItem>();
 			foreach (var pair in this.mGlobalMetadata)
 			{
-				items.Add(new PlayerGroupMetaDataItem(pair.Key, pair.Value.Data, pair.Value.ChangedSinceLastUpdateReceived, pair.Value.LastUpdateDateTimeUTC));
+				items.Add(new PlayerGroupMetaDataItem(pair.Key, pair.Value.Data, pair.Value.ChangedSinceLastUpdateSent || pair.Value.ChangedSinceLastUpdateReceived, pair.Value.LastUpdateDateTimeUTC));
 			}
 			return items;
 		}
@@ -349,9 +349,11 @@ namespace Carbon.Network
 						"Send a meta data to invalid player id");
 
 					//	NOTE: As this update comes from a remote source, we accept a data update if it's newer than the one we last recorded
-					if (remotePlayerInfo.LastMetaDataUpdateDateTimeUTC >= remoteItem.Value.LastMetaDataUpdateDateTimeUTC)
+					if (remotePlayerInfo.LastMetaDataUpdateDateTimeUTC < remoteItem.Value.LastMetaDataUpdateDateTimeUTC)
 					{
 						var localPlayerInfo = this.mPerPlayerMetaData[remoteItem.Key];
+						localPlayerInfo.LastMetaDataUpdateDateTimeUTC = remoteItem.Value.LastMetaDataUpdateDateTimeUTC;
+						this.mPerPlayerMetaDataChangedThisUpdate.Add(remoteItem.Key);
 						foreach (var item in remoteItem.Value.Data)
 						{
 							// Keys not yet known for this player are created, so remote per-player

@@ -54,6 +54,10 @@ namespace Carbon.Network
 		public static T ParseDataStructFromString<T>(string data, T defaultValue)
 		{
 			T result;
+			if (string.IsNullOrEmpty(data))
+			{
+				return defaultValue;
+			}
 			BinaryUtils.Base64StringToStructBytes<T>(data, out result);
 			return result;
 		}

@@ -165,7 +165,7 @@ namespace Carbon.Network
             GroupState = SessionState.InGame;
 
             var numMembers = GetMemberCount();
-            // ExitGame walks only this many leading entries of mMembers, so members added after
+            // ExitGame walks at most this many leading entries of mMembers, so members added after
             // the start are not visited there.
             mNumPlayersAtStart = numMembers;
         }
@@ -180,7 +180,7 @@ namespace Carbon.Network
            
             // All players that joined mid-game should be removed from the group because they haven't been in session long enough
             // to count as a player in the game
-            for (int index = 0; index < mNumPlayersAtStart; ++index)
+            for (int index = Math.Min(mNumPlayersAtStart, GetMemberCount()) - 1; index >= 0; --index)
             {
                 var player = mMembers[index];
                 if(!player.HasJoinedSession)
@@ -225,7 +225,7 @@ namespace Carbon.Network
                 return;
             }
 
-            foreach (var member in mMembers)
+            foreach (var member in mMembers.ToList())
             {
                 var memberID = member.ID;
                 if (memberID == LocalPlayerID)
@@ -489,7 +489,7 @@ namespace Carbon.Network
             {
                 var votedPlayer = (NetworkPlayerID)mVoters[e.PlayerVotingID];
                 var votedMember = mMembers.Where(t => t.ID == votedPlayer).FirstOrDefault();
-                if (votedMember != null)
+                if (votedMember != null && votedPlayer != e.Player.ID)
                 {
                     votedMember.KickVotes[e.PlayerVotingID] = false;
                 }

@@ -314,6 +314,27 @@ namespace Carbon.Network.Tests
         }
 
         [Fact]
+        public void JoinsAreTakenOnlyForTheSenderOrFromTheHost()
+        {
+            var all = Connect(3);
+            Peer host = all[0], one = all[1], two = all[2];
+
+            host.Act(() => host.Lobby.CreateGroup(4));
+            Pump(all);
+            Join(all, one);
+
+            two.Act(() =>
+            {
+                two.Connections.SendMessage(host.ID, new PlayerGroupPresenceMessage(new NetworkPlayerID(9), PlayerGroupPresenceMessage.PresenceStatus.Join, kGroupID));
+                two.Connections.SendMessage(one.ID, new PlayerGroupPresenceMessage(two.ID, PlayerGroupPresenceMessage.PresenceStatus.Join, kGroupID));
+            });
+            Pump(all);
+
+            Assert.Equal(new ulong[] { 1, 2 }, host.Roster);
+            Assert.Equal(new ulong[] { 1, 2 }, one.Roster);
+        }
+
+        [Fact]
         public void EventsAreHeldUntilTheGroupIsSetUp()
         {
             NetworkPlayerIDManager.Instance = new NullNetworkPlayerIDManager();
