@@ -30,14 +30,14 @@ namespace Carbon.Network
         public static readonly CarbonEndpointComparer Comparer = new CarbonEndpointComparer();
 
         /// <summary>
-        /// Equality uses EndpointID while the hash uses the object's own GetHashCode, so a hashed
-        /// collection using this comparer can miss entries whose IDs match.
+        /// Equality and the hash both use EndpointID, so a hashed collection using this comparer
+        /// finds entries whose IDs match.
         /// </summary>
         bool IEqualityComparer<IEndpoint>.Equals(IEndpoint a, IEndpoint b) => a.EndpointID == b.EndpointID;
-        int IEqualityComparer<IEndpoint>.GetHashCode(IEndpoint obj) => obj.GetHashCode();
+        int IEqualityComparer<IEndpoint>.GetHashCode(IEndpoint obj) => obj.EndpointID.GetHashCode();
 
         bool IEqualityComparer<CarbonEndpoint>.Equals(CarbonEndpoint a, CarbonEndpoint b) => a.EndpointID == b.EndpointID;
-        int IEqualityComparer<CarbonEndpoint>.GetHashCode(CarbonEndpoint obj) => obj.GetHashCode();
+        int IEqualityComparer<CarbonEndpoint>.GetHashCode(CarbonEndpoint obj) => obj.EndpointID.GetHashCode();
 
     }
 
@@ -49,6 +49,6 @@ namespace Carbon.Network
         /// Null arguments are not handled, so comparing against null throws.
         /// </summary>
         public override bool Equals(TEndpoint a, TEndpoint b) => a.EndpointID == b.EndpointID;
-        public override int GetHashCode(TEndpoint obj) => obj.GetHashCode();
+        public override int GetHashCode(TEndpoint obj) => obj.EndpointID.GetHashCode();
     }
 }

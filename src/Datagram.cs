@@ -18,7 +18,7 @@ namespace Carbon.Network
 	{
 		#region Fields
 		
-		private long mCreationTime;
+		private long mCreationTime = DateTime.Now.Ticks;
 
 		private ulong mDatagramID;
 

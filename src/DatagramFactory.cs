@@ -182,7 +182,7 @@ namespace Carbon.Network
 				// The rest of the buffer is drained so the reader does not treat this unknown
 				// payload as the next datagram.
 				Trace.TraceWarning( $"[DatagramFactory]: [BuildDatagram]: couldn't find builder for datagram type {datagramTypeId} in datagramstore." );
-				for (var i = 0; i < reader.BytesAvailable; ++i)
+				while (reader.BytesAvailable > 0)
 				{
 					reader.ReadByte();
 				}
@@ -196,7 +196,7 @@ namespace Carbon.Network
 			
 			Trace.TraceWarning( $"[DatagramFactory]: [BuildDatagram]: didn't construct datagram with type id [{datagramTypeId}]" );
 
-			for (var i = 0; i < reader.BytesAvailable; ++i)
+			while (reader.BytesAvailable > 0)
 			{
 				reader.ReadByte();
 			}

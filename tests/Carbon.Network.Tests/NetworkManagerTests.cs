@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -100,6 +101,24 @@ namespace Carbon.Network.Tests
 
             a.StopNetwork();
             b.StopNetwork();
+        }
+
+        [Fact]
+        public void FactoryDrainsAnUnknownDatagramAndDatesTheOnesItBuilds()
+        {
+            var manager = new NetworkManager();
+            manager.InitializeCarbonSuite(new NetworkManager.CarbonSuiteSettings { GamePort = 20106, MaxPeers = 4, LocalPlayOnly = true });
+            TextDatagram.RegisterBuilders(manager.DatagramFactory, DatagramFactory.DefaultBuilder<TextDatagram>);
+            var stream = new MemoryStream();
+            var writer = new BinaryStreamWriter(stream);
+            writer.Write(DatagramFactory.kInvalidDatagramType);
+            writer.Write(new byte[10]);
+            stream.Position = 0;
+            var reader = new BinaryStreamReader(stream);
+
+            Assert.Null(manager.DatagramFactory.BuildDatagram(reader));
+            Assert.Equal(0, reader.BytesAvailable);
+            Assert.InRange(manager.DatagramFactory.BuildDatagram(TextDatagram.DatagramTypeID).LifetimeToDate, TimeSpan.Zero, TimeSpan.FromMinutes(1));
         }
     }
 }

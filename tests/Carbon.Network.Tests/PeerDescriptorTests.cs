@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
@@ -63,6 +64,17 @@ namespace Carbon.Network.Tests
 
             Assert.Equal(new IPEndPoint(IPAddress.Loopback, 1234), IPv4EndpointFactory.CreateFromStream(reader).Endpoint);
             Assert.Equal(new IPEndPoint(IPAddress.IPv6Loopback, 4321), IPv6EndpointFactory.CreateFromStream(reader).Endpoint);
+        }
+
+        [Fact]
+        public void ComparersFindAnotherEndpointWithTheSameID()
+        {
+            IPv4Endpoint a = IPv4EndpointFactory.Create("ipv4://127.0.0.1:1234"), b = IPv4EndpointFactory.Create("ipv4://127.0.0.1:1234");
+            a.EndpointID = b.EndpointID = 7;
+
+            Assert.Contains(b, new HashSet<CarbonEndpoint>(new[] { a }, CarbonEndpointComparer.Comparer));
+            Assert.Contains(b, new HashSet<IEndpoint>(new[] { a }, CarbonEndpointComparer.Comparer));
+            Assert.Contains(b, new HashSet<IPv4Endpoint>(new[] { a }, TypedCarbonEndpointComparer<IPv4Endpoint>.Comparer));
         }
     }
 }
