@@ -37,6 +37,7 @@ namespace Carbon.Network
             public bool PhaseComplete;
             public long PhaseExpiryTime;
             public Dictionary<UDPSTUNWireProtocol.AttributeType, Object> PhaseAttributes;
+            public UDPSTUNWireProtocol.TransactionResponseReceivedDelegate ResponseHandler;
 
             // Testing results.
             public IPEndPoint ConnectivityAddress;
@@ -357,7 +358,7 @@ namespace Carbon.Network
             {
                 context.PhaseContextKey = context.Server;
 
-                mSTUNProtocol.OnTransactionResponseReceived += 
+                context.ResponseHandler = 
                 (contextKey, transactionID) =>
                 {
                     if((context.PhaseContextKey == contextKey) &&
@@ -374,6 +375,7 @@ namespace Carbon.Network
                                                         , transactionID);
                     }
                 };
+                mSTUNProtocol.OnTransactionResponseReceived += context.ResponseHandler;
             }
             context.PhaseTransactionID = 
                                    this.SendBindingRequest(
@@ -397,6 +399,7 @@ namespace Carbon.Network
             this.EndBindingLifetimeTest(context);
 
             mCompletedQueries.Add(context.Server);
+            mSTUNProtocol.OnTransactionResponseReceived -= context.ResponseHandler;
 
             var publicAddress = context.ConnectivityAddress;
             context.RunCallbacks(NATSTUNQueryManager.MapToNATType(

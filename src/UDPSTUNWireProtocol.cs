@@ -448,7 +448,7 @@ namespace Carbon.Network
          int responsePort)
       {
          byte[] data = token.Request;
-         int offset = checked((int)token.Size);
+         int offset = checked((int)token.Size + 20);
          ulong portLeast16Bits = (ulong)responsePort & 0x00000000FFFF;
          byte[] changeRequestBytes = new byte[] {
             (byte)((portLeast16Bits >> 0x08) & 0xFF),
@@ -461,7 +461,7 @@ namespace Carbon.Network
             // buffer overflow
             return false;
          }
-         token.Size = checked((int)(offset));
+         token.Size = checked((int)(offset - 20));
          return true;
       }
 
@@ -543,21 +543,20 @@ namespace Carbon.Network
                      if (attrType == AttributeType.ErrorCode)
                      {
                         {
-                           // Class = Byte[3] & 0x07
-                           // Number = Byte[4]
-                           // Reason = Byte[5..]
-                           uint errClass = (uint)(data[offset + 7] & 0x07);
-                           uint errClass_ = ((errClass & 0x07) << 8);
-                           uint errNumber = (uint)data[offset + 8];
+                           // Class = Byte[6] & 0x07
+                           // Number = Byte[7]
+                           // Reason = Byte[8..]
+                           uint errClass = (uint)(data[offset + 6] & 0x07);
+                           uint errClass_ = ((errClass & 0x07) * 100);
+                           uint errNumber = (uint)data[offset + 7];
                            if ((errClass_ | errNumber) == (uint)0)
                            {
-                              // in some environments empty error codes are sent, skip the phrase bytes and continue looking for our response
-                              token.Offset += checked((int)pEnd - (int)pStart) - 4;
+                              // in some environments empty error codes are sent, the attribute is consumed, continue looking for our response
                               continue;
                            }
                            errorInf = new ErrorInformation() {
-                              Code = (Errno)(errClass_ | errNumber),
-                              Phrase = Encoding.ASCII.GetString(data, offset + 9, (((int)pEnd - (int)pStart) - 4)),
+                              Code = (Errno)(errClass_ + errNumber),
+                              Phrase = Encoding.ASCII.GetString(data, offset + 8, (((int)pEnd - (int)pStart) - 4)),
                            };
                            return true;
                         }
@@ -767,6 +766,9 @@ namespace Carbon.Network
             return true;
          case (int)AttributeType.ChangeRequest:
             encodedType = 0x0003;
+            return true;
+         case (int)AttributeType.ResponsePort:
+            encodedType = 0x0027;
             return true;
          default:
             encodedType = unchecked((ushort)0xCAFE);

@@ -95,6 +95,29 @@ namespace Carbon.Network.Tests
             Assert.False(stun.ReadResponseBegin(key, transactionID, out _));
         }
 
+        [Fact]
+        public void StunMessages_WriteResponsePortAndReadErrorCode()
+        {
+            var stun = new UDPSTUNWireProtocol();
+            var key = new object();
+            stun.CreateSerializationContext(key);
+            UDPSTUNWireProtocol.CreateBindingRequest(out var request);
+            Assert.True(UDPSTUNWireProtocol.WriteResponsePortAttribute(ref request, 27001));
+            stun.SendRequest(key, request);
+            var writer = new BinaryStreamWriter();
+            stun.SerializePacket(key, writer, 1472);
+            string sent = Convert.ToHexString(writer.Stream.ToArray()).ToLowerInvariant();
+            Assert.Equal("000100082112a442" + "002700046979ffff", sent.Substring(0, 16) + sent.Substring(40));
+
+            // RFC 5389 error response: an empty ERROR-CODE, then 420 "Unknown Attribute" padded to 24 bytes.
+            byte[] error = Convert.FromHexString("011100242112a442b7e7a701bc34d686fa87dfae" + "0009000400000000" + "0009001500000414" +
+                Convert.ToHexString(System.Text.Encoding.ASCII.GetBytes("Unknown Attribute")) + "000000");
+            var token = new UDPSTUNWireProtocol.TransactionResponseReadToken(error, new byte[16]) { Offset = 20 };
+            Assert.True(UDPSTUNWireProtocol.ReadErrorAttribute(ref token, out var errorInf));
+            Assert.Equal(UDPSTUNWireProtocol.Errno.UnknownAttribute, errorInf.Code);
+            Assert.Equal("Unknown Attribute", errorInf.Phrase);
+        }
+
         [Theory]
         [InlineData(NATSTUNQueryManager.NATBehaviour.None, NATSTUNQueryManager.NATBehaviour.AddressPortDependent, NatType.None)]
         [InlineData(NATSTUNQueryManager.NATBehaviour.EndpointIndependent, NATSTUNQueryManager.NATBehaviour.AddressDependent, NatType.RestrictedCone)]
