@@ -153,9 +153,8 @@ namespace Carbon.Network
             }
 
             double simLatency = SimSettings.BaselineLatency;
-            // Random latency is used only when the variance exceeds the baseline; otherwise the
-            // baseline alone applies.
-            if (SimSettings.LatencyVariance > simLatency)
+            // A latency variance spreads the latency around the baseline.
+            if (SimSettings.LatencyVariance > 0)
             {
                 simLatency = CalculateLatency();
             }

@@ -15,8 +15,8 @@ namespace Carbon.Network
         {
             const int SIO_UDP_CONNRESET = -1744830452;
 
-            byte[] byteTrue = BitConverter.GetBytes(true);
-            sock.IOControl(SIO_UDP_CONNRESET, byteTrue, null);
+            byte[] byteFalse = BitConverter.GetBytes(false);
+            sock.IOControl(SIO_UDP_CONNRESET, byteFalse, null);
         }
 
         /// <summary>

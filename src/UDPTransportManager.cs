@@ -293,6 +293,7 @@ namespace Carbon.Network
 			mScratchBuffer = new byte[kMaxRecvBufferSize];
 			mStream = new MemoryStream(kInitialLocalMTU);
 			mStreamWriter = new BinaryStreamWriter(mStream);
+			mDataGramScratchpad = new Collection<Datagram>(16);
 
 			EvaluateLocalIPAddresses();
 
@@ -303,6 +304,14 @@ namespace Carbon.Network
 			mNATQueryManager.OnNATServerDependencyRemoved += server => mSTUNServers.Remove( server );
 
 			StartHostSocket();
+
+			// Endpoints still referenced from before a stop get a new wire protocol context on the
+			// new host socket: Stop destroyed theirs and closed the old socket.
+			foreach( var context in mAddrLookup.Values )
+			{
+				context.CommSocket = mHostSocket;
+				context.WireProtocol.CreateSerializationContext( context );
+			}
 
 			mActive = true;
 
@@ -785,7 +794,6 @@ namespace Carbon.Network
 			catch( Exception e )
 			{
 				NetLog.Info( "Process recv\n{0}",e.Message );
-				socket.Close();
 			}
 		}
 
@@ -857,7 +865,8 @@ namespace Carbon.Network
 
 			// When the host socket fails, a replacement socket bound to the same address and port
 			// becomes mAltSocket, and this one datagram is sent again through it. Errors on the
-			// alternate socket itself are ignored.
+			// alternate socket itself are ignored. When the bind fails, as it does while the host
+			// socket holds the port, the replacement is closed and the wire protocol resends later.
 			if( commStatus != 0 && socket != mAltSocket )
 			{
 				if( socket == mHostSocket )
@@ -870,8 +879,18 @@ namespace Carbon.Network
 						SendBufferSize = (int)mSettings.PerSocketSendBuffer,
 						ReceiveBufferSize = (int)mSettings.PerSocketRecvBuffer,
 					};
-					newSocket.Bind(new IPEndPoint(mHostEndpoint.Address, mListenPort));
+					try
+					{
+						newSocket.Bind(new IPEndPoint(mHostEndpoint.Address, mListenPort));
+					}
+					catch( SocketException e )
+					{
+						NetLog.Info( "[TRANSPORT XXXX ] Socket error {0} is not recoverable", e.SocketErrorCode );
+						newSocket.Close();
+						return;
+					}
 
+					mAltSocket?.Close();
 					mAltSocket = newSocket;
 
 					mAltSocket.SendToGuarded( msg , msgSize , dstEndpoint );

@@ -120,5 +120,51 @@ namespace Carbon.Network.Tests
             Assert.Equal(0, reader.BytesAvailable);
             Assert.InRange(manager.DatagramFactory.BuildDatagram(TextDatagram.DatagramTypeID).LifetimeToDate, TimeSpan.Zero, TimeSpan.FromMinutes(1));
         }
+
+        [Fact]
+        public void RestartedPeersExchangeDatagramsAgain()
+        {
+            NetworkManager a = StartPeer(20106), b = StartPeer(20107);
+            var receivedByB = new List<string>();
+            uint bAtA = RegisterPeer(a, 20107, new List<string>());
+            RegisterPeer(b, 20106, receivedByB);
+            var storeA = a.GetProtocolSuite(a.CarbonSuite).EndpointStore;
+
+            Assert.True(storeA.SendDatagram(bAtA, new TextDatagram { Text = "before" }));
+            Pump(() => receivedByB.Count >= 1, 5000, a, b);
+            a.StopNetwork();
+            b.StopNetwork();
+            a.StartNetwork();
+            b.StartNetwork();
+            Assert.True(storeA.SendDatagram(bAtA, new TextDatagram { Text = "after" }));
+            Pump(() => receivedByB.Count >= 2, 5000, a, b);
+
+            Assert.Equal(new[] { "before", "after" }, receivedByB);
+            a.StopNetwork();
+            b.StopNetwork();
+        }
+
+        [Fact]
+        public void HostSocketOutlivesAFailedSendAndAStrayPacket()
+        {
+            NetworkManager a = StartPeer(20108), b = StartPeer(20109);
+            var receivedByB = new List<string>();
+            uint bAtA = RegisterPeer(a, 20109, new List<string>());
+            RegisterPeer(b, 20108, receivedByB);
+            var storeA = a.GetProtocolSuite(a.CarbonSuite).EndpointStore;
+
+            // Nothing can be sent to port 0: the host socket's send fails.
+            storeA.SendDatagram(RegisterPeer(a, 0, new List<string>()), new TextDatagram { Text = "nowhere" });
+            // A datagram of another protocol fails to parse at B.
+            using (var stray = new UdpClient())
+                stray.Send(new byte[] { 1 }, 1, new IPEndPoint(IPAddress.Loopback, 20109));
+
+            Assert.True(storeA.SendDatagram(bAtA, new TextDatagram { Text = "hello" }));
+            Pump(() => receivedByB.Count >= 1, 5000, a, b);
+
+            Assert.Equal(new[] { "hello" }, receivedByB);
+            a.StopNetwork();
+            b.StopNetwork();
+        }
     }
 }

@@ -221,5 +221,26 @@ namespace Carbon.Network.Tests
             Assert.True(releaseTimes[0] - start >= 50);
             Assert.True(releaseTimes[1] - start >= 80);
         }
+
+        [Fact]
+        public void LatencyVarianceSpreadsTheDelayAroundTheBaseline()
+        {
+            var simulation = CreateSimulation(new OSIModelSimulation.Settings { BaselineLatency = 60, LatencyVariance = 40 });
+            var delays = new List<long>();
+            long start = Clock.SystemTimestampMilliseconds;
+            simulation.OnSimulatedRecv += (src, msg, size) => delays.Add(Clock.SystemTimestampMilliseconds - start);
+
+            for (int i = 0; i < 20; ++i)
+                simulation.SimulateReceive(sPeer, new byte[] { 1 }, 1);
+            while (delays.Count < 20 && Clock.SystemTimestampMilliseconds - start < 2000)
+            {
+                Thread.Sleep(1);
+                simulation.Receive();
+            }
+
+            // The delays spread over 20 to 100 ms, not all at the 60 ms baseline.
+            Assert.Equal(20, delays.Count);
+            Assert.True(delays.Min() < 50 && delays.Max() >= 70, string.Join(",", delays));
+        }
     }
 }
