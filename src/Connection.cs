@@ -198,7 +198,7 @@ namespace Carbon.Network
         {
             ConnectionData.OpenedRemotely = false;
             ConnectionData.StallTimeoutMS = Constants.kStallConnectionTimeoutMS;
-            ConnectionData.LastHeartbeatTimeMS = 0;
+            ConnectionData.LastHeartbeatTimeMS = mLastUpdateTime;
             ConnectionData.RoundTripLatencyMS = 0;
             ConnectionData.MissedHeartbeatIntervals = 0;
             ConnectionData.ConnectionState = ConnectionState.kOpen;

@@ -148,11 +148,14 @@ namespace Carbon.Network
                     NetworkPlayerID toPlayer = mHeartbeatConnectionData[i].Key;
 
                     if (!mCachedConnectionViewData.TryGetValue(toPlayer, out KeyValuePair<NetworkPlayerID, ConnectionData>[] cachedConnectionData) ||
-                        cachedConnectionData.Length != mHeartbeatConnectionData.Count - 1)
+                        cachedConnectionData.Length != mHeartbeatConnectionData.Count)
                     {
-                        cachedConnectionData = new KeyValuePair<NetworkPlayerID, ConnectionData>[mHeartbeatConnectionData.Count - 1];
+                        cachedConnectionData = new KeyValuePair<NetworkPlayerID, ConnectionData>[mHeartbeatConnectionData.Count];
                         mCachedConnectionViewData[toPlayer] = cachedConnectionData;
                     }
+
+                    // Index 0 is the sender's own entry, as the receiver reads it
+                    cachedConnectionData[0] = heartbeatMessage.ConnectionData[0];
 
                     int toSkip = i;
                     int numSkipped = 0;
@@ -164,13 +167,16 @@ namespace Carbon.Network
                             continue;
                         }
 
-                        cachedConnectionData[j - numSkipped] = mHeartbeatConnectionData[j];
+                        cachedConnectionData[j - numSkipped + 1] = mHeartbeatConnectionData[j];
                     }
 
                     heartbeatMessage.ConnectionData = cachedConnectionData;
                     InternalSendMessage(heartbeatMessage, toPlayer);
                 }
             }
+
+            // Allow custom timeouts to be disabled per connection and then turn off for all connections
+            TimeoutStatus = TimeoutStatus.kEnabled;
 
             // Receive and process all new messages for each connection, updating state from heartbeats
             // This must be done after sending heartbeats because updates based on received heartbeat ack
@@ -188,9 +194,6 @@ namespace Carbon.Network
                     OnDataReceived(connection.IncomingDataBuffer, connection.IncomingDataSize, connection.PlayerID);
                 }
             }
-
-            // Allow custom timeouts to be disabled per connection and then turn off for all connections
-            TimeoutStatus = TimeoutStatus.kEnabled;
 
             for (int i = (int)mTransportLayer.GetConnectionStatusChangeCount() - 1; i >= 0; --i)
             {
@@ -378,7 +381,10 @@ namespace Carbon.Network
         }
         private void OnNetworkConnectionOpen(ConnectionOpenEvent e)
         {
-            ConnectedPlayerIDs.Add(e.From);
+            if (!ConnectedPlayerIDs.Contains(e.From))
+            {
+                ConnectedPlayerIDs.Add(e.From);
+            }
             mEventSystem.OnNetworkConnectionOpen(e);
         }
 
@@ -390,6 +396,7 @@ namespace Carbon.Network
 
         private void OnNetworkConnectionDisconnect(ConnectionDisconnectEvent e)
         {
+            ConnectedPlayerIDs.Remove(e.From);
             mEventSystem.OnNetworkConnectionDisconnect(e);
         }
 
@@ -414,7 +421,7 @@ namespace Carbon.Network
                 try
                 {
                     mIncomingDataCachedReader.Stream.Rewind();
-                    mIncomingDataCachedReader.Stream.Write(new ArraySegment<byte>(data), numBytesReceived);
+                    mIncomingDataCachedReader.Stream.Write(new ArraySegment<byte>(data, numBytesReceived - numBytesConsumed, numBytesConsumed), numBytesConsumed);
                     int start = (int)mIncomingDataCachedReader.StreamPosition;
 
                     if (!mMessageFactory.Deserialize(mIncomingDataCachedReader, out var message))
@@ -578,6 +585,7 @@ namespace Carbon.Network
                 NetworkPlayerID playerID = pair.Key;
                 Connection connection = pair.Value;
                 ConnectionState connectionState = connection.GetState();
+                bool bOpenStateBeforeProcessing = connectionState == ConnectionState.kOpen;
 
                 // If the transport layer has determined a connection is open and we haven't notified,
                 // set to open state and fire off a network being event
@@ -603,7 +611,6 @@ namespace Carbon.Network
                 }
 
                 // Check for changes to the network-being state
-                bool bOpenStateBeforeProcessing = connection.ConnectionData.ConnectionState == ConnectionState.kOpen;
                 bool bOpenStateAfterProcessing = connectionState == ConnectionState.kOpen;
                 bool bNetworkedConnectedStateHasChanged = bOpenStateBeforeProcessing != bOpenStateAfterProcessing;
 
@@ -647,7 +654,7 @@ namespace Carbon.Network
 
         private void InternalOpenConnection(NetworkPlayerID playerID, Guid playerGUID, bool openedByRemote)
         {
-            Connection connection = InternalGetOrCreateConnection(playerID, openedByRemote ? ConnectionState.kOpenRequested : ConnectionState.kOpen);
+            Connection connection = InternalGetOrCreateConnection(playerID, openedByRemote ? ConnectionState.kOpen : ConnectionState.kOpenRequested);
             connection.ConnectionData.OpenedRemotely = openedByRemote;
             connection.ConnectionData.PlayerGUID = playerGUID;
 #if !DEPLOY
@@ -666,7 +673,7 @@ namespace Carbon.Network
             HeartbeatMessage heartbeatMessage = null;
             if (mClock.Now().GetTicks() > 0)
             {
-                heartbeatMessage = MessageFactory.Create<HeartbeatMessage>(mConnections.Count);
+                heartbeatMessage = MessageFactory.Create<HeartbeatMessage>(mConnections.Count + 1);
                 if (!mConnections.TryGetValue(LocalPlayerID, out var connection))
                 {
                     connection = InternalCreateConnection(LocalPlayerID, mClock.Now().GetTicks());
@@ -772,7 +779,7 @@ namespace Carbon.Network
         /// </summary>
         protected virtual void DisconnectConnection(Connection connection)
         {
-            mEventSystem.OnNetworkConnectionDisconnect(new ConnectionDisconnectEvent
+            OnNetworkConnectionDisconnect(new ConnectionDisconnectEvent
             {
                 From = connection.PlayerID
             });
@@ -785,6 +792,7 @@ namespace Carbon.Network
         /// </summary>
         protected virtual void CleanupConnection(Connection connection)
         {
+            ConnectedPlayerIDs.Remove(connection.PlayerID);
             mConnections.Remove(connection.PlayerID);
         }
     }

@@ -179,11 +179,14 @@ namespace Carbon.Network
 		private NetworkEventPosterBase GetEventPosterBase(Type type)
 		{
 			// Returns null for unknown types instead of throwing, so Post and Update can skip
-			// them.
-			if (!this.mHandlers.TryGetValue(type, out var networkEventPosterBase))
-				return null;
+			// them. The lookup takes the lock that guards every write to the table.
+			lock (mLockObject)
+			{
+				if (!this.mHandlers.TryGetValue(type, out var networkEventPosterBase))
+					return null;
 
-			return networkEventPosterBase;
+				return networkEventPosterBase;
+			}
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -191,19 +194,19 @@ namespace Carbon.Network
 		{
 			NetworkEventPosterBase networkEventPosterBase;
 			
-			// The lookup is unlocked while the insert is locked. Two threads racing on a new type
-			// both reach Add, and Dictionary.Add throws on the duplicate key.
-			if (!this.mHandlers.TryGetValue(type, out networkEventPosterBase))
+			// The lookup and the insert share one lock, so two threads adding the first handler
+			// for a type get the same poster.
+			lock (mLockObject)
 			{
-				// create a new one
-				var eventHandlerList = new NetworkEventPoster<T>();
-
-				lock (mLockObject)
+				if (!this.mHandlers.TryGetValue(type, out networkEventPosterBase))
 				{
-					this.mHandlers.Add(type, eventHandlerList);
-				}
+					// create a new one
+					var eventHandlerList = new NetworkEventPoster<T>();
 
-				return eventHandlerList;
+					this.mHandlers.Add(type, eventHandlerList);
+
+					return eventHandlerList;
+				}
 			}
 
 			// The cast holds because the poster stored under typeof(T) was created as

@@ -67,14 +67,13 @@ namespace Carbon.Network
             get => mTimeoutStatus;
             set
             {
-                // Only a change of status raises GroupDisconnection, so assigning an equal status
-                // is silent and the first assignment in Initialize fires once if it differs from
-                // the default.
+                // Only a change to a status that has timed out raises GroupDisconnection, so the
+                // fresh status assigned in Initialize is silent.
                 if (mTimeoutStatus != value)
                 {
                     mTimeoutStatus = value;
                     var handler = GroupDisconnection;
-                    if (handler != null)
+                    if (handler != null && value.IsTimeoutDisconnect)
                     {
                         // An empty NetworkPlayerID means the local client is disconnecting as a
                         // whole, not that one peer left.
@@ -182,6 +181,7 @@ namespace Carbon.Network
             mConnectionManager.OnUDPConnectionClosed += OnUDPConnectionClosed;
             mConnectionManager.OnUDPConnectionFailed += UDPConnectionFailedHandler;
             mConnectionManager.OnPeerDescriptorChanged += OnPeerDescriptorChanged;
+            mConnectionManager.OnMessageReceived += OnUDPShimConnectionMessageReceive;
 
             mConnectionManager.OnQoSProbeFinishedEvent += HandleQoSProbeFinished;
             mConnectionManager.OnQoSProbeStartedEvent += HandleQoSProbeStarted;
@@ -220,6 +220,7 @@ namespace Carbon.Network
             mConnectionManager.OnUDPConnectionClosed -= OnUDPConnectionClosed;
             mConnectionManager.OnUDPConnectionFailed -= UDPConnectionFailedHandler;
             mConnectionManager.OnPeerDescriptorChanged -= OnPeerDescriptorChanged;
+            mConnectionManager.OnMessageReceived -= OnUDPShimConnectionMessageReceive;
 
             mConnectionManager.OnQoSProbeFinishedEvent -= HandleQoSProbeFinished;
             mConnectionManager.OnQoSProbeStartedEvent -= HandleQoSProbeStarted;
@@ -487,12 +488,12 @@ namespace Carbon.Network
 
         private void UDPConnectionFailedHandler(NetworkPlayerID playerID)
         {
-            // The player is dropped from the expected list only when someone is subscribed, so
-            // with no handler a failed player stays expected.
+            // The failed player is dropped from the expected list and the descriptor lookup
+            // whether or not someone is subscribed.
+            RemoveExpectedPlayer(playerID);
             var handler = GroupPlayerLeft;
             if (handler != null)
             {
-                Group.RemoveExpectedPlayer(playerID);
                 handler(Group, playerID);
             }
         }

@@ -408,14 +408,15 @@ namespace Carbon.Network
         // Connection Control
         public bool SendMessage(NetworkPlayerID playerID, Message message)
         {
-            // A message is sent only when there is a context, a connection, and the connection
-            // reports it can send. Otherwise the message is dropped and false is returned.
+            // A message is sent only when there is a context, a connection that reports it can
+            // send, and a datagram built from it. Otherwise the message is dropped and false is
+            // returned.
             if (mContexts.TryGetValue(playerID, out Context context) == true && context.mConnection != null && context.mConnection.CanSend() == true)
             {
                 Datagram datagram = BuildDatagramFromMessage(message);
 
                 // REVIEW: Can the platforms gurantee ordering?
-                bool lSent = context.mConnection.Send(context.mEndpointID, datagram, DatagramDeliveryRequirement.PartialReliability);
+                bool lSent = datagram != null && context.mConnection.Send(context.mEndpointID, datagram, DatagramDeliveryRequirement.PartialReliability);
 
                 return lSent;
             }
