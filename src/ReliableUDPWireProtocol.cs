@@ -1588,6 +1588,13 @@ namespace Carbon.Network
         private class OodlePacketLogger : IPacketLogger, IDisposable
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
+            public OodlePacketLogger(string packetLogFile)
+            {
+                mPacketLogFile = File.Create(packetLogFile);
+                OodleHelpers.WriteFileHeader(mPacketLogFile);
+            }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
             public void LogPacket(byte[] data, int length) => OodleHelpers.WritePacket(mPacketLogFile, data, length);
 
             [MethodImpl(MethodImplOptions.NoInlining)]
