@@ -217,7 +217,7 @@ namespace Carbon.Network
             lTransport.OnLocalPeerDescriptorUpdated += PeerDescriptorChanged;
             mCarbonPeerDescriptor = CarbonPeerDescriptor.CreateEmptyDescriptor();
 
-            mProtocolSuiteIDMask = 0x00F00000;
+            mProtocolSuiteIDMask = kProtocolSuiteIDBits;
             AddProtocolSuite(ProtocolSuite<UDPTransportManager, QoSProbeManager, CarbonEndpointStore, CarbonConnectionStore>.BuildSuite(lSuiteConfig), out mCarbonProtocolSuiteID);
             mProtocolSuiteIDMask = 0;
         }
