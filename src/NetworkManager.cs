@@ -209,7 +209,7 @@ namespace Carbon.Network
                 TransportManager = lTransport,
                 QoSManager = new QoSProbeManager(new QoSProbeManager.Settings { MaxConcurrentProbes = kDefaultMaxConcurrentQoSProbes }),
                 // The endpoint store takes a power of two.
-                EndpointStore = new CarbonEndpointStore(new CarbonEndpointStore.Settings { MaxEndpoints = (ushort)System.Numerics.BitOperations.RoundUpToPowerOf2((uint)settings.MaxPeers) }),
+                EndpointStore = new CarbonEndpointStore(new CarbonEndpointStore.Settings { MaxEndpoints = (ushort)System.Numerics.BitOperations.RoundUpToPowerOf2(settings.MaxPeers) }),
                 ConnectionStore = new CarbonConnectionStore(new CarbonConnectionStore.Settings { MaxConcurrentConnections = settings.MaxPeers }),
             };
 
