@@ -11,7 +11,7 @@ namespace Carbon.Network
 	public struct NetworkPlayerID : IEquatable<NetworkPlayerID>, IComparable<NetworkPlayerID>
 	{
 		/// <summary>
-		/// This is never assigned in the code shown, so it holds the default value, ID 0. It is a
+		/// This is never assigned in this library, so it holds the default value, ID 0. It is a
 		/// mutable static field, so an assignment elsewhere would change IsValid and every lookup
 		/// keyed on it.
 		/// </summary>
