@@ -244,13 +244,13 @@ namespace Carbon.Network
                 }
 
                 // Unreliable state, if enabled will serialize as many unreliable datagrams as possible
-                SerializeUnreliablePayload(profile, writer, out var packedClaim);
+                SerializeUnreliablePayload(profile, writer, out var unreliableCount);
 
                 // We need to know how many unreliable datagrams went into the packet
 
                 // Add payload size in bytes to the mostly completed header, patch
                 // it now that we know how much the answers were.
-                var finalPayloadSize = LowlevelDatagramPayloader.Finish(writer, metadata, (ushort)(writer.ByteOffset - LowlevelDatagramPayloader.HeaderSize), packedClaim);
+                var finalPayloadSize = LowlevelDatagramPayloader.Finish(writer, metadata, (ushort)(writer.ByteOffset - LowlevelDatagramPayloader.HeaderSize), unreliableCount);
                 Debug1.Assert(finalPayloadSize > 0, "Payload size must be greater than 0.");
                 Debug1.Assert(finalPayloadSize <= kTemporaryBufferSize, $"Payload header 'kPayloadSize' corruption. Serialized header size: {finalPayloadSize} >= {kTemporaryBufferSize}.");
 
@@ -521,11 +521,11 @@ namespace Carbon.Network
         {
             var context = rxProfile.Context;
             {
-                var hasSyncSequenceNo = reader.ReadBoolean();
-                if (hasSyncSequenceNo)
+                var hasSequenceNo = reader.ReadBoolean();
+                if (hasSequenceNo)
                 {
-                    var synSequenceNo = reader.ReadUInt16();
-                    rxProfile.SequenceNo = synSequenceNo;
+                    var sequenceNo = reader.ReadUInt16();
+                    rxProfile.SequenceNo = sequenceNo;
 
                     var hasSendViewShort = reader.ReadBoolean();
                     if (hasSendViewShort)
@@ -630,7 +630,7 @@ namespace Carbon.Network
                             throw new ProtocolDeserializationException($"@{context.Nonce}:Invalid datagram size {datagramSize} at offset {datagramReader.ByteOffset}.");
                         GreasedArray.Resize(ref recvCacheSlot.SerializedData, serializeBufferOffset + datagramSize);
                         var data = recvCacheSlot.SerializedData;
-                        for (var i3 = 0; i3 < datagramSize; i3++)
+                        for (var j = 0; j < datagramSize; j++)
                             data[serializeBufferOffset++] = datagramReader.ReadByte();
 
                         recvCacheSlot.SerializedDataSize = (ushort)(datagramSize + recvCacheSlot.SerializedDataSize);
@@ -889,9 +889,9 @@ namespace Carbon.Network
                 if (!writable)
                     break;
 
-                using (var mono = ReservePayloadProducer(includeTypes: true))
+                using (var producer = ReservePayloadProducer(includeTypes: true))
                 {
-                    var producerHelper = mono.Helper;
+                    var producerHelper = producer.Helper;
 
                     var stream = producerHelper.Stream;
                     stream.Position = 0;
@@ -951,7 +951,7 @@ namespace Carbon.Network
                     {
                         recvCacheSlot.DatagramCount--;
 
-                        if (!factory.DisambiguateDatagram(reader, false, out var typeID, out var tokenFactory))
+                        if (!factory.DisambiguateDatagram(reader, false, out var typeID, out var deserializer))
                         {
                             // The rest of the record cannot be read without the type's size
                             Trace.Error($"Context #{context.Nonce} dropped {recvCacheSlot.DatagramCount + 1} datagrams from unknown type {typeID}.");
@@ -960,7 +960,7 @@ namespace Carbon.Network
                             break;
                         }
 
-                        var datagram = tokenFactory(reader);
+                        var datagram = deserializer(reader);
                         datagrams.Add(datagram);
 
                         context.ReliableDatagramsReady--;
