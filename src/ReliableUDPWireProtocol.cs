@@ -331,7 +331,7 @@ namespace Carbon.Network
                 writer.WriteBoolean(controlBlock.Contains(ReliableControlBlockFields.NonSeqViewShort));
                 if (controlBlock.Contains(ReliableControlBlockFields.NonSeqViewShort))
                 {
-                    writer.WriteUInt16((ushort)txProfile.NonSeqView16b);
+                    writer.WriteUInt16(txProfile.NonSeqView16b);
                 }
 
                 // boolean HasAckViewLong
@@ -618,7 +618,7 @@ namespace Carbon.Network
                     recvCacheSlot.DatagramCount += datagramCount;
                     while (datagramCount-- > 0)
                     {
-                        var datagramSize = (int)(datagramReader.ReadUInt16() - sizeof(int));
+                        var datagramSize = datagramReader.ReadUInt16() - sizeof(int);
 #if DEBUG || ENABLE_TRACING
                         var readHeader = datagramReader.ReadUInt32();
                         Debug1.Assert(readHeader == 0x810F, $"@{context.Nonce}:Expected datagram header 'DATAGRAM' but got '{readHeader:X2}' at offset {datagramReader.ByteOffset} with datagram span {recordSize}.");

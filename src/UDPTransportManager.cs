@@ -561,7 +561,7 @@ namespace Carbon.Network
 			context.CommAddress        = endpoint;
 			context.WireProtocol       = wireProtocol;
 			context.CommSocket         = commSocket;
-			context.MTU                = (Int16)kInitialLocalMTU;
+			context.MTU                = kInitialLocalMTU;
 			context.LastActivity       = Clock.SystemTimestampMilliseconds;
 			context.NextSendPhaseWindow = Clock.SystemTimestampMilliseconds;
 			context.CanPropagatePackets = true;
@@ -597,7 +597,7 @@ namespace Carbon.Network
 
             for(int i=0; i<tempArray.Length; ++i)
             {
-                var endpoint = (CarbonEndpoint)tempArray[i];
+                var endpoint = tempArray[i];
 
                 var hasContext = mAddrLookup.TryGetValue(endpoint,out TransportManagementContext context);
 
@@ -716,7 +716,7 @@ namespace Carbon.Network
 				{
 					mStream.Position = 0;
 					mStream.SetLength( 0 );
-					mSTUNProtocol.SerializePacket( server , mStreamWriter , (uint)kInitialLocalMTU );
+					mSTUNProtocol.SerializePacket( server , mStreamWriter , kInitialLocalMTU );
 					mHostSocket.SendToGuarded( mStream.GetBuffer() , (int)mStream.Position , server.Endpoint );
 				}
 			}
