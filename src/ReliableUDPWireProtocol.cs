@@ -352,10 +352,6 @@ namespace Carbon.Network
             var now = txProfile.Now;
             var ctx = txProfile.Context;
 
-            var descriptors     = writer;
-            var sequenceNo      = writer;
-            var blobPayload     = writer;
-
             const bool isSparse = true;
 
             for (int i = 0; i < txProfile.ReliableRecords.Count; i++)
@@ -372,7 +368,7 @@ namespace Carbon.Network
                 reliableRecord.SendCount++;
 
                 var hammingWeight = CalculateHammingWeight((uint)(reliableRecord.SequenceNo - txProfile.SequenceNo), isSparse);
-                descriptors.WriteBits((uint)hammingWeight, 4);
+                writer.WriteBits((uint)hammingWeight, 4);
 
                 txProfile.CalculateAckPayloadView(reliableRecord, isSparse);
 
@@ -385,17 +381,17 @@ namespace Carbon.Network
                 if (!write)
                     continue;
 
-                sequenceNo.WriteUInt16(reliableRecord.SequenceNo);
-                blobPayload.WriteUInt16(reliableRecord.SerializedDataSize);
+                writer.WriteUInt16(reliableRecord.SequenceNo);
+                writer.WriteUInt16(reliableRecord.SerializedDataSize);
 
                 if ((txProfile.ControlBlock & ReliableControlBlockFields.NonSeqViewLong) == 0)
                 {
-                    blobPayload.WriteUInt16(reliableRecord.DatagramCount);
+                    writer.WriteUInt16(reliableRecord.DatagramCount);
                 }
 
                 if (writer.ByteOffset + reliableRecord.SerializedDataSize <= txProfile.PacketBudget)
                 {
-                    blobPayload.WriteByteRange(reliableRecord.SerializedData, 0, reliableRecord.SerializedDataSize);
+                    writer.WriteByteRange(reliableRecord.SerializedData, 0, reliableRecord.SerializedDataSize);
                 }
             }
 
@@ -873,8 +869,7 @@ namespace Carbon.Network
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void ProcessPendingReliable(Context context, ushort reliableBudget)
         {
-            var payloadBudget = reliableBudget;
-            if (payloadBudget == 0)
+            if (reliableBudget == 0)
                 return;
 
             while (context.PendingReliable.Count > 0)
@@ -912,7 +907,7 @@ namespace Carbon.Network
                     context.SendCache.Enqueue(nextRecord);
                     context.PendingReliable.Dequeue();
 
-                    if (customPayloadLength + payloadReservation > payloadBudget)
+                    if (customPayloadLength + payloadReservation > reliableBudget)
                         break;
                 }
             }
@@ -1252,9 +1247,8 @@ namespace Carbon.Network
                 EnsureSerializedDataCapacity(serializedDataSize);
 
                 SerializedDataSize = serializedDataSize;
-                var dataStream = serializedData;
 
-                if (dataStream is MemoryStream memStream)
+                if (serializedData is MemoryStream memStream)
                 {
                     var data = memStream.GetBuffer();
                     for (ushort i = 0; i < serializedDataSize; ++i)
@@ -1264,7 +1258,7 @@ namespace Carbon.Network
                 {
                     var data = SerializedData;
                     for (ushort i = 0; i < serializedDataSize; ++i)
-                        data[i] = (byte)dataStream.ReadByte();
+                        data[i] = (byte)serializedData.ReadByte();
                 }
 
                 SendCount = 0;

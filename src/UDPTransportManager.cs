@@ -599,7 +599,7 @@ namespace Carbon.Network
             {
                 var endpoint = tempArray[i];
 
-                var hasContext = mAddrLookup.TryGetValue(endpoint,out TransportManagementContext context);
+                mAddrLookup.TryGetValue(endpoint,out TransportManagementContext context);
 
                 // An endpoint counts as live only when its protocol is not STUN and it was active
                 // within the idle grace period.
@@ -916,9 +916,7 @@ namespace Carbon.Network
 			mReadStream  = new MemoryStream( msg , 0 , msgSize , false );
 			mStreamReader = new BinaryStreamReader( mReadStream );
 
-			BinaryStreamReader br          = mStreamReader;
-
-			if( wireProtocol.DeserializePacket( context , br ) == false || wireProtocol.EnumerateExtractableDatagrams( context ) == 0 )
+			if( wireProtocol.DeserializePacket( context , mStreamReader ) == false || wireProtocol.EnumerateExtractableDatagrams( context ) == 0 )
 				return;
 
 			mDataGramScratchpad.Clear();
