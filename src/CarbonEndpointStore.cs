@@ -132,8 +132,8 @@ namespace Carbon.Network
             this.mDatagramRouter.OnDatagramReceived += this.HandleDatagramFromTransport;
             // The context pool is fixed at MaxEndpoints. Once every slot is taken, registration
             // fails until an ID is released.
-            this.mManagementContexts = new EndpointManagementContext[(int)settings.MaxEndpoints];
-            this.mManagementContextFreeList = new Stack<int>((int)settings.MaxEndpoints);
+            this.mManagementContexts = new EndpointManagementContext[settings.MaxEndpoints];
+            this.mManagementContextFreeList = new Stack<int>(settings.MaxEndpoints);
             this.mEndpointIDContext = new Dictionary<uint, EndpointManagementContext>();
             this.mEndpointContext = new Dictionary<IEndpoint, EndpointManagementContext>();
             this.mFactory = null;

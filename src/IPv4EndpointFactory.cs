@@ -44,7 +44,7 @@ namespace Carbon.Network
         public static IPv4Endpoint Create(IPEndPoint endpoint)
         {
             var bytes = endpoint.Address.GetAddressBytes();
-            return new IPv4Endpoint(new IPEndPoint(new IPAddress(bytes), (ushort) endpoint.Port));
+            return new IPv4Endpoint(new IPEndPoint(new IPAddress(bytes), endpoint.Port));
         }
 
         public static IPv4Endpoint CreateFromStream(BinaryStreamReader reader)

@@ -50,7 +50,7 @@ namespace Carbon.Network
         /// </summary>
         /// <param name="address">The IP address to embed in this endpoint.</param>
         /// <param name="port">The port to embed on this endpoint.</param>
-        public IPv6Endpoint(IPAddress address, UInt16 port) : this(new IPEndPoint(address, (int)port)) {}
+        public IPv6Endpoint(IPAddress address, UInt16 port) : this(new IPEndPoint(address, port)) {}
 
         public override string ToString() {
             return this.Endpoint.Address + ":" + this.Endpoint.Port;

@@ -56,7 +56,7 @@ namespace Carbon.Network
 
                 if(badAddr==false)
                 {
-                    return new IPv6Endpoint(ip, (ushort)p);
+                    return new IPv6Endpoint(ip, p);
                 }
             }
 
