@@ -277,8 +277,7 @@ namespace Carbon.Network
         /// <param name="descriptorString">A JSON string representation of a descriptor.</param>
         /// <returns>The prototype derived from the provided string.</returns>
         public static IPeerDescriptorPrototype CreateDescriptorPrototype(string descriptorString) {
-            CarbonPeerDescriptorPrototype prototype = new CarbonPeerDescriptorPrototype(descriptorString);
-            return prototype;
+            return new CarbonPeerDescriptorPrototype(descriptorString);
         }
 
         /// <summary>
@@ -328,8 +327,7 @@ namespace Carbon.Network
                 // Trim plus replacing CRLF with LF makes the text the same whatever line ending
                 // the platform uses. Equality compares prototypes, so this keeps equal descriptors
                 // equal.
-                CarbonPeerDescriptorPrototype prototype = new CarbonPeerDescriptorPrototype(JsonConvert.SerializeObject(jsonData, Formatting.Indented).Trim().Replace("\r\n", "\n"));
-                this.mPrototype = prototype;
+                this.mPrototype = new CarbonPeerDescriptorPrototype(JsonConvert.SerializeObject(jsonData, Formatting.Indented).Trim().Replace("\r\n", "\n"));
             }
             return this.mPrototype;
         }

@@ -68,9 +68,8 @@ namespace Carbon.Network
         {
             if(endpoint.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
             {
-                IPv6Endpoint newEndpoint = new IPv6Endpoint(
+                return new IPv6Endpoint(
                         endpoint.Address, (ushort)endpoint.Port);
-                return newEndpoint;
             }
 
             return null;
@@ -81,8 +80,7 @@ namespace Carbon.Network
         {
             if(address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
             {
-                IPv6Endpoint newEndpoint = new IPv6Endpoint(address, port);
-                return newEndpoint;
+                return new IPv6Endpoint(address, port);
             }
 
             return null;
