@@ -394,10 +394,10 @@ namespace Carbon.Network
             if (prototypePattern != CarbonPeerDescriptor.kPrototypePattern) {
                 throw new Exception("Attempting to read a CarbonPeerDescriptor with an unsuported prototype pattern.");
             }
-            string temp = reader.ReadPrefixedObject((byte[] data) => Encoding.UTF8.GetString(data));
+            string descriptorJson = reader.ReadPrefixedObject((byte[] data) => Encoding.UTF8.GetString(data));
             // Rebuilds this instance from the parsed JSON through the same path as
             // CreateDescriptorFromPrototype.
-            this.Copy(CarbonPeerDescriptor.CreateDescriptorPrototype(temp));
+            this.Copy(CarbonPeerDescriptor.CreateDescriptorPrototype(descriptorJson));
         }
 
         /// <summary>

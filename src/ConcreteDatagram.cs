@@ -12,12 +12,12 @@ namespace Carbon.Network
     /// when requested). It is recommended to use these APIs rather than setting the value one
     /// yourself (or assuming it will be consistent across runs).
     /// </summary>
-    /// <typeparam name="Type">The derivative type itself; it is used as the basis for the name.</typeparam>
-    public abstract class ConcreteDatagram<Type> : Datagram
+    /// <typeparam name="TDatagram">The derivative type itself; it is used as the basis for the name.</typeparam>
+    public abstract class ConcreteDatagram<TDatagram> : Datagram
     {
         /// <summary>
         /// Provides the datagram type id for the Type this class is derived from. Derived from the static
-        /// ConcreteDatagramType<Type, uint>.ID property.
+        /// ConcreteDatagramType<TDatagram, uint>.ID property.
         /// </summary>
         public static uint DatagramTypeID { get; private set; }
 
@@ -27,7 +27,7 @@ namespace Carbon.Network
         /// must not be stored or hard-coded.
         /// </summary>
         static ConcreteDatagram() {
-            DatagramTypeID = ConcreteDatagramType<Type, uint>.ID;
+            DatagramTypeID = ConcreteDatagramType<TDatagram, uint>.ID;
         }
         /// <summary>
         /// Sets up all required bindings to allow this object to participate in serialized communication. In derived

@@ -7,7 +7,7 @@ namespace Carbon.Network
     /// Hands each closed type its own ID, in the order the types first ask for one. IDs start at
     /// 8, like the ones DatagramFactory hands out.
     /// </summary>
-    public static class ConcreteDatagramType<Type, TId>
+    public static class ConcreteDatagramType<TDatagram, TId>
     {
         public static TId ID { get; } = (TId)Convert.ChangeType(ConcreteDatagramTypeCounter.Next(), typeof(TId));
     }
