@@ -125,8 +125,7 @@ namespace Carbon.Network
 
         private ConnectionUpdateStatus HandleOpenState(long currentTimeMS)
         {
-            ConnectionUpdateStatus updateStatus = HandleHeartbeatStatusUpdate(currentTimeMS);
-            return updateStatus;
+            return HandleHeartbeatStatusUpdate(currentTimeMS);
         }
 
         private ConnectionUpdateStatus HandleHeartbeatStatusUpdate(long currentTimeMS)

@@ -41,10 +41,8 @@ namespace Carbon.Network
             LastHeartbeatTimeMS = reader.ReadInt64();
             RoundTripLatencyMS = reader.ReadInt64();
             MissedHeartbeatIntervals = reader.ReadInt64();
-            int connectionState = reader.ReadInt32();
-            int heartbeatStatus = reader.ReadInt32();
-            ConnectionState = (ConnectionState)connectionState;
-            HeartbeatStatus = (ConnectionHeartbeatStatus)heartbeatStatus;
+            ConnectionState = (ConnectionState)reader.ReadInt32();
+            HeartbeatStatus = (ConnectionHeartbeatStatus)reader.ReadInt32();
         }
     }
 }

@@ -124,8 +124,7 @@ namespace Carbon.Network
 
          int index = dgram.SegmentIndex;
          int remainingSegments = context.AssemblySegmentCount;
-         ReassemblyContext ctx = context;
-         byte[][] segments = ctx.Segments;
+         byte[][] segments = context.Segments;
          if (index < 0 || index >= segments.Length)
          {
             throw new InvalidDataException("Segment index is out of range.");

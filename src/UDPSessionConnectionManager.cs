@@ -416,9 +416,7 @@ namespace Carbon.Network
                 Datagram datagram = BuildDatagramFromMessage(message);
 
                 // REVIEW: Can the platforms gurantee ordering?
-                bool lSent = datagram != null && context.mConnection.Send(context.mEndpointID, datagram, DatagramDeliveryRequirement.PartialReliability);
-
-                return lSent;
+                return datagram != null && context.mConnection.Send(context.mEndpointID, datagram, DatagramDeliveryRequirement.PartialReliability);
             }
             else
             {
