@@ -38,7 +38,7 @@ namespace Carbon.Network
 
             public override DataChannel Channel
             {
-                get { return (DataChannel)DataChannel.PlayerToPlayer; }
+                get { return DataChannel.PlayerToPlayer; }
             }
 
             public override void Write(BinaryStreamWriter writer)
@@ -454,7 +454,7 @@ namespace Carbon.Network
         {
             if (mContexts.TryGetValue(playerID, out Context context) == true && context.mConnection != null && context.mConnection.CanSend() == true)
             {
-                bool lSent = context.mConnection.Send((uint)context.mEndpointID, datagram, DatagramDeliveryRequirement.PartialReliability);
+                bool lSent = context.mConnection.Send(context.mEndpointID, datagram, DatagramDeliveryRequirement.PartialReliability);
                 if (lSent == false)
                 {
                     CarbonLog.Warning($"Failed to send datagram of type {datagram.GetType().Name} to {playerID}.");
