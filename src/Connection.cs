@@ -87,7 +87,7 @@ namespace Carbon.Network
 
             NetworkLog.Debug($"Processing incoming data, {byteCount} bytes...");
 
-            MemoryStreamHelpers.ReadFromArrayToArray(bytes, date => IncomingDataBuffer[mIncomingDataSize + date], byteCount);
+            MemoryStreamHelpers.ReadFromArrayToArray(bytes, offset => IncomingDataBuffer[mIncomingDataSize + offset], byteCount);
             mIncomingDataSize += byteCount;
             return byteCount;
         }
