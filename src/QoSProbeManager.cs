@@ -504,7 +504,7 @@ namespace Carbon.Network
 					}
 					if (entry.Value.mLost)
 					{
-						effectiveRoundTrip += 10.0;
+						effectiveRoundTrip += QoSProbeActionRecord.kEffectiveInfiniteRTTSeconds;
 					}
 					else
 					{
@@ -666,12 +666,12 @@ namespace Carbon.Network
 								break;
 							}
 							qoSProbeActionRecord.mLost = true;
-							qoSProbeActionRecord.mProbeActionID = int.MaxValue;
+							qoSProbeActionRecord.mProbeActionID = QoSProbeActionRecord.kReceiptIDLost;
 							qoSProbeActionRecord.mTransferredBytes = 0;
 						}
 						// The test is complete only when more than 150 actions have been issued
 						// and none is left pending; this starts the 1-second grace period.
-						if (value.mPendingProbeActions.Count == 0 && value.mNextActionID > 150)
+						if (value.mPendingProbeActions.Count == 0 && value.mNextActionID > kLinkQualityEchoTestActions)
 						{
 							value.mTestComplete = true;
 							value.mGraceTime = Clock.SystemTimestampMilliseconds + (long)(kTestActionCompletionGraceTime * 1000.0);
