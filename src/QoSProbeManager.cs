@@ -315,7 +315,7 @@ namespace Carbon.Network
 		public void RequestProbe(IEndpoint endpoint, QoSProbeRequestDescriptor descriptor, QoSProbeCompletionDelegate completionDelegate)
 		{
 			// Every clock and ID starts at zero; UpdateProbes sends the request on its next pass.
-			QoSProbeContext qoSProbeContext = new QoSProbeContext
+			QoSProbeContext probe = new QoSProbeContext
 			{
 				mRequestedTests = descriptor,
 				mActiveTests = default(QoSProbeRequestDescriptor),
@@ -335,7 +335,7 @@ namespace Carbon.Network
 			{
 				// Dictionary.Add throws ArgumentException if a probe for this endpoint is still
 				// pending, so only one probe per endpoint can run at a time.
-				mProbes.Add(endpoint, qoSProbeContext);
+				mProbes.Add(endpoint, probe);
 			}
 		}
 
@@ -386,7 +386,7 @@ namespace Carbon.Network
 			{
 				// Finished endpoints are collected first and removed after the loop, because a
 				// Dictionary cannot be changed while it is being enumerated.
-				List<IEndpoint> list = new List<IEndpoint>();
+				List<IEndpoint> finishedEndpoints = new List<IEndpoint>();
 				long now = Clock.SystemTimestampMilliseconds;
 				// Probes past the first MaxConcurrentProbes requested ones wait for a free place.
 				int inFlight = 0;
@@ -397,10 +397,10 @@ namespace Carbon.Network
 						inFlight++;
 					}
 				}
-				foreach (KeyValuePair<IEndpoint, QoSProbeContext> mProbe in mProbes)
+				foreach (KeyValuePair<IEndpoint, QoSProbeContext> entry in mProbes)
 				{
-					IEndpoint key = mProbe.Key;
-					QoSProbeContext value = mProbe.Value;
+					IEndpoint key = entry.Key;
+					QoSProbeContext value = entry.Value;
 					if (!value.mRequested)
 					{
 						if (inFlight >= mMaxConcurrentProbes)
@@ -424,13 +424,13 @@ namespace Carbon.Network
 							if (now >= value.mGraceTime)
 							{
 								value.mActive = false;
-								list.Add(key);
+								finishedEndpoints.Add(key);
 							}
 						}
 						else if (now >= value.mExpiryTime)
 						{
 							value.mActive = false;
-							list.Add(key);
+							finishedEndpoints.Add(key);
 						}
 						else if ((value.mRequestedTests & QoSProbeRequestDescriptor.LinkQualityTests) != 0 && value.mNextActionID <= kLinkQualityEchoTestActions && now >= value.mNextActionTime)
 						{
@@ -451,23 +451,23 @@ namespace Carbon.Network
 					else if (now >= value.mExpiryTime)
 					{
 						// A request that was refused or never answered ends at its expiry.
-						list.Add(key);
+						finishedEndpoints.Add(key);
 					}
 				}
 				int i = 0;
-				for (int count = list.Count; i < count; i++)
+				for (int count = finishedEndpoints.Count; i < count; i++)
 				{
-					IEndpoint key2 = list[i];
-					mProbes.TryGetValue(key2, out var value2);
-					QosProbeResults value3 = ParseProbeResults(key2, value2);
+					IEndpoint endpoint = finishedEndpoints[i];
+					mProbes.TryGetValue(endpoint, out var probe);
+					QosProbeResults results = ParseProbeResults(endpoint, probe);
 					// If results for this endpoint are already stored and not yet retrieved, the
 					// older results are kept.
-					mCompleteProbes.TryAdd(key2, value3);
-					mProbes.Remove(key2);
-					mTransport.SendTo(key2, new QoSProbeComplete());
+					mCompleteProbes.TryAdd(endpoint, results);
+					mProbes.Remove(endpoint);
+					mTransport.SendTo(endpoint, new QoSProbeComplete());
 					// The callback runs while the lock is held, so it must not call back into this
 					// manager from another thread.
-					value2.mCallback(key2);
+					probe.mCallback(endpoint);
 				}
 			}
 		}
@@ -657,17 +657,17 @@ namespace Carbon.Network
 						// leave the queue.
 						while (processed++ < count)
 						{
-							QoSProbeActionRecord qoSProbeActionRecord = value.mPendingProbeActions.Dequeue();
-							if (qoSProbeActionRecord.mProbeActionID == msg.mTestActionID)
+							QoSProbeActionRecord record = value.mPendingProbeActions.Dequeue();
+							if (record.mProbeActionID == msg.mTestActionID)
 							{
-								qoSProbeActionRecord.mCompletionTime = Clock.SystemTimestampMilliseconds;
+								record.mCompletionTime = Clock.SystemTimestampMilliseconds;
 								int nextExpectedResponseActionID = msg.mTestActionID + 1;
 								value.mNextExpectedResponseActionID = nextExpectedResponseActionID;
 								break;
 							}
-							qoSProbeActionRecord.mLost = true;
-							qoSProbeActionRecord.mProbeActionID = QoSProbeActionRecord.kReceiptIDLost;
-							qoSProbeActionRecord.mTransferredBytes = 0;
+							record.mLost = true;
+							record.mProbeActionID = QoSProbeActionRecord.kReceiptIDLost;
+							record.mTransferredBytes = 0;
 						}
 						// The test is complete only when more than 150 actions have been issued
 						// and none is left pending; this starts the 1-second grace period.
