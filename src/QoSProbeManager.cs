@@ -412,8 +412,7 @@ namespace Carbon.Network
 						// The request waits 2.5 seconds, matching kQoSRequestWaitTimeSeconds. An
 						// accepted ack replaces this expiry with the test duration.
 						value.mExpiryTime = now + (long)(QoSProbeContext.kQoSRequestWaitTimeSeconds * 1000.0);
-						QoSProbeRequest p = new QoSProbeRequest();
-						mTransport.SendTo(key, p);
+						mTransport.SendTo(key, new QoSProbeRequest());
 					}
 					else if (value.mActive)
 					{
@@ -626,16 +625,14 @@ namespace Carbon.Network
 				}
 				// The ack is sent even when no local probe exists, so the peer's probe-complete
 				// exchange still finishes.
-				Datagram p = new QoSProbeCompleteAck();
-				mTransport.SendTo(endpoint, p);
+				mTransport.SendTo(endpoint, new QoSProbeCompleteAck());
 			}
 			void handleProbeEchoRequest(QoSEcho msg)
 			{
 				QoSEchoResponse response = new QoSEchoResponse();
 				response.mTestSeriesID = msg.mTestSeriesID;
 				response.mTestActionID = msg.mTestActionID;
-				QoSEchoResponse p = response;
-				mTransport.SendTo(endpoint, p);
+				mTransport.SendTo(endpoint, response);
 			}
 			void handleProbeEcho(QoSEchoResponse msg)
 			{
@@ -661,8 +658,7 @@ namespace Carbon.Network
 							if (record.mProbeActionID == msg.mTestActionID)
 							{
 								record.mCompletionTime = Clock.SystemTimestampMilliseconds;
-								int nextExpectedResponseActionID = msg.mTestActionID + 1;
-								value.mNextExpectedResponseActionID = nextExpectedResponseActionID;
+								value.mNextExpectedResponseActionID = msg.mTestActionID + 1;
 								break;
 							}
 							record.mLost = true;
@@ -712,8 +708,7 @@ namespace Carbon.Network
 				{
 					foreach (IEndpoint endpoint in mProbes.Keys)
 					{
-						QoSProbeRequest p = new QoSProbeRequest();
-						mTransport.SendTo(endpoint, p);
+						mTransport.SendTo(endpoint, new QoSProbeRequest());
 					}
 				}
 			}
@@ -726,8 +721,7 @@ namespace Carbon.Network
 			{
 				foreach (IEndpoint endpoint in mProbes.Keys)
 				{
-					QoSProbeRequest p = new QoSProbeRequest();
-					mTransport.SendTo(endpoint, p);
+					mTransport.SendTo(endpoint, new QoSProbeRequest());
 				}
 			}
 		}
@@ -739,8 +733,7 @@ namespace Carbon.Network
 			{
 				foreach (IEndpoint endpoint in mProbes.Keys)
 				{
-					QoSProbeRequest p = new QoSProbeRequest();
-					mTransport.SendTo(endpoint, p);
+					mTransport.SendTo(endpoint, new QoSProbeRequest());
 				}
 			}
 		}
