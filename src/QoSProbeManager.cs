@@ -507,7 +507,7 @@ namespace Carbon.Network
 					}
 					else
 					{
-						effectiveRoundTrip += (double)(entry.Value.mCompletionTime - entry.Value.mStartTime);
+						effectiveRoundTrip += entry.Value.mCompletionTime - entry.Value.mStartTime;
 					}
 					transferredBytes += entry.Value.mTransferredBytes;
 					actionCount++;
@@ -522,12 +522,12 @@ namespace Carbon.Network
 				}
 				if (answeredCount > 0)
 				{
-					averageRoundTrip /= (double)answeredCount;
-					effectiveRoundTrip /= (double)actionCount;
+					averageRoundTrip /= answeredCount;
+					effectiveRoundTrip /= actionCount;
 					// Throughput is total bytes divided by the average round trip. For example,
 					// 3000 bytes over an average of 200 ms gives 15 per ms. It stays 0 when no
 					// action was answered.
-					throughput = (double)transferredBytes / averageRoundTrip;
+					throughput = transferredBytes / averageRoundTrip;
 				}
 				enumerator = probe.mLinkQualityActions.GetEnumerator();
 				while (enumerator.MoveNext())
@@ -537,9 +537,9 @@ namespace Carbon.Network
 					{
 						continue;
 					}
-					double deviation = (double)(entry2.Value.mCompletionTime - entry2.Value.mStartTime) - averageRoundTrip;
+					double deviation = (entry2.Value.mCompletionTime - entry2.Value.mStartTime) - averageRoundTrip;
 					// When throughput is 0, this division gives infinity or NaN.
-					double transferRatio = (double)entry2.Value.mTransferredBytes / throughput;
+					double transferRatio = entry2.Value.mTransferredBytes / throughput;
 					variance += deviation * deviation;
 					if (transferRatio > 1E-06)
 					{
@@ -550,7 +550,7 @@ namespace Carbon.Network
 				{
 					// Divides by n−1 to get a sample variance; with one answered action the raw
 					// sum is kept.
-					variance /= (double)(answeredCount - 1);
+					variance /= answeredCount - 1;
 				}
 			}
 			// Times are in milliseconds; the jitter is the round trip's standard deviation. A probe
@@ -559,8 +559,8 @@ namespace Carbon.Network
 			{
 				rttSeconds = averageRoundTrip / 1000.0,
 				jitterSeconds = System.Math.Sqrt(variance) / 1000.0,
-				lossProportion = ((actionCount > 0) ? ((double)lostCount / (double)actionCount) : 0.0),
-				reorderingProportion = ((actionCount > 0) ? ((double)outOfOrderCount / (double)actionCount) : 0.0)
+				lossProportion = ((actionCount > 0) ? ((double)lostCount / actionCount) : 0.0),
+				reorderingProportion = ((actionCount > 0) ? ((double)outOfOrderCount / actionCount) : 0.0)
 			};
 		}
 
