@@ -61,7 +61,7 @@ namespace Carbon.Network
             this.Offset = 0;
             this.Response = response;
             this.TransactionID = transactionID;
-            this.Size = checked((int)response.Length);
+            this.Size = response.Length;
          }
 
          internal byte[] Response;
@@ -217,7 +217,7 @@ namespace Carbon.Network
       {
          byte[] data = packetReader.ReadBytes(checked((int)packetReader.BytesAvailable));
          if (TestSample(new MemoryStream(data)) == false ||
-            (ushort)((data[0] << 8) | data[1]) != kBindingResponse)
+            ((data[0] << 8) | data[1]) != kBindingResponse)
          {
             return false;
          }
@@ -328,7 +328,7 @@ namespace Carbon.Network
       public static IEnumerable<AttributeType> EnumerateAttributes(TransactionResponseReadToken token)
       {
          byte[] data = token.Response;
-         int endOffset = checked((int)(token.Offset + token.Size - 20));
+         int endOffset = checked(token.Offset + token.Size - 20);
          using (TraceLogger.GetScope())
          {
             while (token.Offset != endOffset)
@@ -417,15 +417,15 @@ namespace Carbon.Network
          bool changeIP, bool changePort)
       {
          byte[] data = token.Request;
-         int offset = checked((int)token.Size + 20);
+         int offset = checked(token.Size + 20);
          ulong changeRequest = 0;
          if (changeIP == true)
          {
-            changeRequest |= (ulong)(0x00000004);
+            changeRequest |= 0x00000004;
          }
          if (changePort == true)
          {
-            changeRequest |= (ulong)(0x00000002);
+            changeRequest |= 0x00000002;
          }
          byte[] changeRequestBytes = new byte[] {
             (byte)((changeRequest >> 0x18) & 0xFF),
@@ -439,7 +439,7 @@ namespace Carbon.Network
             // buffer overflow
             return false;
          }
-         token.Size = checked((int)(offset - 20));
+         token.Size = checked(offset - 20);
          return true;
       }
 
@@ -448,7 +448,7 @@ namespace Carbon.Network
          int responsePort)
       {
          byte[] data = token.Request;
-         int offset = checked((int)token.Size + 20);
+         int offset = checked(token.Size + 20);
          ulong portLeast16Bits = (ulong)responsePort & 0x00000000FFFF;
          byte[] changeRequestBytes = new byte[] {
             (byte)((portLeast16Bits >> 0x08) & 0xFF),
@@ -461,7 +461,7 @@ namespace Carbon.Network
             // buffer overflow
             return false;
          }
-         token.Size = checked((int)(offset - 20));
+         token.Size = checked(offset - 20);
          return true;
       }
 
@@ -474,7 +474,7 @@ namespace Carbon.Network
          AttributeType addressAttribute)
       {
          byte[] data = token.Response;
-         int endOffset = checked((int)(token.Offset + token.Size - 20));
+         int endOffset = checked(token.Offset + token.Size - 20);
          using (TraceLogger.GetScope())
          {
             while (token.Offset != endOffset)
@@ -500,9 +500,7 @@ namespace Carbon.Network
                         // Address: Byte[8..11]
                         // XOR-MAPPED-ADDRESS holds both XOR'd with the magic cookie
                         uint xor = attrType == AttributeType.XorMappedAddress ? kMagicCookie : 0;
-                        int a = (int)data[offset + 6];
-                        int b = (int)data[offset + 7];
-                        ushort port = (ushort)((checked((ushort)a << 8) | checked((ushort)b)) ^ (xor >> 0x10));
+                        ushort port = (ushort)(((data[offset + 6] << 8) | data[offset + 7]) ^ (xor >> 0x10));
                         endpoint = new IPEndPoint(new IPAddress(new byte[] {
                            (byte)(data[offset +  8] ^ (xor >> 0x18)), (byte)(data[offset +  9] ^ (xor >> 0x10)),
                            (byte)(data[offset + 10] ^ (xor >> 0x08)), (byte)(data[offset + 11] ^ xor) }), port);
@@ -521,7 +519,7 @@ namespace Carbon.Network
          out ErrorInformation errorInf)
       {
          byte[] data = token.Response;
-         int endOffset = checked((int)(token.Offset + token.Size - 20));
+         int endOffset = checked(token.Offset + token.Size - 20);
          using (TraceLogger.GetScope())
          {
             while (token.Offset != endOffset)
@@ -548,15 +546,15 @@ namespace Carbon.Network
                            // Reason = Byte[8..]
                            uint errClass = (uint)(data[offset + 6] & 0x07);
                            uint errClass_ = ((errClass & 0x07) * 100);
-                           uint errNumber = (uint)data[offset + 7];
-                           if ((errClass_ | errNumber) == (uint)0)
+                           uint errNumber = data[offset + 7];
+                           if ((errClass_ | errNumber) == 0)
                            {
                               // in some environments empty error codes are sent, the attribute is consumed, continue looking for our response
                               continue;
                            }
                            errorInf = new ErrorInformation() {
                               Code = (Errno)(errClass_ + errNumber),
-                              Phrase = Encoding.ASCII.GetString(data, offset + 8, (((int)pEnd - (int)pStart) - 4)),
+                              Phrase = Encoding.ASCII.GetString(data, offset + 8, ((int)(pEnd - pStart) - 4)),
                            };
                            return true;
                         }
@@ -576,7 +574,7 @@ namespace Carbon.Network
          out string softwareInfo)
       {
          byte[] data = token.Response;
-         int endOffset = checked((int)(token.Offset + token.Size - 20));
+         int endOffset = checked(token.Offset + token.Size - 20);
          using (TraceLogger.GetScope())
          {
             while (token.Offset != endOffset)
@@ -671,7 +669,7 @@ namespace Carbon.Network
                else
                {
                   // parsing failed
-                  offset = checked((int)data.Length);
+                  offset = data.Length;
                   throw new EndOfStreamException();
                }
             }
@@ -683,7 +681,7 @@ namespace Carbon.Network
          out AttributeType attrType, out byte* pAttrValueStart, out byte* pAttrValueEnd)
       {
          // buffer length overflow
-         int newBufferOffset = checked((int)bufferOffset + 4);
+         int newBufferOffset = checked(bufferOffset + 4);
          if (newBufferOffset > bufferLength)
          {
             sTrace.Error("Malformed attr type or attr length");
@@ -693,11 +691,11 @@ namespace Carbon.Network
          }
 
          // attribute decode
-         ushort encodedAttributeType = (ushort)(((uint)(pBufferStart != null ? pBufferStart[bufferOffset] : 0x00) << 0x08) | (uint)(pBufferStart != null ? pBufferStart[bufferOffset + 1] : 0x00));
+         ushort encodedAttributeType = (ushort)(((pBufferStart != null ? pBufferStart[bufferOffset] : 0x00) << 0x08) | (pBufferStart != null ? pBufferStart[bufferOffset + 1] : 0x00));
          attrType = DecodeType(encodedAttributeType);
 
          // determine attribute length and verify we don't overflow
-         ushort attributeLength = (ushort)(((uint)(pBufferStart != null ? pBufferStart[bufferOffset + 2] : 0x00) << 0x08) | (uint)(pBufferStart != null ? pBufferStart[bufferOffset + 3] : 0x00));
+         ushort attributeLength = (ushort)(((pBufferStart != null ? pBufferStart[bufferOffset + 2] : 0x00) << 0x08) | (pBufferStart != null ? pBufferStart[bufferOffset + 3] : 0x00));
          // values are padded to a multiple of 4 bytes
          newBufferOffset += (attributeLength + 3) & ~3;
          if (newBufferOffset > bufferLength)
@@ -712,7 +710,7 @@ namespace Carbon.Network
          pAttrValueEnd = pBufferStart + bufferOffset + 4 + attributeLength;
 
          // consume buffer bytes attr type, attr length, attr value
-         bufferOffset = checked((int)newBufferOffset);
+         bufferOffset = newBufferOffset;
          return true;
       }
 
@@ -721,13 +719,13 @@ namespace Carbon.Network
          AttributeType attrType, byte[] binarizedAttribute, int binarizedAttributeLength)
       {
          // ensure buffer passed in is empty, this function should be our only write
-         for (int i = checked((int)bufferOffset); i < bufferLength; i++)
+         for (int i = bufferOffset; i < bufferLength; i++)
          {
-            Debug.Assert(buffer[i] == (byte)0);
+            Debug.Assert(buffer[i] == 0);
          }
 
          // buffer length overflow check
-         int newBufferOffset = checked((int)(checked((int)bufferOffset + (((ushort)binarizedAttributeLength + 3) & ~3) + 4)));
+         int newBufferOffset = checked(bufferOffset + (((ushort)binarizedAttributeLength + 3) & ~3) + 4);
          if (newBufferOffset > bufferLength)
          {
             return false;
@@ -745,33 +743,33 @@ namespace Carbon.Network
          buffer[bufferOffset +  3] = (byte)((binarizedAttributeLength >> 0x00) & 0xFF);
          for (int i = 0; i < binarizedAttributeLength; i++)
          {
-            buffer[bufferOffset + 4 + i] = (byte)binarizedAttribute[i];
+            buffer[bufferOffset + 4 + i] = binarizedAttribute[i];
          }
 
          // consume buffer bytes attr type, attr length, attr value
-         bufferOffset = checked((int)newBufferOffset);
+         bufferOffset = newBufferOffset;
          return true;
       }
 
       [MethodImpl(MethodImplOptions.NoInlining)]
       private static bool EncodeType(AttributeType attrType, out ushort encodedType)
       {
-         switch ((int)attrType)
+         switch (attrType)
          {
-         case (int)AttributeType.ErrorCode:
+         case AttributeType.ErrorCode:
             encodedType = 0x0009;
             return true;
-         case (int)AttributeType.MappedAddress:
+         case AttributeType.MappedAddress:
             encodedType = 0x0001;
             return true;
-         case (int)AttributeType.ChangeRequest:
+         case AttributeType.ChangeRequest:
             encodedType = 0x0003;
             return true;
-         case (int)AttributeType.ResponsePort:
+         case AttributeType.ResponsePort:
             encodedType = 0x0027;
             return true;
          default:
-            encodedType = unchecked((ushort)0xCAFE);
+            encodedType = 0xCAFE;
             return false;
          }
       }
