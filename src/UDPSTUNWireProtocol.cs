@@ -450,13 +450,13 @@ namespace Carbon.Network
          byte[] data = token.Request;
          int offset = checked(token.Size + 20);
          ulong portLeast16Bits = (ulong)responsePort & 0x00000000FFFF;
-         byte[] changeRequestBytes = new byte[] {
+         byte[] responsePortBytes = new byte[] {
             (byte)((portLeast16Bits >> 0x08) & 0xFF),
             (byte)((portLeast16Bits >> 0x00) & 0xFF),
             0xFF, 0xFF,
          };
-         if (ProduceTLVField(data, ref offset, data.Length, AttributeType.ResponsePort, changeRequestBytes,
-            changeRequestBytes.Length) == false)
+         if (ProduceTLVField(data, ref offset, data.Length, AttributeType.ResponsePort, responsePortBytes,
+            responsePortBytes.Length) == false)
          {
             // buffer overflow
             return false;
@@ -545,15 +545,15 @@ namespace Carbon.Network
                            // Number = Byte[7]
                            // Reason = Byte[8..]
                            uint errClass = (uint)(data[offset + 6] & 0x07);
-                           uint errClass_ = ((errClass & 0x07) * 100);
+                           uint errClassHundreds = ((errClass & 0x07) * 100);
                            uint errNumber = data[offset + 7];
-                           if ((errClass_ | errNumber) == 0)
+                           if ((errClassHundreds | errNumber) == 0)
                            {
                               // in some environments empty error codes are sent, the attribute is consumed, continue looking for our response
                               continue;
                            }
                            errorInf = new ErrorInformation() {
-                              Code = (Errno)(errClass_ + errNumber),
+                              Code = (Errno)(errClassHundreds + errNumber),
                               Phrase = Encoding.ASCII.GetString(data, offset + 8, ((int)(pEnd - pStart) - 4)),
                            };
                            return true;
