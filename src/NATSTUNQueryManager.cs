@@ -364,9 +364,8 @@ namespace Carbon.Network
                     if((context.PhaseContextKey == contextKey) &&
                        (context.PhaseTransactionID == transactionID))
                     {
-                        var protocol = mSTUNProtocol;
                         var attribs  = new Dictionary<UDPSTUNWireProtocol.AttributeType, Object>(10);
-                        RetrieveAttributes(protocol
+                        RetrieveAttributes(mSTUNProtocol
                                          , contextKey
                                          , transactionID
                                          , ref attribs);

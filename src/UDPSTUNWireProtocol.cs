@@ -309,8 +309,7 @@ namespace Carbon.Network
             transactionID: transactionID.ToByteArray());
 
          // discard leading 20-byte header, attributes follow
-         int dataAdvance = 20;
-         token.Offset = dataAdvance;
+         token.Offset = 20;
 
          // the transaction stays until ReadResponseEnd, so several reads may begin on one response
          return true;
