@@ -634,7 +634,7 @@ namespace Carbon.Network
 				response.mTestActionID = msg.mTestActionID;
 				mTransport.SendTo(endpoint, response);
 			}
-			void handleProbeEcho(QoSEchoResponse msg)
+			void handleProbeEchoResponse(QoSEchoResponse msg)
 			{
 				lock (mLockObject)
 				{
@@ -693,7 +693,7 @@ namespace Carbon.Network
 			}
 			else if (datagram is QoSEchoResponse echoResponseDatagram)
 			{
-				handleProbeEcho(echoResponseDatagram);
+				handleProbeEchoResponse(echoResponseDatagram);
 			}
 		}
 
