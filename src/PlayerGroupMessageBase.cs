@@ -49,10 +49,7 @@ namespace Carbon.Network
 
 		public override string ToString()
 		{
-			string str;
-			str = "DestinationGroupID: " + mDestinationGroupID.ToString();
-
-			return str;
+			return "DestinationGroupID: " + mDestinationGroupID.ToString();
 		}
 	}
 }

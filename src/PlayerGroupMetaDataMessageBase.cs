@@ -36,15 +36,9 @@ namespace Carbon.Network
 			writer.WriteInt32((int)mMetaDataType);
 			writer.WriteInt32(DataPayload.Count);
 
-			List<PlayerGroupMetaDataItem>.Enumerator enumerator;
-			enumerator = DataPayload.GetEnumerator();
-
-			while (enumerator.MoveNext())
+			foreach (PlayerGroupMetaDataItem item in DataPayload)
 			{
-				PlayerGroupMetaDataItem current;
-				current = enumerator.Current;
-
-				current.Write(writer);
+				item.Write(writer);
 			}
 		}
 
@@ -55,13 +49,11 @@ namespace Carbon.Network
 			mMetaDataType = (PlayerGroupMetaDataType)reader.ReadInt32();
 			DataPayload = new List<PlayerGroupMetaDataItem>();
 
-			int num;
-			num = reader.ReadInt32();
+			int num = reader.ReadInt32();
 
 			for (int i = 0; i < num; i++)
 			{
-				PlayerGroupMetaDataItem playerGroupMetaDataItem;
-				playerGroupMetaDataItem = new PlayerGroupMetaDataItem();
+				PlayerGroupMetaDataItem playerGroupMetaDataItem = new PlayerGroupMetaDataItem();
 
 				playerGroupMetaDataItem.Read(reader);
 

@@ -72,8 +72,7 @@ namespace Carbon.Network
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static Message ConstructMessage(BinaryStreamReader reader)
         {
-            PlayerGroupPresenceMessage message = new PlayerGroupPresenceMessage(NetworkPlayerID.kInvalidID, PresenceStatus.Unknown, 0);
-            return message;
+            return new PlayerGroupPresenceMessage(NetworkPlayerID.kInvalidID, PresenceStatus.Unknown, 0);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
