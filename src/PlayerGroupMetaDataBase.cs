@@ -228,14 +228,14 @@ namespace Carbon.Network
 		//	Local player Data
 		public void SetLocalPlayerStringData(string key, string data)
 		{
-			var info = new PlayerGroupMetaDataTrackedState(data);
+			var tracker = new PlayerGroupMetaDataTrackedState(data);
 			// The local player's own data is always kept under kInvalidID, not under
 			// LocalPlayerID. Both send paths read it from that key.
-			if (this.mPerPlayerMetaData.TryGetValue(NetworkPlayerID.kInvalidID, out var info2))
+			if (this.mPerPlayerMetaData.TryGetValue(NetworkPlayerID.kInvalidID, out var localPlayerInfo))
 			{
 				// The whole tracker is replaced, so its flags and timestamp come from the new
 				// tracker and not from the previous value.
-				info2.Data[key] = info;
+				localPlayerInfo.Data[key] = tracker;
 			}
 			else
 			{
@@ -244,12 +244,12 @@ namespace Carbon.Network
 				// there or the indexer throws.
 				this.mPerPlayerMetaData.Add(NetworkPlayerID.kInvalidID, new PlayerGroupMetaDataPerPlayerInfo(
 					new Dictionary<string, PlayerGroupMetaDataTrackedState> {
-						{key, info },
+						{key, tracker },
 						{ Implementation.OpenSLGOnlineEntitlementKey, this.mGlobalMetadata[Implementation.OpenSLGOnlineEntitlementKey]},
 						{ Implementation.LegacyOpenSLGOnlineSubscriberLevelKey, this.mGlobalMetadata[Implementation.LegacyOpenSLGOnlineSubscriberLevelKey]}
 					},
 					this.LocalPlayerID,
-					info.LastUpdateDateTimeUTC));
+					tracker.LastUpdateDateTimeUTC));
 			}
 		}
 		/// <summary>
@@ -272,9 +272,9 @@ namespace Carbon.Network
 		{
 			var tracker = new PlayerGroupMetaDataTrackedState();
 			tracker.EncodeSerializableIntoData(value);
-			if (this.mPerPlayerMetaData.TryGetValue(NetworkPlayerID.kInvalidID, out var info2))
+			if (this.mPerPlayerMetaData.TryGetValue(NetworkPlayerID.kInvalidID, out var localPlayerInfo))
 			{
-				info2.Data[key] = tracker;
+				localPlayerInfo.Data[key] = tracker;
 			}
 			else
 			{
@@ -599,11 +599,11 @@ namespace Carbon.Network
 			//	NOTE: Statistically speaking, local player is not going to be the sole proprietor of a meta data change, most likely
 			//		values will be set at the start of an online transaction involving the simulation (between both players, of course), therefore
 			//		this chunky data implementation will not likely be a problem, as it would be sending this information either way
-			this.mPerPlayerMetaData.TryGetValue(NetworkPlayerID.kInvalidID, out var info2);
-			var items = info2?.Data;
+			this.mPerPlayerMetaData.TryGetValue(NetworkPlayerID.kInvalidID, out var localPlayerInfo);
+			var items = localPlayerInfo?.Data;
 			if ((items != null) && (items.Values.Any(tracker => tracker.ChangedSinceLastUpdateSent) == true))
 			{
-				foreach (var tracker in info2.Data.Values)
+				foreach (var tracker in localPlayerInfo.Data.Values)
 				{
 					tracker.ChangedSinceLastUpdateSent = false;
 				}

@@ -49,15 +49,15 @@ namespace Carbon.Network
 			mMetaDataType = (PlayerGroupMetaDataType)reader.ReadInt32();
 			DataPayload = new List<PlayerGroupMetaDataItem>();
 
-			int num = reader.ReadInt32();
+			int itemCount = reader.ReadInt32();
 
-			for (int i = 0; i < num; i++)
+			for (int i = 0; i < itemCount; i++)
 			{
-				PlayerGroupMetaDataItem playerGroupMetaDataItem = new PlayerGroupMetaDataItem();
+				PlayerGroupMetaDataItem item = new PlayerGroupMetaDataItem();
 
-				playerGroupMetaDataItem.Read(reader);
+				item.Read(reader);
 
-				DataPayload.Add(playerGroupMetaDataItem);
+				DataPayload.Add(item);
 			}
 		}
 	}
