@@ -72,7 +72,7 @@ namespace Carbon.Network
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static Message ConstructMessage(BinaryStreamReader reader)
         {
-            return new PlayerGroupPresenceMessage(NetworkPlayerID.kInvalidID, PresenceStatus.Unknown, 0);
+            return new PlayerGroupPresenceMessage(NetworkPlayerID.kInvalidID, PresenceStatus.Unknown, PlayerGroupBase.kInvalidID);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
