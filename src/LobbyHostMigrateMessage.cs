@@ -17,8 +17,7 @@ namespace Carbon.Network
         public static Message ConstructMessage(BinaryStreamReader reader)
         {
             // The placeholder values are overwritten straight away by Read.
-            var msg = new LobbyHostMigrateMessage(NetworkPlayerID.kInvalidID, 0);
-            return msg;
+            return new LobbyHostMigrateMessage(NetworkPlayerID.kInvalidID, 0);
         }
 
         public LobbyHostMigrateMessage(NetworkPlayerID targetPlayerID, ulong lobbyID)

@@ -20,9 +20,7 @@ namespace Carbon.Network
         public static Message ConstructMessage(BinaryStreamReader reader)
         {
             // The message type was read with the header; Read fills the fields afterwards.
-            var msg = new LobbySessionStartMessage(0, NetworkPlayerID.kInvalidID, null, 0);
-
-            return msg;
+            return new LobbySessionStartMessage(0, NetworkPlayerID.kInvalidID, null, 0);
         }
 
         public LobbySessionStartMessage(ulong sessionID, NetworkPlayerID sessionHost, Dictionary<NetworkPlayerID, IPeerDescriptor> sessionMembers, ulong lobbyID)

@@ -30,10 +30,7 @@ namespace Carbon.Network
 
 		public static Message ConstructMessage(BinaryStreamReader reader)
 		{
-			PartyJoinLobbyMessage partyJoinLobbyMessage;
-			partyJoinLobbyMessage = new PartyJoinLobbyMessage(0uL, 0uL);
-
-			return partyJoinLobbyMessage;
+			return new PartyJoinLobbyMessage(0uL, 0uL);
 		}
 
 		public override void Write(BinaryStreamWriter writer)

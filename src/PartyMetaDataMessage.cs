@@ -15,10 +15,7 @@ namespace Carbon.Network
 
 		public static Message ConstructMessage(BinaryStreamReader reader)
 		{
-			PartyMetaDataMessage partyMetaDataMessage;
-			partyMetaDataMessage = new PartyMetaDataMessage(0uL, default(PlayerGroupMetaDataType));
-
-			return partyMetaDataMessage;
+			return new PartyMetaDataMessage(0uL, default(PlayerGroupMetaDataType));
 		}
 	}
 }

@@ -13,8 +13,7 @@ namespace Carbon.Network
         public static Message ConstructMessage(BinaryStreamReader reader)
         {
             // The zero values are placeholders that Read replaces.
-            var msg = new SessionPlayerAPMMessage(0, 0);
-            return msg;
+            return new SessionPlayerAPMMessage(0, 0);
         }
 
         public override MessageType UniqueType

@@ -15,8 +15,7 @@ namespace Carbon.Network
         public static Message ConstructMessage(BinaryStreamReader reader)
         {
             // The placeholder values are replaced by Read.
-            var msg = new SessionPlayerSurrenderVoteMessage(0, SurrenderState.Standby, false, 0);
-            return msg;
+            return new SessionPlayerSurrenderVoteMessage(0, SurrenderState.Standby, false, 0);
         }
 
         public override MessageType UniqueType

@@ -13,8 +13,7 @@ namespace Carbon.Network
         public static Message ConstructMessage(BinaryStreamReader reader)
         {
             // The zero values are placeholders until Read fills them in.
-            var msg = new SessionPlayerVariancePingMessage(0, 0);
-            return msg;
+            return new SessionPlayerVariancePingMessage(0, 0);
         }
 
         public override MessageType UniqueType
