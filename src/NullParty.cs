@@ -68,13 +68,7 @@ namespace Carbon.Network
 
 		public void NotifyPlayersToJoinLobby(ulong newLobbyID)
 		{
-			PartyJoinLobbyMessage partyJoinLobbyMessage;
-			partyJoinLobbyMessage = new PartyJoinLobbyMessage(LobbyID, newLobbyID);
-
-			Message message;
-			message = partyJoinLobbyMessage;
-
-			SendMessageToAll(message);
+			SendMessageToAll(new PartyJoinLobbyMessage(LobbyID, newLobbyID));
 		}
 
 		void OnJoinLobby(ulong lobbyID)
@@ -104,17 +98,12 @@ namespace Carbon.Network
 
 		protected override IChatMessage CreateChatMessage(PlayerChatType chatType, string chatText, ulong destinationGroupID)
 		{
-			PartyChatMessage partyChatMessage;
-			partyChatMessage = new PartyChatMessage(destinationGroupID, chatType, chatText);
-			return partyChatMessage;
+			return new PartyChatMessage(destinationGroupID, chatType, chatText);
 		}
 
 		protected override PlayerGroupMetaDataMessageBase CreateMetaDataBaseMesage(PlayerGroupMetaDataType type, ulong destinationGroupID)
 		{
-			PartyMetaDataMessage partyMetaDataMessage;
-			partyMetaDataMessage = new PartyMetaDataMessage(destinationGroupID, type);
-
-			return partyMetaDataMessage;
+			return new PartyMetaDataMessage(destinationGroupID, type);
 		}
 	}
 }
