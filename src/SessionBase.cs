@@ -399,18 +399,18 @@ namespace Carbon.Network
                     }
                     break;
                 case SessionKickVoteMessage.MESSAGE_TYPE:
-                    var message1 = (message as SessionKickVoteMessage);
+                    var kickVoteMessage = message as SessionKickVoteMessage;
                     // Votes for a player who is not a member are ignored and not passed to the
                     // base handler.
-                    var banishedMember = mMembers.Where(t => t.ID == message1.VotedPlayer).FirstOrDefault();
+                    var banishedMember = mMembers.Where(t => t.ID == kickVoteMessage.VotedPlayer).FirstOrDefault();
                     if (banishedMember == null)
                     {
                         return;
                     }
                     var e = new SessionKickVoteEvent();
                     e.Player = banishedMember;
-                    e.PlayerVotingID = message1.GetSenderID();
-                    if (message1.WithdrawVote)
+                    e.PlayerVotingID = kickVoteMessage.GetSenderID();
+                    if (kickVoteMessage.WithdrawVote)
                     {
                         // The vote is keyed by the sender's ID, so repeated votes from one voter
                         // overwrite rather than accumulate.
