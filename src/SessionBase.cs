@@ -131,8 +131,7 @@ namespace Carbon.Network
         {
             // Chat to a player who is not a member is dropped silently rather than passed to the
             // base class.
-            var memberIDs = GetMemberIDs();
-            if (!memberIDs.Contains(playerID))
+            if (!GetMemberIDs().Contains(playerID))
             {
                 return;
             }
@@ -164,10 +163,9 @@ namespace Carbon.Network
 
             GroupState = SessionState.InGame;
 
-            var numMembers = GetMemberCount();
             // ExitGame walks at most this many leading entries of mMembers, so members added after
             // the start are not visited there.
-            mNumPlayersAtStart = numMembers;
+            mNumPlayersAtStart = GetMemberCount();
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -347,12 +345,10 @@ namespace Carbon.Network
             {
                 var bytes = msg.Pack();
 
-                var memberPair = mMembers.Where(t => t.ID == playerID);
-                var member = memberPair.FirstOrDefault();
+                var member = mMembers.Where(t => t.ID == playerID).FirstOrDefault();
                 if (member != null)
                 {
-                    var flags = TransportLayerSendFlags.ReliableOrdered;
-                    member.Send(bytes, flags);
+                    member.Send(bytes, TransportLayerSendFlags.ReliableOrdered);
 
                     return true;
                 }
