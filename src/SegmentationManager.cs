@@ -194,9 +194,9 @@ namespace Carbon.Network
                mExpiredContexts.Add(context.AssemblyID);
             }
          }
-         foreach (ulong kExpiredID in mExpiredContexts)
+         foreach (ulong expiredID in mExpiredContexts)
          {
-            mContexts.Remove(kExpiredID);
+            mContexts.Remove(expiredID);
          }
          mExpiredContexts.Clear();
       }
